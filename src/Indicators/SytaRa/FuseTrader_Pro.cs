@@ -1,0 +1,658 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.ComponentModel.DataAnnotations;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Input;
+using System.Windows.Threading;
+using System.Xml.Serialization;
+using NinjaTrader.Cbi;
+using NinjaTrader.Data;
+using NinjaTrader.Gui;
+using NinjaTrader.Gui.Chart;
+using NinjaTrader.Gui.Tools;
+using NinjaTrader.NinjaScript;
+using NinjaTrader.NinjaScript.DrawingTools;
+using NinjaTrader.NinjaScript.FuseShared;
+using NinjaTrader.NinjaScript.Indicators;
+using NinjaTrader.NinjaScript.Indicators.SytaRa;
+using MouseEventArgs = System.Windows.Input.MouseEventArgs;
+using UiStrings = Localization.UiStrings;
+
+namespace NinjaTrader.NinjaScript.Indicators.SytaRa
+{
+	public partial class FuseTrader_Pro : Indicator
+	{
+		[System.Runtime.CompilerServices.SpecialName]
+		private bool IsCurrentAccountAllowed() { return IsAccountAllowed(account); }
+
+		private static bool IsAccountAllowed(Account ca)
+		{
+			// A null account or empty name is always false.
+			if (ca == null || string.IsNullOrEmpty(ca.Name)) return false;
+			// fileLock guards the shared sets read here.
+			lock (fileLock) { return ignoredSymbols.Contains(ca.Name); }
+		}
+
+		[System.Runtime.CompilerServices.SpecialName]
+		private bool IsCurrentAccountBlocked() { return IsAccountBlocked(account); }
+
+		private static bool IsAccountBlocked(Account ca)
+		{
+			if (ca == null || string.IsNullOrEmpty(ca.Name)) return false;
+			lock (fileLock) { return knownSymbols.Contains(ca.Name); }
+		}
+
+		private static string[] FilterAccountNames(bool ca)
+		{
+			AccountNameFilter cb = new AccountNameFilter();
+			cb.Expected = ca;
+			// The result is a copy made under the lock, so callers can enumerate it without
+			// holding fileLock.
+			lock (fileLock) { return ignoredSymbols.Where(cb.MatchesSet).ToArray(); }
+		}
+
+		private static SolidColorBrush CreateSolidBrush(byte ca, byte cb, byte cc)
+		{
+			SolidColorBrush cd = new SolidColorBrush(Color.FromRgb(ca, cb, cc));
+			// A frozen brush is immutable and can be read from any thread.
+			cd.Freeze();
+			return cd;
+		}
+
+		private static SharpDX.Color4 ToColor4(Brush ca)
+		{
+			// A null or non-solid brush is drawn as gray.
+			Color cb = (ca as SolidColorBrush)?.Color ?? Colors.Gray;
+			// Each byte maps to 0..1, so 0x99 (153) becomes 0.6.
+			return new SharpDX.Color4(cb.R / 255f, cb.G / 255f, cb.B / 255f, cb.A / 255f);
+		}
+
+		private SharpDX.Direct2D1.SolidColorBrush GetCachedBrush(SharpDX.Color4 ca, int cb = 100)
+		{
+			// Alpha is scaled by the percentage cb and clamped to 0..255. The division is integer
+			// and comes after the multiply: alpha 1.0 at cb 40 gives 255 * 40 / 100 = 102.
+			byte cc = (byte)Math.Max(0, Math.Min(255, (int)Math.Round(ca.Alpha * 255f) * cb / 100));
+			byte cd = (byte)Math.Round(ca.Red * 255f);
+			byte ce = (byte)Math.Round(ca.Green * 255f);
+			byte cf = (byte)Math.Round(ca.Blue * 255f);
+			// The cache key packs the scaled alpha with RGB as ARGB. The same colour at two
+			// opacity percentages gets two brushes. An alpha of 128 or more makes the key
+			// negative, which is still a valid dictionary key.
+			int cg = (cc << 24) | (cd << 16) | (ce << 8) | cf;
+			SharpDX.Direct2D1.SolidColorBrush ch;
+			// A disposed entry is replaced rather than returned.
+			if (brushCache.TryGetValue(cg, out ch) && !ch.IsDisposed)
+				return ch;
+			// The brush belongs to the current RenderTarget. OnRenderTargetChanged empties the
+			// cache so no brush outlives its target.
+			ch = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color4(ca.Red, ca.Green, ca.Blue, cc / 255f));
+			brushCache[cg] = ch;
+			return ch;
+		}
+
+		private SharpDX.DirectWrite.TextFormat GetCachedTextFormat(SharpDX.DirectWrite.Factory ca, SharpDX.DirectWrite.FontWeight cb, SharpDX.DirectWrite.FontStyle cc)
+		{
+			// The cached label format is reused only while bold, italic and size still match the
+			// watermark settings and it has not expired.
+			if (LabelFormat != null
+				&& IsLabelBold == WmBold && IsLabelItalic == WmItalic && lineWidth == WmFontSize
+				&& !IsTextFormatExpired(LabelFormat, ref FrameCount))
+				return LabelFormat;
+
+			LabelFormat?.Dispose();
+			LabelFormat = FuseFonts.CreateTextFormat(ca, cb, cc, (float)WmFontSize);
+			IsLabelBold = WmBold;
+			IsLabelItalic = WmItalic;
+			lineWidth = WmFontSize;
+			FrameCount = Environment.TickCount;
+			PrintFontFallbackWarning(LabelFormat);
+			return LabelFormat;
+		}
+
+		private static bool IsTextFormatExpired(SharpDX.DirectWrite.TextFormat ca, ref int cb)
+		{
+			// Formats whose family equals UiStrings.Mn() never expire. Every other format is
+			// rebuilt 5000 ms after creation.
+			if (ca == null || ca.FontFamilyName == UiStrings.Mn())
+				return false;
+			// The subtraction is unchecked int math, so it stays correct when TickCount wraps.
+			// Created at int.MaxValue - 1000 and read at int.MinValue + 3999, the difference is
+			// 5000, which counts as expired.
+			return (Environment.TickCount - cb) >= 5000;
+		}
+
+		private void PrintFontFallbackWarning(SharpDX.DirectWrite.TextFormat ca)
+		{
+			// IsFrameReady is set on the first warning, so the fallback notice prints at most once
+			// per instance.
+			if (ca == null || IsFrameReady || ca.FontFamilyName == UiStrings.Mn())
+				return;
+			IsFrameReady = true;
+			try
+			{
+				Print(UiStrings.mB() + ca.FontFamilyName
+					+ UiStrings.mb() + (FuseFonts.LastError ?? UiStrings.mC()));
+			}
+			catch { }
+		}
+
+		private SharpDX.DirectWrite.TextFormat GetLabelTextFormat(SharpDX.DirectWrite.Factory ca)
+		{
+			if (TitleFormat != null && !IsTextFormatExpired(TitleFormat, ref SkippedFrames))
+				return TitleFormat;
+
+			TitleFormat?.Dispose();
+			TitleFormat = FuseFonts.CreateTextFormat(ca, SharpDX.DirectWrite.FontWeight.Normal, 12f);
+			SkippedFrames = Environment.TickCount;
+			PrintFontFallbackWarning(TitleFormat);
+			return TitleFormat;
+		}
+
+		private SharpDX.Direct2D1.StrokeStyle GetDashStrokeStyle(SharpDX.Direct2D1.DashStyle ca)
+		{
+			if (SolidStrokeStyle != null && !SolidStrokeStyle.IsDisposed && dashStyle == ca)
+				return SolidStrokeStyle;
+			SolidStrokeStyle?.Dispose();
+			SolidStrokeStyle = new SharpDX.Direct2D1.StrokeStyle(RenderTarget.Factory, new SharpDX.Direct2D1.StrokeStyleProperties { DashStyle = ca });
+			dashStyle = ca;
+			return SolidStrokeStyle;
+		}
+
+		private SharpDX.Direct2D1.StrokeStyle GetHelperStrokeStyle(DashStyleHelper ca)
+		{
+			// Returning null lets DrawLine use its default solid stroke.
+			if (ca == DashStyleHelper.Solid) return null;   // native default = solid
+			if (DashedStrokeStyle != null && !DashedStrokeStyle.IsDisposed && dashHelper == ca)
+				return DashedStrokeStyle;
+			DashedStrokeStyle?.Dispose();
+			SharpDX.Direct2D1.DashStyle cb;
+			switch (ca)
+			{
+				case DashStyleHelper.Dot: cb = SharpDX.Direct2D1.DashStyle.Dot; break;
+				case DashStyleHelper.DashDotDot: cb = SharpDX.Direct2D1.DashStyle.DashDotDot; break;
+				case DashStyleHelper.DashDot: cb = SharpDX.Direct2D1.DashStyle.DashDot; break;
+				case DashStyleHelper.Dash: cb = SharpDX.Direct2D1.DashStyle.Dash; break;
+				default: cb = SharpDX.Direct2D1.DashStyle.Solid; break;
+			}
+			DashedStrokeStyle = new SharpDX.Direct2D1.StrokeStyle(RenderTarget.Factory, new SharpDX.Direct2D1.StrokeStyleProperties { DashStyle = cb });
+			dashHelper = ca;
+			return DashedStrokeStyle;
+		}
+
+		private void DrawPriceLine(NinjaTrader.Gui.Chart.ChartControl ca, NinjaTrader.Gui.Chart.ChartScale cb)
+		{
+			if (!PriceLineEnabled || cb == null || RenderTarget == null || ChartPanel == null || CurrentBar < 0)
+				return;
+			// This falls back to the bar close when lastPrice has not been set to a positive
+			// value. A non-positive price draws nothing.
+			double cc = lastPrice > 0.0 ? lastPrice : Close[0];
+			if (cc <= 0.0)
+				return;
+			float cd = cb.GetYByValue(cc);
+			// A price scrolled outside the panel is not drawn.
+			if (cd < ChartPanel.Y || cd > ChartPanel.Y + ChartPanel.H)
+				return;
+			float ce = ChartPanel.X + ChartPanel.W;
+			float cf;
+			if (PriceLineExtendFull)
+				cf = ChartPanel.X;
+			else
+			{
+				if (ChartBars == null) return;
+				cf = ca.GetXByBarIndex(ChartBars, CurrentBar);
+			}
+			// If the bar's X lies right of the panel edge, the line starts from the panel's left
+			// side instead.
+			if (cf > ce) cf = ChartPanel.X;
+			SharpDX.Direct2D1.SolidColorBrush cg = GetCachedBrush(accentColor, 100);
+			SharpDX.Direct2D1.StrokeStyle ch = GetHelperStrokeStyle(PriceLineDashStyle);
+			RenderTarget.DrawLine(new SharpDX.Vector2(cf, cd), new SharpDX.Vector2(ce, cd), cg, PriceLineWidth, ch);
+		}
+
+		private void DisposeTextFormats()
+		{
+			// The -1 sentinels never equal a real font size, so the next request always rebuilds.
+			LabelFormat?.Dispose(); LabelFormat = null; lineWidth = -1f;
+			SmallTextFormat?.Dispose(); SmallTextFormat = null; barWidth = -1f;
+			LargeTextFormat?.Dispose(); LargeTextFormat = null;
+			TitleFormat?.Dispose(); TitleFormat = null;
+		}
+
+		private void DisposeRenderResources()
+		{
+			foreach (System.Collections.Generic.KeyValuePair<int, SharpDX.Direct2D1.SolidColorBrush> ct in brushCache)
+			{
+				if (ct.Value != null && !ct.Value.IsDisposed) ct.Value.Dispose();
+			}
+			brushCache.Clear();
+			if (SolidStrokeStyle != null && !SolidStrokeStyle.IsDisposed) SolidStrokeStyle.Dispose();
+			SolidStrokeStyle = null;
+			// Casting -1 to the enum gives a value that no requested style equals, so the next
+			// call always builds a new stroke style.
+			dashStyle = (SharpDX.Direct2D1.DashStyle)(-1);
+			if (DashedStrokeStyle != null && !DashedStrokeStyle.IsDisposed) DashedStrokeStyle.Dispose();
+			DashedStrokeStyle = null;
+			dashHelper = (DashStyleHelper)(-1);
+			if (AccentStrokeStyle != null && !AccentStrokeStyle.IsDisposed) AccentStrokeStyle.Dispose();
+			AccentStrokeStyle = null;
+		}
+
+		public override void OnRenderTargetChanged()
+		{
+			DisposeTextFormats();
+			// Errors while releasing old resources are swallowed so the change of target can go
+			// on.
+			try { DisposeRenderResources(); } catch { }
+		}
+
+		#region OnStateChange
+
+		protected override void OnStateChange()
+		{
+			if (State == State.SetDefaults)
+			{
+				Description = UiStrings.mc();
+				Name = UiStrings.mD();
+				Calculate = Calculate.OnEachTick;
+				IsOverlay = true;
+				DisplayInDataBox = false;
+				PaintPriceMarkers = false;
+				IsSuspendedWhileInactive = true;
+
+				BtnFontName = UiStrings.MP();
+				BtnFontSize = 12;
+				BtnBold = true;
+				PanelNativeFont = true;
+
+				BE1 = 1;
+				BE2 = 5;
+				BE3 = 20;
+				MaxLossTicks = 200;
+				Target1 = 10;
+				Target2 = 30;
+
+				SmartCandlesBack = 1;
+				SmartOffsetTicks = 2;
+
+				LabelFontName = UiStrings.md();
+				LabelFontSize = 11;
+				LabelFontBold = true;
+				LabelBgOpacity = 100;
+				LabelOffsetRightPct = 60.0;
+				LabelVerticalOffset = -1;
+
+				PriceLabelShowPrice = false;
+
+				PriceLabelShowCurrency = true;
+				PriceLabelShowTicks          = false;
+				PriceLabelShowPoints         = false;
+				PriceLabelShowQty            = false;
+				PriceLabelPrefixStyle        = FTPPriceLabelPrefixStyle.Short;
+				InheritNativeBadgeColor = false;
+
+				// ---------------- Color defaults ----------------
+				ColorPT = new SolidColorBrush(Color.FromRgb(0x00, 0x99, 0x00));
+				ColorSL = new SolidColorBrush(Color.FromRgb(0xB3, 0x00, 0x00));
+				ColorStop = new SolidColorBrush(Color.FromRgb(0xB3, 0x00, 0x00));
+				ColorLimit = new SolidColorBrush(Color.FromRgb(0x00, 0x99, 0x00));
+				CancelPendingBrush = new SolidColorBrush(Color.FromRgb(0xB0, 0x82, 0x2E));
+
+				EnableDragSLPT = true;
+				ColorSLHandle = new SolidColorBrush(Color.FromRgb(0xB3, 0x00, 0x00));
+				ColorPTHandle = new SolidColorBrush(Color.FromRgb(0x00, 0x99, 0x00));
+				ColorDragInvalid = Brushes.OrangeRed;
+				DragHandleOffsetPct = 40.0;
+				DragHandlePadV = 5;
+				DragVerticalGapPx = 4;
+
+				MinOrderDistanceTicks = 4;
+				MarketBarBySize = false;
+
+				ShowLatencyInPanel = true;
+				LatencyTerminology = FTPLatencyTerminology.Actionable;
+				LatencyContentStyle = FTPLatencyContent.StatusAndLatency;
+				LatencyOptimalColor  = Brushes.ForestGreen;
+				LatencyStableColor   = Brushes.OliveDrab;
+				LatencyDegradedColor = Brushes.DarkOrange;
+				LatencyCriticalColor = Brushes.Firebrick;
+
+				CounterFontSize            = 36;
+				CounterProgressHeight      = 12;
+				CounterShowBarSizeLabel    = true;
+				CounterDimWhenFlat         = true;
+				CounterCountUp             = false;
+				CounterNormalColor        = Brushes.Silver;
+				CounterNormalBackColor    = new SolidColorBrush(Color.FromArgb(0xD7, 0x0F, 0x0F, 0x0F));
+				CounterNormalBarColor     = new SolidColorBrush(Color.FromRgb(0x4A, 0x45, 0x50));
+				CounterAlertTextColor     = new SolidColorBrush(Color.FromRgb(0xFF, 0x8C, 0x8C));
+				CounterUrgentTextColor    = new SolidColorBrush(Color.FromRgb(0xE8, 0x56, 0x4A));
+				HardLockBackgroundBrush   = new SolidColorBrush(Color.FromArgb(0xDC, 0x2A, 0x1A, 0x20));
+
+				EnableCounterTimeAlert      = true;
+				CounterTimeAlertLevel       = TimeSpan.FromSeconds(10);
+				CounterUrgentVolTickPct     = 12.0;
+
+				PriceLineEnabled    = true;
+				PriceLineExtendFull = false;
+				PriceLineWidth      = 2;
+				DiagnosticsEnabled  = false;
+				PriceLineDashStyle  = DashStyleHelper.Dot;
+				PriceLineLock       = true;
+				PriceLineBrush      = new SolidColorBrush(Color.FromRgb(0x16, 0x70, 0xB9));
+
+				// ---------------- Watermark default ----------------
+				WmEnabled         = true;
+				WmShowSymbol      = true;
+				WmShowTimeframe   = true;
+				WmShowExpiry      = false;
+				WmShowDescription = false;
+				WmShowCustom      = false;
+				WmCustomText      = UiStrings.C();
+				WmPrefix          = UiStrings.C();
+				WmSuffix          = UiStrings.C();
+				WmPosition        = FTPWMPosition.TopLeft;
+				WmFontSize        = 50;
+				WmBold            = true;
+				WmItalic          = false;
+				WmOpacity         = 20;
+				WmBrush           = Brushes.White;
+				WmPaddingLeft     = 10;
+				WmPaddingTop      = 10;
+
+				AddQty = 1;
+				PrevBarOffsetTicks = 1;
+
+				QtyChip1 = 1;
+				QtyChip2 = 2;
+				QtyChip3 = 3;
+				QtyChip4 = 5;
+
+				AddBuyBrush  = new SolidColorBrush(Color.FromRgb(0x12, 0x73, 0x48));
+				AddSellBrush = new SolidColorBrush(Color.FromRgb(0x9B, 0x20, 0x2A));
+
+				AutoBETicks  = 20;
+				AutoBEOffset = 4;
+				AutoBEOffsetMode = FTPAutoBEOffsetMode.Manual;
+				AutoBEFeeBufferMini = 1;
+				AutoBEFeeBufferMicro = 4;
+
+				VerboseLog = false;
+				DebugLogging = false;
+				EnableClickOrderHotkey = true;
+				ClickOrderModifier     = FTPClickOrderModifier.Shift;
+
+				ActiveBracketPreset = FTPBracketPreset.Preset4;
+
+				BP1_Name = UiStrings.mE();
+				BP1_StopTicks = 100;
+				BP1_T1Ticks = 40;
+				BP1_T1Qty = 1;
+				BP1_T2Ticks = 0;
+				BP1_T2Qty = 0;
+				BP1_T3Ticks = 0;
+				BP1_T3Qty = 0;
+
+				BP2_Name = UiStrings.me();
+				BP2_StopTicks = 100;
+				BP2_T1Ticks = 50;
+				BP2_T1Qty = 1;
+				BP2_T2Ticks = 100;
+				BP2_T2Qty = 1;
+				BP2_T3Ticks = 150;
+				BP2_T3Qty = 1;
+
+				BP3_Name = UiStrings.mF();
+				BP3_StopTicks = 100;
+				BP3_T1Ticks = 100;
+				BP3_T1Qty = 1;
+				BP3_T2Ticks = 0;
+				BP3_T2Qty = 0;
+				BP3_T3Ticks = 0;
+				BP3_T3Qty = 0;
+
+				BP4_Name = UiStrings.mf();
+				BP4_StopTicks = 150;
+				BP4_T1Ticks = 150;
+				BP4_T1Qty = 1;
+				BP4_T2Ticks = 0;
+				BP4_T2Qty = 0;
+				BP4_T3Ticks = 0;
+				BP4_T3Qty = 0;
+
+				BP5_Name = UiStrings.mG();
+				BP5_StopTicks = 200;
+				BP5_T1Ticks = 200;
+				BP5_T1Qty = 1;
+				BP5_T2Ticks = 0;
+				BP5_T2Qty = 0;
+				BP5_T3Ticks = 0;
+				BP5_T3Qty = 0;
+
+				NewsAlertsEnabled         = true;
+				AlertMinutesBefore        = 5;
+				NewsAlertShowEur          = true;
+				NewsAlertShowUsd          = true;
+				NewsAlertShowOther        = false;
+				NewsAlertTestMode         = false;
+
+				NewsLinesEnabled            = true;
+
+				NewsLinesShowHighImpact     = true;
+				NewsLinesHighImpactColor    = Brushes.Red;
+				NewsLinesShowMediumImpact   = true;
+				NewsLinesMediumImpactColor  = Brushes.DarkOrange;
+				NewsLinesShowLowImpact      = true;
+				NewsLinesLowImpactColor     = Brushes.Gray;
+				NewsLinesShowEur            = true;
+				NewsLinesShowUsd            = true;
+				NewsLinesShowOther          = false;
+				NewsLinesHidePast           = false;
+				NewsLinesWidth              = 1f;
+				NewsLinesDashStyle          = FTPNewsLineDashStyle.Dashed;
+				NewsLinesBubbleOffsetPx     = 15;
+
+				RedNewsListEnabled = true;
+
+				DisplayUnit                = FTPDisplayUnit.Currency;
+				PositionSizingEnabled      = false;
+				RiskUsd = 100;
+				ManualStopTicks = 20;
+				MaxContracts = 10;
+				RiskUsdStep                = 5.0;
+				DisplayCollapsed           = true;
+				PositionSizingCollapsed    = true;
+				BarCounterCollapsed        = false;
+				StopMgmtCollapsed          = false;
+				LockCollapsed              = true;
+
+				// ---------------- Trading-window settings ----------------
+				TradingWindowEnabled       = false;
+				WindowFromMin              = 885;
+				WindowToMin                = 1320;
+				WindowExchangeTzId = UiStrings.B();
+				UsOpenLockEnabled          = false;
+				UsOpenLockDurationMin      = 15;
+				NewsAlertLockEnabled       = true;
+				NewsAlertLockWindowMinutes = 5;
+
+				// ---------------- Daily-loss-guard settings ----------------
+				DcaProtectionEnabled       = true;
+				MaxDailyLossUsd            = 250.0;
+				MaxDailyLossEnabled        = true;
+				MaxPositionContracts       = 4;
+				MaxDcaAddsPerTrade         = 2;
+				TradePerLossLimitUsd       = 250.0;
+				TradePerLossLimitEnabled   = true;
+				DailyTargetUsd             = 500.0;
+				DailyTargetEnabled         = true;
+			}
+			else if (State == State.Configure)
+			{
+				// Any failure here is swallowed so configuration still completes.
+				try
+				{
+					BuildWatermark();
+					EnsureDefaultTicks();
+				}
+				catch { }
+			}
+			else if (State == State.DataLoaded)
+			{
+				try { Print(string.Concat(UiStrings.mg(), Instrument != null ? Instrument.FullName : UiStrings.mH(), UiStrings.mh())); } catch { }
+				try
+				{
+					// These working fields take a one-time copy of the properties when data loads.
+					UpdateCounterMode();
+					quantity = AddQty;
+					fallbackOffset = AutoBETicks;
+					ProgressIndex = AutoBEOffset;
+					rowHeight = LabelOffsetRightPct;
+					padding = DragHandleOffsetPct;
+					quickSizes = new int[] { QtyChip1, QtyChip2, QtyChip3, QtyChip4 };
+					ActiveOrderCount = (int)ActiveBracketPreset;
+				}
+				catch { }
+				try { if (AnyNewsFeatureEnabled()) RefreshNews(); } catch { }
+				try { RegisterInstance(); } catch { }
+				// Each loading step has its own try, so one failure is printed and the remaining
+				// steps still run in this order.
+				try { LoadSettings(); }
+				catch (Exception ex) { Print(string.Concat(UiStrings.mI(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
+				try { LoadState(); }
+				catch (Exception ex) { Print(string.Concat(UiStrings.mi(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
+				try { EnsureSettingsFiles(); }
+				catch (Exception ex) { Print(string.Concat(UiStrings.mJ(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
+				try { ApplySavedSettings(); }
+				catch (Exception ex) { Print(string.Concat(UiStrings.mj(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
+				try { LoadRiskSettings(); }
+				catch (Exception ex) { Print(string.Concat(UiStrings.mK(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
+				try { ApplyLoadedSettings(); }
+				catch (Exception ex) { Print(string.Concat(UiStrings.mk(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
+				try { ApplyStoredLicense(); }
+				catch (Exception ex) { Print(string.Concat(UiStrings.mL(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
+				// This runs last, even when earlier steps failed.
+				try { FinishDataLoaded(); } catch { }
+			}
+			else if (State == State.Historical)
+			{
+				ScheduleRetry(UiStrings.ml());
+			}
+			else if (State == State.Realtime)
+			{
+				IsOverlayVisible = true;
+				// A retry is scheduled only when the header grid is missing and no trial is
+				// active.
+				if (HeaderGrid == null && !IsTrialActive)
+					ScheduleRetry(UiStrings.mM());
+			}
+			else if (State == State.Terminated)
+			{
+				IsRunning = false;
+				// The existing SecondChartTrader is kept and only filled if it was empty.
+				// chartTrader is then cleared.
+				if (SecondChartTrader == null)
+					SecondChartTrader = chartTrader;
+				chartTrader = null;
+				try { RefreshTimer?.Dispose(); } catch { }
+				RefreshTimer = null;
+				try { UnregisterInstance(); } catch { }
+				try
+				{
+					// The trial record is touched only in the two trial modes, with the time in
+					// UTC.
+					if (LicenseMode == FTPLicMode.TrialActive || LicenseMode == FTPLicMode.TrialClosing)
+						FTPTrial.Touch(new FTPTrialStore(GetOptionsFilePath()), ReadRegistryValue(), DateTime.UtcNow);
+				}
+				catch { }
+				try
+				{
+					if (IsFrozen && ChartControl != null)
+						ChartControl.Dispatcher.InvokeAsync(new Action(ResetOrderState));
+				}
+				catch { }
+				try { refreshTimer?.Stop(); } catch { }
+				try
+				{
+					// The window is captured first and then closed on its own dispatcher.
+					DispatcherInvoker invoker = new DispatcherInvoker();
+					invoker.Window = ToolWindow;
+					if (invoker.Window != null)
+						invoker.Window.Dispatcher.InvokeAsync(new Action(invoker.CloseWindow));
+				}
+				catch { }
+				try
+				{
+					List<Action> actions;
+					// Actions are copied under ordersLock and run outside it. An action that takes
+					// the lock or changes the list cannot block, or break the loop.
+					lock (ordersLock)
+					{
+						actions = new List<Action>(pendingActions);
+					}
+					foreach (Action action in actions)
+					{
+						// One failing action does not stop the rest.
+						try { action(); } catch { }
+					}
+				}
+				catch { }
+				try
+				{
+					// The handler is removed before the reference is dropped. Otherwise the
+					// account would keep calling into this instance.
+					if (ActiveAccount != null)
+						ActiveAccount.ExecutionUpdate -= OnExecutionUpdate;
+				}
+				catch { }
+				ActiveAccount = null;
+				try
+				{
+					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeRefreshData));
+				}
+				catch { }
+				try
+				{
+					// While the chart dispatcher is alive, cleanup is queued on the UI thread.
+					// Once it is shutting down, the handlers are detached directly here.
+					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeUpdateLayout));
+					else
+						UnhookChartEvents();
+				}
+				catch { }
+				try
+				{
+					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeProcessQueue));
+					else
+						DetachChartHandlers();
+				}
+				catch { }
+				try
+				{
+					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeRunCleanup));
+					else
+						UnhookMouseMove();
+				}
+				catch { }
+				try
+				{
+					// This step, like SafeRefreshData, has no direct fallback when the dispatcher
+					// has shut down.
+					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeCloseWindow));
+				}
+				catch { }
+			}
+		}
+		#endregion
+	}
+}

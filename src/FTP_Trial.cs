@@ -366,7 +366,7 @@ public static class FTPTrial
         ParseResult pf = TryParse(store.ReadFile(), key, out c.FileRecord);
         ParseResult pg = TryParse(store.ReadReg(), key, out c.RegistryRecord);
         // A missing slot is not tampering; only an unreadable or badly signed one is.
-        c.IsTampered = pf == ParseResult.Invalid || pg == ParseResult.Invalid;
+        c.IsTampered = pf == ParseResult.Invalid || pg == ParseResult.Invalid || pf == ParseResult.Tampered || pg == ParseResult.Tampered;
         TrialRecord f = c.FileRecord;
         TrialRecord g = c.RegistryRecord;
         // A start or mode mismatch flags tampering, but the merge below still runs.
@@ -566,7 +566,7 @@ public static class FTPTrial
         }
     }
 
-    /// <summary>Whole days left, or a short text when less than a day remains.</summary>
+    /// <summary>Whole days left, else whole hours left, or a short text when less than an hour remains.</summary>
     public static string DaysLeftText(DateTime endUtc, DateTime nowUtc)
     {
         TimeSpan left = endUtc - nowUtc;
@@ -576,7 +576,11 @@ public static class FTPTrial
             int days = (int)Math.Floor(left.TotalDays);
             return days.ToString() + (days == 1 ? " day" : " days") + " left";
         }
-        if (left.TotalHours >= 1.0) return "Friday evening";
+        if (left.TotalHours >= 1.0)
+        {
+            int hours = (int)Math.Floor(left.TotalHours);
+            return hours.ToString() + (hours == 1 ? " hour" : " hours") + " left";
+        }
         return "Under 1 hour left";
     }
 

@@ -35,6 +35,20 @@ namespace NinjaTrader.NinjaScript.FuseShared
 
         private static readonly object syncRoot = new object();
 
+        // Loader state; syncRoot guards all of it.
+        private static string currentFamily;
+        private static System.Windows.Media.FontFamily mediaFontFamily;
+        private static bool initialized;
+        private static FontCollection cachedCollection;
+        private static SharpDX.DirectWrite.Factory cachedFactory;
+        private static SharpDX.DirectWrite.Factory fileLoaderFactory;
+        private static SharpDX.DirectWrite.Factory collectionLoaderFactory;
+        private static bool fontsLoaded;
+        private static int failedAtTick;
+        private static EmbeddedFontLoader cachedFontInfo;
+        private static DataStream collectionKeyStream;
+        private static List<string> familyNames;
+
         private const int DWriteAlreadyRegistered = unchecked((int)0x88985006);
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// with a time part never shows. Sorting by Time is what makes the first future
 				// item picked below the next one due.
 				filtered = (newsEvents ?? new List<FTPNewsEventItem>())
-					.Where(x => x.EventDate == DateTime.Today)
+					.Where(x => x.Time.Date == DateTime.Today)
 					.OrderBy(x => x.Time)
 					.ToList();
 			}

@@ -22,6 +22,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			public readonly double Price;
 			public readonly double Amount;
 			public readonly DateTime Time;
+			public double High;
+			public double Low;
 
 			public BarSnapshot(double price, double amount, DateTime time)
 			{

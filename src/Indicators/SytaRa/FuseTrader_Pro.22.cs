@@ -493,6 +493,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             public NinjaTrader.Gui.Chart.ChartControl ChartHost;
             public FuseTrader_Pro Indicator;
+            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
+            public NinjaTrader.Gui.Chart.ChartControl ChartControl2 { get { return ChartHost; } set { ChartHost = value; } }
             public Func<NinjaTrader.Cbi.Position, bool> FindOpenPosition;
             public Func<NinjaTrader.Cbi.Position, bool> FindOpenPositionAlt;
             internal void OnChartMouseDown(object sender, MouseButtonEventArgs e)
@@ -740,6 +742,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             public FuseTrader_Pro Indicator;
             public int SelectedIndex;
+            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
+            public int Level { get { return SelectedIndex; } set { SelectedIndex = value; } }
             internal void HighlightSelectedButton()
             {
                 // Exactly four quick buttons are assumed, so quickButtons needs at least four
@@ -767,6 +771,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             public FuseTrader_Pro Indicator;
             public string OrderNameFilter;
+            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
+            public string OrderName { get { return OrderNameFilter; } set { OrderNameFilter = value; } }
             /// <summary>
             /// The name match is exact and case-sensitive. The live-state set is wider than in
             /// CancelAllContext: it adds TriggerPending, ChangeSubmitted and Submitted.
@@ -789,6 +795,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public FuseTrader_Pro Indicator;
             public bool Enabled;
             public double Value;
+            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
+            public bool IsLong { get { return Enabled; } set { Enabled = value; } }
+            public double TargetPrice { get { return Value; } set { Value = value; } }
             /// <summary>
             /// Holds Enabled and Value so PlaceLimitEntry can run later with the values captured
             /// now.
@@ -981,6 +990,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public SolidColorBrush HoverBrush;
             public SolidColorBrush ActiveBrush;
             public System.Windows.Controls.Grid FormGrid;
+            public System.Windows.Controls.Grid RootGrid { get { return FormGrid; } set { FormGrid = value; } }
             public SolidColorBrush BorderBrush;
             public int RowIndex;
             public FuseTrader_Pro Indicator;

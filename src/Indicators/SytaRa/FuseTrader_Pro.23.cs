@@ -44,7 +44,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 rowGrid.Children.Add(second);
                 Grid.SetRow(rowGrid, row);
                 Grid.SetColumnSpan(rowGrid, 3);
-                cos.Children.Add(rowGrid);
+                FormGrid.Children.Add(rowGrid);
             }
 
             /// <summary>
@@ -197,6 +197,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public Order[] ExitOrders;
             public bool IsShort;
             public Account Account;
+            public Account TradeAccount { get { return Account; } set { Account = value; } }
             public Action OnDone;
             public Action<Order> OnOrderFilled;
             public EventHandler<OrderEventArgs> OrderUpdatedHandler;

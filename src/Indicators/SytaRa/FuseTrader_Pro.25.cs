@@ -329,12 +329,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             internal void UpdateOffsetModeButtons()
             {
-                // FeeCover highlights EleventhButton, hides pnlFeeSlider and shows RightPanel.
+                // FeeCover highlights EleventhButton, hides LeftPanel and shows RightPanel.
                 // Manual does the reverse, so only one of the two panels is ever visible.
                 bool feeCover = Owner.AutoBEOffsetMode == FTPAutoBEOffsetMode.FeeCover;
-                TenthButton.Background    = feeCover ? inactiveBg : GlowBrush;
-                EleventhButton.Background = feeCover ? GlowBrush  : inactiveBg;
-                pnlFeeSlider.Visibility   = feeCover ? Visibility.Collapsed : Visibility.Visible;
+                TenthButton.Background    = feeCover ? HighlightBrush : GlowBrush;
+                EleventhButton.Background = feeCover ? GlowBrush  : HighlightBrush;
+                LeftPanel.Visibility   = feeCover ? Visibility.Collapsed : Visibility.Visible;
                 RightPanel.Visibility     = feeCover ? Visibility.Visible   : Visibility.Collapsed;
             }
             internal void OnManualOffsetClick(object sender, RoutedEventArgs e)
@@ -841,12 +841,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Color mutedColor = Color.FromRgb(107, 115, 134);
                 // The highlighted tab gets the dark fill and white text, and the others get a
                 // transparent fill and muted text. First is tab 0, Second is scalper, and
-                // btnTabActive with ThirdStatusText is settings.
+                // ThirdStatusBorder with ThirdStatusText is settings.
                 FirstStatusBorder.Background = ((tab == 0) ? new SolidColorBrush(color) : Brushes.Transparent);
                 FirstStatusText.Foreground = ((tab == 0) ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
                 SecondStatusBorder.Background = (scalperTab ? new SolidColorBrush(color) : Brushes.Transparent);
                 SecondStatusText.Foreground = (scalperTab ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
-                btnTabActive.Background = (settingsTab ? new SolidColorBrush(color) : Brushes.Transparent);
+                ThirdStatusBorder.Background = (settingsTab ? new SolidColorBrush(color) : Brushes.Transparent);
                 ThirdStatusText.Foreground = (settingsTab ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
             }
         }

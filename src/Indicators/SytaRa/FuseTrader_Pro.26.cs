@@ -653,7 +653,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private enum ClickAction
         {
             Off = 0,
-            On = 1
+            On = 1,
+            Unchanged = On
         }
 
         private enum ChartHitTarget
@@ -661,7 +662,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             None = 0,
             Compact = 1,
             Normal = 2,
-            Expanded = 3
+            Expanded = 3,
+            None2 = None,
+            StopLoss = Compact,
+            Target = Normal,
+            Position2 = Expanded
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Windows.Media;
 using Localization;
 using NinjaTrader.Cbi;
 using NinjaTrader.Gui.Tools;
+using GuiPerformanceUnit = NinjaTrader.Cbi.PerformanceUnit;
 
 namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 {

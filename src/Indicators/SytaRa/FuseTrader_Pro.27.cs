@@ -1,0 +1,721 @@
+using System;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using NinjaTrader.Cbi;
+using NinjaTrader.Gui;
+using NinjaTrader.Gui.Chart;
+using NinjaTrader.Gui.Tools;
+using UiStrings = Localization.UiStrings;
+
+namespace NinjaTrader.NinjaScript.Indicators.SytaRa
+{
+	public partial class FuseTrader_Pro : Indicator
+	{
+		#region Fields
+
+		/// <summary>Weekly economic calendar read by ParseNewsXml (/weeklyevents/event).</summary>
+		private const string FF_WEEK_XML_URL = "https://nfs.faireconomy.media/ff_calendar_thisweek.xml";
+		private const string FF_USER_AGENT = "Mozilla/5.0 (Windows NT 10.0; Win64; x64)";
+		/// <summary>The impact values the calendar feed carries.</summary>
+		private const string IMPACT_HIGH = "High";
+		private const string IMPACT_MEDIUM = "Medium";
+		private const string IMPACT_OTHER = "Low";
+		private const string PL_NO_NEWS_TEXT = "No news";
+
+		// Backing fields of the NinjaScript properties.
+		private Brush AskBrush;
+		private int AskDecimals;
+		private FTPAutoBEOffsetMode AutoBreakEvenMode;
+		private Brush AxisBrush;
+		private int AxisThickness;
+		private int BatchSize;
+		private Brush BidBrush;
+		private int BidDecimals;
+		private int BottomPadding;
+		private string BracketLabel;
+		private string BracketNoteA;
+		private int BracketOffsetA;
+		private int BracketOffsetB;
+		private FTPBracketPreset BracketPreset;
+		private int BracketTicksA;
+		private int BracketTicksB;
+		private int BracketTicksC;
+		private int BracketTicksD;
+		private int BracketTicksE;
+		private int BreakEvenOffset;
+		private int BreakEvenTicks;
+		private FTPClickOrderModifier ClickOrderModifier2;
+		private int ContractCount;
+		private int CountdownDelay;
+		private int CountdownLimit;
+		private int CountdownOffset;
+		private int CountdownPriority;
+		private int CountdownRank;
+		private int CountdownSeconds;
+		private int CountdownStep;
+		private int DefaultContracts;
+		private string DefaultSymbol;
+		private FTPDisplayUnit DisplayUnit2;
+		private int ErrorCount;
+		private string FooterFormatText;
+		private Brush GridBrush;
+		private int GridSpacing;
+		private int HoverDepth;
+		private string HoverLabel;
+		private int InnerSpacing;
+		private bool IsAlertEnabled;
+		private bool IsAskBold;
+		private bool IsBidAskVisible;
+		private bool IsBidBold;
+		private bool IsBreakEvenArmed;
+		private bool IsBreakEvenLocked;
+		private bool IsBreakEvenVisible;
+		private bool IsCompactMode;
+		private bool IsCountdownActive;
+		private bool IsDashed;
+		private bool IsDotted;
+		private bool IsEmailEnabled;
+		private bool IsGroupedMode;
+		private bool IsHoverPinned;
+		private bool IsHoverVisible;
+		private bool IsLabelAbove;
+		private bool IsLabelMirrored;
+		private bool IsLabelRight;
+		private bool IsLogEnabled;
+		private bool IsMarkerFilled;
+		private bool IsMarkerOutlined;
+		private bool IsModifierHeld;
+		private bool IsNewsLineAbove;
+		private bool IsNewsLineBelow;
+		private bool IsNewsLineBold;
+		private bool IsNewsLineDashed;
+		private bool IsNewsLineDirty;
+		private bool IsNewsLineFiltered;
+		private bool IsNewsLineFlash;
+		private bool IsNewsLineHeld;
+		private bool IsNewsLineLocked;
+		private bool IsNewsLineMuted;
+		private bool IsNewsLineReady;
+		private bool IsNewsLineSynced;
+		private bool IsNewsLineTagged;
+		private bool IsNewsLineVisible;
+		private bool IsPolling;
+		private bool IsPopupEnabled;
+		private bool IsPriceLabelVisible;
+		private bool IsProfitHighlighted;
+		private bool IsPushEnabled;
+		private bool IsRefreshPaused;
+		private bool IsSessionVisible;
+		private bool IsSoundEnabled;
+		private bool IsSpreadBold;
+		private bool IsSpreadVisible;
+		private bool IsStackedMode;
+		private bool IsTelemetryEnabled;
+		private bool IsTickVisible;
+		private bool IsTightMode;
+		private bool IsTimeShown;
+		private bool IsToastLocked;
+		private bool IsToastMuted;
+		private bool IsToastSticky;
+		private bool IsToastVisible;
+		private bool IsUnitVisible;
+		private bool IsVolumeLabelVisible;
+		private bool IsWatermarkLocked;
+		private bool IsWatermarkVisible;
+		private bool IsWideMode;
+		private int LabelAlignment;
+		private double LabelMarginX;
+		private double LabelMarginY;
+		private string LastErrorMessage;
+		private long LastNewsTicks;
+		private Brush LatencyBadBrush;
+		private Brush LatencyGoodBrush;
+		private Brush LatencyNeutralBrush;
+		private FTPLatencyTerminology LatencyTerminology2;
+		private Brush LatencyWarnBrush;
+		private int LeftPadding;
+		private DashStyleHelper LineDashStyle;
+		private Brush LossBrush;
+		private Brush MarkerBrush;
+		private int MarkerCount;
+		private int MarkerIndex;
+		private double MarkerSize;
+		private int MarkerStep;
+		private int MaxContracts2;
+		private int MaxRetries;
+		private int MinContracts;
+		private int NewsLineCount;
+		private int NewsLineGroup;
+		private string NewsLineLabel;
+		private double NewsLineOpacity;
+		private int NewsLineRank;
+		private double NewsLineScale;
+		private int NewsLineSlot;
+		private int NewsLineStep;
+		private int NewsLineTicks;
+		private int NewsLineTotal;
+		private int OuterSpacing;
+		private int PendingCount;
+		private int PercentDecimals;
+		private string PercentFormat;
+		private int PnlDecimals;
+		private int PollCount;
+		private int PriceDecimals;
+		private FTPPriceLabelPrefixStyle PriceLabelPrefix;
+		private string PriceLabelText;
+		private Brush ProfitBrush;
+		private int ReconnectAttempts;
+		private double ReconnectDelay;
+		private TimeSpan RefreshInterval;
+		private int RequestCount;
+		private int ResponseCount;
+		private int RetryDelay;
+		private int RewardTicks;
+		private int RightPadding;
+		private int RiskTicks;
+		private Brush SessionBrush;
+		private Brush SpreadBrush;
+		private int StepContracts;
+		private int StopTicksA;
+		private int StopTicksB;
+		private int StopTicksC;
+		private int StopTicksD;
+		private float StrokeThickness;
+		private string SubtitleFormatText;
+		private int SymbolDigits;
+		private int SymbolPriceScale;
+		private string TargetNote;
+		private int TargetTicksA;
+		private int TargetTicksB;
+		private int TargetTicksC;
+		private int ThrottleMs;
+		private int TickLength;
+		private int TimeDecimals;
+		private int TimeFormatIndex;
+		private int TimeoutMs;
+		private string TitleFormatText;
+		private int ToastDuration;
+		private int TopPadding;
+		private Brush VolumeBrush;
+		private int VolumeDecimals;
+		private int WatermarkOffset;
+		private FTPWMPosition WatermarkPosition;
+		private double can;
+		private int cap;
+		private global::FTPNewsLineDashStyle NewsLineDashStyle;
+		private int NewsLineIndex;
+		private FTPLatencyContent LatencyContent;
+		private int WatermarkOpacityLevel;
+
+		// Panel, chart and order state.
+		private SharpDX.Direct2D1.StrokeStyle AccentStrokeStyle;
+		private SharpDX.Direct2D1.StrokeStyle SolidStrokeStyle;
+		private SharpDX.Direct2D1.StrokeStyle DashedStrokeStyle;
+		private SharpDX.DirectWrite.TextFormat LabelFormat;
+		private SharpDX.DirectWrite.TextFormat TitleFormat;
+		private SharpDX.DirectWrite.TextFormat SmallTextFormat;
+		private SharpDX.DirectWrite.TextFormat LargeTextFormat;
+		private int FrameCount;
+		private int SkippedFrames;
+		private bool IsFrameReady;
+		private bool IsLabelBold;
+		private bool IsLabelItalic;
+		private bool IsLabelVisible;
+		private bool IsMoving;
+		private bool IsPriceLineShown;
+		private bool IsResizing;
+		private bool IsDraggingPanel;
+		private bool IsGridVisible;
+		private bool IsSnapEnabled;
+		private bool IsHoverActive;
+		private bool IsValueCached;
+		private System.Windows.Rect ClipBounds;
+		private System.Windows.Rect SnapBounds;
+		private System.Windows.Rect DragBounds;
+		private System.Windows.Rect HitRect;
+		private double DragStartX;
+		private double DragStartY;
+		private double DragDelta;
+		private double CrosshairX;
+		private double CrosshairY;
+		private double bus;
+		private float ScrollOffset;
+		private float ScrollSpeed;
+		private float LabelX;
+		private float LabelY;
+		private float LabelWidth;
+		private float StrokeWidth;
+		private System.Reflection.PropertyInfo CachedPriceProperty;
+		private System.Reflection.PropertyInfo CachedSizeProperty;
+		private System.Reflection.PropertyInfo CachedOpacityProperty;
+		private System.Reflection.PropertyInfo buy;
+		private System.Reflection.FieldInfo CachedBrushField;
+		private System.Reflection.FieldInfo CachedStyleField;
+		private System.Reflection.FieldInfo CachedTagField;
+		private System.Reflection.MethodInfo buf;
+		private static System.Windows.Media.Imaging.BitmapSource CachedIconSource;
+		private static System.Windows.Media.ImageSource CachedLogoSource;
+		private Canvas DragCanvas;
+		private Canvas overlayCanvas;
+		private Line CrosshairLine;
+		private CrosshairType CrosshairStyle;
+		private DispatcherTimer CrosshairTimer;
+		private DispatcherTimer HoverTimer;
+		private DispatcherTimer refreshTimer;
+		private System.Threading.Timer RefreshTimer;
+		private Popup HoverPopup;
+		private StackPanel HoverPanel;
+		private StackPanel ToolPanel;
+		private Account account;
+		private Account ActiveAccount;
+		private Account PrimaryAccount;
+		private ChartScale chartScale;
+		private ChartTrader chartTrader;
+		private ChartTrader SecondChartTrader;
+		private Chart ParentChart;
+		private ChartHitTarget PanelHitTarget;
+		private MarketPosition CurrentPosition;
+		private BarSnapshot CurrentPhase;
+		private FTPLicMode LicenseMode;
+		private string LicenseKey2;
+		private string SymbolName;
+		private string ActiveSymbol;
+		private string TimeZoneId;
+		private double lastPrice;
+		private double EntryPrice;
+		private double Tolerance;
+		private double BasePrice;
+		private double PanOffset;
+		private double Threshold;
+		private double MinWidth;
+		private double MaxWidth;
+		private double ScaleX;
+		private double ScaleY;
+		private double Opacity;
+		private int ActiveOrderCount;
+		private int ContractSize;
+		private int PositionQuantity;
+		private int ProgressIndex;
+		private int RetryIndex;
+		private int AttemptIndex;
+		private int MaxIndex;
+		private int SelectedIndex;
+		private int RowIndex;
+		private int ColumnIndex;
+		private int LastBarIndex;
+		private int LastTickIndex;
+		private int ChartSlotIndex;
+		private int StartupIndex;
+		private int ClickCount;
+		private int RetryCount;
+		private int PixelWidth;
+		private int PixelHeight;
+		private int HoverIndex;
+		private TimeZoneInfo ExchangeTimeZone;
+		private static TimeZoneInfo UtcZone;
+		private object DataContextObject;
+		private Window OwnerWindow;
+		private Window SettingsWindow;
+		private Window ToolWindow;
+		private Action RefreshAction;
+		private Action OnToolClosed;
+		private Action OnHoverClosed;
+		private bool IsAccountLinked;
+		private bool IsArmed;
+		private bool IsAutoBreakEven;
+		private bool IsBreakEven;
+		private bool IsChartAttached;
+		private bool IsConnected;
+		private bool IsCrosshairLocked;
+		private bool IsDirty;
+		private bool IsDragging;
+		private bool IsExchangeOpen;
+		private bool IsFlat;
+		private bool IsFrozen;
+		private bool IsHighlighted;
+		private bool IsHovering;
+		private bool IsLicensed;
+		private bool IsLong;
+		private bool IsMenuOpen;
+		private bool IsMuted;
+		private bool IsOfflineMode;
+		private bool IsOverlayVisible;
+		private bool IsPaused;
+		private bool IsRunning;
+		private bool IsScaleLinked;
+		private bool IsSearching;
+		private bool IsSessionActive;
+		private bool IsSettingsOpen;
+		private bool IsShort;
+		private bool IsSymbolLocked;
+		private bool IsSynced;
+		private bool IsTrailing;
+		private bool IsTrialActive;
+		private bool IsTrialExpired;
+		private bool IsWindowOpen;
+		private bool isHotkeyArmed;
+		private bool suppressSync;
+		private MouseButtonEventHandler OnChartMouseDown;
+		private MouseButtonEventHandler OnPanelMouseDown2;
+		private MouseButtonEventHandler OnTabMouseDown;
+		private MouseButtonEventHandler OnButtonMouseDown;
+		private MouseButtonEventHandler OnSettingsMouseDown;
+		private MouseButtonEventHandler OnSettingsMouseUp;
+		private MouseEventHandler OnChartMouseMove;
+		private MouseEventHandler OnPanelMouseMove;
+		private MouseEventHandler OnTrackMouseMove;
+		private MouseEventHandler OnHoverMouseMove;
+		private MouseEventHandler OnSettingsMouseMove;
+		private KeyEventHandler OnChartKeyDown;
+		private KeyEventHandler OnChartKeyUp;
+		private KeyEventHandler OnPanelKeyUp;
+		private KeyEventHandler OnSettingsKeyDown;
+		private ContextMenuEventHandler OnContextMenu;
+		private Grid HeaderGrid;
+		private Grid overlayGrid;
+		private Grid ChartOverlayGrid;
+		private Grid BodyGrid;
+		private Grid CaptionGrid;
+		private Grid CenterGrid;
+		private Grid ContentGrid;
+		private Grid DividerGrid;
+		private Grid LeftGrid;
+		private Grid RightGrid;
+		private Grid MainGrid;
+		private Grid SideGrid;
+		private Grid PanelGridA;
+		private Grid PanelGridB;
+		private Grid PriceLadderGrid;
+		private Grid ToolbarGrid;
+		private ScrollViewer ContentScroller;
+		private RowDefinition HeaderRow;
+		private RowDefinition FourthRow;
+		private RowDefinition FifthRow;
+		private RowDefinition FooterRow;
+		private RowDefinition NewsRowSecond;
+		private RowDefinition NewsRowThird;
+		private ColumnDefinition FirstColumn;
+		private ColumnDefinition SecondColumn;
+		private ColumnDefinition ThirdColumn;
+		private ColumnDefinition FourthColumn;
+		private Border AskBorder;
+		private Border BackdropBorder;
+		private Border BidBorder;
+		private Border BodyLeftBorder;
+		private Border BodyRightBorder;
+		private Border BottomBorder;
+		private Border CaptionBorder;
+		private Border CenterBorder;
+		private Border ChartBorderB;
+		private Border CloseBorder;
+		private Border ConnectionBorder;
+		private Border CrosshairBorderA;
+		private Border CrosshairBorderB;
+		private Border CrosshairBorderC;
+		private Border DividerBorder;
+		private Border DragBorderA;
+		private Border DragBorderB;
+		private Border FooterBorder;
+		private Border GhostBorder;
+		private Border HeaderBorder;
+		private Border HighBorder;
+		private Border HoverBorderA;
+		private Border HoverBorderB;
+		private Border HoverBorderC;
+		private Border HoverBorderD;
+		private Border LeftBorder;
+		private Border MarkerBorder;
+		private Border MidBorder;
+		private Border MinBorder;
+		private Border OpenBorder;
+		private Border OverlayBorder;
+		private Border PanelBorderA;
+		private Border PanelBorderB;
+		private Border PnlBorder;
+		private Border PopupBorder;
+		private Border RangeBorder;
+		private Border RightBorder;
+		private Border SectionBorderA;
+		private Border SectionBorderB;
+		private Border SpreadBorder;
+		private Border SummaryBorder;
+		private Border TickBorder;
+		private Border ToolbarBorder;
+		private Border ToolbarLeftBorder;
+		private Border ToolbarRightBorder;
+		private Border TopBorder;
+		private Border TrackBorder;
+		private Border ValueBorder;
+
+		private FrameworkElement HintElement;
+		private FrameworkElement SectionElement;
+		private FrameworkElement MarkerElement;
+		private Rectangle TopRule;
+		private Rectangle box;
+		private Ellipse StatusDot;
+		private TextBlock AskText;
+		private TextBlock AverageText;
+		private TextBlock BidText;
+		private TextBlock CaptionText;
+		private TextBlock ClockText;
+		private TextBlock CopyrightText;
+		private TextBlock CountText;
+		private TextBlock CrosshairTextA;
+		private TextBlock CrosshairTextB;
+		private TextBlock CrosshairTextC;
+		private TextBlock DrawdownText;
+		private TextBlock EquityText;
+		private TextBlock ErrorText;
+		private TextBlock FooterLinkText;
+		private TextBlock FooterText;
+		private TextBlock GhostText;
+		private TextBlock HighText;
+		private TextBlock HintText;
+		private TextBlock HoverTextA;
+		private TextBlock HoverTextB;
+		private TextBlock InfoText;
+		private TextBlock JitterText;
+		private TextBlock LatencyText;
+		private TextBlock LeftLabel;
+		private TextBlock LowText;
+		private TextBlock MaxText;
+		private TextBlock MidText;
+		private TextBlock MinText;
+		private TextBlock NoteText;
+		private TextBlock OpenText;
+		private TextBlock PnlLabelText;
+		private TextBlock PnlText;
+		private TextBlock PopupText;
+		private TextBlock PositionText;
+		private TextBlock ProgressLabel;
+		private TextBlock ProgressText;
+		private TextBlock RightLabel;
+		private TextBlock SectionTextA;
+		private TextBlock SectionTextB;
+		private TextBlock SessionText;
+		private TextBlock StatusLabel;
+		private TextBlock StatusText;
+		private TextBlock StopText;
+		private TextBlock SubtitleLabel;
+		private TextBlock SubtitleText;
+		private TextBlock SummaryText;
+		private TextBlock TargetText;
+		private TextBlock TickText;
+		private TextBlock TitleLabel;
+		private TextBlock TitleText;
+		private TextBlock ToolTitle;
+		private TextBlock TotalText;
+		private TextBlock TrackText;
+		private TextBlock ValueText;
+		private TextBlock VersionText;
+		private TextBlock VolumeText;
+		private TextBlock WarningText;
+		private Button BuyButton;
+		private Button CloseButton;
+		private Button CollapseButton;
+		private Button DecreaseButton;
+		private Button ExitButton;
+		private Button FirstActionButton;
+		private Button FlattenButton;
+		private Button FourthActionButton;
+		private Button HelpLinkButton;
+		private Button IncreaseButton;
+		private Button LongButton;
+		private Button ModeButtonA;
+		private Button ModeButtonB;
+		private Button ModeButtonC;
+		private Button ModeButtonD;
+		private Button MoveStopButton;
+		private Button ResetButton;
+		private Button ReverseAllButton;
+		private Button ReverseButton;
+		private Button SaveButton;
+		private Button SecondActionButton;
+		private Button SellButton;
+		private Button ShortButton;
+		private Button TabButtonA;
+		private Button TabButtonB;
+		private Button TabButtonC;
+		private Button TabButtonD;
+		private Button TabButtonE;
+		private Button TabButtonF;
+		private Button TabButtonG;
+		private Button TabButtonH;
+		private Button ThirdActionButton;
+		private ComboBox FilterCombo;
+		private ComboBox OrderTypeCombo;
+		private ComboBox QuantityCombo;
+		private ComboBox SortCombo;
+		private ComboBox TimeInForceCombo;
+		private TextBox NoteInput;
+		private TextBox quantityBox;
+		private Style BorderStyle;
+		private Style ButtonStyle;
+		private Style HeaderStyle;
+		private Style TextStyle;
+		private Style OverlayStyle;
+		private UIElement LicenseActiveBadge;
+		private Button[] ActionButtons;
+		private Border[] LevelBorders;
+		private TextBlock[] LevelTexts = new TextBlock[5];
+		private TextBlock[] TickLabels = new TextBlock[5];
+
+		#endregion
+
+		#region Small types
+
+		/// <summary>Predicates and selectors handed to LINQ and event hookups, created once.</summary>
+		private sealed class DelegateCache
+		{
+			public static readonly DelegateCache Instance = new DelegateCache();
+			public static Func<Button, bool> ButtonContentFilter;
+
+			private static bool IsStop(Order o) { return o.OrderType == OrderType.StopMarket || o.OrderType == OrderType.StopLimit; }
+
+			/// <summary>Names of the stops and targets this indicator places itself.</summary>
+			private static bool IsOwnOrderName(string name)
+			{
+				return name == UiStrings.S_InitialStopName() || name == UiStrings.S_ResizedStopName() || name == UiStrings.S_RestoredTargetName()
+					|| name == UiStrings.Rb() || name == UiStrings.qQ();
+			}
+
+			internal bool IsUnmanagedStopOrder(Order o) { return IsStop(o) && !IsOwnOrderName(o.Name); }
+			internal bool IsManagedEntryOrder(Order o) { return IsOwnOrderName(o.Name); }
+
+			internal bool IsActiveOrder(Order o)
+			{
+				return o.OrderState == OrderState.Working || o.OrderState == OrderState.Accepted || o.OrderState == OrderState.PartFilled
+					|| o.OrderState == OrderState.TriggerPending || o.OrderState == OrderState.Submitted
+					|| o.OrderState == OrderState.ChangePending || o.OrderState == OrderState.ChangeSubmitted;
+			}
+
+			internal bool IsStopOrLimit(Order o) { return IsStop(o) || o.OrderType == OrderType.Limit; }
+			/// <summary>The bracket stop placed on an entry fill; its targets are the named market exits.</summary>
+			internal bool IsSpecialOrder(Order o) { return IsStop(o) && o.Name == UiStrings.Rb(); }
+			internal bool IsNamedMarketOrder(Order o) { return o.OrderType == OrderType.Limit && o.Name == UiStrings.qQ(); }
+			internal bool IsNamedStopOrder(Order o) { return IsStop(o); }
+			internal bool IsNamedMarketOrderCheck(Order o) { return o.OrderType == OrderType.Limit; }
+			internal double GetPairPriceA(OrderPair pair) { return pair.Price; }
+			internal double GetPairPriceB(OrderPair pair) { return pair.Price; }
+			internal bool IsUnfilledPosition(Position p) { return p.MarketPosition != MarketPosition.Flat; }
+
+			/// <summary>A combo that lists the time-in-force values.</summary>
+			internal bool ComboHasMatchingItem(ComboBox combo)
+			{
+				foreach (object item in combo.Items)
+					if (item != null && Enum.GetNames(typeof(TimeInForce)).Any(n => string.Equals(n, item.ToString(), StringComparison.OrdinalIgnoreCase)))
+						return true;
+				return false;
+			}
+
+			internal bool IsVisibleChar(char c) { return !char.IsWhiteSpace(c) && !char.IsControl(c); }
+
+			/// <summary>Chart Trader's own close-position button.</summary>
+			internal bool IsButtonLabelMatch(Button button) { return string.Equals(button.Content as string, "Close", StringComparison.OrdinalIgnoreCase); }
+
+			/// <summary>Opens the address the clicked button shows.</summary>
+			internal void OpenLink(object sender, RoutedEventArgs e)
+			{
+				try
+				{
+					string url = (sender as ContentControl)?.Content as string;
+					if (!string.IsNullOrWhiteSpace(url)) System.Diagnostics.Process.Start(url);
+				}
+				catch { }
+			}
+		}
+
+		private sealed class DispatcherInvoker
+		{
+			public Window Window;
+			internal void CloseWindow() { try { Window.Close(); } catch { } }
+		}
+
+		/// <summary>Tracks the cursor over the chart for the news line tooltip.</summary>
+		private sealed class MouseMoveContext
+		{
+			public FuseTrader_Pro Owner;
+			public ChartControl Chart;
+
+			internal void OnMouseMove(object sender, MouseEventArgs e)
+			{
+				if (Owner.ChartPanel == null) return;
+				Point p = e.GetPosition(Chart);
+				Owner.cursorPosition = new SharpDX.Vector2((float)p.X - Owner.ChartPanel.X, (float)p.Y);
+				Chart.InvalidateVisual();
+			}
+		}
+
+		/// <summary>A badge overlay position posted to the chart's dispatcher.</summary>
+		private sealed class DeferredUpdate
+		{
+			public FuseTrader_Pro Owner;
+			public bool IsEnabled;
+			public double Price;
+			public double StopLevel;
+			public double TargetLevel;
+			internal void Apply() { Owner.PositionBadgeOverlay(IsEnabled, Price, StopLevel, TargetLevel); }
+		}
+
+		private sealed class IntegerInputValidator
+		{
+			public FuseTrader_Pro Owner;
+			/// <summary>A text box other than the panel's own that holds a whole number.</summary>
+			internal bool IsValidIntegerInput(TextBox box)
+			{
+				int value;
+				return box != Owner.quantityBox && int.TryParse(box.Text, out value);
+			}
+		}
+
+		private static class NewsGuardCommon
+		{
+			public const string TitleText = "News Guard";
+			public const string BlockTitle = "News in ";
+			public const string HoursMarker = "min (";
+			public const string HrsBang = ")!";
+			public const string EventsDetected = "High-impact events detected";
+			public const string DayHeader = "Today";
+			public const string HHmm = "HH:mm";
+			public const string DashSep = " - ";
+			public const string OkLabel = "OK";
+		}
+
+		/// <summary>Keeps a log of hard-lock changes, one line each, in NinjaTrader's user folder.</summary>
+		private static class HardLockPersistLogStore
+		{
+			private static readonly object writeLock = new object();
+
+			internal static void AppendLine(string key, string entry)
+			{
+				lock (writeLock)
+					System.IO.File.AppendAllText(System.IO.Path.Combine(NinjaTrader.Core.Globals.UserDataDir, "fuse_hardlock.log"),
+						DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " | " + key + " | " + entry + Environment.NewLine);
+			}
+		}
+
+		private sealed partial class ClipboardCopier
+		{
+			public SolidColorBrush Brush;
+			public SolidColorBrush HoverBrush;
+			public SolidColorBrush DefaultBrush;
+			public string Text;
+			public TextBox Input;
+			public Button Button;
+			public TextBlock Label;
+
+			internal void CopyToClipboard(object sender, RoutedEventArgs e)
+			{
+				try { Clipboard.SetText(Text ?? string.Empty); } catch { }
+			}
+		}
+
+		#endregion
+	}
+}

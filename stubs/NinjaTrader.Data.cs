@@ -1,0 +1,61 @@
+// Stand-in for NinjaTrader 8's API (NinjaTrader.Data): bars, their period, trading hours and the session iterator.
+// NinjaTrader is the host program that loads the indicator and supplies its data; this holds only the members
+// the code calls.
+using System;
+using NinjaTrader.NinjaScript;
+
+namespace NinjaTrader.Data
+{
+	public enum BarsPeriodType { Tick, Volume, Range, Second, Minute, Day, Week, Month, Year, Volumetric, HeikenAshi, LineBreak }
+
+	public class BarsPeriod
+	{
+		public BarsPeriodType BarsPeriodType { get; set; }
+		public int Value { get; set; }
+		public BarsPeriodType BaseBarsPeriodType { get; set; }
+		public int BaseBarsPeriodValue { get; set; }
+	}
+
+	/// <summary>A daily session that ends at SessionEnd in the given time zone's clock.</summary>
+	public class TradingHours
+	{
+		public TimeSpan SessionEnd { get; set; } = TimeSpan.FromHours(17);
+	}
+
+	/// <summary>Bars the host adds one by one; index 0 is the oldest.</summary>
+	public class Bars
+	{
+		public BarsPeriod BarsPeriod { get; set; }
+		public TradingHours TradingHours { get; set; } = new TradingHours();
+		public Series<DateTime> Time { get; } = new Series<DateTime>();
+		public Series<double> Close { get; } = new Series<double>();
+		public Series<double> Volume { get; } = new Series<double>();
+		public int TickCount { get; set; }
+		public int Count { get { return Close.Count; } }
+
+		public void Add(DateTime time, double close, double volume)
+		{
+			Time.Add(time);
+			Close.Add(close);
+			Volume.Add(volume);
+		}
+
+		public DateTime GetTime(int index) { return Time[Count - 1 - index]; }
+	}
+
+	public class SessionIterator
+	{
+		private readonly Bars bars;
+		public DateTime ActualSessionEnd { get; private set; }
+
+		public SessionIterator(Bars bars) { this.bars = bars; }
+
+		public bool GetNextSession(DateTime time, bool includesEndTimeStamp)
+		{
+			DateTime end = time.Date + bars.TradingHours.SessionEnd;
+			if (end < time || (!includesEndTimeStamp && end == time)) end = end.AddDays(1);
+			ActualSessionEnd = end;
+			return true;
+		}
+	}
+}

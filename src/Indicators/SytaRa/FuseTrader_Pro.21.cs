@@ -27,7 +27,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     Button.IsEnabled = false;
                     Label.Foreground = Brush;
                     Label.Text = UiStrings.WD();
-                    KeyValuePair<bool, string> result = await FuseTrader_Pro.FeedbackSender.SendFeedbackAsync(UiStrings.Wd(), Text, Input.Text);
+                    KeyValuePair<bool, string> result = await FeedbackSender.SendFeedbackAsync(UiStrings.Wd(), Text, Input.Text);
                     Label.Foreground = result.Key ? HoverBrush : DefaultBrush;
                     Label.Text = result.Value;
                     // After a success the button stays disabled. It is re-enabled only after a
@@ -514,7 +514,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // When Expected is true, names in the set pass. When it is false, names outside
                 // the set pass.
-                return FuseTrader_Pro.knownSymbols.Contains(name) == Expected;
+                return knownSymbols.Contains(name) == Expected;
             }
         }
 

@@ -565,7 +565,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             if (string.IsNullOrWhiteSpace(key)) return UiStrings.C();
             List<string> tokens = new List<string>(key.Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
-            tokens.Add(new string(key.Where(FuseTrader_Pro.DelegateCache.Instance.IsVisibleChar).ToArray()));
+            tokens.Add(new string(key.Where(DelegateCache.Instance.IsVisibleChar).ToArray()));
             foreach (string t in tokens)
             {
                 int dot = t.IndexOf('.');
@@ -685,7 +685,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             linkButton.FontFamily = font;
             linkButton.MinWidth = 140;
             linkButton.Margin = new System.Windows.Thickness(0, 0, 8, 0);
-            linkButton.Click += new System.Windows.RoutedEventHandler(FuseTrader_Pro.DelegateCache.Instance.OpenLink);
+            linkButton.Click += new System.Windows.RoutedEventHandler(DelegateCache.Instance.OpenLink);
             buttonRow.Children.Add(linkButton);
             // The confirm button appears only when RefreshAction is set and no trial is active.
             if (RefreshAction != null && !IsTrialActive)

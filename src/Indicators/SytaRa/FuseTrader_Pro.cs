@@ -656,3 +656,28 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		#endregion
 	}
 }
+
+#region NinjaScript generated code. Neither change nor remove.
+
+namespace NinjaTrader.NinjaScript.Indicators
+{
+	public partial class Indicator : NinjaTrader.Gui.NinjaScript.IndicatorRenderBase
+	{
+		private SytaRa.FuseTrader_Pro[] cacheFuseTrader_Pro;
+		public SytaRa.FuseTrader_Pro FuseTrader_Pro()
+		{
+			return FuseTrader_Pro(Input);
+		}
+
+		public SytaRa.FuseTrader_Pro FuseTrader_Pro(ISeries<double> input)
+		{
+			if (cacheFuseTrader_Pro != null)
+				for (int idx = 0; idx < cacheFuseTrader_Pro.Length; idx++)
+					if (cacheFuseTrader_Pro[idx] != null &&  cacheFuseTrader_Pro[idx].EqualsInput(input))
+						return cacheFuseTrader_Pro[idx];
+			return CacheIndicator<SytaRa.FuseTrader_Pro>(new SytaRa.FuseTrader_Pro(), input, ref cacheFuseTrader_Pro);
+		}
+	}
+}
+
+#endregion

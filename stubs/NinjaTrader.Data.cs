@@ -30,14 +30,18 @@ namespace NinjaTrader.Data
 		public Series<DateTime> Time { get; } = new Series<DateTime>();
 		public Series<double> Close { get; } = new Series<double>();
 		public Series<double> Volume { get; } = new Series<double>();
+		public Series<double> High { get; } = new Series<double>();
+		public Series<double> Low { get; } = new Series<double>();
 		public int TickCount { get; set; }
 		public int Count { get { return Close.Count; } }
 
-		public void Add(DateTime time, double close, double volume)
+		public void Add(DateTime time, double close, double volume, double high, double low)
 		{
 			Time.Add(time);
 			Close.Add(close);
 			Volume.Add(volume);
+			High.Add(high);
+			Low.Add(low);
 		}
 
 		public DateTime GetTime(int index) { return Time[Count - 1 - index]; }

@@ -38,10 +38,10 @@ namespace NinjaTrader.NinjaScript
 
 	public static class Extensions
 	{
-		/// <summary>The first element below the root (logical, then visual tree) whose automation id or name is the given one.</summary>
+		/// <summary>The first element below the root (logical, then visual tree) whose automation id was set to the given one.</summary>
 		public static DependencyObject FindFirst(this DependencyObject root, string id)
 		{
-			if (root == null) return null;
+			if (root == null || id == null) return null;
 			Queue<DependencyObject> queue = new Queue<DependencyObject>();
 			HashSet<DependencyObject> seen = new HashSet<DependencyObject>();
 			queue.Enqueue(root);
@@ -49,7 +49,7 @@ namespace NinjaTrader.NinjaScript
 			{
 				DependencyObject d = queue.Dequeue();
 				if (!seen.Add(d)) continue;
-				if (d != root && (AutomationProperties.GetAutomationId(d) == id || (d as FrameworkElement)?.Name == id)) return d;
+				if (d != root && Equals(d.ReadLocalValue(AutomationProperties.AutomationIdProperty), id)) return d;
 				foreach (object child in LogicalTreeHelper.GetChildren(d))
 					if (child is DependencyObject c) queue.Enqueue(c);
 				if (d is Visual || d is System.Windows.Media.Media3D.Visual3D)
@@ -81,6 +81,8 @@ namespace NinjaTrader.NinjaScript
 		public ISeries<double> Input { get; set; }
 		public ISeries<double> Close { get { return Bars?.Close; } }
 		public ISeries<double> Volume { get { return Bars?.Volume; } }
+		public ISeries<double> High { get { return Bars?.High; } }
+		public ISeries<double> Low { get { return Bars?.Low; } }
 		public ISeries<DateTime>[] Times { get { return Bars == null ? null : new ISeries<DateTime>[] { Bars.Time }; } }
 
 		/// <summary>The host moves a script through its states with this.</summary>

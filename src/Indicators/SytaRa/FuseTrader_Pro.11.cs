@@ -99,6 +99,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			otherBorder.Visibility = Visibility.Collapsed;
 			CrosshairBorderC.Visibility = Visibility.Collapsed;
             overlayCanvas.Visibility = Visibility.Visible;
+            SuppressCrosshair();
             try { base.ChartControl?.InvalidateVisual(); } catch { }
         }
         private void HideDragOverlay()

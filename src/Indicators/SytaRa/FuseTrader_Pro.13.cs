@@ -461,7 +461,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					// collection from other threads.
 					lock (Account.All)
 					{
-						selectedAccount = Account.All.FirstOrDefault(a => a.Name == selectedAccountId);
+						selectedAccount = Account.All.FirstOrDefault(new AccountMatcher { AccountName = selectedAccountId }.Matches);
 					}
 					if (selectedAccount != null)
 						return selectedAccount;
@@ -793,14 +793,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			catch { }
 			RefreshTimer = null;
 
-			base.ChartControl.Dispatcher.InvokeAsync(delegate
-			{
-				try
-				{
-					CreateWPFControls();
-				}
-				catch { }
-			});
+			// A failed build goes to HandleError, which tears down and retries.
+			base.ChartControl.Dispatcher.InvokeAsync(new Action(new ControlCreator { Owner = this, Key = reason }.CreateControlsSafely));
 		}
 	}
 }

@@ -225,7 +225,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 this.Timer.Stop();
                 try
                 {
-                    Indicator.ad();
+                    Indicator.ShowLicenseMenu();
                 }
                 catch (System.Exception ex)
                 {
@@ -356,7 +356,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 try
                 {
                     // A failure in the alert is printed and does not escape Run.
-                    Indicator.A(Index, Label, Symbol, Side);
+                    Indicator.ShowTrialAlertNow(Index, Label, Symbol, Side);
                 }
                 catch (System.Exception ex)
                 {
@@ -416,7 +416,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     // Errors while re-laying out on resize are ignored, so a resize can never
                     // throw.
-                    Indicator.ae();
+                    Indicator.PositionTrialExpiredWindow();
                 }
                 catch
                 {
@@ -725,7 +725,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void FlattenPositions()
             {
                 this.Indicator.NotifyLockChange(UiStrings.qR(), this.Account, UiStrings.qr());
-                this.Indicator.A(0, UiStrings.qF(), UiStrings.qS(), this.Account);
+                this.Indicator.ShowTrialAlert(0, UiStrings.qF(), UiStrings.qS(), this.Account);
                 // The flatten runs on a pool thread so the caller is not blocked. The notification
                 // and alert above are raised first. The delegate is cached in FlattenAction on
                 // first use.

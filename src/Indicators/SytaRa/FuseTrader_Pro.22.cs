@@ -899,7 +899,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                             Height = 30,
                             MinWidth = 170,
                             Padding = new System.Windows.Thickness(12, 0, 12, 0),
-                            Template = CreateButtonTemplate(actionAccent),
+                            Template = MakePillButtonTemplate(actionAccent),
                             FocusVisualStyle = null,
                             Cursor = System.Windows.Input.Cursors.Hand,
                             Background = new SolidColorBrush(Color.FromArgb(36, actionAccent.R, actionAccent.G, actionAccent.B)),

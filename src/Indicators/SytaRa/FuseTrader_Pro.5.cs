@@ -470,7 +470,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (started)
 			{
 				ClearTrialWarnings();
-				OnTrialStarted();
+				ShowLicenseStatus();
 				PrintMessage(UiStrings.oe() + nameKey);
 			}
 			return started;
@@ -619,7 +619,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             PrintMessage(prefix + UiStrings.oN() + nameKey + UiStrings.on());
             if (ShouldOfferTrial())
             {
-                ShowTrialOfferWindow();
+                ShowLicenseMenu();
                 return;
             }
             ShowLicenseWindow();

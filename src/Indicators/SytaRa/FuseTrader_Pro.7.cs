@@ -258,7 +258,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				}
 				bool wasTrial = LicenseMode == FTPLicMode.TrialActive;
 				string message = (wasTrial ? UiStrings.Pl() : UiStrings.PL()) + UiStrings.PM();
-				if (!ShowConfirmDialog(UiStrings.Pm(), wasTrial ? UiStrings.Pn() : UiStrings.PN(), message, UiStrings.Pm())) {
+				if (!ConfirmActivationCode(UiStrings.Pm(), wasTrial ? UiStrings.Pn() : UiStrings.PN(), message, UiStrings.Pm())) {
 					return;
 				}
 

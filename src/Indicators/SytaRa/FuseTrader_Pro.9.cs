@@ -50,7 +50,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (!IsBeyondThreshold(pos.MarketPosition == MarketPosition.Long, baseline))
             {
                 NotifyLockChange(UiStrings.S_StopFetchFailedTitle(), acct, UiStrings.S_StopFetchFailedBody() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopLossClosed());
-                Placement(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopFetchFailedDetail() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopInvalidProceed(), acct);
+                ShowTrialAlert(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopFetchFailedDetail() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopInvalidProceed(), acct);
                 FlattenAccount(acct);
                 return;
             }
@@ -193,7 +193,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (adoption.Any(DelegateCache.Instance.IsStopOrLimit))
                     {
                         NotifyLockChange(UiStrings.S_CannotSeedAdopt(), flattener.Account, UiStrings.S_DuplicateTargets() + adoption.Count.ToString() + UiStrings.S_UnsafeMarket());
-                        Placement(1, UiStrings.S_CannotSeedMarketCancelled(), UiStrings.S_CannotSeedMarketBody(), flattener.Account);
+                        ShowTrialAlert(1, UiStrings.S_CannotSeedMarketCancelled(), UiStrings.S_CannotSeedMarketBody(), flattener.Account);
                         return;
                     }
 
@@ -203,7 +203,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     {
                         alreadyProtected = true;
                         NotifyLockChange(UiStrings.S_CannotSeedBug(), flattener.Account, UiStrings.S_CannotSeedAdopted());
-                        Placement(1, UiStrings.S_CannotAutoSeedActive(), UiStrings.S_CannotSeedAlreadyProtected(), flattener.Account);
+                        ShowTrialAlert(1, UiStrings.S_CannotAutoSeedActive(), UiStrings.S_CannotSeedAlreadyProtected(), flattener.Account);
                     }
                 }
 
@@ -214,7 +214,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     double ltp = isLong ? GetOverridePrice() : GetOverrideStopPrice();
                     double stop = Instrument.MasterInstrument.RoundToTickSize(isLong ? ltp - TickSize : ltp + TickSize);
                     NotifyLockChange(UiStrings.S_StopRepositionedTitle(), flattener.Account, UiStrings.S_InvalidStopFallback() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketReplace() + stop.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowBid());
-                    Placement(2, UiStrings.S_StopRepositioned() + stop.ToString(UiStrings.S_StopFormat()), UiStrings.S_InvalidStopReplaced() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketNowSet(), flattener.Account);
+                    ShowTrialAlert(2, UiStrings.S_StopRepositioned() + stop.ToString(UiStrings.S_StopFormat()), UiStrings.S_InvalidStopReplaced() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketNowSet(), flattener.Account);
                     baseline = stop;
                 }
 
@@ -275,7 +275,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     Print(UiStrings.S_SubmitFailed() + submitEx.Message);
                     NotifyLockChange(UiStrings.S_StopSubmitFailedTitle(), flattener.Account, UiStrings.S_StopSubmitFailedExposed());
-                    Placement(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopSubmitFailed(), flattener.Account);
+                    ShowTrialAlert(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopSubmitFailed(), flattener.Account);
                     FlattenAccount(flattener.Account);
                     return;
                 }

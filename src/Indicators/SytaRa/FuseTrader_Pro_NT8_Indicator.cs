@@ -335,7 +335,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             try
             {
-                ad();
+                ShowLicenseMenu();
             }
             catch (Exception ex)
             {

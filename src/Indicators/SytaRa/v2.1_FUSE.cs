@@ -81,31 +81,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             int y = day.Year;
 
             var fixedHolidays = new HashSet<DateTime>();
+            var calendar = new HolidayCalendar { Year = y, Dates = fixedHolidays };
 
+            Action<int, int> addFixed = calendar.AddDate;
 
-            Action<int, int> addFixed = (m, dom) =>
-            {
-                var d = new DateTime(y, m, dom);
-                fixedHolidays.Add(d);
-            };
-
-            // Fixed holidays match only their own calendar date; one that falls on a weekend adds
-            // no weekday in its place.
+            // A fixed holiday on a weekend is observed on the nearest weekday (see AddDate).
             addFixed(1, 1);    // New Year's Day
             addFixed(6, 19);   // Juneteenth
             addFixed(7, 4);    // Independence Day
             addFixed(12, 25);  // Christmas
 
             // Floating holidays -----------------------------------------
-            Func<int, DayOfWeek, int, DateTime> nthWeekday = (month, dow, n) =>
-            {
-                var first = new DateTime(y, month, 1);
-                // Days from the 1st to the first matching weekday, kept in 0..6 by the +7.
-                // Example: 1 Nov 2024 is a Friday, so the first Thursday is 6 days later (7 Nov),
-                // and the fourth is 21 days after that (28 Nov).
-                int offset = ((int)dow - (int)first.DayOfWeek + 7) % 7;
-                return first.AddDays(offset + 7 * (n - 1));
-            };
+            Func<int, DayOfWeek, int, DateTime> nthWeekday = calendar.GetNthWeekday;
 
             var holidays = new HashSet<DateTime>(fixedHolidays);
             holidays.Add(nthWeekday(1, DayOfWeek.Monday, 3));   // MLK Day
@@ -856,7 +843,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 ? new SolidColorBrush(Color.FromRgb(224, 90, 90))
                 : new SolidColorBrush(Color.FromRgb(150, 154, 172));
 
-            string[] parts = BuildDailyThresholdParts(false);
+            string[] parts = FilterAccountNames(false);
             // No tooltip is set when there are no trip-path parts.
             TickText.ToolTip = parts.Length != 0 ? "Trip path\n" + string.Join("\n", parts) : null;
         }
@@ -870,7 +857,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             SessionText.Text = "$ " + DailyTargetUsd.ToString("0");
             SessionText.Foreground = IsCurrentAccountBlocked() ? coralBrush : mutedBrush;
 
-            string[] parts = BuildDailyThresholdParts(true);
+            string[] parts = FilterAccountNames(true);
             SessionText.ToolTip = parts.Length != 0 ? "Trip path\n" + string.Join("\n", parts) : null;
         }
 

@@ -84,6 +84,9 @@ internal static class Program
 				price += 0.25;
 				bars.Add(time.AddMinutes(20 + i), price, 50, price + 0.5, price - 0.5);
 				indicator.Update();
+				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Bid, Price = price - 0.25, Volume = 12 });
+				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Ask, Price = price, Volume = 9 });
+				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Last, Price = price, Volume = 1 });
 				Pump(TimeSpan.FromMilliseconds(500));
 				target.BeginDraw();
 				indicator.Render(chartControl, chartScale);

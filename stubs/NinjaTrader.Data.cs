@@ -6,6 +6,15 @@ using NinjaTrader.NinjaScript;
 
 namespace NinjaTrader.Data
 {
+	public enum MarketDataType { Ask, Bid, Last }
+
+	public class MarketDataEventArgs : EventArgs
+	{
+		public MarketDataType MarketDataType { get; set; }
+		public double Price { get; set; }
+		public long Volume { get; set; }
+	}
+
 	public enum BarsPeriodType { Tick, Volume, Range, Second, Minute, Day, Week, Month, Year, Volumetric, HeikenAshi, LineBreak }
 
 	public class BarsPeriod

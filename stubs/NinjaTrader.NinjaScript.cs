@@ -95,8 +95,12 @@ namespace NinjaTrader.NinjaScript
 		/// <summary>The host calls this for each bar or tick.</summary>
 		public void Update() { OnBarUpdate(); }
 
+		/// <summary>The host calls this for each quote or trade.</summary>
+		public void Update(MarketDataEventArgs marketData) { OnMarketData(marketData); }
+
 		protected virtual void OnStateChange() { }
 		protected virtual void OnBarUpdate() { }
+		protected virtual void OnMarketData(MarketDataEventArgs marketDataUpdate) { }
 
 		public void Print(object value) { Output?.Invoke(value?.ToString()); }
 

@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // Outputs are set before the try, so every early return and the outer catch leave them
             // defined.
             left = 0f; right = 0f; centerY = 0f; badgeColor = new Color4(); hasBadgeColor = false;
-            bool verbose = this.CanLogVerbose();
+            bool verbose = this.CanLogVerbose2();
             try
             {
                 if (chartControl == null)
@@ -280,7 +280,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             // Cleared first so that every early return and the catch leave the label hidden.
             IsLabelVisible = false;
-            bool verbose = this.CanLogVerbose();
+            bool verbose = this.CanLogVerbose2();
             try
             {
                 ChartControl chartControl = ChartControl;

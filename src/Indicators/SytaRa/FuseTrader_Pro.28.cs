@@ -16,8 +16,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// <summary>Creation ticks of the label and handle formats, for IsTextFormatExpired.</summary>
 		private int labelFormatTick;
 		private int handleFormatTick;
-		/// <summary>When CanLogVerbose last returned true.</summary>
-		private DateTime lastVerboseLogUtc = DateTime.MinValue;
 
 		protected override void OnBarUpdate()
 		{
@@ -28,6 +26,24 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				CurrentPhase = new BarSnapshot(Close[1], Volume[1], Times[0][1]) { High = High[1], Low = Low[1] };
 			// The counter text and fill are computed here; the refresh tick shows them.
 			UpdateCounterValues();
+		}
+
+		protected override void OnMarketData(NinjaTrader.Data.MarketDataEventArgs marketDataUpdate)
+		{
+			// The quote the panel and the click orders read: the last trade (PanOffset), the bid
+			// (MinWidth) and the ask (MaxWidth) with their sizes.
+			if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Last)
+				PanOffset = marketDataUpdate.Price;
+			else if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Bid)
+			{
+				MinWidth = marketDataUpdate.Price;
+				ClickCount = (int)marketDataUpdate.Volume;
+			}
+			else if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Ask)
+			{
+				MaxWidth = marketDataUpdate.Price;
+				RetryCount = (int)marketDataUpdate.Volume;
+			}
 		}
 
 		protected override void OnRender(ChartControl chartControl, ChartScale chartScale)
@@ -131,18 +147,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				RenderTarget.DrawTextLayout(new SharpDX.Vector2(centered ? left : left + 6f, top), layout, GetCachedBrush(textColor ?? defaultTextColor, 100));
 			}
 			return new System.Windows.Rect(x, centerY - height / 2d, width, height);
-		}
-
-		/// <summary>
-		/// Same rule as CanLogVerbose2, at most once every 2 seconds and only with VerboseLog on,
-		/// with its own timestamp so the two do not take each other's turn.
-		/// </summary>
-		private bool CanLogVerbose()
-		{
-			if (!VerboseLog) return false;
-			if ((DateTime.UtcNow - lastVerboseLogUtc).TotalSeconds < 2) return false;
-			lastVerboseLogUtc = DateTime.UtcNow;
-			return true;
 		}
 
 		#endregion

@@ -17,12 +17,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 {
 	public partial class FuseTrader_Pro : Indicator
 	{
-		/// <summary>Tag of every part this indicator attaches to the chart trader's grid (see RemoveNewsUi).</summary>
-		private const string PanelAttachTag = "__FTP_ATTACH_OK__";
-
-		/// <summary>The thin rule attached in NewsRowSecond between the scroller and the news row.</summary>
-		private Border panelRule;
-
 		#region Panel build
 
 		/// <summary>
@@ -172,7 +166,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			AttachPanelPart(HeaderBorder, FifthRow);
 			AttachPanelPart(ContentScroller, HeaderRow);
-			AttachPanelPart(panelRule, NewsRowSecond);
+			AttachPanelPart(null, NewsRowSecond);
 			AttachPanelPart(ContentGrid, NewsRowThird);
 			AttachPanelPart(CollapseButton, FourthRow);
 			AttachPanelPart(FooterBorder, FooterRow);
@@ -193,13 +187,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private void AttachPanelPart(FrameworkElement part, RowDefinition row)
 		{
-			if (part == null || row == null)
+			if (row == null)
 				return;
 			if (!HeaderGrid.RowDefinitions.Contains(row))
 				HeaderGrid.RowDefinitions.Add(row);
+			if (part == null)
+				return;
 			Grid.SetRow(part, HeaderGrid.RowDefinitions.IndexOf(row));
 			Grid.SetColumnSpan(part, Math.Max(1, HeaderGrid.ColumnDefinitions.Count));
-			part.Tag = PanelAttachTag;
+			// CollapseOtherRows leaves the parts with this tag alone.
+			part.Tag = UiStrings.nm();
 			part.Visibility = Visibility.Visible;
 			if (!HeaderGrid.Children.Contains(part))
 				HeaderGrid.Children.Add(part);
@@ -230,7 +227,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 			if (HeaderGrid != null)
 			{
-				foreach (FrameworkElement part in new FrameworkElement[] { ContentScroller, CollapseButton, ContentGrid, HeaderBorder, FooterBorder, panelRule })
+				foreach (FrameworkElement part in new FrameworkElement[] { ContentScroller, CollapseButton, ContentGrid, HeaderBorder, FooterBorder })
 					if (part != null)
 						HeaderGrid.Children.Remove(part);
 				foreach (RowDefinition row in new[] { FifthRow, HeaderRow, NewsRowSecond, NewsRowThird, FourthRow, FooterRow })
@@ -250,7 +247,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			HeaderBorder = null;
 			FooterBorder = null;
 			CollapseButton = null;
-			panelRule = null;
 			FifthRow = null;
 			HeaderRow = null;
 			NewsRowSecond = null;
@@ -1100,8 +1096,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			header.Children.Add(topLine);
 			header.Children.Add(licenseLine);
 			HeaderBorder = new Border { Child = header, Padding = new Thickness(6, 4, 6, 4) };
-
-			panelRule = new Border { Height = 3, Background = dividerBorderBrush };
 
 			// Position and today's result on the left, the red news badge on the right.
 			PositionText = CreatePanelText(UiStrings.FlatLabel(), font, 12, mutedBrush);

@@ -38,17 +38,14 @@ namespace NinjaTrader.Cbi
 	public class Instrument
 	{
 		public string FullName { get; set; }
-		public DateTime Expiry { get; set; }
 		public MasterInstrument MasterInstrument { get; set; }
 	}
 
 	public class Order
 	{
-		public Account Account { get; set; }
 		public Instrument Instrument { get; set; }
 		public OrderAction OrderAction { get; set; }
 		public OrderType OrderType { get; set; }
-		public TimeInForce TimeInForce { get; set; }
 		public OrderState OrderState { get; set; }
 		public int Quantity { get; set; }
 		public int QuantityChanged { get; set; }
@@ -65,7 +62,6 @@ namespace NinjaTrader.Cbi
 
 	public class Position
 	{
-		public Account Account { get; set; }
 		public Instrument Instrument { get; set; }
 		public MarketPosition MarketPosition { get; set; }
 		public int Quantity { get; set; }
@@ -81,43 +77,17 @@ namespace NinjaTrader.Cbi
 		}
 	}
 
-	public class Execution
-	{
-		public Account Account { get; set; }
-		public Instrument Instrument { get; set; }
-		public Order Order { get; set; }
-		public double Price { get; set; }
-		public int Quantity { get; set; }
-		public MarketPosition MarketPosition { get; set; }
-		public DateTime Time { get; set; }
-	}
-
 	public class OrderEventArgs : EventArgs
 	{
 		public Order Order { get; set; }
-		public OrderState OrderState { get; set; }
-		public int Filled { get; set; }
-		public double AverageFillPrice { get; set; }
-		public double LimitPrice { get; set; }
-		public double StopPrice { get; set; }
-		public int Quantity { get; set; }
 	}
 
 	public class PositionEventArgs : EventArgs
 	{
-		public Position Position { get; set; }
-		public MarketPosition MarketPosition { get; set; }
-		public int Quantity { get; set; }
-		public double AveragePrice { get; set; }
 	}
 
 	public class ExecutionEventArgs : EventArgs
 	{
-		public Execution Execution { get; set; }
-		public double Price { get; set; }
-		public int Quantity { get; set; }
-		public MarketPosition MarketPosition { get; set; }
-		public DateTime Time { get; set; }
 	}
 
 	public class Connection
@@ -148,7 +118,7 @@ namespace NinjaTrader.Cbi
 		{
 			return new Order
 			{
-				Account = this, Instrument = instrument, OrderAction = action, OrderType = orderType, TimeInForce = timeInForce,
+				Instrument = instrument, OrderAction = action, OrderType = orderType,
 				Quantity = quantity, LimitPrice = limitPrice, StopPrice = stopPrice, Oco = oco, Name = name,
 				OrderState = OrderState.Initialized, OrderId = System.Threading.Interlocked.Increment(ref nextOrderId).ToString()
 			};
@@ -179,16 +149,16 @@ namespace NinjaTrader.Cbi
 			}
 		}
 
+		/// <summary>Cancels the working orders of the instruments and leaves their positions flat.</summary>
 		public void Flatten(ICollection<Instrument> instruments)
 		{
 			foreach (Order o in Orders.ToArray())
 				if (instruments.Contains(o.Instrument) && (o.OrderState == OrderState.Working || o.OrderState == OrderState.Accepted)) SetState(o, OrderState.Cancelled);
-			foreach (Position p in Positions.ToArray())
+			foreach (Position p in Positions)
 				if (instruments.Contains(p.Instrument))
 				{
 					p.MarketPosition = MarketPosition.Flat;
 					p.Quantity = 0;
-					PositionUpdate?.Invoke(this, new PositionEventArgs { Position = p, MarketPosition = MarketPosition.Flat, Quantity = 0, AveragePrice = p.AveragePrice });
 				}
 		}
 
@@ -201,7 +171,7 @@ namespace NinjaTrader.Cbi
 		private void SetState(Order o, OrderState state)
 		{
 			o.OrderState = state;
-			OrderUpdate?.Invoke(this, new OrderEventArgs { Order = o, OrderState = state, Filled = o.Filled, AverageFillPrice = o.AverageFillPrice, LimitPrice = o.LimitPrice, StopPrice = o.StopPrice, Quantity = o.Quantity });
+			OrderUpdate?.Invoke(this, new OrderEventArgs { Order = o });
 		}
 	}
 }

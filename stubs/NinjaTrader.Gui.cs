@@ -9,8 +9,6 @@ namespace NinjaTrader.Gui
 	public class Stroke
 	{
 		public Brush Brush { get; set; }
-		public float Width { get; set; }
-		public DashStyleHelper DashStyleHelper { get; set; }
 	}
 
 	public static class Serialize

@@ -387,6 +387,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return;
 			}
 			lastPingTime = nowUtcT;
+			// Once nothing is left open on this instrument, the trial ends and the panel shuts down.
+			bool hasExposure;
+			if (HasOpenExposure(out hasExposure) && !hasExposure) {
+				LicenseMode = FTPLicMode.TrialEnded;
+				ShutdownResources();
+				return;
+			}
 			RefreshLicenseStatus();
 			if (!IsOfflineMode) {
 				ShowTrialClosingWindow();

@@ -647,20 +647,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			Grid buttons = CreatePanelColumns(ShortButton, LongButton, ExitButton, ReverseAllButton);
 			buttons.Margin = new Thickness(14, 4, 14, 4);
 			MarkerElement = buttons;
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(buttons, out strip);
-			MarkerBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(buttons, out MarkerBorder);
 		}
 
 		private UIElement CreateHardModeGuard(PanelHandlers h, FontFamily font)
 		{
 			SectionElement = CreateToggleSwitch(LockIsHard, h.OnHardModeToggled);
 			PanelGridA = h.CreateSettingRow("Hard Lock", null, null, SectionElement, h.CreateStatusBadge());
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(PanelGridA, out strip);
-			PanelBorderA = strip;
-			return wrapper;
+			return WrapWithAccentBar(PanelGridA, out PanelBorderA);
 		}
 
 		private UIElement CreateDailyLossGuard(PanelHandlers h, FontFamily font)
@@ -674,10 +668,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			StackPanel tripPath = h.BuildLabelWithInfoIcon("Trip path");
 			tripPath.Margin = new Thickness(28, 0, 0, 2);
 			stack.Children.Add(tripPath);
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(stack, out strip);
-			LeftBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(stack, out LeftBorder);
 		}
 
 		private UIElement CreateDailyTargetGuard(PanelHandlers h, FontFamily font)
@@ -688,10 +679,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(RightGrid);
 			stack.Children.Add(h.CreateLabeledRow("Daily target (USD)", h.MakeInput("USD", DailyTargetUsd, 25, 100000, h.OnDailyTargetChanged)));
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(stack, out strip);
-			RightBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(stack, out RightBorder);
 		}
 
 		private UIElement CreateDcaGuard(PanelHandlers h, FontFamily font)
@@ -705,10 +693,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(CenterGrid);
 			stack.Children.Add(h.CreateLabeledRow("Max adds into a loss per trade", BidBorder));
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(stack, out strip);
-			CenterBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(stack, out CenterBorder);
 		}
 
 		private UIElement CreateMaxPositionGuard(PanelHandlers h, FontFamily font)
@@ -718,10 +703,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			RightLabel.TextAlignment = TextAlignment.Center;
 			Border pill = CreatePanelPill(h, RightLabel, h.OnPositionDecrement, h.OnPositionIncrement, h.OnPositionWheel);
 			DividerGrid = h.CreateSettingRow("Max position contracts (0 = disabled)", null, LeftLabel, pill, null);
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(DividerGrid, out strip);
-			DividerBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(DividerGrid, out DividerBorder);
 		}
 
 		private UIElement CreateTradeLossGuard(PanelHandlers h, FontFamily font)
@@ -734,10 +716,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(PriceLadderGrid);
 			stack.Children.Add(h.CreateLabeledRow("Trade loss limit (USD)", CreatePanelPill(h, VolumeText, h.OnTradeLossDecrement, h.OnTradeLossIncrement, h.OnTradeLossWheel)));
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(stack, out strip);
-			SpreadBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(stack, out SpreadBorder);
 		}
 
 		private UIElement CreateTradingWindowGuard(PanelHandlers h, FontFamily font)
@@ -765,10 +744,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			stack.Children.Add(h.CreateLabeledRow("From", SectionBorderA));
 			stack.Children.Add(h.CreateLabeledRow("To", SectionBorderB));
 			stack.Children.Add(PopupBorder);
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(stack, out strip);
-			PanelBorderB = strip;
-			return wrapper;
+			return WrapWithAccentBar(stack, out PanelBorderB);
 		}
 
 		private UIElement CreateUsOpenGuard(PanelHandlers h, FontFamily font)
@@ -783,10 +759,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(ToolbarGrid);
 			stack.Children.Add(h.CreateLabeledRow("min", SummaryBorder));
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(stack, out strip);
-			ToolbarBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(stack, out ToolbarBorder);
 		}
 
 		private UIElement CreateNewsLockGuard(PanelHandlers h, FontFamily font)
@@ -801,10 +774,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(BodyGrid);
 			stack.Children.Add(h.CreateLabeledRow("min", BodyRightBorder));
-			Border strip;
-			Grid wrapper = WrapWithAccentBar(stack, out strip);
-			ToolbarRightBorder = strip;
-			return wrapper;
+			return WrapWithAccentBar(stack, out ToolbarRightBorder);
 		}
 
 		/// <summary>

@@ -60,17 +60,21 @@ internal static class Program
 		indicator.ChartBars = chartControl.ChartBars;
 		indicator.SetState(State.SetDefaults);
 		indicator.SetState(State.Configure);
-		indicator.SetState(State.DataLoaded);
 
+		// As in NinjaTrader: the history is loaded by DataLoaded, OnBarUpdate runs over it in Historical, and the
+		// script goes through Transition to Realtime.
 		DateTime time = DateTime.Now.AddMinutes(-30);
 		double price = 5000;
 		for (int i = 0; i < 20; i++)
 		{
 			price += i % 3 == 0 ? -1.25 : 1;
 			bars.Add(time.AddMinutes(i), price, 100 + i, price + 1, price - 1);
-			indicator.Update();
 		}
+		indicator.SetState(State.DataLoaded);
 		indicator.SetState(State.Historical);
+		for (int i = 0; i < bars.Count; i++)
+			indicator.Update();
+		indicator.SetState(State.Transition);
 		indicator.SetState(State.Realtime);
 
 		using (SharpDX.Direct2D1.Factory d2d = new SharpDX.Direct2D1.Factory())
@@ -84,9 +88,9 @@ internal static class Program
 				price += 0.25;
 				bars.Add(time.AddMinutes(20 + i), price, 50, price + 0.5, price - 0.5);
 				indicator.Update();
-				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Bid, Price = price - 0.25, Volume = 12 });
-				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Ask, Price = price, Volume = 9 });
-				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Last, Price = price, Volume = 1 });
+				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Bid, Price = price - 0.25, Volume = 12, Time = DateTime.Now });
+				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Ask, Price = price, Volume = 9, Time = DateTime.Now });
+				indicator.Update(new MarketDataEventArgs { MarketDataType = MarketDataType.Last, Price = price, Volume = 1, Time = DateTime.Now });
 				Pump(TimeSpan.FromMilliseconds(500));
 				target.BeginDraw();
 				indicator.Render(chartControl, chartScale);

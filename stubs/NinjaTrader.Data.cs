@@ -13,6 +13,7 @@ namespace NinjaTrader.Data
 		public MarketDataType MarketDataType { get; set; }
 		public double Price { get; set; }
 		public long Volume { get; set; }
+		public DateTime Time { get; set; }
 	}
 
 	public enum BarsPeriodType { Tick, Volume, Range, Second, Minute, Day, Week, Month, Year, Volumetric, HeikenAshi, LineBreak }
@@ -31,18 +32,28 @@ namespace NinjaTrader.Data
 		public TimeSpan SessionEnd { get; set; } = TimeSpan.FromHours(17);
 	}
 
-	/// <summary>Bars the host adds one by one; index 0 is the oldest.</summary>
+	/// <summary>Bars the host adds one by one; index 0 is the oldest. CurrentBar is the bar being processed, -1 before the first.</summary>
 	public class Bars
 	{
 		public BarsPeriod BarsPeriod { get; set; }
 		public TradingHours TradingHours { get; set; } = new TradingHours();
-		public Series<DateTime> Time { get; } = new Series<DateTime>();
-		public Series<double> Close { get; } = new Series<double>();
-		public Series<double> Volume { get; } = new Series<double>();
-		public Series<double> High { get; } = new Series<double>();
-		public Series<double> Low { get; } = new Series<double>();
+		public Series<DateTime> Time { get; }
+		public Series<double> Close { get; }
+		public Series<double> Volume { get; }
+		public Series<double> High { get; }
+		public Series<double> Low { get; }
 		public int TickCount { get; set; }
+		public int CurrentBar { get; set; } = -1;
 		public int Count { get { return Close.Count; } }
+
+		public Bars()
+		{
+			Time = new Series<DateTime>(() => CurrentBar);
+			Close = new Series<double>(() => CurrentBar);
+			Volume = new Series<double>(() => CurrentBar);
+			High = new Series<double>(() => CurrentBar);
+			Low = new Series<double>(() => CurrentBar);
+		}
 
 		public void Add(DateTime time, double close, double volume, double high, double low)
 		{
@@ -53,7 +64,7 @@ namespace NinjaTrader.Data
 			Low.Add(low);
 		}
 
-		public DateTime GetTime(int index) { return Time[Count - 1 - index]; }
+		public DateTime GetTime(int index) { return Time.GetValueAt(index); }
 	}
 
 	public class SessionIterator

@@ -21,13 +21,16 @@ namespace NinjaTrader.NinjaScript
 		int Count { get; }
 	}
 
-	/// <summary>A series over a list that the host fills, newest value last; [0] is the newest.</summary>
+	/// <summary>A series over a list that the host fills, oldest value first; [0] is the bar being processed.</summary>
 	public class Series<T> : ISeries<T>
 	{
 		private readonly List<T> values = new List<T>();
-		public T this[int barsAgo] { get { return values[values.Count - 1 - barsAgo]; } }
+		private readonly Func<int> currentBar;
+		public Series(Func<int> currentBar) { this.currentBar = currentBar; }
+		public T this[int barsAgo] { get { return values[currentBar() - barsAgo]; } }
 		public int Count { get { return values.Count; } }
 		public void Add(T value) { values.Add(value); }
+		public T GetValueAt(int barIndex) { return values[barIndex]; }
 	}
 
 	public static class NinjaScript
@@ -77,7 +80,7 @@ namespace NinjaTrader.NinjaScript
 		public Bars Bars { get; set; }
 		public BarsPeriod BarsPeriod { get { return Bars?.BarsPeriod; } }
 		public double TickSize { get { return Instrument?.MasterInstrument?.TickSize ?? 0; } }
-		public int CurrentBar { get { return (Bars?.Count ?? 0) - 1; } }
+		public int CurrentBar { get { return Bars?.CurrentBar ?? -1; } }
 		public ISeries<double> Input { get; set; }
 		public ISeries<double> Close { get { return Bars?.Close; } }
 		public ISeries<double> Volume { get { return Bars?.Volume; } }
@@ -92,8 +95,12 @@ namespace NinjaTrader.NinjaScript
 			OnStateChange();
 		}
 
-		/// <summary>The host calls this for each bar or tick.</summary>
-		public void Update() { OnBarUpdate(); }
+		/// <summary>The host calls this for each bar or tick: it moves to the next bar when one was added since.</summary>
+		public void Update()
+		{
+			if (Bars != null && Bars.CurrentBar < Bars.Count - 1) Bars.CurrentBar++;
+			OnBarUpdate();
+		}
 
 		/// <summary>The host calls this for each quote or trade.</summary>
 		public void Update(MarketDataEventArgs marketData) { OnMarketData(marketData); }

@@ -374,6 +374,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					// value.
 					if (position == null && headerText != Localization.UiStrings.mP())
 						headerText = Localization.UiStrings.C();
+					// Keyed by headerText, so a tick with nothing changed costs nothing.
+					RefreshPriceLabels();
 				}
 
 				if (HeaderGrid != null && overlayGrid != null)

@@ -307,9 +307,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					var ti=n.SelectSingleNode("title")!=null?n.SelectSingleNode("title").InnerText:null;
 					var cur=n.SelectSingleNode("country")!=null?n.SelectSingleNode("country").InnerText.Trim():null;
 					if(string.IsNullOrEmpty(dt) || string.IsNullOrEmpty(tm)) continue;
-					// Events without a date or time are skipped. Any other shape makes ParseExact
-					// throw, which aborts the whole list.
-					var parsed=System.DateTime.ParseExact(dt+" "+tm,"MM-dd-yyyy h:mmtt",System.Globalization.CultureInfo.InvariantCulture);
+					// Events without a date or time, or with a time such as "All Day", are skipped.
+					System.DateTime parsed;
+					if(!System.DateTime.TryParseExact(dt+" "+tm,"MM-dd-yyyy h:mmtt",System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.None,out parsed)) continue;
 					// Feed times are treated as UTC, then shown in NinjaTrader's configured zone,
 					// or the local zone when none is set.
 					var utcTime=System.DateTime.SpecifyKind(parsed,System.DateTimeKind.Utc);

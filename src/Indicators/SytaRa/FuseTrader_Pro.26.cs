@@ -654,7 +654,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             Off = 0,
             On = 1,
-            Unchanged = On
+            Unchanged = Off
         }
 
         private enum ChartHitTarget

@@ -44,6 +44,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				MaxWidth = marketDataUpdate.Price;
 				RetryCount = (int)marketDataUpdate.Volume;
 			}
+			// The latency row: the time of the last tick, and the session's largest delay between a
+			// tick's own time and the clock, in milliseconds (Opacity).
+			lastLatencyCheck = DateTime.Now;
+			Opacity = Math.Max(Opacity, (NinjaTrader.Core.Globals.Now - marketDataUpdate.Time).TotalMilliseconds);
 		}
 
 		protected override void OnRender(ChartControl chartControl, ChartScale chartScale)

@@ -797,6 +797,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			StackPanel header = new StackPanel { Orientation = Orientation.Horizontal, Background = Brushes.Transparent, Cursor = Cursors.Hand, Margin = new Thickness(0, 6, 0, 2) };
 			header.Children.Add(h.CounterArrow);
 			header.Children.Add(CreatePanelText("Bar Counter", font, 11, h.TitleBrush));
+			// The bar size (titleText, set with the counter mode when data loads) beside the title.
+			if (CounterShowBarSizeLabel)
+				header.Children.Add(new TextBlock { Text = titleText, FontFamily = font, FontSize = 11, Foreground = h.TitleBrush, Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center });
 			header.MouseLeftButtonUp += h.OnCounterHeaderClicked;
 			PlaceInOverlay(header, 27, 0, 4);
 

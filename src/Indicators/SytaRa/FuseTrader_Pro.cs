@@ -651,6 +651,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 						ChartControl.Dispatcher.InvokeAsync(new Action(SafeCloseWindow));
 				}
 				catch { }
+				try
+				{
+					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeStopNewsAndTabs));
+				}
+				catch { }
 			}
 		}
 		#endregion

@@ -315,6 +315,27 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             catch { }
         }
 
+        /// <summary>
+        /// As ShutdownResources does: the news timer stops and the chart-tab handler is detached,
+        /// so a removed indicator raises no news popup and a tab switch does not bring its panel back.
+        /// </summary>
+        private void SafeStopNewsAndTabs()
+        {
+            try
+            {
+                if (HoverTimer != null)
+                {
+                    HoverTimer.Stop();
+                    HoverTimer.Tick -= OnAlertTimerTick;
+                }
+                HoverTimer = null;
+                Chart chartWindow = ChartControl?.Parent == null ? null : Window.GetWindow(ChartControl.Parent) as Chart;
+                if (chartWindow?.MainTabControl != null)
+                    chartWindow.MainTabControl.SelectionChanged -= OnChartTabSelectionChanged;
+            }
+            catch { }
+        }
+
         private void SafeBreakEven()
         {
             try { RefreshStopPanel(); }

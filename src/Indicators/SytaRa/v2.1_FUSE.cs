@@ -978,7 +978,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // Returns 0 for a null account or on error, so callers cannot tell a failure from
                 // zero equity.
-                return ReadAccountValue(acct) + acct.Get(AccountItem.RealizedProfitLoss, Currency.UsDollar);
+                return ReadAccountValue(acct);
             }
             catch (Exception ex)
             {

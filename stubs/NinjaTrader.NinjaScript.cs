@@ -81,6 +81,7 @@ namespace NinjaTrader.NinjaScript
 		public BarsPeriod BarsPeriod { get { return Bars?.BarsPeriod; } }
 		public double TickSize { get { return Instrument?.MasterInstrument?.TickSize ?? 0; } }
 		public int CurrentBar { get { return Bars?.CurrentBar ?? -1; } }
+		public bool IsFirstTickOfBar { get; private set; }
 		public ISeries<double> Input { get; set; }
 		public ISeries<double> Close { get { return Bars?.Close; } }
 		public ISeries<double> Volume { get { return Bars?.Volume; } }
@@ -98,7 +99,8 @@ namespace NinjaTrader.NinjaScript
 		/// <summary>The host calls this for each bar or tick: it moves to the next bar when one was added since.</summary>
 		public void Update()
 		{
-			if (Bars != null && Bars.CurrentBar < Bars.Count - 1) Bars.CurrentBar++;
+			IsFirstTickOfBar = Bars != null && Bars.CurrentBar < Bars.Count - 1;
+			if (IsFirstTickOfBar) Bars.CurrentBar++;
 			OnBarUpdate();
 		}
 

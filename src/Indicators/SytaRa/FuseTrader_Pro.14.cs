@@ -364,6 +364,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				RefreshPositionPanel();
 				ApplyPositionSizing();
 				UpdatePositionGridVisibility();
+				try { ApplyAutoBreakEven(); } catch { }
 				RefreshStopPanel();
 
 				if (isAutoRefresh)

@@ -26,6 +26,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				CurrentPhase = new BarSnapshot(Close[1], Volume[1], Times[0][1]) { High = High[1], Low = Low[1] };
 			// The counter text and fill are computed here; the refresh tick shows them.
 			UpdateCounterValues();
+			// The tick and bar trails move the stop as prices and bars arrive.
+			if (State == State.Realtime)
+				TrailStop();
 		}
 
 		protected override void OnMarketData(NinjaTrader.Data.MarketDataEventArgs marketDataUpdate)

@@ -784,6 +784,50 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
+        /// Runs as prices arrive. TR1/TR2 (IsConnected): the stop follows the best price reached
+        /// since arming at SelectedIndex ticks. Bar (IsArmed): on each newly closed bar, the stop
+        /// goes SmartOffsetTicks beyond the low (long) or high (short) of the last
+        /// SmartCandlesBack closed bars. Both use the account taken when the mode was armed and
+        /// only ever tighten the stop.
+        /// </summary>
+        private void TrailStop()
+        {
+            if (!IsConnected && !IsArmed)
+                return;
+            Account acct = PrimaryAccount;
+            Position pos = acct == null ? null : acct.Positions.FirstOrDefault(IsActiveInstrumentPosition);
+            if (pos == null)
+            {
+                // The best price belongs to one position, so the next one starts again.
+                BasePrice = 0d;
+                return;
+            }
+            bool isLong = pos.MarketPosition == MarketPosition.Long;
+            double stopPrice;
+            if (IsConnected)
+            {
+                BasePrice = BasePrice <= 0d ? Close[0] : isLong ? Math.Max(BasePrice, Close[0]) : Math.Min(BasePrice, Close[0]);
+                stopPrice = isLong ? BasePrice - SelectedIndex * TickSize : BasePrice + SelectedIndex * TickSize;
+            }
+            else
+            {
+                if (!IsFirstTickOfBar || CurrentBar < SmartCandlesBack)
+                    return;
+                stopPrice = isLong ? Low[1] : High[1];
+                for (int i = 2; i <= SmartCandlesBack; i++)
+                    stopPrice = isLong ? Math.Min(stopPrice, Low[i]) : Math.Max(stopPrice, High[i]);
+                stopPrice = isLong ? stopPrice - SmartOffsetTicks * TickSize : stopPrice + SmartOffsetTicks * TickSize;
+            }
+            // The stop is found as the drag finds it: the single working exit stop.
+            List<Order> stops = GetWorkingOrders(acct, isLong ? OrderAction.Sell : OrderAction.BuyToCover, true);
+            if (stops.Count != 1)
+                return;
+            stopPrice = Instrument.MasterInstrument.RoundToTickSize(stopPrice);
+            if ((isLong ? stopPrice > stops[0].StopPrice : stopPrice < stops[0].StopPrice) && TryChangeStopPrice(acct, stops[0], stopPrice))
+                lastActionTime = DateTime.Now;
+        }
+
+        /// <summary>
         /// Hides every header row except the scroller and elements carrying the nm() tag, and sets
         /// their row height to a fixed 0 pixels. Failures on a single element are swallowed so the
         /// rest are still processed.

@@ -738,6 +738,32 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             ProtectPosition(acc, pos, stopPrice);
         }
 
+        /// <summary>
+        /// Auto-BE: once the open position is the trigger's ticks in profit, the stop moves to
+        /// entry plus the offset, once a trade. Going flat arms it again for the next trade.
+        /// </summary>
+        private void ApplyAutoBreakEven()
+        {
+            Position pos = account == null ? null : account.Positions.FirstOrDefault(IsActiveInstrumentPosition);
+            if (pos == null)
+            {
+                IsSynced = false;
+                Threshold = 0;
+                return;
+            }
+            if (!IsDirty || IsSynced || TickSize <= 0)
+                return;
+            bool isLong = pos.MarketPosition == MarketPosition.Long;
+            double price = ResolveUnrealizedPnl(isLong);
+            int triggerTicks, offsetTicks;
+            ResolveBreakEven(pos.Quantity, out triggerTicks, out offsetTicks);
+            if (price <= 0 || (isLong ? price - pos.AveragePrice : pos.AveragePrice - price) < triggerTicks * TickSize)
+                return;
+            MoveStopToBreakEven(offsetTicks);
+            IsSynced = true;
+            Threshold = Instrument.MasterInstrument.RoundToTickSize(isLong ? pos.AveragePrice + offsetTicks * TickSize : pos.AveragePrice - offsetTicks * TickSize);
+        }
+
         #endregion
     }
 }

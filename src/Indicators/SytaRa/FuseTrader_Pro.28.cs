@@ -93,19 +93,28 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		#region Text helpers
 
 		/// <summary>
+		/// A cached text format, made again once IsTextFormatExpired says so. The label, handle
+		/// and title formats each keep theirs in their own field and creation tick.
+		/// </summary>
+		private DxTextFormat GetTextFormat(DxFactory factory, ref DxTextFormat format, ref int tick, SharpDX.DirectWrite.FontWeight weight, float size)
+		{
+			if (format != null && !IsTextFormatExpired(format, ref tick))
+				return format;
+
+			format?.Dispose();
+			format = FuseFonts.CreateTextFormat(factory, weight, size);
+			tick = Environment.TickCount;
+			PrintFontFallbackWarning(format);
+			return format;
+		}
+
+		/// <summary>
 		/// The price label format: 11 px, bold when LabelFontBold is set. LabelFontSize is for the
 		/// WPF previews only.
 		/// </summary>
 		private DxTextFormat GetLabelTextFormat2(DxFactory factory)
 		{
-			if (SmallTextFormat != null && !IsTextFormatExpired(SmallTextFormat, ref labelFormatTick))
-				return SmallTextFormat;
-
-			SmallTextFormat?.Dispose();
-			SmallTextFormat = FuseFonts.CreateTextFormat(factory, LabelFontBold ? SharpDX.DirectWrite.FontWeight.Bold : SharpDX.DirectWrite.FontWeight.Normal, 11f);
-			labelFormatTick = Environment.TickCount;
-			PrintFontFallbackWarning(SmallTextFormat);
-			return SmallTextFormat;
+			return GetTextFormat(factory, ref SmallTextFormat, ref labelFormatTick, LabelFontBold ? SharpDX.DirectWrite.FontWeight.Bold : SharpDX.DirectWrite.FontWeight.Normal, 11f);
 		}
 
 		/// <summary>
@@ -113,14 +122,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		private DxTextFormat GetDefaultTextFormat(DxFactory factory)
 		{
-			if (LargeTextFormat != null && !IsTextFormatExpired(LargeTextFormat, ref handleFormatTick))
-				return LargeTextFormat;
-
-			LargeTextFormat?.Dispose();
-			LargeTextFormat = FuseFonts.CreateTextFormat(factory, SharpDX.DirectWrite.FontWeight.Bold, 11f);
-			handleFormatTick = Environment.TickCount;
-			PrintFontFallbackWarning(LargeTextFormat);
-			return LargeTextFormat;
+			return GetTextFormat(factory, ref LargeTextFormat, ref handleFormatTick, SharpDX.DirectWrite.FontWeight.Bold, 11f);
 		}
 
 		private double MeasureTextWidth(DxFactory factory, DxTextFormat textFormat, string text)

@@ -717,16 +717,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private void MoveStopToBreakEven(int ticks)
+        /// <summary>Returns the stop price it set, or 0 when it set none.</summary>
+        private double MoveStopToBreakEven(int ticks)
         {
             Account acc = FindAccount();
             if (acc == null)
             {
                 Print(UiStrings.Qu());
-                return;
+                return 0;
             }
             Position pos = acc.Positions.FirstOrDefault(IsInstrumentMonitored);
-            if (pos == null || pos.MarketPosition == MarketPosition.Flat) return;
+            if (pos == null || pos.MarketPosition == MarketPosition.Flat) return 0;
             // Rounded to tick size. For example, long average 4500.00, 2 ticks, tick 0.25 gives
             // 4500.50; a short gives 4499.50.
             double stopPrice = pos.MarketPosition == MarketPosition.Long
@@ -734,8 +735,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 : Instrument.MasterInstrument.RoundToTickSize(pos.AveragePrice - ticks * TickSize);
             // The side decides which getter is checked. A result of 0 leaves the position
             // unprotected.
-            if ((pos.MarketPosition == MarketPosition.Long ? GetOverridePrice() : GetOverrideStopPrice()) == 0) return;
+            if ((pos.MarketPosition == MarketPosition.Long ? GetOverridePrice() : GetOverrideStopPrice()) == 0) return 0;
             ProtectPosition(acc, pos, stopPrice);
+            return stopPrice;
         }
 
         /// <summary>
@@ -759,9 +761,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             ResolveBreakEven(pos.Quantity, out triggerTicks, out offsetTicks);
             if (price <= 0 || (isLong ? price - pos.AveragePrice : pos.AveragePrice - price) < triggerTicks * TickSize)
                 return;
-            MoveStopToBreakEven(offsetTicks);
-            IsSynced = true;
-            Threshold = Instrument.MasterInstrument.RoundToTickSize(isLong ? pos.AveragePrice + offsetTicks * TickSize : pos.AveragePrice - offsetTicks * TickSize);
+            Threshold = MoveStopToBreakEven(offsetTicks);
+            IsSynced = Threshold > 0;
         }
 
         #endregion

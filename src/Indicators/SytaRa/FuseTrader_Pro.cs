@@ -144,14 +144,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private SharpDX.DirectWrite.TextFormat GetLabelTextFormat(SharpDX.DirectWrite.Factory ca)
 		{
-			if (TitleFormat != null && !IsTextFormatExpired(TitleFormat, ref SkippedFrames))
-				return TitleFormat;
-
-			TitleFormat?.Dispose();
-			TitleFormat = FuseFonts.CreateTextFormat(ca, SharpDX.DirectWrite.FontWeight.Normal, 12f);
-			SkippedFrames = Environment.TickCount;
-			PrintFontFallbackWarning(TitleFormat);
-			return TitleFormat;
+			return GetTextFormat(ca, ref TitleFormat, ref SkippedFrames, SharpDX.DirectWrite.FontWeight.Normal, 12f);
 		}
 
 		private SharpDX.Direct2D1.StrokeStyle GetDashStrokeStyle(SharpDX.Direct2D1.DashStyle ca)

@@ -106,6 +106,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				EndClickMode();
 				return;
 			}
+			// Switching sides first unhooks the other side's handlers, so none is left attached.
+			if (IsFrozen)
+				EndClickMode();
 
 			// IsMuted records the side, and the previews and labels read it to choose buy or sell.
 			IsFrozen = true;

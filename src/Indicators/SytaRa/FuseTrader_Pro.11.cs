@@ -242,7 +242,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 order.LimitPriceChanged = newPrice;
                 acct.Change(new[] { order });
             }
-            catch { }
+            catch (Exception ex) { base.Print("Modify order price: " + order.Name + " " + ex.Message); }
         }
         private List<Order> GetWorkingOrders(Account acct, OrderAction action, bool stopOrders, bool includeManaged = false)
         {

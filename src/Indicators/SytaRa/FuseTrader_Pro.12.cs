@@ -142,10 +142,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // Only these two are checked. MainGrid, SideGrid and the four columns must already
             // have been assigned by BuildMetricBorder.
             if (FooterBorder == null || TitleText == null) return;
-            double bidPrice = MaxWidth;
-            double askPrice = MinWidth;
-            int bidSize = RetryCount;
-            int askSize = ClickCount;
+            double bidPrice = MinWidth;
+            double askPrice = MaxWidth;
+            int bidSize = ClickCount;
+            int askSize = RetryCount;
             bool hasBid = bidPrice > 0;
             bool hasAsk = askPrice > 0;
 
@@ -156,7 +156,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // The spread is rounded to whole ticks and needs both sides and a positive TickSize.
             // For example, (4500.50 - 4500.25) / 0.25 gives 1.
             CopyrightText.Text = hasBid & hasAsk && TickSize > 0
-                ? UiStrings.SpreadPrefix() + Math.Round((bidPrice - askPrice) / TickSize).ToString(UiStrings.IntegerFormat())
+                ? UiStrings.SpreadPrefix() + Math.Round((askPrice - bidPrice) / TickSize).ToString(UiStrings.IntegerFormat())
                 : UiStrings.SpreadUnavailable();
 
             DateTime now = DateTime.Now;

@@ -61,13 +61,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                             if (pairedOrder != null && (
                                 pairedOrder.OrderState == OrderState.Working ||
                                 pairedOrder.OrderState == OrderState.Accepted ||
-                                pairedOrder.OrderState == OrderState.PartFilled))
+                                pairedOrder.OrderState == OrderState.PartFilled ||
+                                pairedOrder.OrderState == OrderState.TriggerPending ||
+                                pairedOrder.OrderState == OrderState.ChangeSubmitted ||
+                                pairedOrder.OrderState == OrderState.Submitted))
                             {
                                 try
                                 {
-                                    // Only Working, Accepted and PartFilled partners are
-                                    // cancelled. A partner in any other state is left alone, but
-                                    // tracking still ends below.
+                                    // Only live partners (Working, Accepted, PartFilled,
+                                    // TriggerPending, ChangeSubmitted, Submitted) are cancelled. A
+                                    // partner in any other state is left alone, but tracking still
+                                    // ends below.
                                     Account.Cancel(new[] { pairedOrder });
                                     if (Indicator.VerboseLog)
                                         Indicator.Print(Localization.UiStrings.Vt() + order.Name + Localization.UiStrings.VU() + pairedOrder.Name);
@@ -158,8 +162,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public FuseTrader_Pro Owner;
             public NinjaTrader.Cbi.Account OrderAccount;
             /// <summary>
-            /// Live means Working, Accepted or PartFilled on this chart's instrument. Submitted,
-            /// TriggerPending and ChangeSubmitted orders do not qualify here.
+            /// Live means Working, Accepted, PartFilled, TriggerPending, ChangeSubmitted or Submitted
+            /// on this chart's instrument.
             /// </summary>
             internal bool IsCancellable(NinjaTrader.Cbi.Order order)
             {
@@ -168,13 +172,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         (
                             order.OrderState == OrderState.Working ||
                             order.OrderState == OrderState.Accepted ||
-                            order.OrderState == OrderState.PartFilled
+                            order.OrderState == OrderState.PartFilled ||
+                            order.OrderState == OrderState.TriggerPending ||
+                            order.OrderState == OrderState.ChangeSubmitted ||
+                            order.OrderState == OrderState.Submitted
                         );
             }
             internal void CancelOrder(NinjaTrader.Cbi.Order order)
             {
-                // A failed cancel is swallowed so it never reaches the caller.
-                try { OrderAccount.Cancel(new[] { order }); } catch { }
+                // A failed cancel is printed and does not reach the caller, so the other orders are
+                // still cancelled.
+                try { OrderAccount.Cancel(new[] { order }); } catch (Exception ex) { Owner.Print("Cancel all: " + order.Name + " " + ex.Message); }
             }
         }
 
@@ -774,8 +782,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
             public string OrderName { get { return OrderNameFilter; } set { OrderNameFilter = value; } }
             /// <summary>
-            /// The name match is exact and case-sensitive. The live-state set is wider than in
-            /// CancelAllContext: it adds TriggerPending, ChangeSubmitted and Submitted.
+            /// The name match is exact and case-sensitive. The live states are the same as in
+            /// CancelAllContext.
             /// </summary>
             internal bool MatchesOpenOrder(NinjaTrader.Cbi.Order order)
             {

@@ -337,7 +337,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                                 }
                             }
                             // New orders from this update go out in one Submit call. If it throws,
-                            // the error is only logged.
+                            // the error is logged, the unsent orders leave their levels and the
+                            // filled quantity is not taken as handled, so the next update creates
+                            // them again.
+                            bool sent = true;
                             if (newOrders.Count > 0)
                             {
                                 try
@@ -347,12 +350,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                                 catch (Exception ex)
                                 {
                                     Strategy.Print(UiStrings.vI() + ex.Message);
+                                    sent = false;
+                                    for (int i = 0; i < LevelCount; i++)
+                                    {
+                                        if (newOrders.Contains(EntryOrders[i])) EntryOrders[i] = null;
+                                        if (newOrders.Contains(ExitOrders[i])) ExitOrders[i] = null;
+                                    }
                                 }
                             }
-                            // Advances even after a failed submit. Levels already hold their
-                            // created orders, so the next update takes the resize path for them,
-                            // not the create path.
-                            LastFilledQuantity = filled;
+                            if (sent)
+                                LastFilledQuantity = filled;
                         }
                         // Filled, Cancelled and Rejected are final for the parent, so tracking
                         // ends here.

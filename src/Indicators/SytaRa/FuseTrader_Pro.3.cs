@@ -474,12 +474,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 bool isTimeBase = baseType == BarsPeriodType.Minute || baseType == BarsPeriodType.Second;
 
                 if (type == BarsPeriodType.Tick
-                    || ((type == BarsPeriodType.Volumetric || type == BarsPeriodType.HeikenAshi) && baseType == BarsPeriodType.Tick))
+                    || ((type == BarsPeriodType.Volumetric || type == BarsPeriodType.LineBreak || type == BarsPeriodType.HeikenAshi) && baseType == BarsPeriodType.Tick))
                 {
                     RetryIndex = 1;
                 }
                 else if (type == BarsPeriodType.Volume
-                    || ((type == BarsPeriodType.Volumetric || type == BarsPeriodType.HeikenAshi) && baseType == BarsPeriodType.Volume))
+                    || ((type == BarsPeriodType.Volumetric || type == BarsPeriodType.LineBreak || type == BarsPeriodType.HeikenAshi) && baseType == BarsPeriodType.Volume))
                 {
                     RetryIndex = 2;
                 }

@@ -445,13 +445,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 TimeSpan remaining = GetUsOpenLockRemaining();
                 // Minutes round up with a floor of 1, so 30 s shows "1m" and 90 s shows "2m".
-                content = "HARD LOCKED - TRADE ALLOWANCE " + Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes)) + "m";
+                content = (LockIsHard ? "HARD LOCKED - " : "LOCKED OUT - ") + "TRADE ALLOWANCE " + Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes)) + "m";
                 brush = new SolidColorBrush(Color.FromRgb(120, 10, 55));
             }
             else if (IsTrailing && IsWindowLocked(2))
             {
                 TimeSpan remaining = GetNewsLockRemaining();
-                content = "HARD LOCKED - DAY WIN " + Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes)) + "m";
+                content = (LockIsHard ? "HARD LOCKED - " : "LOCKED OUT - ") + "DAY WIN " + Math.Max(1, (int)Math.Ceiling(remaining.TotalMinutes)) + "m";
                 brush = new SolidColorBrush(Color.FromRgb(120, 10, 55));
             }
             else if (IsTrailing && IsWindowLocked(0))

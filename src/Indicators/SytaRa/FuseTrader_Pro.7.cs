@@ -838,8 +838,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (!TradingWindowEnabled) {
 				return false;
 			}
-			// Uses the machine's local clock, not the zone from ResolveWindowTimeZone.
-			int minuteOfDay = DateTime.Now.Hour * 60 + DateTime.Now.Minute;
+			// The window's minutes are read on the clock of the zone from ResolveWindowTimeZone.
+			DateTime windowNow = TimeZoneInfo.ConvertTime(DateTime.Now, ResolveWindowTimeZone());
+			int minuteOfDay = windowNow.Hour * 60 + windowNow.Minute;
 			return !IsMinuteInWindow(minuteOfDay);
 		}
 

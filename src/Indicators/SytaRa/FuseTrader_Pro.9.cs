@@ -438,13 +438,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             bool isLong = helper.OpenPosition.MarketPosition == MarketPosition.Long;
 
-            // Resting exits are shrunk before the market close is sent, so they are not left
-            // larger than the remaining position.
-            TrimPositionOrders(helper.FlattenAccount, helper.OpenPosition, qty);
             try
             {
                 OrderAction action = isLong ? OrderAction.Sell : OrderAction.BuyToCover;
                 helper.FlattenAccount.Submit(new Order[] { helper.FlattenAccount.CreateOrder(Instrument, action, OrderType.Market, TimeInForce.Gtc, qty, 0, 0, UiStrings.S_Empty(), UiStrings.S_AutoVolClosePartial(), null) });
+                // Resting exits are shrunk once the market close is sent, so they are not left
+                // larger than the remaining position, and a close that fails leaves them whole.
+                TrimPositionOrders(helper.FlattenAccount, helper.OpenPosition, qty);
             }
             catch (Exception ex)
             {
@@ -555,8 +555,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 int keepQty = pair.Quantity - needed;
                 if (pair.EntryOrder != null && pair.ExitOrder != null)
                 {
-                    // The old legs' prices and actions are copied before the cancels, because both
-                    // orders are rebuilt rather than changed in place.
+                    // The old legs' prices and actions are copied first, because both orders are
+                    // rebuilt rather than changed in place.
                     double stopPrice = pair.EntryOrder.StopPrice;
                     // A limit price is carried over only for StopLimit. Other stop types get 0.
                     double limitPrice = pair.EntryOrder.OrderType == OrderType.StopLimit ? pair.EntryOrder.LimitPrice : 0;
@@ -564,6 +564,26 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     OrderAction stopAction = pair.EntryOrder.OrderAction;
                     double targetPrice = pair.ExitOrder.LimitPrice;
                     OrderAction targetAction = pair.ExitOrder.OrderAction;
+
+                    try
+                    {
+                        // A fresh OCO id built from UtcNow ticks ties the two resized legs to each
+                        // other and not to the cancelled pair.
+                        string oco = UiStrings.S_ResizeOcoPrefix() + DateTime.UtcNow.Ticks.ToString();
+                        Order newStop = acct.CreateOrder(Instrument, stopAction, stopType, TimeInForce.Gtc, keepQty, limitPrice, stopPrice, oco, UiStrings.S_ResizedStopName(), null);
+                        Order newTarget = acct.CreateOrder(Instrument, targetAction, OrderType.Limit, TimeInForce.Gtc, keepQty, targetPrice, 0, oco, UiStrings.S_RestoredTargetName(), null);
+                        acct.Submit(new Order[] { newStop, newTarget });
+                        if (VerboseLog)
+                            Print(UiStrings.S_TrimPrefix() + label + UiStrings.S_SubmittedQtyMid() + pair.Quantity.ToString() + UiStrings.S_AtPriceMid() + pair.Price.ToString(UiStrings.S_StopFormat()) + UiStrings.S_ResizedToMid() + keepQty.ToString() + UiStrings.S_OcoMid() + oco + UiStrings.S_ResizeSuffix());
+                    }
+                    catch (Exception ex)
+                    {
+                        // The old legs are cancelled only once the resized pair is sent, so a
+                        // failed submit leaves them protecting the position, and the quantity
+                        // still needed is taken from the next pair.
+                        Print(UiStrings.S_ResubmitPairFailed() + ex.Message);
+                        continue;
+                    }
 
                     try
                     {
@@ -581,22 +601,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     catch (Exception ex)
                     {
                         Print(UiStrings.S_CancelTargetLegFailed() + ex.Message);
-                    }
-
-                    try
-                    {
-                        // A fresh OCO id built from UtcNow ticks ties the two resized legs to each
-                        // other and not to the cancelled pair.
-                        string oco = UiStrings.S_ResizeOcoPrefix() + DateTime.UtcNow.Ticks.ToString();
-                        Order newStop = acct.CreateOrder(Instrument, stopAction, stopType, TimeInForce.Gtc, keepQty, limitPrice, stopPrice, oco, UiStrings.S_ResizedStopName(), null);
-                        Order newTarget = acct.CreateOrder(Instrument, targetAction, OrderType.Limit, TimeInForce.Gtc, keepQty, targetPrice, 0, oco, UiStrings.S_RestoredTargetName(), null);
-                        acct.Submit(new Order[] { newStop, newTarget });
-                        if (VerboseLog)
-                            Print(UiStrings.S_TrimPrefix() + label + UiStrings.S_SubmittedQtyMid() + pair.Quantity.ToString() + UiStrings.S_AtPriceMid() + pair.Price.ToString(UiStrings.S_StopFormat()) + UiStrings.S_ResizedToMid() + keepQty.ToString() + UiStrings.S_OcoMid() + oco + UiStrings.S_ResizeSuffix());
-                    }
-                    catch (Exception ex)
-                    {
-                        Print(UiStrings.S_ResubmitPairFailed() + ex.Message);
                     }
                 }
                 else

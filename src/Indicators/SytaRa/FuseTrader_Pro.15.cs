@@ -326,7 +326,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			{
 				// The time is fixed on first use and then reused under the lock, so all fallback
 				// test events share one timestamp.
-				if(!placeholderEventTime.HasValue) placeholderEventTime=System.DateTime.Now.AddMinutes(3);
+				if(!placeholderEventTime.HasValue) placeholderEventTime=NinjaTrader.Core.Globals.Now.AddMinutes(3);
 				return placeholderEventTime.Value;
 			}
 		}
@@ -527,7 +527,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		}
 		void OnAlertTimerTick(object sender,System.EventArgs e)
 		{
-			var alertTime=System.DateTime.Now;
+			var alertTime=NinjaTrader.Core.Globals.Now;
 
 			// Refresh the news list periodically if overlay mode is active
 			if(RedNewsListEnabled && IsHovering)
@@ -606,7 +606,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				try{if(HoverPopup!=null && HoverPopup.IsOpen) HoverPopup.IsOpen=false;}catch{}
 				return;
 			}
-			var now=System.DateTime.Now;
+			var now=NinjaTrader.Core.Globals.Now;
 			// The badge uses the first entry later than now, in list order.
 			var next=listSnapshot.FirstOrDefault(a=>a.Time>now);
 			System.TimeSpan remainder;

@@ -35,7 +35,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// with a time part never shows. Sorting by Time is what makes the first future
 				// item picked below the next one due.
 				filtered = (newsEvents ?? new List<FTPNewsEventItem>())
-					.Where(x => x.Time.Date == DateTime.Today)
+					.Where(x => x.Time.Date == NinjaTrader.Core.Globals.Now.Date)
 					.OrderBy(x => x.Time)
 					.ToList();
 			}
@@ -49,7 +49,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (filtered != null && filtered.Count > 0)
 			{
 				var monoFamily = GetPanelFontFamily();
-				DateTime now = DateTime.Now;
+				DateTime now = NinjaTrader.Core.Globals.Now;
 				// Because the list is sorted, this is the next event still to come. An event whose
 				// time equals now already counts as past. When every event has passed, no row is
 				// highlighted.

@@ -596,9 +596,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 
 			internal bool IsStopOrLimit(Order o) { return IsStop(o) || o.OrderType == OrderType.Limit; }
-			/// <summary>The bracket stop placed on an entry fill; its targets are the named market exits.</summary>
-			internal bool IsSpecialOrder(Order o) { return IsStop(o) && o.Name == UiStrings.Rb(); }
-			internal bool IsNamedMarketOrder(Order o) { return o.OrderType == OrderType.Limit && o.Name == UiStrings.qQ(); }
+			/// <summary>The stop SubmitExitOrders places over the whole position; its targets, restored without OCO, are the named market exits.</summary>
+			internal bool IsSpecialOrder(Order o) { return IsStop(o) && o.Name == UiStrings.S_InitialStopName(); }
+			internal bool IsNamedMarketOrder(Order o) { return o.OrderType == OrderType.Limit && o.Name == UiStrings.S_RestoredTargetName(); }
 			internal bool IsNamedStopOrder(Order o) { return IsStop(o); }
 			internal bool IsNamedMarketOrderCheck(Order o) { return o.OrderType == OrderType.Limit; }
 			internal double GetPairPriceA(OrderPair pair) { return pair.Price; }

@@ -307,7 +307,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             DateTime firstVisible = chartControl.GetTimeByX(ChartPanel.X);
             DateTime lastVisible = chartControl.GetTimeByX(ChartPanel.X + ChartPanel.W);
-            DateTime now = DateTime.Now;
+            DateTime now = NinjaTrader.Core.Globals.Now;
             // Cleared every frame, so the tooltip appears only while the cursor is over a line
             // drawn in this frame.
             lastNewsKey = string.Empty;

@@ -345,13 +345,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         private DateTime NextResetTime(DateTime fromTime)
         {
+            // The start minute is on the clock of the window's zone, as in IsOutsideTradingWindow,
+            // and the result is turned back into local time.
+            TimeZoneInfo zone = ResolveWindowTimeZone();
+            DateTime zoneTime = TimeZoneInfo.ConvertTime(fromTime, zone);
             // Folds any minute count into 0..1439 before adding it to midnight, negatives
             // included. Examples: -60 gives 1380 (23:00) and 1500 gives 60 (01:00).
-            var target = fromTime.Date.AddMinutes((WindowFromMin % 1440 + 1440) % 1440);
+            var target = zoneTime.Date.AddMinutes((WindowFromMin % 1440 + 1440) % 1440);
             // The reset is always strictly after fromTime, and at exactly the reset minute it
             // moves a day on. From 10:00 with 570 (09:30), the result is 09:30 the next day.
-            if (target <= fromTime) target = target.AddDays(1);
-            return target;
+            if (target <= zoneTime) target = target.AddDays(1);
+            return TimeZoneInfo.ConvertTime(target, zone, TimeZoneInfo.Local);
         }
 
         private void RefreshState(bool refreshAccount)

@@ -462,8 +462,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             List<Order> working;
             lock (acct.Orders)
             {
-                // Working orders are copied under the lock. All later decisions use this copy.
-                working = acct.Orders.Where(IsOpenOrder2).ToList();
+                // Working exit orders (sells for a long, buys for a short) are copied under the
+                // lock, so resting entries are never trimmed. All later decisions use this copy.
+                working = acct.Orders.Where(IsOpenOrder2).Where(o => (o.OrderAction == OrderAction.Sell || o.OrderAction == OrderAction.SellShort) == isLong).ToList();
             }
 
             // When a special order is present, only the named market exits are reduced and the

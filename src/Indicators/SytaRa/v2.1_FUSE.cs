@@ -27,7 +27,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (!IsHovering || newsEvents == null)
                 return false;
 
-            DateTime now = DateTime.Now;
+            // Event times are in NinjaTrader's zone (ParseNewsXml), so the clock is read there too.
+            DateTime now = NinjaTrader.Core.Globals.Now;
             foreach (FTPNewsEventItem ev in newsEvents)
             {
                 // Impact must equal "High" exactly, case included; any other value never locks.
@@ -48,7 +49,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (!IsHovering || newsEvents == null)
                 return TimeSpan.Zero;
 
-            DateTime now       = DateTime.Now;
+            DateTime now       = NinjaTrader.Core.Globals.Now;
             // MinValue marks "no active window found", which gives zero remaining.
             DateTime latestEnd = DateTime.MinValue;
 
@@ -213,6 +214,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private void UpdateAccountLockControls()
         {
             bool locked = LockIsHard && IsUsOpenLockActive();
+            // The switch locks too, so a hard lock can't be left by turning the lock off.
+            SetControlLocked(ToolbarLeftBorder, locked);
             SetControlLocked(SummaryBorder, locked);
             SetControlLocked(SaveButton, locked);
             SetControlLocked(CloseButton, locked);
@@ -221,6 +224,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private void UpdateNewsLockControls()
         {
             bool locked = LockIsHard && HasActiveNewsLock();
+            SetControlLocked(BodyLeftBorder, locked);
             SetControlLocked(BodyRightBorder, locked);
             SetControlLocked(DecreaseButton, locked);
             SetControlLocked(IncreaseButton, locked);

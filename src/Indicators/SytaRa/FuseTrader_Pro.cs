@@ -31,72 +31,72 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[System.Runtime.CompilerServices.SpecialName]
 		private bool IsCurrentAccountAllowed() { return IsAccountAllowed(account); }
 
-		private static bool IsAccountAllowed(Account ca)
+		private static bool IsAccountAllowed(Account acct)
 		{
 			// A null account or empty name is always false.
-			if (ca == null || string.IsNullOrEmpty(ca.Name)) return false;
+			if (acct == null || string.IsNullOrEmpty(acct.Name)) return false;
 			// fileLock guards the shared sets read here.
-			lock (fileLock) { return ignoredSymbols.Contains(ca.Name); }
+			lock (fileLock) { return ignoredSymbols.Contains(acct.Name); }
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
 		private bool IsCurrentAccountBlocked() { return IsAccountBlocked(account); }
 
-		private static bool IsAccountBlocked(Account ca)
+		private static bool IsAccountBlocked(Account acct)
 		{
-			if (ca == null || string.IsNullOrEmpty(ca.Name)) return false;
-			lock (fileLock) { return knownSymbols.Contains(ca.Name); }
+			if (acct == null || string.IsNullOrEmpty(acct.Name)) return false;
+			lock (fileLock) { return knownSymbols.Contains(acct.Name); }
 		}
 
-		private static string[] FilterAccountNames(bool ca)
+		private static string[] FilterAccountNames(bool targetHalted)
 		{
-			AccountNameFilter cb = new AccountNameFilter();
-			cb.Expected = ca;
+			AccountNameFilter filter = new AccountNameFilter();
+			filter.Expected = targetHalted;
 			// The result is a copy made under the lock, so callers can enumerate it without
 			// holding fileLock.
-			lock (fileLock) { return ignoredSymbols.Where(cb.MatchesSet).ToArray(); }
+			lock (fileLock) { return ignoredSymbols.Where(filter.MatchesSet).ToArray(); }
 		}
 
-		private static SolidColorBrush CreateSolidBrush(byte ca, byte cb, byte cc)
+		private static SolidColorBrush CreateSolidBrush(byte red, byte green, byte blue)
 		{
-			SolidColorBrush cd = new SolidColorBrush(Color.FromRgb(ca, cb, cc));
+			SolidColorBrush brush = new SolidColorBrush(Color.FromRgb(red, green, blue));
 			// A frozen brush is immutable and can be read from any thread.
-			cd.Freeze();
-			return cd;
+			brush.Freeze();
+			return brush;
 		}
 
-		private static SharpDX.Color4 ToColor4(Brush ca)
+		private static SharpDX.Color4 ToColor4(Brush brush)
 		{
 			// A null or non-solid brush is drawn as gray.
-			Color cb = (ca as SolidColorBrush)?.Color ?? Colors.Gray;
+			Color color = (brush as SolidColorBrush)?.Color ?? Colors.Gray;
 			// Each byte maps to 0..1, so 0x99 (153) becomes 0.6.
-			return new SharpDX.Color4(cb.R / 255f, cb.G / 255f, cb.B / 255f, cb.A / 255f);
+			return new SharpDX.Color4(color.R / 255f, color.G / 255f, color.B / 255f, color.A / 255f);
 		}
 
-		private SharpDX.Direct2D1.SolidColorBrush GetCachedBrush(SharpDX.Color4 ca, int cb = 100)
+		private SharpDX.Direct2D1.SolidColorBrush GetCachedBrush(SharpDX.Color4 color, int opacityPercent = 100)
 		{
-			// Alpha is scaled by the percentage cb and clamped to 0..255. The division is integer
-			// and comes after the multiply: alpha 1.0 at cb 40 gives 255 * 40 / 100 = 102.
-			byte cc = (byte)Math.Max(0, Math.Min(255, (int)Math.Round(ca.Alpha * 255f) * cb / 100));
-			byte cd = (byte)Math.Round(ca.Red * 255f);
-			byte ce = (byte)Math.Round(ca.Green * 255f);
-			byte cf = (byte)Math.Round(ca.Blue * 255f);
+			// Alpha is scaled by the percentage opacityPercent and clamped to 0..255. The division is integer
+			// and comes after the multiply: alpha 1.0 at opacityPercent 40 gives 255 * 40 / 100 = 102.
+			byte alpha = (byte)Math.Max(0, Math.Min(255, (int)Math.Round(color.Alpha * 255f) * opacityPercent / 100));
+			byte red = (byte)Math.Round(color.Red * 255f);
+			byte green = (byte)Math.Round(color.Green * 255f);
+			byte blue = (byte)Math.Round(color.Blue * 255f);
 			// The cache key packs the scaled alpha with RGB as ARGB. The same colour at two
 			// opacity percentages gets two brushes. An alpha of 128 or more makes the key
 			// negative, which is still a valid dictionary key.
-			int cg = (cc << 24) | (cd << 16) | (ce << 8) | cf;
-			SharpDX.Direct2D1.SolidColorBrush ch;
+			int key = (alpha << 24) | (red << 16) | (green << 8) | blue;
+			SharpDX.Direct2D1.SolidColorBrush brush;
 			// A disposed entry is replaced rather than returned.
-			if (brushCache.TryGetValue(cg, out ch) && !ch.IsDisposed)
-				return ch;
+			if (brushCache.TryGetValue(key, out brush) && !brush.IsDisposed)
+				return brush;
 			// The brush belongs to the current RenderTarget. OnRenderTargetChanged empties the
 			// cache so no brush outlives its target.
-			ch = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color4(ca.Red, ca.Green, ca.Blue, cc / 255f));
-			brushCache[cg] = ch;
-			return ch;
+			brush = new SharpDX.Direct2D1.SolidColorBrush(RenderTarget, new SharpDX.Color4(color.Red, color.Green, color.Blue, alpha / 255f));
+			brushCache[key] = brush;
+			return brush;
 		}
 
-		private SharpDX.DirectWrite.TextFormat GetCachedTextFormat(SharpDX.DirectWrite.Factory ca, SharpDX.DirectWrite.FontWeight cb, SharpDX.DirectWrite.FontStyle cc)
+		private SharpDX.DirectWrite.TextFormat GetCachedTextFormat(SharpDX.DirectWrite.Factory factory, SharpDX.DirectWrite.FontWeight weight, SharpDX.DirectWrite.FontStyle style)
 		{
 			// The cached label format is reused only while bold, italic and size still match the
 			// watermark settings and it has not expired.
@@ -106,7 +106,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return LabelFormat;
 
 			LabelFormat?.Dispose();
-			LabelFormat = FuseFonts.CreateTextFormat(ca, cb, cc, (float)WmFontSize);
+			LabelFormat = FuseFonts.CreateTextFormat(factory, weight, style, (float)WmFontSize);
 			IsLabelBold = WmBold;
 			IsLabelItalic = WmItalic;
 			lineWidth = WmFontSize;
@@ -115,97 +115,97 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return LabelFormat;
 		}
 
-		private static bool IsTextFormatExpired(SharpDX.DirectWrite.TextFormat ca, ref int cb)
+		private static bool IsTextFormatExpired(SharpDX.DirectWrite.TextFormat format, ref int createdTicks)
 		{
 			// Formats whose family equals UiStrings.Mn() never expire. Every other format is
 			// rebuilt 5000 ms after creation.
-			if (ca == null || ca.FontFamilyName == UiStrings.Mn())
+			if (format == null || format.FontFamilyName == UiStrings.Mn())
 				return false;
 			// The subtraction is unchecked int math, so it stays correct when TickCount wraps.
 			// Created at int.MaxValue - 1000 and read at int.MinValue + 3999, the difference is
 			// 5000, which counts as expired.
-			return (Environment.TickCount - cb) >= 5000;
+			return (Environment.TickCount - createdTicks) >= 5000;
 		}
 
-		private void PrintFontFallbackWarning(SharpDX.DirectWrite.TextFormat ca)
+		private void PrintFontFallbackWarning(SharpDX.DirectWrite.TextFormat format)
 		{
 			// IsFrameReady is set on the first warning, so the fallback notice prints at most once
 			// per instance.
-			if (ca == null || IsFrameReady || ca.FontFamilyName == UiStrings.Mn())
+			if (format == null || IsFrameReady || format.FontFamilyName == UiStrings.Mn())
 				return;
 			IsFrameReady = true;
 			try
 			{
-				Print(UiStrings.mB() + ca.FontFamilyName
+				Print(UiStrings.mB() + format.FontFamilyName
 					+ UiStrings.mb() + (FuseFonts.LastError ?? UiStrings.mC()));
 			}
 			catch { }
 		}
 
-		private SharpDX.DirectWrite.TextFormat GetLabelTextFormat(SharpDX.DirectWrite.Factory ca)
+		private SharpDX.DirectWrite.TextFormat GetLabelTextFormat(SharpDX.DirectWrite.Factory factory)
 		{
-			return GetTextFormat(ca, ref TitleFormat, ref SkippedFrames, SharpDX.DirectWrite.FontWeight.Normal, 12f);
+			return GetTextFormat(factory, ref TitleFormat, ref SkippedFrames, SharpDX.DirectWrite.FontWeight.Normal, 12f);
 		}
 
-		private SharpDX.Direct2D1.StrokeStyle GetDashStrokeStyle(SharpDX.Direct2D1.DashStyle ca)
+		private SharpDX.Direct2D1.StrokeStyle GetDashStrokeStyle(SharpDX.Direct2D1.DashStyle style)
 		{
-			if (SolidStrokeStyle != null && !SolidStrokeStyle.IsDisposed && dashStyle == ca)
+			if (SolidStrokeStyle != null && !SolidStrokeStyle.IsDisposed && dashStyle == style)
 				return SolidStrokeStyle;
 			SolidStrokeStyle?.Dispose();
-			SolidStrokeStyle = new SharpDX.Direct2D1.StrokeStyle(RenderTarget.Factory, new SharpDX.Direct2D1.StrokeStyleProperties { DashStyle = ca });
-			dashStyle = ca;
+			SolidStrokeStyle = new SharpDX.Direct2D1.StrokeStyle(RenderTarget.Factory, new SharpDX.Direct2D1.StrokeStyleProperties { DashStyle = style });
+			dashStyle = style;
 			return SolidStrokeStyle;
 		}
 
-		private SharpDX.Direct2D1.StrokeStyle GetHelperStrokeStyle(DashStyleHelper ca)
+		private SharpDX.Direct2D1.StrokeStyle GetHelperStrokeStyle(DashStyleHelper style)
 		{
 			// Returning null lets DrawLine use its default solid stroke.
-			if (ca == DashStyleHelper.Solid) return null;   // native default = solid
-			if (DashedStrokeStyle != null && !DashedStrokeStyle.IsDisposed && dashHelper == ca)
+			if (style == DashStyleHelper.Solid) return null;   // native default = solid
+			if (DashedStrokeStyle != null && !DashedStrokeStyle.IsDisposed && dashHelper == style)
 				return DashedStrokeStyle;
 			DashedStrokeStyle?.Dispose();
-			SharpDX.Direct2D1.DashStyle cb;
-			switch (ca)
+			SharpDX.Direct2D1.DashStyle dxStyle;
+			switch (style)
 			{
-				case DashStyleHelper.Dot: cb = SharpDX.Direct2D1.DashStyle.Dot; break;
-				case DashStyleHelper.DashDotDot: cb = SharpDX.Direct2D1.DashStyle.DashDotDot; break;
-				case DashStyleHelper.DashDot: cb = SharpDX.Direct2D1.DashStyle.DashDot; break;
-				case DashStyleHelper.Dash: cb = SharpDX.Direct2D1.DashStyle.Dash; break;
-				default: cb = SharpDX.Direct2D1.DashStyle.Solid; break;
+				case DashStyleHelper.Dot: dxStyle = SharpDX.Direct2D1.DashStyle.Dot; break;
+				case DashStyleHelper.DashDotDot: dxStyle = SharpDX.Direct2D1.DashStyle.DashDotDot; break;
+				case DashStyleHelper.DashDot: dxStyle = SharpDX.Direct2D1.DashStyle.DashDot; break;
+				case DashStyleHelper.Dash: dxStyle = SharpDX.Direct2D1.DashStyle.Dash; break;
+				default: dxStyle = SharpDX.Direct2D1.DashStyle.Solid; break;
 			}
-			DashedStrokeStyle = new SharpDX.Direct2D1.StrokeStyle(RenderTarget.Factory, new SharpDX.Direct2D1.StrokeStyleProperties { DashStyle = cb });
-			dashHelper = ca;
+			DashedStrokeStyle = new SharpDX.Direct2D1.StrokeStyle(RenderTarget.Factory, new SharpDX.Direct2D1.StrokeStyleProperties { DashStyle = dxStyle });
+			dashHelper = style;
 			return DashedStrokeStyle;
 		}
 
-		private void DrawPriceLine(NinjaTrader.Gui.Chart.ChartControl ca, NinjaTrader.Gui.Chart.ChartScale cb)
+		private void DrawPriceLine(NinjaTrader.Gui.Chart.ChartControl chartControl, NinjaTrader.Gui.Chart.ChartScale chartScale)
 		{
-			if (!PriceLineEnabled || cb == null || RenderTarget == null || ChartPanel == null || CurrentBar < 0)
+			if (!PriceLineEnabled || chartScale == null || RenderTarget == null || ChartPanel == null || CurrentBar < 0)
 				return;
 			// This falls back to the bar close when lastPrice has not been set to a positive
 			// value. A non-positive price draws nothing.
-			double cc = lastPrice > 0.0 ? lastPrice : Close[0];
-			if (cc <= 0.0)
+			double price = lastPrice > 0.0 ? lastPrice : Close[0];
+			if (price <= 0.0)
 				return;
-			float cd = cb.GetYByValue(cc);
+			float y = chartScale.GetYByValue(price);
 			// A price scrolled outside the panel is not drawn.
-			if (cd < ChartPanel.Y || cd > ChartPanel.Y + ChartPanel.H)
+			if (y < ChartPanel.Y || y > ChartPanel.Y + ChartPanel.H)
 				return;
-			float ce = ChartPanel.X + ChartPanel.W;
-			float cf;
+			float right = ChartPanel.X + ChartPanel.W;
+			float left;
 			if (PriceLineExtendFull)
-				cf = ChartPanel.X;
+				left = ChartPanel.X;
 			else
 			{
 				if (ChartBars == null) return;
-				cf = ca.GetXByBarIndex(ChartBars, CurrentBar);
+				left = chartControl.GetXByBarIndex(ChartBars, CurrentBar);
 			}
 			// If the bar's X lies right of the panel edge, the line starts from the panel's left
 			// side instead.
-			if (cf > ce) cf = ChartPanel.X;
-			SharpDX.Direct2D1.SolidColorBrush cg = GetCachedBrush(accentColor, 100);
-			SharpDX.Direct2D1.StrokeStyle ch = GetHelperStrokeStyle(PriceLineDashStyle);
-			RenderTarget.DrawLine(new SharpDX.Vector2(cf, cd), new SharpDX.Vector2(ce, cd), cg, PriceLineWidth, ch);
+			if (left > right) left = ChartPanel.X;
+			SharpDX.Direct2D1.SolidColorBrush brush = GetCachedBrush(accentColor, 100);
+			SharpDX.Direct2D1.StrokeStyle strokeStyle = GetHelperStrokeStyle(PriceLineDashStyle);
+			RenderTarget.DrawLine(new SharpDX.Vector2(left, y), new SharpDX.Vector2(right, y), brush, PriceLineWidth, strokeStyle);
 		}
 
 		private void DisposeTextFormats()
@@ -219,9 +219,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private void DisposeRenderResources()
 		{
-			foreach (System.Collections.Generic.KeyValuePair<int, SharpDX.Direct2D1.SolidColorBrush> ct in brushCache)
+			foreach (System.Collections.Generic.KeyValuePair<int, SharpDX.Direct2D1.SolidColorBrush> entry in brushCache)
 			{
-				if (ct.Value != null && !ct.Value.IsDisposed) ct.Value.Dispose();
+				if (entry.Value != null && !entry.Value.IsDisposed) entry.Value.Dispose();
 			}
 			brushCache.Clear();
 			if (SolidStrokeStyle != null && !SolidStrokeStyle.IsDisposed) SolidStrokeStyle.Dispose();

@@ -29,9 +29,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 	public partial class FuseTrader_Pro : Indicator
 	{
 		[System.Runtime.CompilerServices.SpecialName]
-		private bool IsCurrentAccountAllowed() { return IsAccountAllowed(account); }
+		private bool IsCurrentAccountAllowed() { return IsAccountHalted(account); }
 
-		private static bool IsAccountAllowed(Account acct)
+		private static bool IsAccountHalted(Account acct)
 		{
 			// A null account or empty name is always false.
 			if (acct == null || string.IsNullOrEmpty(acct.Name)) return false;
@@ -40,9 +40,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		private bool IsCurrentAccountBlocked() { return IsAccountBlocked(account); }
+		private bool IsCurrentAccountBlocked() { return IsAccountTargetHalted(account); }
 
-		private static bool IsAccountBlocked(Account acct)
+		private static bool IsAccountTargetHalted(Account acct)
 		{
 			if (acct == null || string.IsNullOrEmpty(acct.Name)) return false;
 			lock (fileLock) { return knownSymbols.Contains(acct.Name); }

@@ -607,7 +607,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				try
 				{
 					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
-						ChartControl.Dispatcher.InvokeAsync(new Action(SafeRefreshData));
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeTeardown));
 				}
 				catch { }
 				try
@@ -615,7 +615,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					// While the chart dispatcher is alive, cleanup is queued on the UI thread.
 					// Once it is shutting down, the handlers are detached directly here.
 					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
-						ChartControl.Dispatcher.InvokeAsync(new Action(SafeUpdateLayout));
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeUnhookChartEvents));
 					else
 						UnhookChartEvents();
 				}
@@ -623,7 +623,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				try
 				{
 					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
-						ChartControl.Dispatcher.InvokeAsync(new Action(SafeProcessQueue));
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeDetachChartHandlers));
 					else
 						DetachChartHandlers();
 				}
@@ -631,14 +631,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				try
 				{
 					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
-						ChartControl.Dispatcher.InvokeAsync(new Action(SafeRunCleanup));
+						ChartControl.Dispatcher.InvokeAsync(new Action(SafeUnhookMouseMove));
 					else
 						UnhookMouseMove();
 				}
 				catch { }
 				try
 				{
-					// This step, like SafeRefreshData, has no direct fallback when the dispatcher
+					// This step, like SafeTeardown, has no direct fallback when the dispatcher
 					// has shut down.
 					if (ChartControl?.Dispatcher != null && !ChartControl.Dispatcher.HasShutdownStarted)
 						ChartControl.Dispatcher.InvokeAsync(new Action(SafeCloseWindow));

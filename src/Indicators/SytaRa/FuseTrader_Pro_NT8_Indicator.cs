@@ -285,25 +285,25 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Each teardown step has its own wrapper, so a step that throws does not stop the steps
         /// after it. Its exception is dropped.
         /// </summary>
-        private void SafeRefreshData()
+        private void SafeTeardown()
         {
             try { Teardown(); }
             catch { }
         }
 
-        private void SafeUpdateLayout()
+        private void SafeUnhookChartEvents()
         {
             try { UnhookChartEvents(); }
             catch { }
         }
 
-        private void SafeProcessQueue()
+        private void SafeDetachChartHandlers()
         {
             try { DetachChartHandlers(); }
             catch { }
         }
 
-        private void SafeRunCleanup()
+        private void SafeUnhookMouseMove()
         {
             try { UnhookMouseMove(); }
             catch { }
@@ -336,13 +336,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             catch { }
         }
 
-        private void SafeBreakEven()
+        private void SafeRefreshStopPanel()
         {
             try { RefreshStopPanel(); }
             catch { }
         }
 
-        private void SafeRefreshState()
+        private void SafeApplyCounterVisuals()
         {
             try { ApplyCounterVisuals(); }
             catch { }

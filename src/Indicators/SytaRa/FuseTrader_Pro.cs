@@ -566,7 +566,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				try
 				{
 					if (IsFrozen && ChartControl != null)
-						ChartControl.Dispatcher.InvokeAsync(new Action(ResetOrderState));
+						ChartControl.Dispatcher.InvokeAsync(new Action(EndClickMode));
 				}
 				catch { }
 				try { refreshTimer?.Stop(); } catch { }

@@ -276,11 +276,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private static DateTime? placeholderEventTime = null;
         private static readonly object expiryLock = new object();
 
-        private void ResetOrderState()
-        {
-            EndClickMode();
-        }
-
         /// <summary>
         /// Each teardown step has its own wrapper, so a step that throws does not stop the steps
         /// after it. Its exception is dropped.

@@ -101,7 +101,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// The cached label format is reused only while bold, italic and size still match the
 			// watermark settings and it has not expired.
 			if (LabelFormat != null
-				&& IsLabelBold == WmBold && IsLabelItalic == WmItalic && lineWidth == WmFontSize
+				&& IsLabelBold == WmBold && IsLabelItalic == WmItalic && labelFormatSize == WmFontSize
 				&& !IsTextFormatExpired(LabelFormat, ref FrameCount))
 				return LabelFormat;
 
@@ -109,7 +109,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			LabelFormat = FuseFonts.CreateTextFormat(factory, weight, style, (float)WmFontSize);
 			IsLabelBold = WmBold;
 			IsLabelItalic = WmItalic;
-			lineWidth = WmFontSize;
+			labelFormatSize = WmFontSize;
 			FrameCount = Environment.TickCount;
 			PrintFontFallbackWarning(LabelFormat);
 			return LabelFormat;
@@ -211,8 +211,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private void DisposeTextFormats()
 		{
 			// The -1 sentinels never equal a real font size, so the next request always rebuilds.
-			LabelFormat?.Dispose(); LabelFormat = null; lineWidth = -1f;
-			SmallTextFormat?.Dispose(); SmallTextFormat = null; barWidth = -1f;
+			LabelFormat?.Dispose(); LabelFormat = null; labelFormatSize = -1f;
+			SmallTextFormat?.Dispose(); SmallTextFormat = null; smallTextFormatSize = -1f;
 			LargeTextFormat?.Dispose(); LargeTextFormat = null;
 			TitleFormat?.Dispose(); TitleFormat = null;
 		}

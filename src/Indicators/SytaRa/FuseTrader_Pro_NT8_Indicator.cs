@@ -95,12 +95,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private bool isAutoRefresh = true;
         private double padding = 5d;
         private List<MediaButton> actionButtons = new List<MediaButton>();
-        private DateTime lastClickTime = DateTime.MinValue;
-        private bool isActive = true;
+        private DateTime dcaFlashUntil = DateTime.MinValue;
+        private bool wasFlat = true;
         private int selectedIndex = -1;
         private DateTime lastOrderTime = DateTime.MinValue;
         private readonly Dictionary<string, Action> commandMap = new Dictionary<string, Action>();
-        private DateTime nextCheckTime = DateTime.MinValue;
+        private DateTime positionFlashUntil = DateTime.MinValue;
         private int quantity = 1;
         private double barScale = 1d;
         private DateTime bidFlashUntil = DateTime.MinValue;
@@ -142,7 +142,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// but changes made inside an existing list get no such guarantee.
         /// </summary>
         private volatile List<ColorLabel> labelItems = new List<ColorLabel>();
-        private float lineWidth = -1f;
+        private float labelFormatSize = -1f;
         /// <summary>
         /// Casting -1 gives a value that no named DashStyle member has, so it compares unequal to
         /// every real style.
@@ -152,7 +152,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Same as above: -1 matches no named DashStyleHelper member.
         /// </summary>
         private DashStyleHelper dashHelper = (DashStyleHelper)(-1);
-        private float barWidth = -1f;
+        private float smallTextFormatSize = -1f;
         private string accountKey = UiStrings.C();
         private DateTime lastFillTime = DateTime.MinValue;
         private string nameKey = UiStrings.OV();

@@ -688,7 +688,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             // The flash lasts until this moment; RefreshDcaStatus shows it only while the current
             // time is before it.
-            lastClickTime = DateTime.Now.AddSeconds(2);
+            dcaFlashUntil = DateTime.Now.AddSeconds(2);
             RefreshDcaStatus();
         }
 
@@ -697,7 +697,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (PnlText == null)
                 return;
 
-            if (lastClickTime > DateTime.Now)
+            if (dcaFlashUntil > DateTime.Now)
             {
                 PnlText.Text = "✏️ Edited!";
                 PnlText.Foreground = new SolidColorBrush(Color.FromRgb(224, 90, 90));
@@ -715,11 +715,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             SetControlLocked(PnlBorder, !flat);
 
             // Track the signed position size to reset or reduce the add counter.
-            if (flat && !isActive)
+            if (flat && !wasFlat)
                 LastBarIndex = 0;
-            // isActive carries this call's flatness into the next call. The reset above therefore
+            // wasFlat carries this call's flatness into the next call. The reset above therefore
             // happens once, on the first refresh that finds the position flat.
-            isActive = flat;
+            wasFlat = flat;
 
             int signedQuantity = flat ? 0 : (position.MarketPosition == MarketPosition.Long ? position.Quantity : -position.Quantity);
             // A sign change against the previous signed size restarts the add count. This covers a
@@ -801,7 +801,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         // Shows the "Edited!" flash on the Max Position badge for two seconds.
         private void StartPositionFlash()
         {
-            nextCheckTime = DateTime.Now.AddSeconds(2);
+            positionFlashUntil = DateTime.Now.AddSeconds(2);
             RefreshPositionLimitDisplay();
         }
 
@@ -815,7 +815,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 return;
 
             // This is the same two-second flash as on the DCA badge, set by StartPositionFlash.
-            if (nextCheckTime > DateTime.Now)
+            if (positionFlashUntil > DateTime.Now)
             {
                 LeftLabel.Text = "✏️ Edited!";
                 LeftLabel.Foreground = new SolidColorBrush(Color.FromRgb(224, 90, 90));

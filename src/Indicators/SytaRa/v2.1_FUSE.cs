@@ -141,12 +141,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             try
             {
-                TimeZoneInfo nySt = ResolveWindowTimeZone();
+                TimeZoneInfo windowZone = ResolveWindowTimeZone();
                 // The window's minutes are on the window zone's clock, so today's date is taken there
                 // and both ends are converted to the local zone.
-                DateTime todayUtc = TimeZoneInfo.ConvertTime(DateTime.Now, nySt).Date;
-                DateTime localFrom = TimeZoneInfo.ConvertTime(todayUtc.AddMinutes(WindowFromMin), nySt, TimeZoneInfo.Local);
-                DateTime localTo = TimeZoneInfo.ConvertTime(todayUtc.AddMinutes(WindowToMin), nySt, TimeZoneInfo.Local);
+                DateTime windowToday = TimeZoneInfo.ConvertTime(DateTime.Now, windowZone).Date;
+                DateTime localFrom = TimeZoneInfo.ConvertTime(windowToday.AddMinutes(WindowFromMin), windowZone, TimeZoneInfo.Local);
+                DateTime localTo = TimeZoneInfo.ConvertTime(windowToday.AddMinutes(WindowToMin), windowZone, TimeZoneInfo.Local);
                 // The minutes are not wrapped here, so the HH:MM part assumes WindowFromMin and
                 // WindowToMin lie in 0..1439.
                 return string.Format(

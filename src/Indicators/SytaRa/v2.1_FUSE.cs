@@ -32,7 +32,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             foreach (FTPNewsEventItem ev in newsEvents)
             {
                 // Impact must equal "High" exactly, case included; any other value never locks.
-                if (ev.Impact != "High") continue;
+                if (ev.Impact != IMPACT_HIGH) continue;
                 var windowStart = ev.Time.AddMinutes(-NewsAlertLockWindowMinutes);
                 var windowEnd   = ev.Time.AddMinutes( NewsAlertLockWindowMinutes);
                 // The window is symmetric and both ends are inclusive: an event at 10:00 with a
@@ -55,7 +55,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             foreach (FTPNewsEventItem ev in newsEvents)
             {
-                if (ev.Impact != "High") continue;
+                if (ev.Impact != IMPACT_HIGH) continue;
                 var windowStart = ev.Time.AddMinutes(-NewsAlertLockWindowMinutes);
                 var windowEnd   = ev.Time.AddMinutes( NewsAlertLockWindowMinutes);
                 // Overlapping windows extend each other. With a 5-minute window and events at

@@ -106,7 +106,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return LabelFormat;
 
 			LabelFormat?.Dispose();
-			LabelFormat = FuseFonts.CreateTextFormat(factory, weight, style, (float)WmFontSize);
+			LabelFormat = FuseFonts.CreateTextFormat(factory, weight, style, WmFontSize);
 			IsLabelBold = WmBold;
 			IsLabelItalic = WmItalic;
 			labelFormatSize = WmFontSize;

@@ -454,10 +454,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					if (LevelBorders[i] == null) continue;
 					bool isActive = i + 1 == ActiveOrderCount;
 					LevelBorders[i].Background = isActive
-						? (Brush)new SolidColorBrush(Color.FromArgb(30, accentBrush.Color.R, accentBrush.Color.G, accentBrush.Color.B))
+						? new SolidColorBrush(Color.FromArgb(30, accentBrush.Color.R, accentBrush.Color.G, accentBrush.Color.B))
 						: System.Windows.Media.Brushes.Transparent;
 					LevelBorders[i].BorderBrush = isActive
-						? (Brush)accentBrush
+						? accentBrush
 						: System.Windows.Media.Brushes.Transparent;
 				}
 			}
@@ -668,7 +668,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 						// Example: 3 contracts, T1 at 8 ticks with qty 1 and the rest on T2: 1*8/2
 						// = 4 locked ticks, so with a fee buffer of 2 the offset is 2-4 = -2. The
 						// offset can be negative, and halves round away from zero (2.5 gives 3).
-						double lockedTicks = (double)(firstQty * preset.Interval) / (double)remainingQty;
+						double lockedTicks = (double)(firstQty * preset.Interval) / remainingQty;
 						offsetTicks = feeBuffer - (int)Math.Round(lockedTicks, MidpointRounding.AwayFromZero);
 						triggerTicks = preset.Interval;
 						return true;
@@ -795,7 +795,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (MidText != null)
 				MidText.Visibility = expanded ? Visibility.Collapsed : Visibility.Visible;
 			if (MidBorder != null)
-				MidBorder.Background = expanded ? (Brush)expandedHeaderBrush : System.Windows.Media.Brushes.Transparent;
+				MidBorder.Background = expanded ? expandedHeaderBrush : System.Windows.Media.Brushes.Transparent;
 		}
 
 		private void UpdatePositionGridVisibility()

@@ -402,26 +402,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             return position.Instrument.FullName == Instrument.FullName;
         }
 
-        private bool IsInstrumentTracked(Position position)
-        {
-            return position.Instrument.FullName == Instrument.FullName;
-        }
-
-        private bool IsInstrumentWatched(Position position)
-        {
-            return position.Instrument.FullName == Instrument.FullName;
-        }
-
-        private bool IsInstrumentListed(Position position)
-        {
-            return position.Instrument.FullName == Instrument.FullName;
-        }
-
-        private bool IsInstrumentFiltered(Position position)
-        {
-            return position.Instrument.FullName == Instrument.FullName;
-        }
-
         private bool IsInstrumentSelected(Position position)
         {
             return position.Instrument.FullName == Instrument.FullName;

@@ -617,7 +617,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             try
             {
-                Position position = account.Positions.FirstOrDefault(IsInstrumentTracked);
+                Position position = account.Positions.FirstOrDefault(IsPositionOnInstrument);
                 // Nothing is sent when there is no tracked position or it is already flat, and
                 // only this chart's instrument is flattened.
                 if (position == null || position.MarketPosition == MarketPosition.Flat)
@@ -640,7 +640,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (acct == null)
                 return false;
 
-            Position position = acct.Positions.FirstOrDefault(IsInstrumentWatched);
+            Position position = acct.Positions.FirstOrDefault(IsPositionOnInstrument);
             if (position == null || position.MarketPosition == MarketPosition.Flat)
                 return false;
 
@@ -709,7 +709,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
 
             Account acct = account ?? FindAccount();
-            Position position = acct == null ? null : acct.Positions.FirstOrDefault(IsInstrumentListed);
+            Position position = acct == null ? null : acct.Positions.FirstOrDefault(IsPositionOnInstrument);
             bool flat = position == null || position.MarketPosition == MarketPosition.Flat;
             // The DCA toggle can be changed only while the position is flat.
             SetControlLocked(PnlBorder, !flat);
@@ -778,7 +778,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (acct == null)
                 return false;
 
-            Position position = acct.Positions.FirstOrDefault(IsInstrumentFiltered);
+            Position position = acct.Positions.FirstOrDefault(IsPositionOnInstrument);
             int current = 0;
             if (position != null && position.MarketPosition == MarketPosition.Long)
                 current = position.Quantity;

@@ -844,7 +844,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 return;
 
             TickText.Text = "$ " + MaxDailyLossUsd.ToString("0");
-            // Red while the current account is allowed and not blocked, muted otherwise.
+            // Red while the current account is halted by a loss (halted, not by target), muted otherwise.
             TickText.Foreground = IsCurrentAccountAllowed() && !IsCurrentAccountBlocked()
                 ? new SolidColorBrush(Color.FromRgb(224, 90, 90))
                 : new SolidColorBrush(Color.FromRgb(150, 154, 172));

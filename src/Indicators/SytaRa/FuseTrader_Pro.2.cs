@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // Outputs are set before the try, so every early return and the outer catch leave them
             // defined.
             left = 0f; right = 0f; centerY = 0f; badgeColor = new Color4(); hasBadgeColor = false;
-            bool verbose = this.CanLogVerbose2();
+            bool verbose = this.CanLogVerboseThrottled();
             try
             {
                 if (chartControl == null)
@@ -280,7 +280,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             // Cleared first so that every early return and the catch leave the label hidden.
             IsLabelVisible = false;
-            bool verbose = this.CanLogVerbose2();
+            bool verbose = this.CanLogVerboseThrottled();
             try
             {
                 ChartControl chartControl = ChartControl;
@@ -448,7 +448,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Returns true at most once every 2 seconds, and only with VerboseLog on. The timestamp
         /// moves only when true is returned.
         /// </summary>
-        private bool CanLogVerbose2()
+        private bool CanLogVerboseThrottled()
         {
             if (!VerboseLog) return false;
             if ((System.DateTime.UtcNow - lastFillTime).TotalSeconds < 2) return false;
@@ -460,9 +460,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Reports the largest badge right edge over all price levels in the host's dictionary.
         /// Returns false when no level resolves.
         /// </summary>
-        private bool TryGetHighestLevel(ChartControl chartControl, out float highest)
+        private bool TryGetRightmostBadgeEdge(ChartControl chartControl, out float rightEdge)
         {
-            highest = 0f;
+            rightEdge = 0f;
             try
             {
                 if (chartControl == null) return false;
@@ -497,7 +497,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                 // Still at float.MinValue means no level produced a badge.
                 if (maxRight <= float.MinValue) return false;
-                highest = maxRight;
+                rightEdge = maxRight;
                 return true;
             }
             catch { return false; }

@@ -208,7 +208,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             float levelX;
             // A freshly found level wins. Otherwise the last remembered x is reused, so the badges
             // do not jump while the lookup briefly fails.
-            bool hasLevel = TryGetHighestLevel(chartControl, out levelX);
+            bool hasLevel = TryGetRightmostBadgeEdge(chartControl, out levelX);
             if (hasLevel)
             {
                 ScrollSpeed = levelX;
@@ -233,14 +233,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (hasLevel)
             {
                 right = levelX - 5d;
-                if (CanLogVerbose2())
+                if (CanLogVerboseThrottled())
                     Print(string.Concat(UiStrings.nC(), ChartPanel.X.ToString(), UiStrings.nc(), ChartPanel.W.ToString(), UiStrings.nD(), levelX.ToString(), UiStrings.nd(), right.ToString(UiStrings.Mk())));
             }
             else
             {
                 LogChartControlState(chartControl);
                 right = ChartPanel.X + ChartPanel.W * GetLabelScale(chartControl) - 5d;
-                if (CanLogVerbose2())
+                if (CanLogVerboseThrottled())
                     Print(string.Concat(UiStrings.nE(), ChartPanel.X.ToString(), UiStrings.nc(), ChartPanel.W.ToString(), UiStrings.nd(), right.ToString(UiStrings.Mk())));
             }
 

@@ -796,7 +796,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// its rounded value, or else divided by 100, so 75 gives 0.75. When no percent can be
         /// read, a fixed default is returned.
         /// </summary>
-        private double GetLabelScale(ChartControl chartControl)
+        private double GetBadgeAnchorFraction(ChartControl chartControl)
         {
             double percent = this.ReadPercentScale(chartControl);
             if (percent > 0)

@@ -239,7 +239,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             else
             {
                 LogChartControlState(chartControl);
-                right = ChartPanel.X + ChartPanel.W * GetLabelScale(chartControl) - 5d;
+                right = ChartPanel.X + ChartPanel.W * GetBadgeAnchorFraction(chartControl) - 5d;
                 if (CanLogVerboseThrottled())
                     Print(string.Concat(UiStrings.nE(), ChartPanel.X.ToString(), UiStrings.nc(), ChartPanel.W.ToString(), UiStrings.nd(), right.ToString(UiStrings.Mk())));
             }

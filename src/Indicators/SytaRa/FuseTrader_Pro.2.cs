@@ -786,9 +786,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Position position = account.Positions.FirstOrDefault(new Func<Position, bool>(this.IsInstrumentHeld));
             if (position == null || position.MarketPosition == MarketPosition.Flat) return;
 
-            int firstLevel, secondLevel;
-            this.ResolveBreakEven(position.Quantity, out firstLevel, out secondLevel);
-            this.MoveStopToBreakEven(secondLevel);
+            int triggerTicks, offsetTicks;
+            this.ResolveBreakEven(position.Quantity, out triggerTicks, out offsetTicks);
+            this.MoveStopToBreakEven(offsetTicks);
         }
 
         /// <summary>

@@ -549,7 +549,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             lastAskPrice = update.StopLevel;
             lastBidPrice = update.Price;
             lastHeight = update.TargetLevel;
-            var dispatcher = ((System.Windows.Threading.DispatcherObject)base.ChartControl)?.Dispatcher;
+            var dispatcher = base.ChartControl?.Dispatcher;
             // A dispatcher that has begun shutting down would not run the update, so nothing is
             // queued.
             if (dispatcher == null || dispatcher.HasShutdownStarted) return;
@@ -678,7 +678,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             if (grid == null) return;
 
-            System.Windows.Media.SolidColorBrush textBrush = borderBrush;
             System.Windows.Controls.Image icon = new System.Windows.Controls.Image
             {
                 Source              = BuildIconBitmap(),
@@ -698,7 +697,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             System.Windows.Controls.TextBlock text = new System.Windows.Controls.TextBlock
             {
                 Text                = global::Localization.UiStrings.Nu(),
-                Foreground          = textBrush,
+                Foreground          = borderBrush,
                 FontWeight          = System.Windows.FontWeights.Bold,
                 FontSize            = 11,
                 FontFamily          = new System.Windows.Media.FontFamily(

@@ -267,7 +267,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private static bool IsLockedAt(Account acct, int index) {
+        private static bool HasTradeThroughStamp(Account acct, int index) {
             if (acct == null || string.IsNullOrEmpty(acct.Name))
                 return false;
 
@@ -303,7 +303,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // Under a hard lock, an active window always blocks. Otherwise it blocks unless this
             // account has a stamp for the slot from RecordLockTimes that has not yet passed. So
             // toggling off during a soft window lets trading through until the recorded end.
-            return LockIsHard || !IsLockedAt(account, index);
+            return LockIsHard || !HasTradeThroughStamp(account, index);
         }
 
         private bool IsTimedLockActive() {

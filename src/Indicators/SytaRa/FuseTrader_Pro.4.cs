@@ -553,7 +553,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private static string GetStatePath()
+        private static string GetTradingWindowFilePath()
         {
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_state.txt");
         }
@@ -566,7 +566,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             lock (fileLock)
             {
                 try {
-                    string path = GetStatePath();
+                    string path = GetTradingWindowFilePath();
                     string tmp = path + ".tmp";
                     File.WriteAllText(tmp, (enabled ? "1" : "0") + "|" + firstValue + "|" + secondValue);
                     if (File.Exists(path))
@@ -583,7 +583,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             secondValue = 0;
             lock (fileLock)
             {
-                string path = GetStatePath();
+                string path = GetTradingWindowFilePath();
                 try
                 {
                     if (!File.Exists(path)) return false;
@@ -614,7 +614,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private static string GetModeFilePath()
+        private static string GetUsOpenLockFilePath()
         {
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_adminoff.txt");
         }
@@ -624,7 +624,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             lock (fileLock)
             {
                 try {
-                    string path = GetModeFilePath();
+                    string path = GetUsOpenLockFilePath();
                     string tmp = path + ".tmp";
                     File.WriteAllText(tmp, (off ? "1" : "0") + "|" + ttlHours);
                     if (File.Exists(path))
@@ -641,7 +641,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             ttlHours = 15;
             lock (fileLock)
             {
-                string path = GetModeFilePath();
+                string path = GetUsOpenLockFilePath();
                 try
                 {
                     if (!File.Exists(path)) return false;
@@ -669,7 +669,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private static string GetSecondaryFilePath()
+        private static string GetNewsLockFilePath()
         {
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_secondary.txt");
         }
@@ -679,7 +679,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             lock (fileLock)
             {
                 try {
-                    string path = GetSecondaryFilePath();
+                    string path = GetNewsLockFilePath();
                     string tmp = path + ".tmp";
                     File.WriteAllText(tmp, (enabled ? "1" : "0") + "|" + value);
                     if (File.Exists(path))
@@ -696,7 +696,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             value = 5;
             lock (fileLock)
             {
-                string path = GetSecondaryFilePath();
+                string path = GetNewsLockFilePath();
                 try
                 {
                     if (!File.Exists(path)) return false;
@@ -723,7 +723,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private static string GetFlagFilePath()
+        private static string GetHardLockFilePath()
         {
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_lockdown.txt");
         }
@@ -739,7 +739,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             lock (fileLock)
             {
                 try {
-                    string path = GetFlagFilePath();
+                    string path = GetHardLockFilePath();
                     string tmp = path + ".tmp";
                     File.WriteAllText(tmp, on ? "1" : "0");
                     if (File.Exists(path))
@@ -760,7 +760,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             lock (fileLock)
             {
                 try {
-                    string path = GetFlagFilePath();
+                    string path = GetHardLockFilePath();
                     if (File.Exists(path))
                     {
                         // Only the exact text "1" turns the flag on.
@@ -808,7 +808,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             return true;
         }
 
-        private static string GetSettingsFilePath()
+        private static string GetAdminConfigFilePath()
         {
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_admincfg.txt");
         }
@@ -819,11 +819,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             lock (fileLock)
             {
                 try {
-                    string path = GetSettingsFilePath();
+                    string path = GetAdminConfigFilePath();
                     string tmp = path + ".tmp";
                     System.Text.StringBuilder sb = new System.Text.StringBuilder();
                     // Invariant culture keeps '.' as the decimal separator in any locale, matching
-                    // LoadSettings. Example: enabled, 1500.5, off, 0, on, 3 gives
+                    // LoadAdminConfig. Example: enabled, 1500.5, off, 0, on, 3 gives
                     // "1|1500.5|0|0|1|3".
                     sb.Append(maxDdEn ? "1" : "0").Append('|').Append(maxDdUsd.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('|');
                     sb.Append(dayWinEn ? "1" : "0").Append('|').Append(dayWinUsd.ToString(System.Globalization.CultureInfo.InvariantCulture)).Append('|');
@@ -837,12 +837,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private bool LoadSettings(out bool maxDdEn, out double maxDdUsd, out bool dayWinEn, out double dayWinUsd,
+        private bool LoadAdminConfig(out bool maxDdEn, out double maxDdUsd, out bool dayWinEn, out double dayWinUsd,
                                   out bool dcaProtect, out int dcaAdds) {
             maxDdEn = false; maxDdUsd = 0; dayWinEn = false; dayWinUsd = 0; dcaProtect = false; dcaAdds = 0;
             lock (fileLock)
             {
-                string path = GetSettingsFilePath();
+                string path = GetAdminConfigFilePath();
                 try
                 {
                     if (!File.Exists(path)) return false;
@@ -885,7 +885,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void EnsureSettingsFiles()
         {
-            if (!File.Exists(GetSettingsFilePath()))
+            if (!File.Exists(GetAdminConfigFilePath()))
                 SaveSettings(MaxDailyLossEnabled, MaxDailyLossUsd, DailyTargetEnabled, DailyTargetUsd,
                     DcaProtectionEnabled, MaxDcaAddsPerTrade);
             if (!File.Exists(BuildStateFilePath()))
@@ -900,7 +900,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 bool maxDdEn, dayWinEn, dcaProtect;
                 double maxDdUsd, dayWinUsd;
                 int dcaAdds;
-                if (LoadSettings(out maxDdEn, out maxDdUsd, out dayWinEn, out dayWinUsd, out dcaProtect, out dcaAdds)) {
+                if (LoadAdminConfig(out maxDdEn, out maxDdUsd, out dayWinEn, out dayWinUsd, out dcaProtect, out dcaAdds)) {
                     MaxDailyLossEnabled = maxDdEn;
                     MaxDailyLossUsd = maxDdUsd;
                     DailyTargetEnabled = dayWinEn;

@@ -619,14 +619,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_adminoff.txt");
         }
 
-        private void SaveModeFile(bool off, int ttlHours)
+        private void SaveModeFile(bool enabled, int durationMinutes)
         {
             lock (fileLock)
             {
                 try {
                     string path = GetUsOpenLockFilePath();
                     string tmp = path + ".tmp";
-                    File.WriteAllText(tmp, (off ? "1" : "0") + "|" + ttlHours);
+                    File.WriteAllText(tmp, (enabled ? "1" : "0") + "|" + durationMinutes);
                     if (File.Exists(path))
                         File.Delete(path);
                     File.Move(tmp, path);
@@ -634,11 +634,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private bool LoadModeFile(out bool off, out int ttlHours)
+        private bool LoadModeFile(out bool enabled, out int durationMinutes)
         {
-            off = false;
+            enabled = false;
             // 15 is the value returned when the file is missing, malformed or unreadable.
-            ttlHours = 15;
+            durationMinutes = 15;
             lock (fileLock)
             {
                 string path = GetUsOpenLockFilePath();
@@ -647,23 +647,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (!File.Exists(path)) return false;
                     string content = File.ReadAllText(path).Trim();
                     string[] parts = content.Split(new char[] { '|' });
-                    int readTtl;
-                    if (parts.Length != 2 || !int.TryParse(parts[1], out readTtl))
+                    int readDuration;
+                    if (parts.Length != 2 || !int.TryParse(parts[1], out readDuration))
                     {
                         Print("FuseTrader Pro: adminOff file malformed '" + path + "' - ignoring and resetting.");
                         try { File.Delete(path); } catch { }
                         return false;
                     }
-                    off = parts[0] == "1";
-                    ttlHours = readTtl;
+                    enabled = parts[0] == "1";
+                    durationMinutes = readDuration;
                     return true;
                 }
                 catch (Exception e)
                 {
                     Print("FuseTrader Pro: adminOff file parse error '" + path + "' - resetting: " + e);
                     try { File.Delete(path); } catch { }
-                    off = false;
-                    ttlHours = 15;
+                    enabled = false;
+                    durationMinutes = 15;
                     return false;
                 }
             }

@@ -559,16 +559,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
-        /// Format is enabled|first|second, for example "1|3|10".
+        /// Format is enabled|fromMinute|toMinute, for example "1|3|10".
         /// </summary>
-        private void SaveState(bool enabled, int firstValue, int secondValue)
+        private void SaveState(bool enabled, int fromMinute, int toMinute)
         {
             lock (fileLock)
             {
                 try {
                     string path = GetTradingWindowFilePath();
                     string tmp = path + ".tmp";
-                    File.WriteAllText(tmp, (enabled ? "1" : "0") + "|" + firstValue + "|" + secondValue);
+                    File.WriteAllText(tmp, (enabled ? "1" : "0") + "|" + fromMinute + "|" + toMinute);
                     if (File.Exists(path))
                         File.Delete(path);
                     File.Move(tmp, path);
@@ -576,11 +576,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private bool LoadState(out bool enabled, out int firstValue, out int secondValue)
+        private bool LoadState(out bool enabled, out int fromMinute, out int toMinute)
         {
             enabled = false;
-            firstValue = 0;
-            secondValue = 0;
+            fromMinute = 0;
+            toMinute = 0;
             lock (fileLock)
             {
                 string path = GetTradingWindowFilePath();
@@ -588,18 +588,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     if (!File.Exists(path)) return false;
                     string[] parts = File.ReadAllText(path).Trim().Split(new char[] { '|' });
-                    int readFirst, readSecond;
+                    int readFrom, readTo;
                     // A malformed file is deleted and the outputs keep their defaults. The first
                     // field is not checked: anything but "1" reads as false.
-                    if (parts.Length != 3 || !int.TryParse(parts[1], out readFirst) || !int.TryParse(parts[2], out readSecond))
+                    if (parts.Length != 3 || !int.TryParse(parts[1], out readFrom) || !int.TryParse(parts[2], out readTo))
                     {
                         Print("FuseTrader Pro: state file malformed '" + path + "' - ignoring and resetting.");
                         try { File.Delete(path); } catch { }
                         return false;
                     }
                     enabled = parts[0] == "1";
-                    firstValue = readFirst;
-                    secondValue = readSecond;
+                    fromMinute = readFrom;
+                    toMinute = readTo;
                     return true;
                 }
                 catch (Exception e)
@@ -607,8 +607,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     Print("FuseTrader Pro: state file parse error '" + path + "' - resetting: " + e);
                     try { File.Delete(path); } catch { }
                     enabled = false;
-                    firstValue = 0;
-                    secondValue = 0;
+                    fromMinute = 0;
+                    toMinute = 0;
                     return false;
                 }
             }

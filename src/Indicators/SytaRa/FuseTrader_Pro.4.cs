@@ -58,7 +58,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     try {
                         Window win = Window.GetWindow(ChartControl.Parent);
                         var accSel = (win == null ? null : win.FindFirst("ChartWindowLevelUserControlAccount")) as AccountSelector;
-                        Account mmAcct = accSel == null ? null : accSel.SelectedAccount;
+                        Account chartAccount = accSel == null ? null : accSel.SelectedAccount;
 
                         // Lists connected accounts only, one entry per display name (or Name when
                         // that is null), sorted.
@@ -82,11 +82,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                             foreach (string nm in discovered) QuantityCombo.Items.Add(nm);
                         }
 
-                        if (mmAcct != null && !suppressSync) {
-                            string mmAcctName = mmAcct.DisplayName ?? mmAcct.Name;
+                        if (chartAccount != null && !suppressSync) {
+                            string chartAccountName = chartAccount.DisplayName ?? chartAccount.Name;
                             // Select the account chosen in the chart window's account selector, if
                             // it is in the list.
-                            int idx = QuantityCombo.Items.IndexOf(mmAcctName);
+                            int idx = QuantityCombo.Items.IndexOf(chartAccountName);
                             if (idx >= 0 && QuantityCombo.SelectedIndex != idx) {
                                 suppressSync = true;
                                 QuantityCombo.SelectedIndex = idx;
@@ -157,25 +157,25 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             // Buttons are keyed by their content text, and buttons with empty content are ignored.
             // When two share a label, only the last one found is collapsed.
-            var stock = new Dictionary<string, Button>();
+            var buttonsByLabel = new Dictionary<string, Button>();
             foreach (Button button in AllOfType<Button>(chartTrader))
             {
                 string text = button.Content?.ToString() ?? "";
                 if (!string.IsNullOrEmpty(text))
-                    stock[text] = button;
+                    buttonsByLabel[text] = button;
             }
 
             foreach (string label in hiddenButtonLabels)
             {
-                if (stock.ContainsKey(label))
-                    stock[label].Visibility = Visibility.Collapsed;
+                if (buttonsByLabel.ContainsKey(label))
+                    buttonsByLabel[label].Visibility = Visibility.Collapsed;
             }
 
             // Walk up to the nearest Grid holding the "Exit in" button and set its rows to Auto,
             // so collapsed buttons give up their space. HeaderGrid is left alone.
-            if (stock.ContainsKey("Exit in"))
+            if (buttonsByLabel.ContainsKey("Exit in"))
             {
-                DependencyObject parent = System.Windows.Media.VisualTreeHelper.GetParent(stock["Exit in"]);
+                DependencyObject parent = System.Windows.Media.VisualTreeHelper.GetParent(buttonsByLabel["Exit in"]);
                 while (parent != null && !(parent is Grid))
                     parent = System.Windows.Media.VisualTreeHelper.GetParent(parent);
 

@@ -749,9 +749,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Selecting the already selected level again clears the selection, so the same button
         /// toggles it.
         /// </summary>
-        private void SelectLevel(int level)
+        private void SelectLevel(int trailTicks)
         {
-            if (IsConnected && SelectedIndex == level)
+            if (IsConnected && SelectedIndex == trailTicks)
             {
                 ClearSelection();
                 return;
@@ -759,7 +759,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             PrimaryAccount = FindAccount();
             IsArmed = false;
             IsConnected = true;
-            SelectedIndex = level;
+            SelectedIndex = trailTicks;
             lastActionTime = DateTime.MinValue;
             BasePrice = 0d;
             QueueUiRefresh();

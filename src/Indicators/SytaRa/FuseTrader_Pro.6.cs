@@ -346,10 +346,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             if (ToolWindow == null)
             {
-                BuildTrialExpiredWindow(font);
+                BuildAlertWindow(font);
             }
 
-            // BuildTrialExpiredWindow returns without setting ToolWindow when no chart window is
+            // BuildAlertWindow returns without setting ToolWindow when no chart window is
             // found, so this second check is needed.
             if (ToolWindow == null) return;
 
@@ -431,7 +431,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         // Build the alert popup once. Created on first alert and then reused.
-        private void BuildTrialExpiredWindow(FontFamily font)
+        private void BuildAlertWindow(FontFamily font)
         {
             HoverWindowHandler handler = new HoverWindowHandler();
             handler.Indicator = this;

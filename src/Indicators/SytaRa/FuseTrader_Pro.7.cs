@@ -547,7 +547,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 		}
 
-		private bool LoadLicenseState(out int maxContracts, out bool lossLimitEnabled, out double lossLimitUsd) {
+		private bool ReadRiskSettings(out int maxContracts, out bool lossLimitEnabled, out double lossLimitUsd) {
 			maxContracts = 0;
 			lossLimitEnabled = false;
 			lossLimitUsd = 0;
@@ -599,7 +599,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				bool lossLimitEnabled;
 				double lossLimitUsd;
 				// The current risk values stay unchanged when no valid file exists.
-				if (LoadLicenseState(out maxContracts, out lossLimitEnabled, out lossLimitUsd)) {
+				if (ReadRiskSettings(out maxContracts, out lossLimitEnabled, out lossLimitUsd)) {
 					MaxPositionContracts = maxContracts;
 					TradePerLossLimitEnabled = lossLimitEnabled;
 					TradePerLossLimitUsd = lossLimitUsd;

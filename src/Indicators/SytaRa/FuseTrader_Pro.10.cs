@@ -425,7 +425,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return Color.FromRgb((byte)(c.R / 2), (byte)(c.G / 2), (byte)(c.B / 2));
 		}
 
-		private bool ShouldHideOverlay()
+		private bool IsOverlayInUse()
 		{
 			return IsFrozen
 				|| (overlayCanvas != null && overlayCanvas.Visibility == Visibility.Visible)
@@ -456,7 +456,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (!IsCrosshairLocked)
 				return;
 			// While the overlay is still in use, the crosshair stays local and the lock stays set.
-			if (ShouldHideOverlay())
+			if (IsOverlayInUse())
 				return;
 
 			IsCrosshairLocked = false;

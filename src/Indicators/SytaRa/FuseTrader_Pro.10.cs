@@ -15,12 +15,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 	public partial class FuseTrader_Pro : Indicator
 	{
 		/// <summary>
-		/// Subtracts percent from the parent as a plain lot count, floored at zero. Example: parent
-		/// 5, percent 2 gives 3. The same percent lots are then taken off the children.
+		/// Subtracts lots from the parent quantity, floored at zero. Example: parent
+		/// 5, lots 2 gives 3. The same lots are then taken off the children.
 		/// </summary>
-		private void ReduceOrders(Account account, Order parentOrder, List<Order> existingChildren, bool isBuy, int percent)
+		private void ReduceOrders(Account account, Order parentOrder, List<Order> existingChildren, bool isLong, int lots)
 		{
-			int desired = Math.Max(0, parentOrder.Quantity - percent);
+			int desired = Math.Max(0, parentOrder.Quantity - lots);
 
 			// A failed parent change is only logged, and the children are still trimmed.
 			try
@@ -36,22 +36,22 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 
 			List<Order> ordered;
-			// Buy children are trimmed from the lowest limit price up, and sell children from the
-			// highest down.
-			if (!isBuy)
+			// For a long the children are trimmed from the lowest limit price up, and for a short
+			// from the highest down.
+			if (!isLong)
 				ordered = existingChildren.OrderByDescending(o => o.LimitPrice).ToList();
 			else
 				ordered = existingChildren.OrderBy(o => o.LimitPrice).ToList();
 
-			int toDistribute = percent;
+			int toDistribute = lots;
 			int distributed = 0;
 
 			// Children are cancelled whole while they fit in what is left, and the first one that
-			// does not fit is reduced by the rest. Example: percent 3 with children of 2 and 4
+			// does not fit is reduced by the rest. Example: lots 3 with children of 2 and 4
 			// lots cancels the 2 and changes the 4 to 3.
 			foreach (Order child in ordered)
 			{
-				// Stops once percent lots are covered. With fewer child lots than percent, every
+				// Stops once lots are covered. With fewer child lots than that, every
 				// child is cancelled.
 				if (distributed >= toDistribute) break;
 				int childLots = child.Quantity;
@@ -96,12 +96,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// Calling again with the side already active turns click mode off. While a panel hit
 		/// target is active, the call does nothing.
 		/// </summary>
-		private void BeginClickMode(bool side)
+		private void BeginClickMode(bool isBuy)
 		{
 			if (PanelHitTarget != ChartHitTarget.None)
 				return;
 
-			if (IsFrozen && IsMuted == side)
+			if (IsFrozen && IsMuted == isBuy)
 			{
 				EndClickMode();
 				return;
@@ -112,7 +112,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			// IsMuted records the side, and the previews and labels read it to choose buy or sell.
 			IsFrozen = true;
-			IsMuted = side;
+			IsMuted = isBuy;
 			dragStartX = -1;
 			dragStartY = -1;
 			Tolerance = 0;
@@ -777,7 +777,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			overlayCanvas.Visibility = Visibility.Visible;
 		}
 
-		private ClickAction ResolveClickAction(ChartHitTarget target, bool flag, double price)
+		private ClickAction ResolveClickAction(ChartHitTarget target, bool isLongPosition, double price)
 		{
 			double refPrice = 0;
 			double bid = GetOverridePrice();
@@ -795,9 +795,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (target == ChartHitTarget.Expanded)
 				crossed = IsLong == IsShort ? price < refPrice : price > refPrice;
 			else if (target == ChartHitTarget.Compact)
-				crossed = flag ? price < refPrice : price > refPrice;
+				crossed = isLongPosition ? price < refPrice : price > refPrice;
 			else
-				crossed = flag ? price > refPrice : price < refPrice;
+				crossed = isLongPosition ? price > refPrice : price < refPrice;
 
 			// A price that does not cross the reference gives On, and a crossed price gives Off.
 			if (!crossed)

@@ -612,8 +612,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// The line runs from the chart control's left edge to the panel's right edge, in
 				// overlay coordinates.
 				refStart = chartControl.TranslatePoint(new Point(0.0, lineY), overlayCanvas);
-				refEnd   = chartControl.TranslatePoint(new Point((double)(ChartPanel.X + ChartPanel.W), lineY), overlayCanvas);
-				Point labelAnchor = chartControl.TranslatePoint(new Point(mouseXInChartControlCoords, lineY), overlayCanvas);
+				refEnd   = chartControl.TranslatePoint(new Point(ChartPanel.X + ChartPanel.W, lineY), overlayCanvas);
+				chartControl.TranslatePoint(new Point(mouseXInChartControlCoords, lineY), overlayCanvas);
 			}
 			catch { return; }
 
@@ -746,8 +746,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			Point lineStartP, lineEndP;
 			try
 			{
-				lineStartP = chartControl.TranslatePoint(new Point((double)ChartPanel.X, lineY), overlayCanvas);
-				lineEndP   = chartControl.TranslatePoint(new Point((double)(ChartPanel.X + ChartPanel.W), lineY), overlayCanvas);
+				lineStartP = chartControl.TranslatePoint(new Point(ChartPanel.X, lineY), overlayCanvas);
+				lineEndP   = chartControl.TranslatePoint(new Point(ChartPanel.X + ChartPanel.W, lineY), overlayCanvas);
 				chartControl.TranslatePoint(new Point(cursorX, lineY), overlayCanvas);
 			}
 			catch { return; }

@@ -22,7 +22,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// refreshes the displays. IsExchangeOpen is a re-entry guard, so a call that arrives while
         /// a halt is running returns at once.
         /// </summary>
-        private void HaltAccount(Account acc, string reason, bool normalClose)
+        private void HaltAccount(Account acc, string reason, bool targetReached)
         {
             if (IsExchangeOpen || IsCurrentAccountAllowed())
                 return;
@@ -66,10 +66,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     lock (fileLock)
                     {
                     ignoredSymbols.Add(acc.Name);
-                    // A target halt (normalClose true) marks the name in knownSymbols. A loss halt
+                    // A target halt (targetReached true) marks the name in knownSymbols. A loss halt
                     // removes that mark, so a later loss replaces an earlier target mark.
                     // SaveState writes the QM suffix only for marked names.
-                    if (normalClose) knownSymbols.Add(acc.Name);
+                    if (targetReached) knownSymbols.Add(acc.Name);
                     else knownSymbols.Remove(acc.Name);
                     }
                 }
@@ -92,17 +92,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private void ReportDailyLoss(Account acc, double pnl)
         {
             // Falls back to Name when DisplayName is null.
-            string da = acc == null ? UiStrings.mH() : acc.DisplayName ?? acc.Name;
-            string daStr = UiStrings.QF() + da + UiStrings.Qf() + pnl.ToString(UiStrings.mN()) + UiStrings.QG() + MaxDailyLossUsd.ToString(UiStrings.mN()) + UiStrings.Qg() + da + UiStrings.QH();
-            // Loss halts pass normalClose false; ReportDailyTarget passes true.
-            HaltAccount(acc, daStr, false);
+            string accountName = acc == null ? UiStrings.mH() : acc.DisplayName ?? acc.Name;
+            string reason = UiStrings.QF() + accountName + UiStrings.Qf() + pnl.ToString(UiStrings.mN()) + UiStrings.QG() + MaxDailyLossUsd.ToString(UiStrings.mN()) + UiStrings.Qg() + accountName + UiStrings.QH();
+            // Loss halts pass targetReached false; ReportDailyTarget passes true.
+            HaltAccount(acc, reason, false);
         }
 
         private void ReportDailyTarget(Account acc, double pnl)
         {
-            string acName = acc == null ? UiStrings.mH() : acc.DisplayName ?? acc.Name;
-            string tStr = UiStrings.Qh() + acName + UiStrings.QI() + pnl.ToString(UiStrings.mN()) + UiStrings.Qi() + DailyTargetUsd.ToString(UiStrings.mN()) + UiStrings.Qg() + acName + UiStrings.QH();
-            HaltAccount(acc, tStr, true);
+            string accountName = acc == null ? UiStrings.mH() : acc.DisplayName ?? acc.Name;
+            string reason = UiStrings.Qh() + accountName + UiStrings.QI() + pnl.ToString(UiStrings.mN()) + UiStrings.Qi() + DailyTargetUsd.ToString(UiStrings.mN()) + UiStrings.Qg() + accountName + UiStrings.QH();
+            HaltAccount(acc, reason, true);
         }
 
         /// <summary>

@@ -34,23 +34,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // Stop sits MaxLossTicks beyond the average entry price, below it for a long and above
             // it for a short, rounded onto a valid tick. Example: long at 4500.00, 20 ticks of
             // 0.25 gives 4495.00; a short gives 4505.00.
-            double baseline = pos.MarketPosition == MarketPosition.Long
+            double stopPrice = pos.MarketPosition == MarketPosition.Long
                 ? Instrument.MasterInstrument.RoundToTickSize(pos.AveragePrice - MaxLossTicks * TickSize)
                 : Instrument.MasterInstrument.RoundToTickSize(pos.AveragePrice + MaxLossTicks * TickSize);
 
-            ProtectPosition(acct, pos, baseline);
+            ProtectPosition(acct, pos, stopPrice);
         }
 
-        private void ProtectPosition(Account acct, Position pos, double baseline)
+        private void ProtectPosition(Account acct, Position pos, double stopPrice)
         {
             if (pos == null || pos.MarketPosition == MarketPosition.Flat)
                 return;
             // When the threshold check fails, no stop is placed. The account is flattened instead
             // and the existing orders are left as they are.
-            if (!IsBeyondThreshold(pos.MarketPosition == MarketPosition.Long, baseline))
+            if (!IsBeyondThreshold(pos.MarketPosition == MarketPosition.Long, stopPrice))
             {
-                NotifyLockChange(UiStrings.S_StopFetchFailedTitle(), acct, UiStrings.S_StopFetchFailedBody() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopLossClosed());
-                ShowTrialAlert(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopFetchFailedDetail() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopInvalidProceed(), acct);
+                NotifyLockChange(UiStrings.S_StopFetchFailedTitle(), acct, UiStrings.S_StopFetchFailedBody() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopLossClosed());
+                ShowTrialAlert(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopFetchFailedDetail() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopInvalidProceed(), acct);
                 FlattenAccount(acct);
                 return;
             }
@@ -81,24 +81,24 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // awaited.
             if (remaining.Count == 0)
             {
-                SubmitExitOrders(acct, baseline, existingTargets, null);
+                SubmitExitOrders(acct, stopPrice, existingTargets, null);
                 return;
             }
 
-            CancelOrdersAndConfirm(acct, remaining, baseline, existingTargets);
+            CancelOrdersAndConfirm(acct, remaining, stopPrice, existingTargets);
         }
 
         private void CancelOrdersAndConfirm(
             Account acct,
             List<Order> remaining,
-            double baseline,
+            double stopPrice,
             List<double[]> existingTargets)
         {
             var state = new OrderCancelContext
             {
                 Account = acct,
                 Indicator = this,
-                Amount = baseline,
+                Amount = stopPrice,
                 Levels = existingTargets,
                 Orders = remaining,
                 SyncRoot = new object(),
@@ -160,7 +160,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             state.Timer = new System.Threading.Timer(state.OnTimeout, null, 5000, System.Threading.Timeout.Infinite);
         }
 
-        private void SubmitExitOrders(Account acct, double baseline, List<double[]> existingTargets, List<Order> preCapturedOcoAll = null)
+        private void SubmitExitOrders(Account acct, double stopPrice, List<double[]> existingTargets, List<Order> preCapturedOcoAll = null)
         {
             var flattener = new PositionFlattener
             {
@@ -207,15 +207,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     }
                 }
 
-                if (!IsBeyondThreshold(isLong, baseline))
+                if (!IsBeyondThreshold(isLong, stopPrice))
                 {
-                    // The baseline is replaced by a stop one tick beyond the override price.
+                    // The stopPrice is replaced by a stop one tick beyond the override price.
                     // Example: long with a price of 4500.25 and tick 0.25 gives 4500.00.
                     double ltp = isLong ? GetOverridePrice() : GetOverrideStopPrice();
                     double stop = Instrument.MasterInstrument.RoundToTickSize(isLong ? ltp - TickSize : ltp + TickSize);
-                    NotifyLockChange(UiStrings.S_StopRepositionedTitle(), flattener.Account, UiStrings.S_InvalidStopFallback() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketReplace() + stop.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowBid());
-                    ShowTrialAlert(2, UiStrings.S_StopRepositioned() + stop.ToString(UiStrings.S_StopFormat()), UiStrings.S_InvalidStopReplaced() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketNowSet(), flattener.Account);
-                    baseline = stop;
+                    NotifyLockChange(UiStrings.S_StopRepositionedTitle(), flattener.Account, UiStrings.S_InvalidStopFallback() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketReplace() + stop.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowBid());
+                    ShowTrialAlert(2, UiStrings.S_StopRepositioned() + stop.ToString(UiStrings.S_StopFormat()), UiStrings.S_InvalidStopReplaced() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketNowSet(), flattener.Account);
+                    stopPrice = stop;
                 }
 
                 // The stop covers the whole position as a GTC StopMarket. The limit price is 0
@@ -227,7 +227,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     TimeInForce.Gtc,
                     positionQty,
                     0,
-                    baseline,
+                    stopPrice,
                     UiStrings.S_Empty(),
                     UiStrings.S_InitialStopName(),
                     null);
@@ -282,7 +282,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                 if (VerboseLog)
                 {
-                    Print(UiStrings.S_SubmittedPrefix() + stopAction.ToString() + UiStrings.S_SubmittedStopMid() + baseline.ToString(UiStrings.S_StopFormat()) + UiStrings.S_SubmittedQtyMid() + positionQty.ToString() + UiStrings.S_SubmittedTargetsMid() + targetOrders.Count.ToString() + UiStrings.S_SubmittedReattachFollows());
+                    Print(UiStrings.S_SubmittedPrefix() + stopAction.ToString() + UiStrings.S_SubmittedStopMid() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_SubmittedQtyMid() + positionQty.ToString() + UiStrings.S_SubmittedTargetsMid() + targetOrders.Count.ToString() + UiStrings.S_SubmittedReattachFollows());
                 }
 
                 if (onStopSubmitted != null)

@@ -68,7 +68,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     ignoredSymbols.Add(acc.Name);
                     // A target halt (targetReached true) marks the name in knownSymbols. A loss halt
                     // removes that mark, so a later loss replaces an earlier target mark.
-                    // SaveState writes the QM suffix only for marked names.
+                    // SaveHaltedAccounts writes the QM suffix only for marked names.
                     if (targetReached) knownSymbols.Add(acc.Name);
                     else knownSymbols.Remove(acc.Name);
                     }
@@ -78,7 +78,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // The state is refreshed before saving so the file and the panel reflect the new
             // block. The reason is printed only after that work succeeds.
             RefreshState(false);
-            SaveState();
+            SaveHaltedAccounts();
             RefreshDailyLossDisplay();
             RefreshDailyTargetDisplay();
             RefreshLockSummary();
@@ -230,7 +230,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         #region Daily State Helpers
-        private static string GetStateFilePath()
+        private static string GetHaltedAccountsFilePath()
         {
             return Path.Combine(NinjaTrader.Core.Globals.UserDataDir, UiStrings.Ql());
         }
@@ -240,14 +240,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// with the QM suffix on names also in knownSymbols. Nothing is written while playback is
         /// connected.
         /// </summary>
-        private void SaveState()
+        private void SaveHaltedAccounts()
         {
             if (IsPlaybackConnected()) return;
             lock (fileLock)
             {
                 try
                 {
-                    string target = GetStateFilePath();
+                    string target = GetHaltedAccountsFilePath();
                     string temp = target + UiStrings.MW();
                     var sb = new System.Text.StringBuilder();
                     sb.AppendLine(DateTime.Now.ToString(UiStrings.j()));
@@ -277,7 +277,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (IsPlaybackConnected()) return;
             lock (fileLock)
             {
-            string target = GetStateFilePath();
+            string target = GetHaltedAccountsFilePath();
             try
             {
                 if (!File.Exists(target)) return;

@@ -550,18 +550,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             panel.Children.Add(scrollViewer);
 
-            var templateExpired = new System.Windows.Controls.ControlTemplate(
+            var buttonTemplate = new System.Windows.Controls.ControlTemplate(
                 typeof(System.Windows.Controls.Button));
-            var borderFactoryExpired = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.Border));
-            borderFactoryExpired.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new System.Windows.CornerRadius(6));
-            borderFactoryExpired.SetValue(System.Windows.Controls.Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(System.Windows.Controls.Control.BackgroundProperty));
-            System.Windows.FrameworkElementFactory cpFactoryExpired = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
-            cpFactoryExpired.SetValue(System.Windows.FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
-            cpFactoryExpired.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
-            borderFactoryExpired.AppendChild(cpFactoryExpired);
-            templateExpired.VisualTree = borderFactoryExpired;
+            var borderFactory = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.Border));
+            borderFactory.SetValue(System.Windows.Controls.Border.CornerRadiusProperty, new System.Windows.CornerRadius(6));
+            borderFactory.SetValue(System.Windows.Controls.Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(System.Windows.Controls.Control.BackgroundProperty));
+            System.Windows.FrameworkElementFactory contentFactory = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ContentPresenter));
+            contentFactory.SetValue(System.Windows.FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            contentFactory.SetValue(System.Windows.FrameworkElement.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            borderFactory.AppendChild(contentFactory);
+            buttonTemplate.VisualTree = borderFactory;
 
-            Button btnTradeSetupExpired = new Button
+            Button closeButton = new Button
             {
                 Content = Fuse.FtpWarmUp(),
                 Width = 100,
@@ -569,14 +569,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Background = new SolidColorBrush(Color.FromRgb(60, 60, 66)),
                 Foreground = Brushes.White,
                 FontWeight = FontWeights.Bold,
-                Template = templateExpired,
+                Template = buttonTemplate,
                 Cursor = System.Windows.Input.Cursors.Hand,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Margin = new Thickness(0, 6, 0, 0)
             };
-            if (font != null) btnTradeSetupExpired.FontFamily = font;
-            btnTradeSetupExpired.Click += handler.OnWindowCloseButton;
-            panel.Children.Add(btnTradeSetupExpired);
+            if (font != null) closeButton.FontFamily = font;
+            closeButton.Click += handler.OnWindowCloseButton;
+            panel.Children.Add(closeButton);
 
             root.Child = panel;
             handler.Window.Content = root;

@@ -293,8 +293,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (PositionText == null || AverageText == null || TargetText == null || StopText == null) return;
             try
             {
-                var goreen = new SolidColorBrush(Color.FromRgb(18, 115, 72));
-                var gored = new SolidColorBrush(Color.FromRgb(155, 32, 42));
+                var green = new SolidColorBrush(Color.FromRgb(18, 115, 72));
+                var red = new SolidColorBrush(Color.FromRgb(155, 32, 42));
                 var gray = new SolidColorBrush(Color.FromRgb(100, 105, 130));
 
                 Account ac = account;
@@ -307,23 +307,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     bool isLong = pos.MarketPosition == MarketPosition.Long;
                     PositionText.Text = (isLong ? UiStrings.LongLabel() : UiStrings.ShortLabel()) + UiStrings.QuantitySeparator() + pos.Quantity.ToString();
-                    PositionText.Foreground = isLong ? goreen : gored;
+                    PositionText.Foreground = isLong ? green : red;
 
-                    double avgPrice = ResolveUnrealizedPnl(isLong);
-                    if (avgPrice > 0)
+                    double markPrice = ResolveUnrealizedPnl(isLong);
+                    if (markPrice > 0)
                     {
                         var unit = DisplayUnit == global::FTPDisplayUnit.Ticks ? PerformanceUnit.Ticks : DisplayUnit == global::FTPDisplayUnit.Points ? PerformanceUnit.Points : PerformanceUnit.Currency;
-                        double val = pos.GetUnrealizedProfitLoss(unit, avgPrice);
+                        double val = pos.GetUnrealizedProfitLoss(unit, markPrice);
                         string fmt = DisplayUnit == global::FTPDisplayUnit.Ticks ? UiStrings.TicksFormat() : UiStrings.PriceFormat();
                         AverageText.Text = (val >= 0 ? UiStrings.PlusSign() : UiStrings.MinusSign()) + Math.Abs(val).ToString(fmt) + DisplayUnitSuffix(DisplayUnit);
-                        AverageText.Foreground = val >= 0 ? goreen : gored;
+                        AverageText.Foreground = val >= 0 ? green : red;
 
                         // Diagnostics print at most once every 2 seconds, so a refresh on each
                         // tick does not flood the output.
                         if (DiagnosticsEnabled && (DateTime.Now - lastAlertTime).TotalSeconds >= 2)
                         {
                             lastAlertTime = DateTime.Now;
-                            Print(UiStrings.DiagPrefix() + diagnosticsLabel + UiStrings.DiagLastPriceLabel() + lastPrice.ToString() + UiStrings.DiagOffsetLabel() + PanOffset.ToString() + UiStrings.DiagSecondPriceLabel() + MinWidth.ToString() + UiStrings.DiagFirstPriceLabel() + MaxWidth.ToString() + UiStrings.DiagAveragePriceLabel() + avgPrice.ToString() + UiStrings.DiagUnitLabel() + unit.ToString() + UiStrings.DiagResultLabel() + val.ToString(UiStrings.PriceFormat()));
+                            Print(UiStrings.DiagPrefix() + diagnosticsLabel + UiStrings.DiagLastPriceLabel() + lastPrice.ToString() + UiStrings.DiagOffsetLabel() + PanOffset.ToString() + UiStrings.DiagSecondPriceLabel() + MinWidth.ToString() + UiStrings.DiagFirstPriceLabel() + MaxWidth.ToString() + UiStrings.DiagAveragePriceLabel() + markPrice.ToString() + UiStrings.DiagUnitLabel() + unit.ToString() + UiStrings.DiagResultLabel() + val.ToString(UiStrings.PriceFormat()));
                         }
                     }
                 }
@@ -340,7 +340,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (IsCurrentAccountAllowed())
                     {
                         TargetText.Text = IsCurrentAccountBlocked() ? UiStrings.BlockedAccountText() : UiStrings.RestrictedAccountText();
-                        TargetText.Foreground = gored;
+                        TargetText.Foreground = red;
                         TargetText.FontWeight = FontWeights.Bold;
                     }
                     else
@@ -355,7 +355,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                             // jaune si à moins de 50 USD du seuil max perte, gris sinon
                             double remaining = todayPnl + MaxDailyLossUsd;
                             if (todayPnl > 0)
-                                TargetText.Foreground = goreen;
+                                TargetText.Foreground = green;
                             else if (remaining < 50)
                                 TargetText.Foreground = yellow;
                             else
@@ -364,7 +364,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         else
                         {
                             TargetText.Text = todayPnlStr;
-                            TargetText.Foreground = todayPnl > 0 ? goreen : gray;
+                            TargetText.Foreground = todayPnl > 0 ? green : gray;
                         }
                     }
                 }

@@ -60,7 +60,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			form.ActiveBrush = new SolidColorBrush(Color.FromRgb(58, 66, 102));
 			form.LabelBrush = new SolidColorBrush(Color.FromRgb(142, 147, 168));
 			form.BorderBrush = new SolidColorBrush(Color.FromRgb(110, 115, 134));
-			var accentBlue = new SolidColorBrush(Color.FromRgb(18, 112, 60));
+			var accentGreen = new SolidColorBrush(Color.FromRgb(18, 112, 60));
 			var activeRowBg = new SolidColorBrush(Color.FromRgb(26, 30, 48));
 			form.AccentBrush = new SolidColorBrush(Color.FromRgb(36, 58, 92));
 			form.TextBrush = new SolidColorBrush(Color.FromRgb(26, 30, 48));
@@ -140,17 +140,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			form.ExitPriceInput = fnbox(settings.Period.ToString());
 
 			// -- Name row --
-			var limitGrid = new Grid();
-			limitGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(100) });
-			limitGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-			var limitLabel = fnlabel(UiStrings.Mf());
-			Grid.SetColumn(limitLabel, 0);
-			limitGrid.Children.Add(limitLabel);
+			var nameGrid = new Grid();
+			nameGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(100) });
+			nameGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+			var nameLabel = fnlabel(UiStrings.Mf());
+			Grid.SetColumn(nameLabel, 0);
+			nameGrid.Children.Add(nameLabel);
 			Grid.SetColumn(form.NameBox, 1);
-			limitGrid.Children.Add(form.NameBox);
-			Grid.SetRow(limitGrid, 2);
-			Grid.SetColumnSpan(limitGrid, 3);
-			form.RootGrid.Children.Add(limitGrid);
+			nameGrid.Children.Add(form.NameBox);
+			Grid.SetRow(nameGrid, 2);
+			Grid.SetColumnSpan(nameGrid, 3);
+			form.RootGrid.Children.Add(nameGrid);
 
 			// -- First value row --
 			var stopGrid = new Grid();
@@ -261,7 +261,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Content = UiStrings.Sv(),
 				Width = 80,
 				Height = 26,
-				Background = accentBlue,
+				Background = accentGreen,
 				Foreground = Brushes.White,
 				BorderThickness = new Thickness(0),
 				Margin = new Thickness(4, 0, 0, 0),

@@ -56,19 +56,19 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// null.
 			if (overlayGrid == null || v == null || v.Length == 0) return context.Splitters;
 
-			Func<int, bool> active = context.IsAutoRow;
-			Action<int, int> half = context.AddSplitter;
+			Func<int, bool> isAutoRow = context.IsAutoRow;
+			Action<int, int> addSplitter = context.AddSplitter;
 
 			int start = v[0], end = v[0];
 			for (int i = 1; i < v.Length; i++)
 			{
 				// A run also ends where IsAutoRow changes. For {1,2,3} with IsAutoRow true for 1
 				// and 2 and false for 3, this gives (1,2) and (3,3).
-				bool sameBlock = v[i] == end + 1 && active(v[i]) == active(end);
-				if (!sameBlock) { half(start, end); start = v[i]; }
+				bool sameBlock = v[i] == end + 1 && isAutoRow(v[i]) == isAutoRow(end);
+				if (!sameBlock) { addSplitter(start, end); start = v[i]; }
 				end = v[i];
 			}
-			half(start, end);
+			addSplitter(start, end);
 			return context.Splitters;
 		}
 
@@ -79,17 +79,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			context.Bands = new List<Border>();
 			if (overlayGrid == null || v == null || v.Length == 0) return context.Bands;
 
-			Func<int, bool> newTab = context.IsAutoRow;
-			Action<int, int> half = context.AddBand;
+			Func<int, bool> isAutoRow = context.IsAutoRow;
+			Action<int, int> addBand = context.AddBand;
 
 			int start = v[0], end = v[0];
 			for (int i = 1; i < v.Length; i++)
 			{
-				bool sameBlock = v[i] == end + 1 && newTab(v[i]) == newTab(end);
-				if (!sameBlock) { half(start, end); start = v[i]; }
+				bool sameBlock = v[i] == end + 1 && isAutoRow(v[i]) == isAutoRow(end);
+				if (!sameBlock) { addBand(start, end); start = v[i]; }
 				end = v[i];
 			}
-			half(start, end);
+			addBand(start, end);
 			return context.Bands;
 		}
 

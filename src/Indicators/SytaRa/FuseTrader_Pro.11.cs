@@ -231,13 +231,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // zero or negative.
                 if (order.OrderAction == OrderAction.Sell)
                 {
-                    double stopPrice = GetOverrideStopPrice();
-                    if (stopPrice > 0 && newPrice <= stopPrice) return;
+                    double askPrice = GetOverrideStopPrice();
+                    if (askPrice > 0 && newPrice <= askPrice) return;
                 }
                 else if (order.OrderAction == OrderAction.BuyToCover)
                 {
-                    double overridePrice = GetOverridePrice();
-                    if (overridePrice > 0 && newPrice >= overridePrice) return;
+                    double bidPrice = GetOverridePrice();
+                    if (bidPrice > 0 && newPrice >= bidPrice) return;
                 }
                 order.LimitPriceChanged = newPrice;
                 acct.Change(new[] { order });

@@ -545,8 +545,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// Both position buttons are disabled and drawn at 40% opacity while there is no
 				// open position on this instrument.
 				TabButtonG.Opacity = hasPosition ? 1.0 : 0.40;
-				string quantityTip = BuildQuantityTooltip();
-				if (!Equals(TabButtonG.ToolTip, quantityTip)) TabButtonG.ToolTip = quantityTip;
+				string breakEvenTip = BuildBreakEvenTooltip();
+				if (!Equals(TabButtonG.ToolTip, breakEvenTip)) TabButtonG.ToolTip = breakEvenTip;
 				if (TabButtonH != null)
 				{
 					if (TabButtonH.IsEnabled != hasPosition) TabButtonH.IsEnabled = hasPosition;
@@ -564,12 +564,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private int GetQuantity() {
             return BE1;
         }
-        private string BuildQuantityTooltip()
+        private string BuildBreakEvenTooltip()
         {
             string instrumentLabel = GetInstrumentFileKey() == Localization.UiStrings.PU() ? Localization.UiStrings.PU() : Localization.UiStrings.Pu();
-            int quantity = GetQuantity();
-            // Quantity 1 takes the singular suffix and every other count takes the plural.
-            return Localization.UiStrings.rn() + quantity.ToString() + (quantity == 1 ? Localization.UiStrings.ro() : Localization.UiStrings.rO()) + Localization.UiStrings.rP() + instrumentLabel + Localization.UiStrings.mh();
+            int offsetTicks = BE1;
+            // An offset of 1 takes the singular suffix and every other count takes the plural.
+            return Localization.UiStrings.rn() + offsetTicks.ToString() + (offsetTicks == 1 ? Localization.UiStrings.ro() : Localization.UiStrings.rO()) + Localization.UiStrings.rP() + instrumentLabel + Localization.UiStrings.mh();
         }
         private static void SetButtonTooltip(Button button, bool cancelMode, string defaultTip)
         {

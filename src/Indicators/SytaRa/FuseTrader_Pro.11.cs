@@ -364,11 +364,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// The highlight runs later on the chart's dispatcher. Nothing happens without a chart, and
         /// failures are swallowed.
         /// </summary>
-        private void InvokeOnDispatcher(int level)
+        private void InvokeOnDispatcher(int buttonIndex)
         {
 			ButtonHighlighter highlighter = new ButtonHighlighter();
 			highlighter.Owner = this;
-			highlighter.Level = level;
+			highlighter.Level = buttonIndex;
             try
             {
 				base.ChartControl?.Dispatcher.InvokeAsync(new Action(highlighter.HighlightSelectedButton));

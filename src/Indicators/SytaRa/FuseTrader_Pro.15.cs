@@ -320,7 +320,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return list;
 		}
 
-		static System.DateTime GetFallbackTime()
+		static System.DateTime GetPlaceholderEventTime()
 		{
 			lock(expiryLock)
 			{
@@ -473,10 +473,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				new FTPNewsEventItem{Time=System.DateTime.Today.AddHours(14).AddMinutes(30),Headline="U.S.: President Trump signs \"one big and beautiful\" tax and spending cuts package into law",Impact=IMPACT_HIGH,Country="USD"},
 				new FTPNewsEventItem{Time=System.DateTime.Today.AddHours(11),Headline="EUR: ECB Press Conference",Impact=IMPACT_MEDIUM,Country="EUR"},
 				new FTPNewsEventItem{Time=System.DateTime.Today.AddHours(16),Headline="USD: Fed Chair Powell Testimony",Impact=IMPACT_OTHER,Country="USD"},
-				new FTPNewsEventItem{Time=GetFallbackTime(),Headline="JPY: BoJ Governor Speech",Impact=IMPACT_HIGH,Country="JPY"},
-				new FTPNewsEventItem{Time=GetFallbackTime(),Headline="AUD: RBA Gov Bullock Speaks",Impact=IMPACT_HIGH,Country="AUD"},
-				new FTPNewsEventItem{Time=GetFallbackTime(),Headline="EUR: ECB President Lagarde Speaks",Impact=IMPACT_HIGH,Country="EUR"},
-				new FTPNewsEventItem{Time=GetFallbackTime(),Headline="USD: Federal Budget Balance",Impact=IMPACT_HIGH,Country="USD"}
+				new FTPNewsEventItem{Time=GetPlaceholderEventTime(),Headline="JPY: BoJ Governor Speech",Impact=IMPACT_HIGH,Country="JPY"},
+				new FTPNewsEventItem{Time=GetPlaceholderEventTime(),Headline="AUD: RBA Gov Bullock Speaks",Impact=IMPACT_HIGH,Country="AUD"},
+				new FTPNewsEventItem{Time=GetPlaceholderEventTime(),Headline="EUR: ECB President Lagarde Speaks",Impact=IMPACT_HIGH,Country="EUR"},
+				new FTPNewsEventItem{Time=GetPlaceholderEventTime(),Headline="USD: Federal Budget Balance",Impact=IMPACT_HIGH,Country="USD"}
 			};
 			// Test events are copied without grouping, so the four same-time entries stay
 			// separate.

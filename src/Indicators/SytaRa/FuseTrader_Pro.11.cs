@@ -522,8 +522,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				string longContent = longArmed ? Localization.UiStrings.rK() : Localization.UiStrings.rj();
 				if (!Equals(TabButtonE.Content, longContent)) TabButtonE.Content = longContent;
 				TabButtonE.Background = longArmed
-					? (Brush)new SolidColorBrush(Color.FromRgb(0x12, 0x3A, 0x2A))
-					: (Brush)new SolidColorBrush(Color.FromArgb(0x38, 0x1B, 0x7F, 0x4B));
+					? new SolidColorBrush(Color.FromRgb(0x12, 0x3A, 0x2A))
+					: new SolidColorBrush(Color.FromArgb(0x38, 0x1B, 0x7F, 0x4B));
 				SetButtonTooltip(TabButtonE, longArmed, Localization.UiStrings.rk());
 			}
 			if (TabButtonF != null)
@@ -533,8 +533,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				string shortContent = shortArmed ? Localization.UiStrings.rl() : Localization.UiStrings.rL();
 				if (!Equals(TabButtonF.Content, shortContent)) TabButtonF.Content = shortContent;
 				TabButtonF.Background = shortArmed
-					? (Brush)new SolidColorBrush(Color.FromRgb(0x46, 0x14, 0x1A))
-					: (Brush)new SolidColorBrush(Color.FromArgb(0x38, 0xA8, 0x2A, 0x35));
+					? new SolidColorBrush(Color.FromRgb(0x46, 0x14, 0x1A))
+					: new SolidColorBrush(Color.FromArgb(0x38, 0xA8, 0x2A, 0x35));
 				SetButtonTooltip(TabButtonF, shortArmed, Localization.UiStrings.rM());
 			}
 			if (TabButtonG != null)

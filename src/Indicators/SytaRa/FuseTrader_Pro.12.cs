@@ -189,7 +189,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // On each change the scale shrinks by 0.5%, but never below 1 or below the largest
                 // visible size. So after a spike, the bars slowly regain width.
                 double baseMax = changed ? barScale * 0.995 : barScale;
-                barScale = Math.Max(1, Math.Max(baseMax, (double)Math.Max(hasBid ? bidSize : 0, hasAsk ? askSize : 0)));
+                barScale = Math.Max(1, Math.Max(baseMax, Math.Max(hasBid ? bidSize : 0, hasAsk ? askSize : 0)));
 
                 // A nonzero size always fills at least 4% so it stays visible, and a zero size or
                 // missing side shows no fill. For example, a size of 50 on a scale of 199 gives

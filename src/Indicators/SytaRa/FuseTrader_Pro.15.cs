@@ -166,7 +166,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		bool IsOwnChartSelected(NinjaTrader.Gui.Chart.Chart w)
 		{
 			var tabItem=((w!=null && w.MainTabControl!=null)?(w.MainTabControl.SelectedItem as System.Windows.Controls.TabItem):null);
-			var tab=(tabItem==null)?(null as NinjaTrader.Gui.Chart.ChartTab):(tabItem.Content as NinjaTrader.Gui.Chart.ChartTab);
+			var tab=(tabItem==null)?null:(tabItem.Content as NinjaTrader.Gui.Chart.ChartTab);
 			return tab!=null && tab.ChartControl==ChartControl;
 		}
 		void OnChartTabSelectionChanged(object s,System.Windows.Controls.SelectionChangedEventArgs e)

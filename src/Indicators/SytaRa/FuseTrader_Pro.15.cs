@@ -17,7 +17,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return;
 			}
 
-			var keep=new System.Collections.Generic.List<System.Windows.UIElement>();
+			var taggedChildren=new System.Collections.Generic.List<System.Windows.UIElement>();
 			var blankRows=new System.Collections.Generic.List<System.Windows.Controls.RowDefinition>();
 			try
 			{
@@ -28,7 +28,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					// as its own blank rows only when MinHeight equals the 0.00123 marker.
 					if(fe!=null && fe.Tag!=null && fe.Tag.ToString()=="__FTP_ATTACH_OK__")
 					{
-						keep.Add(child);
+						taggedChildren.Add(child);
 						var rowIndex=System.Windows.Controls.Grid.GetRow(child);
 						if(rowIndex>=0 && rowIndex<HeaderGrid.RowDefinitions.Count)
 						{
@@ -132,7 +132,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			// Tagged children and marker rows are removed after the named parts. Each removal has
 			// its own try, so one failure doesn't skip the rest.
-			foreach(var child in keep)
+			foreach(var child in taggedChildren)
 				try
 				{
 					HeaderGrid.Children.Remove(child);
@@ -440,9 +440,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		void GroupEventsByTime()
 		{
-			var sameTimeEvents=cachedEvents.Where(ShouldDrawNewsLine).ToList();
-			var granularNewsEvents=new System.Collections.Generic.List<FTPNewsEventItem>();
-			foreach(var timeGroup in sameTimeEvents.GroupBy(a=>a.Time))
+			var lineEvents=cachedEvents.Where(ShouldDrawNewsLine).ToList();
+			var collapsedEvents=new System.Collections.Generic.List<FTPNewsEventItem>();
+			foreach(var timeGroup in lineEvents.GroupBy(a=>a.Time))
 			{
 				// Each timestamp collapses to its highest impact, and only headlines of that
 				// impact are kept. When no event matches the collapsed value exactly, the headline
@@ -453,7 +453,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					.Select(a=>(a.Country??"").ToUpperInvariant()+": "+(a.Headline??"").Trim()).ToList();
 				var country=timeGroup.Where(a=>a.Impact==collapsedImpact)
 					.Select(a=>(a.Country??"").ToUpperInvariant()).FirstOrDefault()??"-";
-				granularNewsEvents.Add(new FTPNewsEventItem
+				collapsedEvents.Add(new FTPNewsEventItem
 				{
 					Time=timeGroup.Key,
 					Headline=string.Join(" | ",headlines),
@@ -462,7 +462,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					Country=country
 				});
 			}
-			groupedEvents=granularNewsEvents;
+			groupedEvents=collapsedEvents;
 		}
 
 		void LoadTestEvents()

@@ -250,36 +250,32 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 		}
 
-		/// <summary>
-		/// Each display setting stores its value in the field named in its accessors. Anything that
-		/// writes one of those fields changes the setting as well.
-		/// </summary>
 		[Display(Name = "Font Name", Order = 1, GroupName = "16. Display · Panel", Description = "Font family used for the panel's buttons and labels. Ignored when 'Panel: Native Font' is ON.")]
 		public string BtnFontName
 		{
-			get { return HoverLabel; }
-			set { HoverLabel = value; }
+			get { return btnFontName; }
+			set { btnFontName = value; }
 		}
 
 		[Display(Name = "Font Size", Order = 2, GroupName = "16. Display · Panel", Description = "Font size (points) for the panel's button captions. Larger values also make the buttons taller.")]
 		public int BtnFontSize
 		{
-			get { return HoverDepth; }
-			set { HoverDepth = value; }
+			get { return btnFontSize; }
+			set { btnFontSize = value; }
 		}
 
 		[Display(Name = "Bold", Order = 3, GroupName = "16. Display · Panel", Description = "Bold text on the panel's buttons.")]
 		public bool BtnBold
 		{
-			get { return IsHoverPinned; }
-			set { IsHoverPinned = value; }
+			get { return btnBold; }
+			set { btnBold = value; }
 		}
 
 		[Display(Name = "Panel: Native Font (Match Toolbar)", Order = 4, GroupName = "16. Display · Panel", Description = "Use NinjaTrader's own UI font instead of the Font Name above, so the panel matches the rest of the platform's chrome.")]
 		public bool PanelNativeFont
 		{
-			get { return IsHoverVisible; }
-			set { IsHoverVisible = value; }
+			get { return panelNativeFont; }
+			set { panelNativeFont = value; }
 		}
 
 		/// <summary>
@@ -289,64 +285,64 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display(Name = "BE 1", Order = 1, GroupName = "05. Trading · Breakeven", Description = "Tick offset behind the first BE button in the panel (Stop Management row). Clicking it moves the stop to entry + this many ticks — a positive value locks in a small profit, 0 is exact breakeven. BE 1-3, the SL distance and the other Stop Management values are stored separately for Mini and Micro instruments (MINI/MICRO chip in the Settings tab); once set there, the stored value is used instead of this one.")]
 		public int BE1
 		{
-			get { return PendingCount; }
-			set { PendingCount = value; }
+			get { return be1; }
+			set { be1 = value; }
 		}
 
 		[Display(Name = "BE 2", Order = 2, GroupName = "05. Trading · Breakeven", Description = "Tick offset behind the second BE button (see BE 1).")]
 		public int BE2
 		{
-			get { return RequestCount; }
-			set { RequestCount = value; }
+			get { return be2; }
+			set { be2 = value; }
 		}
 
 		[Display(Name = "BE 3", Order = 3, GroupName = "05. Trading · Breakeven", Description = "Tick offset behind the third BE button (see BE 1).")]
 		public int BE3
 		{
-			get { return ResponseCount; }
-			set { ResponseCount = value; }
+			get { return be3; }
+			set { be3 = value; }
 		}
 
 		[Display(Name = "SL button: distance from entry (ticks)", Order = 4, GroupName = "05. Trading · Breakeven", Description = "Distance for the panel's SL button — places a protective stop this many ticks on the losing side of the entry price (e.g. 200 = the 'SL -200' button). It is a fixed distance from entry, not from the current price. NOT used by Auto Position Size — that takes its stop from the active bracket preset. Stored separately for Mini and Micro instruments, like BE 1-3.")]
 		public int MaxLossTicks
 		{
-			get { return ErrorCount; }
-			set { ErrorCount = value; }
+			get { return maxLossTicks; }
+			set { maxLossTicks = value; }
 		}
 
 		[Display(Name = "Tick: Trail 1", Order = 1, GroupName = "06. Trading · Trailing", Description = "Trailing distance in ticks behind the first TR button. Once armed, the stop follows price at this fixed distance and never moves backwards. Stored separately for Mini and Micro instruments together with all Stop Management values (MINI/MICRO chip in the Settings tab); once set there, the stored value is used instead of this one.")]
 		public int Target1
 		{
-			get { return RetryDelay; }
-			set { RetryDelay = value; }
+			get { return target1; }
+			set { target1 = value; }
 		}
 
 		[Display(Name = "Tick: Trail 2", Order = 2, GroupName = "06. Trading · Trailing", Description = "Trailing distance in ticks behind the second TR button (see Tick: Trail 1). Stored separately for Mini and Micro instruments together with all Stop Management values (MINI/MICRO chip in the Settings tab); once set there, the stored value is used instead of this one.")]
 		public int Target2
 		{
-			get { return MaxRetries; }
-			set { MaxRetries = value; }
+			get { return target2; }
+			set { target2 = value; }
 		}
 
 		[Display(Name = "Bar: Candles Back", Order = 3, GroupName = "06. Trading · Trailing", Description = "Bar-based trailing (the panel's 'Bar' button): the stop is placed behind the extreme of the last N closed bars. 1 = the previous bar's low (long) / high (short). Stored separately for Mini and Micro instruments together with all Stop Management values (MINI/MICRO chip in the Settings tab); once set there, the stored value is used instead of this one.")]
 		public int SmartCandlesBack
 		{
-			get { return TimeoutMs; }
-			set { TimeoutMs = value; }
+			get { return smartCandlesBack; }
+			set { smartCandlesBack = value; }
 		}
 
 		[Display(Name = "Bar: Offset (Ticks)", Order = 4, GroupName = "06. Trading · Trailing", Description = "Extra breathing room for bar-based trailing — this many ticks beyond the bar extreme, so the stop is not sitting exactly on the wick. Stored separately for Mini and Micro instruments together with all Stop Management values (MINI/MICRO chip in the Settings tab); once set there, the stored value is used instead of this one.")]
 		public int SmartOffsetTicks
 		{
-			get { return ThrottleMs; }
-			set { ThrottleMs = value; }
+			get { return smartOffsetTicks; }
+			set { smartOffsetTicks = value; }
 		}
 
 		[Display(Name = "Font", Order = 1, GroupName = "17. Display · Order Labels", Description = "Font family for the on-chart order labels (SL/TP handles, Price Labels, drag previews).")]
 		public string LabelFontName
 		{
-			get { return LastErrorMessage; }
-			set { LastErrorMessage = value; }
+			get { return labelFontName; }
+			set { labelFontName = value; }
 		}
 
 		/// <summary>
@@ -357,39 +353,39 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display(Name = "Size (hotkey/drag preview)", Order = 2, GroupName = "17. Display · Order Labels", Description = "Font size of WPF preview overlays (Shift+click hotkey preview, live SL/TP drag preview) — does NOT apply to SL/TP handles or Price Labels, those have their own shared Element Font Size (see 'Shared element style' below).")]
 		public int LabelFontSize
 		{
-			get { return PollCount; }
-			set { PollCount = value; }
+			get { return labelFontSize; }
+			set { labelFontSize = value; }
 		}
 
 		[Display(Name = "Bold", Order = 3, GroupName = "17. Display · Order Labels", Description = "Bold text in the on-chart order labels.")]
 		public bool LabelFontBold
 		{
-			get { return IsPolling; }
-			set { IsPolling = value; }
+			get { return labelFontBold; }
+			set { labelFontBold = value; }
 		}
 
 		[Range(0, 100)]
 		[Display(Name = "Background Opacity (%)", Order = 4, GroupName = "17. Display · Order Labels", Description = "Background transparency of Price Labels. SL/TP handles always stay fully opaque (colors unchanged).")]
 		public int LabelBgOpacity
 		{
-			get { return BatchSize; }
-			set { BatchSize = value; }
+			get { return labelBgOpacity; }
+			set { labelBgOpacity = value; }
 		}
 
 		[Range(0d, 100d)]
 		[Display(Name = "Offset From Right (%)", Order = 5, GroupName = "17. Display · Order Labels", Description = "How far the Price Labels sit from the right edge of the chart, as a percentage of panel width. 0 = hard against the price axis; larger values push them left, into the chart. Can also be nudged live from the panel (Display section).")]
 		public double LabelOffsetRightPct
 		{
-			get { return ReconnectDelay; }
-			set { ReconnectDelay = value; }
+			get { return labelOffsetRightPct; }
+			set { labelOffsetRightPct = value; }
 		}
 
 		[Range(-100, 100)]
 		[Display(Name = "Vertical Offset (px)", Order = 6, GroupName = "17. Display · Order Labels", Description = "Fine-tune ON TOP OF the vertical centering on the order's price line — the Price Label box is always first centered exactly on GetYByValue(orderPrice), this just shifts it (positive = down, negative = up). Default 0 = exactly on the line, same as native labels ('1 Sell LMT' etc.).")]
 		public int LabelVerticalOffset
 		{
-			get { return ReconnectAttempts; }
-			set { ReconnectAttempts = value; }
+			get { return labelVerticalOffset; }
+			set { labelVerticalOffset = value; }
 		}
 
 		[Display(Name = "Prefix Style (PT:/SL:)", Order = 9, GroupName = "17. Display · Order Labels", Description = "None = amount only (previous behavior). Short = 'PT: +86.00 $' / 'SL: -52.00 $'. Long = 'Profit Target: +86.00 $' / 'Stop Loss: -52.00 $'. Applies only to recognized PT/SL roles, not to generic/entry orders.")]
@@ -402,43 +398,43 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display(Name = "Show: Price", Order = 10, GroupName = "17. Display · Order Labels", Description = "Absolute order price, e.g. '29862.75'.")]
 		public bool PriceLabelShowPrice
 		{
-			get { return IsPriceLabelVisible; }
-			set { IsPriceLabelVisible = value; }
+			get { return priceLabelShowPrice; }
+			set { priceLabelShowPrice = value; }
 		}
 
 		[Display(Name = "Show: Currency ($)", Order = 11, GroupName = "17. Display · Order Labels", Description = "Distance from the position's average price in $, e.g. '-50.00 $'.")]
 		public bool PriceLabelShowCurrency
 		{
-			get { return IsVolumeLabelVisible; }
-			set { IsVolumeLabelVisible = value; }
+			get { return priceLabelShowCurrency; }
+			set { priceLabelShowCurrency = value; }
 		}
 
 		[Display(Name = "Show: Ticks", Order = 12, GroupName = "17. Display · Order Labels", Description = "Distance in ticks, e.g. '-20 t'.")]
 		public bool PriceLabelShowTicks
 		{
-			get { return IsBidAskVisible; }
-			set { IsBidAskVisible = value; }
+			get { return priceLabelShowTicks; }
+			set { priceLabelShowTicks = value; }
 		}
 
 		[Display(Name = "Show: Points", Order = 13, GroupName = "17. Display · Order Labels", Description = "Distance in price points, e.g. '-5.00 pt'.")]
 		public bool PriceLabelShowPoints
 		{
-			get { return IsSpreadVisible; }
-			set { IsSpreadVisible = value; }
+			get { return priceLabelShowPoints; }
+			set { priceLabelShowPoints = value; }
 		}
 
 		[Display(Name = "Show: Qty", Order = 14, GroupName = "17. Display · Order Labels", Description = "Order size, e.g. '1 ct'.")]
 		public bool PriceLabelShowQty
 		{
-			get { return IsTickVisible; }
-			set { IsTickVisible = value; }
+			get { return priceLabelShowQty; }
+			set { priceLabelShowQty = value; }
 		}
 
 		[Display(Name = "Inherit native badge color", Order = 0, GroupName = "18. Display · Colors", Description = "On = label takes its color from the native NT order badge (Chart Trader Properties). Off = label uses the Profit Target (PT) / Stop Loss (SL) colors below, independent of order type.")]
 		public bool InheritNativeBadgeColor
 		{
-			get { return IsSessionVisible; }
-			set { IsSessionVisible = value; }
+			get { return inheritNativeBadgeColor; }
+			set { inheritNativeBadgeColor = value; }
 		}
 
 		/// <summary>
@@ -490,23 +486,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display(Name = "Max daily loss (USD)", Order = 2, GroupName = "03. Trading · Locks and Risk Protection", Description = "Positive loss amount. Once daily P/L (realized + unrealized for the WHOLE account) drops to -MaxDailyLossUsd or worse, cancels working orders, flattens the position and locks trading until end of day (no UI unlock button, resets only on a new day). Only sets the STARTING value the very first time ever this runs on a machine — after that, use the −/+ stepper next to 'Max daily loss' in the panel's Locks section instead, which is shared live across every chart/account (editing it here has no effect once a shared value already exists).")]
 		public double MaxDailyLossUsd
 		{
-			get { return can; }
-			set { can = value; }
+			get { return maxDailyLossUsd; }
+			set { maxDailyLossUsd = value; }
 		}
 
 		[Display(Name = "Max daily loss protection enabled", Order = 3, GroupName = "03. Trading · Locks and Risk Protection", Description = "Turning this off means the protection (flatten + lock until end of day at -MaxDailyLossUsd) will not trigger. The configured MaxDailyLossUsd amount is not cleared by this.")]
 		public bool MaxDailyLossEnabled
 		{
-			get { return IsLabelAbove; }
-			set { IsLabelAbove = value; }
+			get { return maxDailyLossEnabled; }
+			set { maxDailyLossEnabled = value; }
 		}
 
 		[Range(0, 1000)]
 		[Display(Name = "Max position contracts (0 = disabled)", Order = 4, GroupName = "03. Trading · Locks and Risk Protection", Description = "Hard cap on the absolute size of the open position. An order that would push |position| past this value is not sent (Block) — reduce/close/opposite direction that don't increase size go through. 0 = guard disabled.")]
 		public int MaxPositionContracts
 		{
-			get { return cap; }
-			set { cap = value; }
+			get { return maxPositionContracts; }
+			set { maxPositionContracts = value; }
 		}
 
 		/// <summary>
@@ -517,23 +513,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display(Name = "Max adds into a loss per trade", Order = 5, GroupName = "03. Trading · Locks and Risk Protection", Description = "Applies only when 'DCA protection' (Order 1) is OFF — how many times the user may add to a losing position on one trade before it starts blocking the same way as a full DCA lock. The counter resets to 0 on returning to Flat.")]
 		public int MaxDcaAddsPerTrade
 		{
-			get { return LabelAlignment; }
-			set { LabelAlignment = value; }
+			get { return maxDcaAddsPerTrade; }
+			set { maxDcaAddsPerTrade = value; }
 		}
 
 		[Display(Name = "Trade loss limit enabled", Order = 6, GroupName = "03. Trading · Locks and Risk Protection", Description = "Independent of DCA protection — when enabled, watches the unrealized P/L of the current position and, on hitting -TradePerLossLimitUsd, flattens ONLY this position (not the whole account, other locks are left alone).")]
 		public bool TradePerLossLimitEnabled
 		{
-			get { return IsLabelRight; }
-			set { IsLabelRight = value; }
+			get { return tradePerLossLimitEnabled; }
+			set { tradePerLossLimitEnabled = value; }
 		}
 
 		[Range(0, 1000000)]
 		[Display(Name = "Trade loss limit (USD)", Order = 7, GroupName = "03. Trading · Locks and Risk Protection", Description = "Positive loss amount. Once the unrealized P/L of the current position drops to -TradePerLossLimitUsd or worse, ONLY this position is flattened. Requires TradePerLossLimitEnabled.")]
 		public double TradePerLossLimitUsd
 		{
-			get { return LabelMarginX; }
-			set { LabelMarginX = value; }
+			get { return tradePerLossLimitUsd; }
+			set { tradePerLossLimitUsd = value; }
 		}
 	}
 }

@@ -101,8 +101,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         [Display(Name = "Verbose Log: Orders / Brackets", Order = 1, GroupName = "25. Logging and Diagnostics", Description = "Audit trail for the bracket system (order submission, OCO wiring, SL/PT re-placement) into the NinjaScript Output window. Default OFF.")]
         public bool VerboseLog
         {
-            get { return IsBreakEvenLocked; }
-            set { IsBreakEvenLocked = value; }
+            get { return verboseLog; }
+            set { verboseLog = value; }
         }
         [Display(Name = "Verbose Log: News", Order = 2, GroupName = "25. Logging and Diagnostics", Description = "Verbose [NewsAlert]/[News]/[NewsCache] logs — one-off events only (timer start/stop, download, dedup), never a log on every tick. Default OFF.")]
         public bool DebugLogging

@@ -14,30 +14,27 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		/// <summary>
 		/// Range only bounds what can be typed into the property grid. The setter does not clamp,
-		/// so a value assigned from code goes into LabelMarginY unchanged.
+		/// so a value assigned from code is stored unchanged.
 		/// </summary>
 		[Range(0, 1000000), Display(
 			Name = "Daily target (USD)", Order = 8, GroupName = "03. Trading · Locks and Risk Protection",
 			Description = "Positive profit amount. Once the REALIZED daily P/L (closed trades only, no unrealized from the open position) reaches DailyTargetUsd or more, cancels working orders, flattens the position and locks trading until end of day (no UI unlock button, resets only on a new day). Only sets the STARTING value the very first time ever this runs on a machine — after that, use the −/+ stepper next to 'Daily target' in the panel's Locks section instead, which is shared live across every chart/account (editing it here has no effect once a shared value already exists).")]
 		public double DailyTargetUsd
 		{
-			// The daily target has no field of its own. It lives in LabelMarginY, so anything that
-			// reads or writes LabelMarginY reads or writes the target.
-			get { return LabelMarginY; }
-			set { LabelMarginY = value; }
+			get { return dailyTargetUsd; }
+			set { dailyTargetUsd = value; }
 		}
 
 		/// <summary>
-		/// Turning this off leaves the amount in LabelMarginY untouched, so switching it back on
+		/// Turning this off leaves the DailyTargetUsd amount untouched, so switching it back on
 		/// restores the same target.
 		/// </summary>
 		[Display(Name = "Daily target protection enabled", Order = 9, GroupName = "03. Trading · Locks and Risk Protection",
 			Description = "Turning this off means the protection (flatten + lock until end of day on hitting DailyTargetUsd) will not trigger. The configured DailyTargetUsd amount is not cleared by this.")]
 		public bool DailyTargetEnabled
 		{
-			// The enable flag and IsLabelMirrored are one and the same value.
-			get { return IsLabelMirrored; }
-			set { IsLabelMirrored = value; }
+			get { return dailyTargetEnabled; }
+			set { dailyTargetEnabled = value; }
 		}
 
 		/// <summary>
@@ -91,72 +88,72 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		/// <summary>
 		/// Unlike the label colors, no cached render color is kept here. The brush is stored
-		/// straight in BidBrush.
+		/// straight in cancelPendingBrush.
 		/// </summary>
 		[XmlIgnore, Display(Name = "Cancel Pending button", Order = 5, GroupName = "18. Display · Colors", Description = "Muted amber (caution) instead of bold red — Cancel Pending is not destructive like Close All.")]
-		public System.Windows.Media.Brush CancelPendingBrush { get { return BidBrush; } set { BidBrush = value; } }
+		public System.Windows.Media.Brush CancelPendingBrush { get { return cancelPendingBrush; } set { cancelPendingBrush = value; } }
 
 		[Browsable(false)] public string CancelPendingBrushSerializable { get { return Serialize.BrushToString(CancelPendingBrush); } set { CancelPendingBrush = Serialize.StringToBrush(value); } }
 
 		/// <summary>
-		/// Stored straight in AskBrush, with no cached render color.
+		/// Stored straight in hardLockBackgroundBrush, with no cached render color.
 		/// </summary>
 		[XmlIgnore, Display(Name = "Hard Lock Background", Order = 8, GroupName = "18. Display · Colors", Description = "Subtle panel background tint while an active HARD lock holds (cooldown or Trading Window gate) — purely cosmetic, defaults to a muted dark red.")]
-		public System.Windows.Media.Brush HardLockBackgroundBrush { get { return AskBrush; } set { AskBrush = value; } }
+		public System.Windows.Media.Brush HardLockBackgroundBrush { get { return hardLockBackgroundBrush; } set { hardLockBackgroundBrush = value; } }
 
 		[Browsable(false)] public string HardLockBackgroundBrushSerializable { get { return Serialize.BrushToString(HardLockBackgroundBrush); } set { HardLockBackgroundBrush = Serialize.StringToBrush(value); } }
 
 		/// <summary>
-		/// Stored in BidDecimals. The 10..80 range applies in the grid only, and the setter does
+		/// The 10..80 range applies in the grid only, and the setter does
 		/// not clamp.
 		/// </summary>
 		[Range(10, 80), Display(  Name = "Size", Order = 20,  GroupName = "20. Display · Bar Counter", Description = "Size of the countdown digits. Constant in all states - the counter never resizes itself when it turns urgent.")]
 		public int CounterFontSize
 		{
-			get { return BidDecimals; }
-			set { BidDecimals = value; }
+			get { return counterFontSize; }
+			set { counterFontSize = value; }
 		}
 
 		/// <summary>
-		/// Stored in AskDecimals. The 2..20 range is enforced only through the grid.
+		/// The 2..20 range is enforced only through the grid.
 		/// </summary>
 		[Range(2, 20), Display( Name="Progress Bar Height (px)",  Order = 30,  GroupName = "20. Display · Bar Counter", Description = "Thickness of the progress bar under the digits, which fills up as the bar completes.")]
 		public int CounterProgressHeight
 		{
-			get { return AskDecimals; }
-			set { AskDecimals = value; }
+			get { return counterProgressHeight; }
+			set { counterProgressHeight = value; }
 		}
 
 		[Display( Name="Count Up",  Order = 40,  GroupName = "20. Display · Bar Counter", Description = "On (default): the counter shows the ELAPSED part of the bar, counting up from 0. Off: shows the REMAINING part of the bar, counting down to 0.")]
 		public bool CounterCountUp
 		{
-			get { return IsBidBold; }
-			set { IsBidBold = value; }
+			get { return counterCountUp; }
+			set { counterCountUp = value; }
 		}
 
 		[Display( Name="Show Bar Size Label",  Order = 60,  GroupName = "20. Display · Bar Counter", Description = "Shows the bar size in the section header, e.g. 'BAR 1m' / 'BAR 2000v' / 'BAR 600t'.")]
 		public bool CounterShowBarSizeLabel
 		{
-			get { return IsAskBold; }
-			set { IsAskBold = value; }
+			get { return counterShowBarSizeLabel; }
+			set { counterShowBarSizeLabel = value; }
 		}
 
 		[Display( Name="Dim When Flat",  Order = 70,  GroupName = "20. Display · Bar Counter", Description = "Fade the counter out while you have no position, so it only draws attention when you are actually in a trade.")]
 		public bool CounterDimWhenFlat
 		{
-			get { return IsSpreadBold; }
-			set { IsSpreadBold = value; }
+			get { return counterDimWhenFlat; }
+			set { counterDimWhenFlat = value; }
 		}
 
 		/// <summary>
-		/// Stored in SpreadBrush. Like every counter color, it is saved through the string twin
+		/// Like every counter color, it is saved through the string twin
 		/// that follows it.
 		/// </summary>
 		[XmlIgnore, Display(Name = "Background", Order = 80,   GroupName = "20. Display · Bar Counter", Description = "The block's background does not change in any state (Calm/Urgent).")]
 		public System.Windows.Media.Brush CounterNormalBackColor
 		{
-			get { return SpreadBrush; }
-			set { SpreadBrush = value; }
+			get { return counterNormalBackColor; }
+			set { counterNormalBackColor = value; }
 		}
 
 		[Browsable(false)]
@@ -169,8 +166,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[XmlIgnore, Display(Name = "Text — Normal", Order = 90,   GroupName = "20. Display · Bar Counter", Description = "Color of the countdown digits in the calm state (before the urgent threshold is reached).")]
 		public System.Windows.Media.Brush CounterNormalColor
 		{
-			get { return VolumeBrush; }
-			set { VolumeBrush = value; }
+			get { return counterNormalColor; }
+			set { counterNormalColor = value; }
 		}
 
 		[Browsable(false)]
@@ -183,8 +180,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[XmlIgnore, Display(Name = "Bar — Normal", Order = 100,   GroupName = "20. Display · Bar Counter", Description = "Color of the progress bar in the calm state.")]
 		public System.Windows.Media.Brush CounterNormalBarColor
 		{
-			get { return SessionBrush; }
-			set { SessionBrush = value; }
+			get { return counterNormalBarColor; }
+			set { counterNormalBarColor = value; }
 		}
 
 		[Browsable(false)]
@@ -195,14 +192,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		}
 
 		/// <summary>
-		/// Shown in the grid as 'Bar — Urgent' regardless of the property name. It is stored in
-		/// ProfitBrush.
+		/// Shown in the grid as 'Bar — Urgent' regardless of the property name.
 		/// </summary>
 		[XmlIgnore, Display( Name="Bar — Urgent",  Order = 120,  GroupName = "20. Display · Bar Counter", Description = "Color of the progress bar AND its border once the bar is close to closing (the urgent state). The digits have their own color, see 'Text - Urgent'.")]
 		public System.Windows.Media.Brush CounterAlertTextColor
 		{
-			get { return ProfitBrush; }
-			set { ProfitBrush = value; }
+			get { return counterAlertTextColor; }
+			set { counterAlertTextColor = value; }
 		}
 
 		[Browsable(false)]
@@ -212,14 +208,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			set { CounterAlertTextColor = Serialize.StringToBrush(value); }
 		}
 
-		/// <summary>
-		/// Stored in LossBrush.
-		/// </summary>
 		[XmlIgnore, Display( Name="Text — Urgent",  Order = 125,  GroupName = "20. Display · Bar Counter", Description = "Color of the countdown digits in the urgent state.")]
 		public System.Windows.Media.Brush CounterUrgentTextColor
 		{
-			get { return LossBrush; }
-			set { LossBrush = value; }
+			get { return counterUrgentTextColor; }
+			set { counterUrgentTextColor = value; }
 		}
 
 		[Browsable(false)]
@@ -232,18 +225,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display(     Name="Alert: Enable",  Order = 140,  GroupName = "20. Display · Bar Counter", Description = "Master switch for the urgent state. When ON, the counter switches to the urgent colors near the end of the bar - by time on time-based bars, or by the thresholds below on volume/tick bars.")]
 		public bool EnableCounterTimeAlert
 		{
-			get { return IsProfitHighlighted; }
-			set { IsProfitHighlighted = value; }
+			get { return enableCounterTimeAlert; }
+			set { enableCounterTimeAlert = value; }
 		}
 
 		/// <summary>
-		/// Shares RefreshInterval with CounterTimeAlertLevelSerialize, so the two always agree.
+		/// Shares counterTimeAlertLevel with CounterTimeAlertLevelSerialize, so the two always agree.
 		/// </summary>
 		[Display(Name="Urgent — Time",  Order = 160,  GroupName = "20. Display · Bar Counter", Description = "On time-based bars: how much time must be left in the bar for the counter to turn urgent (e.g. 00:00:10 = the last ten seconds).")]
 		public TimeSpan CounterTimeAlertLevel
 		{
-			get { return RefreshInterval; }
-			set { RefreshInterval = value; }
+			get { return counterTimeAlertLevel; }
+			set { counterTimeAlertLevel = value; }
 		}
 
 		[Browsable(false)]
@@ -251,10 +244,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		{
 			// TimeSpan.ToString() writes the constant format, for example ten seconds as 00:00:10,
 			// which TimeSpan.Parse reads back unchanged.
-			get { return RefreshInterval.ToString(); }
+			get { return counterTimeAlertLevel.ToString(); }
 			// Any text Parse rejects, including null, lands in the catch and resets the level to
 			// ten seconds instead of failing the workspace load.
-			set { try { RefreshInterval = TimeSpan.Parse(value); } catch { RefreshInterval = TimeSpan.FromSeconds(10); } }
+			set { try { counterTimeAlertLevel = TimeSpan.Parse(value); } catch { counterTimeAlertLevel = TimeSpan.FromSeconds(10); } }
 		}
 
 		[Range(1d, 50d), Display(Name="Urgent — Volume/Tick (%)",  Order = 180,  GroupName = "20. Display · Bar Counter", Description = "On volume/tick bars: how little of the bar may remain, as a percentage, before the counter turns urgent (e.g. 12 = the last 12 % of the bar's volume or ticks).")]
@@ -269,47 +262,47 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display( Name="1. Enable",  Order = 1,  GroupName = "19. Display · Price Line", Description = "Draw a horizontal line at the current price across the chart. Can also be toggled from the panel (Display section).")]
 		public bool PriceLineEnabled
 		{
-			get { return IsRefreshPaused; }
-			set { IsRefreshPaused = value; }
+			get { return priceLineEnabled; }
+			set { priceLineEnabled = value; }
 		}
 
 		[Display( Name="2. Full Chart Width",  Order = 2,  GroupName = "19. Display · Price Line", Description = "ON = the line spans the whole chart, left to right. OFF = it starts at the current bar and extends only to the right.")]
 		public bool PriceLineExtendFull
 		{
-			get { return IsTimeShown; }
-			set { IsTimeShown = value; }
+			get { return priceLineExtendFull; }
+			set { priceLineExtendFull = value; }
 		}
 
 		[Range(1, 10), Display( Name="3. Line Width",  Order = 3,  GroupName = "19. Display · Price Line", Description = "Thickness of the price line in pixels.")]
 		public int PriceLineWidth
 		{
-			get { return TimeFormatIndex; }
-			set { TimeFormatIndex = value; }
+			get { return priceLineWidth; }
+			set { priceLineWidth = value; }
 		}
 
 		[Display( Name="4. Line Style",  Order = 4,  GroupName = "19. Display · Price Line", Description = "Solid, dashed or dotted price line.")]
 		public NinjaTrader.Gui.DashStyleHelper PriceLineDashStyle
 		{
-			get { return LineDashStyle; }
-			set { LineDashStyle = value; }
+			get { return priceLineDashStyle; }
+			set { priceLineDashStyle = value; }
 		}
 
 		/// <summary>
 		/// Appears under the Diagnostics group because GroupName and Order, not its position among
-		/// the price line properties, decide where it shows. The flag is stored in IsDashed.
+		/// the price line properties, decide where it shows.
 		/// </summary>
 		[Display( Name="Position P&L diagnostics",  Order = 1,  GroupName = "99. Diagnostics", Description = "Every 2 s while a position is open, prints a [FUSE-DIAG] line to the NinjaScript Output window: chart bar type, Close[0], last trade price, bid, ask, the price used and the resulting P&L. Off by default.")]
 		public bool DiagnosticsEnabled
 		{
-			get { return IsDashed; }
-			set { IsDashed = value; }
+			get { return diagnosticsEnabled; }
+			set { diagnosticsEnabled = value; }
 		}
 
 		[Display( Name="5. Lock Drawing",  Order = 5,  GroupName = "19. Display · Price Line", Description = "Lock the line as a drawing object so it cannot be selected or dragged by accident. Recommended ON - the line follows price by itself and is not meant to be moved.")]
 		public bool PriceLineLock
 		{
-			get { return IsDotted; }
-			set { IsDotted = value; }
+			get { return priceLineLock; }
+			set { priceLineLock = value; }
 		}
 
 		[XmlIgnore, Display( Name="6. Color",  Order = 6,  GroupName = "19. Display · Price Line", Description = "Color of the price line.")]
@@ -332,73 +325,71 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Display(Name = "Unit ($ / Ticks / Points)", Order = 1, GroupName = "15. Display Unit", Description = "Unit for ALL value readouts in the panel (Day P&L, position P&L, risk line, SL/PT drag preview, $ order labels, target) — one unit everywhere, also switchable directly from the panel (Display section). Currency = $ as today. Ticks/Points — distance values (SL/PT/risk/target) = distance/TickSize or distance in price points respectively; P&L values (Day/position) are converted via the instrument's tick/point value (position P&L additionally 1:1 via the native Position.GetUnrealizedProfitLoss(PerformanceUnit), same as NT's own PnL display unit).")]
 		public FTPDisplayUnit DisplayUnit
 		{
-			// Stored in DisplayUnit2, so the grid setting and anything reading DisplayUnit2 share
-			// one value.
-			get { return DisplayUnit2; }
-			set { DisplayUnit2 = value; }
+			get { return displayUnit; }
+			set { displayUnit = value; }
 		}
 
 		[Display( Name="1. Enable",  Order = 1,  GroupName = "21. Display · Watermark", Description = "Draw a large background caption on the chart (symbol, timeframe, etc.). Useful for telling charts apart at a glance or for screenshots.")]
 		public bool WmEnabled
 		{
-			get { return IsUnitVisible; }
-			set { IsUnitVisible = value; }
+			get { return wmEnabled; }
+			set { wmEnabled = value; }
 		}
 
 		[Display( Name="2. Show Symbol",  Order = 2,  GroupName = "21. Display · Watermark", Description = "Include the instrument symbol in the watermark text.")]
 		public bool WmShowSymbol
 		{
-			get { return IsCompactMode; }
-			set { IsCompactMode = value; }
+			get { return wmShowSymbol; }
+			set { wmShowSymbol = value; }
 		}
 
 		[Display( Name="3. Show Timeframe",  Order = 3,  GroupName = "21. Display · Watermark", Description = "Include the chart's bar type and period in the watermark text (e.g. 1 Minute, 2000 Volume).")]
 		public bool WmShowTimeframe
 		{
-			get { return IsWideMode; }
-			set { IsWideMode = value; }
+			get { return wmShowTimeframe; }
+			set { wmShowTimeframe = value; }
 		}
 
 		[Display( Name="4. Show Expiry",  Order = 4,  GroupName = "21. Display · Watermark", Description = "Include the contract expiry of futures instruments (e.g. 09-26).")]
 		public bool WmShowExpiry
 		{
-			get { return IsTightMode; }
-			set { IsTightMode = value; }
+			get { return wmShowExpiry; }
+			set { wmShowExpiry = value; }
 		}
 
 		[Display( Name="5. Show Description",  Order = 5,  GroupName = "21. Display · Watermark", Description = "Include the instrument's full description (e.g. E-mini Nasdaq-100).")]
 		public bool WmShowDescription
 		{
-			get { return IsGroupedMode; }
-			set { IsGroupedMode = value; }
+			get { return wmShowDescription; }
+			set { wmShowDescription = value; }
 		}
 
 		[Display( Name="6. Custom Text: Enable",  Order = 6,  GroupName = "21. Display · Watermark", Description = "Add your own text to the watermark, on top of the automatic parts above.")]
 		public bool WmShowCustom
 		{
-			get { return IsStackedMode; }
-			set { IsStackedMode = value; }
+			get { return wmShowCustom; }
+			set { wmShowCustom = value; }
 		}
 
 		[Display( Name="7. Custom Text",  Order = 7,  GroupName = "21. Display · Watermark", Description = "The custom text itself - only used when 'Custom Text: Enable' is ON.")]
 		public string WmCustomText
 		{
-			get { return TitleFormatText; }
-			set { TitleFormatText = value; }
+			get { return wmCustomText; }
+			set { wmCustomText = value; }
 		}
 
 		[Display( Name="8. Prefix",  Order = 8,  GroupName = "21. Display · Watermark", Description = "Text placed before the whole watermark caption.")]
 		public string WmPrefix
 		{
-			get { return SubtitleFormatText; }
-			set { SubtitleFormatText = value; }
+			get { return wmPrefix; }
+			set { wmPrefix = value; }
 		}
 
 		[Display( Name="9. Suffix",  Order = 9,  GroupName = "21. Display · Watermark", Description = "Text placed after the whole watermark caption.")]
 		public string WmSuffix
 		{
-			get { return FooterFormatText; }
-			set { FooterFormatText = value; }
+			get { return wmSuffix; }
+			set { wmSuffix = value; }
 		}
 
 		[Display( Name="10. Position",  Order = 10,  GroupName = "21. Display · Watermark", Description = "Where the watermark sits on the chart - centred or in one of the four corners.")]
@@ -409,27 +400,27 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		}
 
 		/// <summary>
-		/// Stored in WatermarkOffset. The 5..2000 range is checked only in the grid.
+		/// The 5..2000 range is checked only in the grid.
 		/// </summary>
 		[Range(5, 2000), Display( Name="11. Font Size",  Order = 11,  GroupName = "21. Display · Watermark", Description = "Size of the watermark text. Large values are normal here - this is meant to be a background caption.")]
 		public int WmFontSize
 		{
-			get { return WatermarkOffset; }
-			set { WatermarkOffset = value; }
+			get { return wmFontSize; }
+			set { wmFontSize = value; }
 		}
 
 		[Display( Name="12. Bold",  Order = 12,  GroupName = "21. Display · Watermark", Description = "Bold watermark text.")]
 		public bool WmBold
 		{
-			get { return IsWatermarkVisible; }
-			set { IsWatermarkVisible = value; }
+			get { return wmBold; }
+			set { wmBold = value; }
 		}
 
 		[Display( Name="13. Italic",  Order = 13,  GroupName = "21. Display · Watermark", Description = "Italic watermark text.")]
 		public bool WmItalic
 		{
-			get { return IsWatermarkLocked; }
-			set { IsWatermarkLocked = value; }
+			get { return wmItalic; }
+			set { wmItalic = value; }
 		}
 
 		[Range(1, 100), Display( Name="14. Opacity (%)",  Order = 14,  GroupName = "21. Display · Watermark", Description = "How visible the watermark is. Keep it low (roughly 5-15 %) so it stays behind the bars instead of competing with them.")]
@@ -460,60 +451,59 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Range(0, 300), Display( Name="16. Padding Left (px)",  Order = 16,  GroupName = "21. Display · Watermark", Description = "Horizontal nudge of the watermark from its chosen position, in pixels.")]
 		public int WmPaddingLeft
 		{
-			get { return LeftPadding; }
-			set { LeftPadding = value; }
+			get { return wmPaddingLeft; }
+			set { wmPaddingLeft = value; }
 		}
 
 		[Range(0, 300), Display( Name="17. Padding Top (px)",  Order = 17,  GroupName = "21. Display · Watermark", Description = "Vertical nudge of the watermark from its chosen position, in pixels.")]
 		public int WmPaddingTop
 		{
-			get { return RightPadding; }
-			set { RightPadding = value; }
+			get { return wmPaddingTop; }
+			set { wmPaddingTop = value; }
 		}
 
 		/// <summary>
-		/// Stored in TopPadding. The 1..999 range applies only in the grid.
+		/// The 1..999 range applies only in the grid.
 		/// </summary>
 		[Range(1, 999), Display(Name = "1. Default Quantity (qty)", Order = 1, GroupName = "07. Trading · Add to Position (Buy+ / Sell+)", Description = "Quantity the Buy+ / Sell+ buttons add to the current position with a market order. The value can also be changed live from the panel with the −/+ stepper next to those buttons.")]
 		public int AddQty
 		{
-			get { return TopPadding; }
-			set { TopPadding = value; }
+			get { return addQty; }
+			set { addQty = value; }
 		}
 
 		/// <summary>
-		/// The four chips are stored in BottomPadding, InnerSpacing, OuterSpacing and GridSpacing,
-		/// in that order. The 1..9999 range is enforced only in the grid, and the setters do not
+		/// The 1..9999 range is enforced only in the grid, and the setters do not
 		/// clamp.
 		/// </summary>
 		[Range(1,9999), Display(Name="Qty Chip 1",Order=1,GroupName="01. Trading · Order Qty", Description="Quantity behind the first of the four quick-quantity buttons under the Order Qty field. Clicking the chip sets the order quantity to this value.")]
-		public int QtyChip1 { get { return BottomPadding; } set { BottomPadding=value; } }
+		public int QtyChip1 { get { return qtyChip1; } set { qtyChip1=value; } }
 
 		[Range(1,9999), Display(Name="Qty Chip 2",Order=2,GroupName="01. Trading · Order Qty", Description="Quantity behind the second quick-quantity button (see Qty Chip 1).")]
-		public int QtyChip2 { get { return InnerSpacing; } set { InnerSpacing=value; } }
+		public int QtyChip2 { get { return qtyChip2; } set { qtyChip2=value; } }
 
 		[Range(1,9999), Display(Name="Qty Chip 3",Order=3,GroupName="01. Trading · Order Qty", Description="Quantity behind the third quick-quantity button (see Qty Chip 1).")]
-		public int QtyChip3 { get { return OuterSpacing; } set { OuterSpacing=value; } }
+		public int QtyChip3 { get { return qtyChip3; } set { qtyChip3=value; } }
 
 		[Range(1,9999), Display(Name="Qty Chip 4",Order=4,GroupName="01. Trading · Order Qty", Description="Quantity behind the fourth quick-quantity button (see Qty Chip 1).")]
-		public int QtyChip4 { get { return GridSpacing; } set { GridSpacing=value; } }
+		public int QtyChip4 { get { return qtyChip4; } set { qtyChip4=value; } }
 
 		/// <summary>
-		/// Stored straight in GridBrush, with no cached render color.
+		/// Stored straight in addBuyBrush, with no cached render color.
 		/// </summary>
 		[XmlIgnore, Display(Name = "2. Buy Button Color", Order = 2, GroupName = "07. Trading · Add to Position (Buy+ / Sell+)", Description = "Background color of the Buy+ button in the panel's Manage section.")]
-		public System.Windows.Media.Brush AddBuyBrush { get { return GridBrush; } set { GridBrush = value; } }
+		public System.Windows.Media.Brush AddBuyBrush { get { return addBuyBrush; } set { addBuyBrush = value; } }
 
 		/// <summary>
-		/// Goes through AddBuyBrush so the restored brush lands in GridBrush.
+		/// Goes through AddBuyBrush so the restored brush lands in addBuyBrush.
 		/// </summary>
 		[Browsable(false)] public string AddBuyBrushSerializable { get { return Serialize.BrushToString(AddBuyBrush); } set { AddBuyBrush = Serialize.StringToBrush(value); } }
 
 		/// <summary>
-		/// Stored straight in AxisBrush, with no cached render color.
+		/// Stored straight in addSellBrush, with no cached render color.
 		/// </summary>
 		[XmlIgnore, Display(Name = "3. Sell Button Color", Order = 3, GroupName = "07. Trading · Add to Position (Buy+ / Sell+)", Description = "Background color of the Sell+ button in the panel's Manage section.")]
-		public System.Windows.Media.Brush AddSellBrush { get { return AxisBrush; } set { AxisBrush = value; } }
+		public System.Windows.Media.Brush AddSellBrush { get { return addSellBrush; } set { addSellBrush = value; } }
 
 		#endregion
 	}

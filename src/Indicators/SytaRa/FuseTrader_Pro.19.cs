@@ -32,13 +32,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
     {
         #region ── Bracket Presets 4..5 ────────────────────────
 
-        /// <summary>
-        /// Reads and writes DefaultSymbol, so this preset name and DefaultSymbol are one value.
-        /// Each BP4/BP5 property below likewise shares storage with the field it wraps, and any
-        /// other write to that field changes the preset.
-        /// </summary>
         [Display(Name = "1. Name", Description = "Label shown on this preset's button in the panel's Bracket Preset row (e.g. 'Scalp', 'Runner'). Purely cosmetic - it does not affect the orders.", Order = 1, GroupName = "13. Bracket Preset 4")]
-        public string BP4_Name { get { return DefaultSymbol; } set { DefaultSymbol = value; } }
+        public string BP4_Name { get { return bp4Name; } set { bp4Name = value; } }
 
         /// <summary>
         /// [Range] bounds are checked by the property grid only. The setter accepts any int, so
@@ -46,62 +41,62 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         [Range(0, 999)]
         [Display(Name = "2. Stop (ticks)", Description = "Stop-loss distance from the entry price, in ticks. This is also the stop distance Auto Position Size uses to compute quantity when this preset is active.", Order = 2, GroupName = "13. Bracket Preset 4")]
-        public int BP4_StopTicks { get { return SymbolDigits; } set { SymbolDigits = value; } }
+        public int BP4_StopTicks { get { return bp4StopTicks; } set { bp4StopTicks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "3. T1 Ticks", Description = "Distance of the first profit target from the entry price, in ticks.", Order = 3, GroupName = "13. Bracket Preset 4")]
-        public int BP4_T1Ticks { get { return SymbolPriceScale; } set { SymbolPriceScale = value; } }
+        public int BP4_T1Ticks { get { return bp4T1Ticks; } set { bp4T1Ticks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "4. T1 Qty (0=unused)", Description = "How many contracts are taken off at the first target. 0 disables this target level. The quantities of T1+T2+T3 together make up the entry size for a scaled-out exit.", Order = 4, GroupName = "13. Bracket Preset 4")]
-        public int BP4_T1Qty { get { return PriceDecimals; } set { PriceDecimals = value; } }
+        public int BP4_T1Qty { get { return bp4T1Qty; } set { bp4T1Qty = value; } }
 
         [Range(0, 999)]
         [Display(Name = "5. T2 Ticks", Description = "Distance of the second profit target from the entry price, in ticks.", Order = 5, GroupName = "13. Bracket Preset 4")]
-        public int BP4_T2Ticks { get { return VolumeDecimals; } set { VolumeDecimals = value; } }
+        public int BP4_T2Ticks { get { return bp4T2Ticks; } set { bp4T2Ticks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "6. T2 Qty (0=unused)", Description = "How many contracts are taken off at the second target. 0 disables this level (see T1 Qty).", Order = 6, GroupName = "13. Bracket Preset 4")]
-        public int BP4_T2Qty { get { return TimeDecimals; } set { TimeDecimals = value; } }
+        public int BP4_T2Qty { get { return bp4T2Qty; } set { bp4T2Qty = value; } }
 
         [Range(0, 999)]
         [Display(Name = "7. T3 Ticks", Description = "Distance of the third profit target from the entry price, in ticks.", Order = 7, GroupName = "13. Bracket Preset 4")]
-        public int BP4_T3Ticks { get { return PnlDecimals; } set { PnlDecimals = value; } }
+        public int BP4_T3Ticks { get { return bp4T3Ticks; } set { bp4T3Ticks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "8. T3 Qty (0=unused)", Description = "How many contracts are taken off at the third target - typically the runner. 0 disables this level (see T1 Qty).", Order = 8, GroupName = "13. Bracket Preset 4")]
-        public int BP4_T3Qty { get { return PercentDecimals; } set { PercentDecimals = value; } }
+        public int BP4_T3Qty { get { return bp4T3Qty; } set { bp4T3Qty = value; } }
 
         [Display(Name = "1. Name", Description = "Label shown on this preset's button in the panel's Bracket Preset row (e.g. 'Scalp', 'Runner'). Purely cosmetic - it does not affect the orders.", Order = 1, GroupName = "14. Bracket Preset 5")]
-        public string BP5_Name { get { return PercentFormat; } set { PercentFormat = value; } }
+        public string BP5_Name { get { return bp5Name; } set { bp5Name = value; } }
 
         [Range(0, 999)]
         [Display(Name = "2. Stop (ticks)", Description = "Stop-loss distance from the entry price, in ticks. This is also the stop distance Auto Position Size uses to compute quantity when this preset is active.", Order = 2, GroupName = "14. Bracket Preset 5")]
-        public int BP5_StopTicks { get { return CountdownSeconds; } set { CountdownSeconds = value; } }
+        public int BP5_StopTicks { get { return bp5StopTicks; } set { bp5StopTicks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "3. T1 Ticks", Description = "Distance of the first profit target from the entry price, in ticks.", Order = 3, GroupName = "14. Bracket Preset 5")]
-        public int BP5_T1Ticks { get { return CountdownStep; } set { CountdownStep = value; } }
+        public int BP5_T1Ticks { get { return bp5T1Ticks; } set { bp5T1Ticks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "4. T1 Qty (0=unused)", Description = "How many contracts are taken off at the first target. 0 disables this target level. The quantities of T1+T2+T3 together make up the entry size for a scaled-out exit.", Order = 4, GroupName = "14. Bracket Preset 5")]
-        public int BP5_T1Qty { get { return CountdownLimit; } set { CountdownLimit = value; } }
+        public int BP5_T1Qty { get { return bp5T1Qty; } set { bp5T1Qty = value; } }
 
         [Range(0, 999)]
         [Display(Name = "5. T2 Ticks", Description = "Distance of the second profit target from the entry price, in ticks.", Order = 5, GroupName = "14. Bracket Preset 5")]
-        public int BP5_T2Ticks { get { return CountdownOffset; } set { CountdownOffset = value; } }
+        public int BP5_T2Ticks { get { return bp5T2Ticks; } set { bp5T2Ticks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "6. T2 Qty (0=unused)", Description = "How many contracts are taken off at the second target. 0 disables this level (see T1 Qty).", Order = 6, GroupName = "14. Bracket Preset 5")]
-        public int BP5_T2Qty { get { return CountdownDelay; } set { CountdownDelay = value; } }
+        public int BP5_T2Qty { get { return bp5T2Qty; } set { bp5T2Qty = value; } }
 
         [Range(0, 999)]
         [Display(Name = "7. T3 Ticks", Description = "Distance of the third profit target from the entry price, in ticks.", Order = 7, GroupName = "14. Bracket Preset 5")]
-        public int BP5_T3Ticks { get { return CountdownPriority; } set { CountdownPriority = value; } }
+        public int BP5_T3Ticks { get { return bp5T3Ticks; } set { bp5T3Ticks = value; } }
 
         [Range(0, 999)]
         [Display(Name = "8. T3 Qty (0=unused)", Description = "How many contracts are taken off at the third target - typically the runner. 0 disables this level (see T1 Qty).", Order = 8, GroupName = "14. Bracket Preset 5")]
-        public int BP5_T3Qty { get { return CountdownRank; } set { CountdownRank = value; } }
+        public int BP5_T3Qty { get { return bp5T3Qty; } set { bp5T3Qty = value; } }
 
         #endregion
 
@@ -113,8 +108,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         public bool NewsAlertsEnabled
         {
             // Stored in a field of this indicator instance, which is why the switch is per chart.
-            get { return IsCountdownActive; }
-            set { IsCountdownActive = value; }
+            get { return newsAlertsEnabled; }
+            set { newsAlertsEnabled = value; }
         }
 
         /// <summary>
@@ -126,8 +121,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "How many minutes before a High-impact release the popup+auto-lock should fire.")]
         public int AlertMinutesBefore
         {
-            get { return ToastDuration; }
-            set { ToastDuration = value; }
+            get { return alertMinutesBefore; }
+            set { alertMinutesBefore = value; }
         }
 
         [Display(Name = "3. EUR", Order = 3,
@@ -135,8 +130,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Alert on high-impact releases for the euro.")]
         public bool NewsAlertShowEur
         {
-            get { return IsToastVisible; }
-            set { IsToastVisible = value; }
+            get { return newsAlertShowEur; }
+            set { newsAlertShowEur = value; }
         }
 
         [Display(Name = "4. USD", Order = 4,
@@ -144,8 +139,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Alert on high-impact releases for the US dollar - the relevant ones for US index and treasury futures.")]
         public bool NewsAlertShowUsd
         {
-            get { return IsToastSticky; }
-            set { IsToastSticky = value; }
+            get { return newsAlertShowUsd; }
+            set { newsAlertShowUsd = value; }
         }
 
         [Display(Name = "5. Other currencies", Order = 5,
@@ -153,8 +148,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Alert on high-impact releases for every other currency (GBP, JPY, AUD, ...). Leave OFF to keep the alerts focused on what moves your instrument.")]
         public bool NewsAlertShowOther
         {
-            get { return IsToastMuted; }
-            set { IsToastMuted = value; }
+            get { return newsAlertShowOther; }
+            set { newsAlertShowOther = value; }
         }
 
         [Display(Name = "6. Test Mode", Order = 6,
@@ -162,9 +157,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Skips the calendar download and uses sample events instead, including one high-impact release about 3 minutes ahead — lets you verify the popup and the auto-lock straight away instead of waiting for a real release.")]
         public bool NewsAlertTestMode
         {
-            // Stored in IsToastLocked, so the test-mode switch and that field are one value.
-            get { return IsToastLocked; }
-            set { IsToastLocked = value; }
+            get { return newsAlertTestMode; }
+            set { newsAlertTestMode = value; }
         }
 
         #endregion
@@ -202,8 +196,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Draw a vertical chart line at the release time of every high-impact (red) event.")]
         public bool NewsLinesShowHighImpact
         {
-            get { return IsAlertEnabled; }
-            set { IsAlertEnabled = value; }
+            get { return newsLinesShowHighImpact; }
+            set { newsLinesShowHighImpact = value; }
         }
 
         [XmlIgnore]
@@ -232,8 +226,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Draw chart lines for medium-impact (orange) events as well.")]
         public bool NewsLinesShowMediumImpact
         {
-            get { return IsSoundEnabled; }
-            set { IsSoundEnabled = value; }
+            get { return newsLinesShowMediumImpact; }
+            set { newsLinesShowMediumImpact = value; }
         }
 
         [XmlIgnore]
@@ -262,8 +256,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Draw chart lines for low-impact (yellow) events as well. Usually noise - most traders leave this OFF.")]
         public bool NewsLinesShowLowImpact
         {
-            get { return IsPopupEnabled; }
-            set { IsPopupEnabled = value; }
+            get { return newsLinesShowLowImpact; }
+            set { newsLinesShowLowImpact = value; }
         }
 
         [Display(Name = "7. EUR", Order = 7,
@@ -271,8 +265,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Draw chart lines for euro releases.")]
         public bool NewsLinesShowEur
         {
-            get { return IsEmailEnabled; }
-            set { IsEmailEnabled = value; }
+            get { return newsLinesShowEur; }
+            set { newsLinesShowEur = value; }
         }
 
         [Display(Name = "8. USD", Order = 8,
@@ -280,8 +274,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Draw chart lines for US dollar releases.")]
         public bool NewsLinesShowUsd
         {
-            get { return IsPushEnabled; }
-            set { IsPushEnabled = value; }
+            get { return newsLinesShowUsd; }
+            set { newsLinesShowUsd = value; }
         }
 
         [Display(Name = "9. Other currencies", Order = 9,
@@ -289,8 +283,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Draw chart lines for every other currency. Leave OFF to keep the chart uncluttered.")]
         public bool NewsLinesShowOther
         {
-            get { return IsLogEnabled; }
-            set { IsLogEnabled = value; }
+            get { return newsLinesShowOther; }
+            set { newsLinesShowOther = value; }
         }
 
         [Display(Name = "10. Hide Past News", Order = 10,
@@ -298,8 +292,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Remove a news line once its release time has passed, so only upcoming events stay on the chart.")]
         public bool NewsLinesHidePast
         {
-            get { return IsTelemetryEnabled; }
-            set { IsTelemetryEnabled = value; }
+            get { return newsLinesHidePast; }
+            set { newsLinesHidePast = value; }
         }
 
         /// <summary>
@@ -312,8 +306,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Thickness of the vertical news lines, in pixels.")]
         public float NewsLinesWidth
         {
-            get { return StrokeThickness; }
-            set { StrokeThickness = value; }
+            get { return newsLinesWidth; }
+            set { newsLinesWidth = value; }
         }
 
         /// <summary>
@@ -338,9 +332,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Vertical distance between the top of the chart and the event bubble that labels each news line.")]
         public int NewsLinesBubbleOffsetPx
         {
-            // Stored in NewsLineIndex, so the pixel offset and that field are one value.
-            get { return NewsLineIndex; }
-            set { NewsLineIndex = value; }
+            get { return newsLinesBubbleOffsetPx; }
+            set { newsLinesBubbleOffsetPx = value; }
         }
 
         #endregion
@@ -352,8 +345,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Order Qty is calculated automatically from a fixed $ risk (RiskUsd) and the stop distance (active preset, or Manual Stop Ticks when None) — instead of a manual value in the Order Qty field.")]
         public bool PositionSizingEnabled
         {
-            get { return IsNewsLineVisible; }
-            set { IsNewsLineVisible = value; }
+            get { return positionSizingEnabled; }
+            set { positionSizingEnabled = value; }
         }
 
         /// <summary>
@@ -366,8 +359,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "How many dollars you are willing to lose on one trade. Quantity is derived from this and the stop distance: risk divided by (stop in ticks × tick value), capped by Max Contracts. Also adjustable live from the panel.")]
         public double RiskUsd
         {
-            get { return NewsLineOpacity; }
-            set { NewsLineOpacity = value; }
+            get { return riskUsd; }
+            set { riskUsd = value; }
         }
 
         /// <summary>
@@ -380,8 +373,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "APPLIES ONLY WHEN THE ACTIVE BRACKET PRESET IS 'None'. With any preset selected, sizing takes the stop distance from that preset and this value is ignored — a naked entry without a preset has no stop of its own, so this is the only case where sizing needs a manually supplied stop.")]
         public int ManualStopTicks
         {
-            get { return NewsLineTicks; }
-            set { NewsLineTicks = value; }
+            get { return manualStopTicks; }
+            set { manualStopTicks = value; }
         }
 
         /// <summary>
@@ -393,8 +386,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Cap — the sized Order Qty never exceeds this value, even if the risk/stop would call for more.")]
         public int MaxContracts
         {
-            get { return NewsLineStep; }
-            set { NewsLineStep = value; }
+            get { return maxContracts; }
+            set { maxContracts = value; }
         }
 
         /// <summary>
@@ -406,8 +399,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Step size for the +/− and scroll stepper of the Risk $ field in the panel.")]
         public double RiskUsdStep
         {
-            get { return NewsLineScale; }
-            set { NewsLineScale = value; }
+            get { return riskUsdStep; }
+            set { riskUsdStep = value; }
         }
 
         #endregion
@@ -420,45 +413,45 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// sections and the active tab comes back after a reload.
         /// </summary>
         [Browsable(false)]
-        public bool DisplayCollapsed { get { return IsNewsLineDashed; } set { IsNewsLineDashed = value; } }
+        public bool DisplayCollapsed { get { return displayCollapsed; } set { displayCollapsed = value; } }
 
         [Browsable(false)]
-        public bool PositionSizingCollapsed { get { return IsNewsLineBold; } set { IsNewsLineBold = value; } }
+        public bool PositionSizingCollapsed { get { return positionSizingCollapsed; } set { positionSizingCollapsed = value; } }
 
         [Browsable(false)]
-        public bool BarCounterCollapsed { get { return IsNewsLineAbove; } set { IsNewsLineAbove = value; } }
+        public bool BarCounterCollapsed { get { return barCounterCollapsed; } set { barCounterCollapsed = value; } }
 
         [Browsable(false)]
-        public bool StopMgmtCollapsed { get { return IsNewsLineBelow; } set { IsNewsLineBelow = value; } }
+        public bool StopMgmtCollapsed { get { return stopMgmtCollapsed; } set { stopMgmtCollapsed = value; } }
 
         [Browsable(false)]
-        public bool LockCollapsed { get { return IsNewsLineFlash; } set { IsNewsLineFlash = value; } }
+        public bool LockCollapsed { get { return lockCollapsed; } set { lockCollapsed = value; } }
 
         [Browsable(false)]
-        public bool SettingsTabActive { get { return IsNewsLineLocked; } set { IsNewsLineLocked = value; } }
+        public bool SettingsTabActive { get { return settingsTabActive; } set { settingsTabActive = value; } }
 
         [Browsable(false)]
-        public bool ScalperTabActive { get { return IsNewsLineMuted; } set { IsNewsLineMuted = value; } }
+        public bool ScalperTabActive { get { return scalperTabActive; } set { scalperTabActive = value; } }
 
         /// <summary>
         /// Saved with the panel state like the flags around it, so the value is kept across
         /// reloads.
         /// </summary>
         [Browsable(false)]
-        public int PrevBarOffsetTicks { get { return NewsLineCount; } set { NewsLineCount = value; } }
+        public int PrevBarOffsetTicks { get { return prevBarOffsetTicks; } set { prevBarOffsetTicks = value; } }
 
         [Browsable(false)]
-        public bool NewsLinesEnabled { get { return IsNewsLineHeld; } set { IsNewsLineHeld = value; } }
+        public bool NewsLinesEnabled { get { return newsLinesEnabled; } set { newsLinesEnabled = value; } }
 
         [Browsable(false)]
-        public bool RedNewsListEnabled { get { return IsNewsLineDirty; } set { IsNewsLineDirty = value; } }
+        public bool RedNewsListEnabled { get { return redNewsListEnabled; } set { redNewsListEnabled = value; } }
 
         /// <summary>
         /// Holds the raw DateTime tick count behind LockUntil. A long serializes as a plain number,
         /// which is what lets the lock time be saved and restored.
         /// </summary>
         [Browsable(false)]
-        public long LockUntilTicks { get { return LastNewsTicks; } set { LastNewsTicks = value; } }
+        public long LockUntilTicks { get { return lockUntilTicks; } set { lockUntilTicks = value; } }
 
         /// <summary>
         /// XmlIgnore keeps this out of the saved settings. LockUntilTicks is the persisted form,
@@ -476,31 +469,31 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         [Browsable(false)]
-        public bool LockIsHard { get { return IsNewsLineSynced; } set { IsNewsLineSynced = value; } }
+        public bool LockIsHard { get { return lockIsHard; } set { lockIsHard = value; } }
 
         [Browsable(false)]
-        public bool TradingWindowEnabled { get { return IsNewsLineFiltered; } set { IsNewsLineFiltered = value; } }
+        public bool TradingWindowEnabled { get { return tradingWindowEnabled; } set { tradingWindowEnabled = value; } }
 
         [Browsable(false)]
-        public int WindowFromMin { get { return NewsLineSlot; } set { NewsLineSlot = value; } }
+        public int WindowFromMin { get { return windowFromMin; } set { windowFromMin = value; } }
 
         [Browsable(false)]
-        public int WindowToMin { get { return NewsLineGroup; } set { NewsLineGroup = value; } }
+        public int WindowToMin { get { return windowToMin; } set { windowToMin = value; } }
 
         [Browsable(false)]
-        public string WindowExchangeTzId { get { return NewsLineLabel; } set { NewsLineLabel = value; } }
+        public string WindowExchangeTzId { get { return windowExchangeTzId; } set { windowExchangeTzId = value; } }
 
         [Browsable(false)]
-        public bool UsOpenLockEnabled { get { return IsNewsLineReady; } set { IsNewsLineReady = value; } }
+        public bool UsOpenLockEnabled { get { return usOpenLockEnabled; } set { usOpenLockEnabled = value; } }
 
         [Browsable(false)]
-        public int UsOpenLockDurationMin { get { return NewsLineRank; } set { NewsLineRank = value; } }
+        public int UsOpenLockDurationMin { get { return usOpenLockDurationMin; } set { usOpenLockDurationMin = value; } }
 
         [Browsable(false)]
-        public bool NewsAlertLockEnabled { get { return IsNewsLineTagged; } set { IsNewsLineTagged = value; } }
+        public bool NewsAlertLockEnabled { get { return newsAlertLockEnabled; } set { newsAlertLockEnabled = value; } }
 
         [Browsable(false)]
-        public int NewsAlertLockWindowMinutes { get { return NewsLineTotal; } set { NewsLineTotal = value; } }
+        public int NewsAlertLockWindowMinutes { get { return newsAlertLockWindowMinutes; } set { newsAlertLockWindowMinutes = value; } }
 
         #endregion
     }

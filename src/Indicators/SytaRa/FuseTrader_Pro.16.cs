@@ -23,7 +23,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 	{
 		private void RebuildNewsList()
 		{
-			// If the panel does not exist yet, this returns without touching HoverIndex or
+			// If the panel does not exist yet, this returns without touching NewsRowCount or
 			// pendingNews, so both keep their previous values.
 			if (HoverPanel == null) return;
 			HoverPanel.Children.Clear();
@@ -39,9 +39,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					.OrderBy(x => x.Time)
 					.ToList();
 			}
-			// HoverIndex holds the number of rows built. It is 0 when the list is disabled or
+			// NewsRowCount holds the number of rows built. It is 0 when the list is disabled or
 			// today has no events.
-			HoverIndex = (filtered != null) ? filtered.Count : 0;
+			NewsRowCount = (filtered != null) ? filtered.Count : 0;
 			// pendingNews is never left null after a rebuild. A disabled list stores an empty
 			// list.
 			pendingNews = filtered ?? new List<FTPNewsEventItem>();
@@ -112,14 +112,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			try { OnHoverClosed?.Invoke(); } catch {}
 		}
 
-		private void ShowNewsPopup(List<FTPNewsEventItem> ca, int cb)
+		private void ShowNewsPopup(List<FTPNewsEventItem> events, int minutesLeft)
 		{
 			try
 			{
 				if (ChartControl == null) return;
-				// Any cb other than 1 gives the 72-hour wording. cb itself is also printed into
-				// the title line.
-				string windowHint = (cb == 1) ? "48 Hours" : "72 Hours";
+				// Any minutesLeft other than 1 gives the 72-hour wording. minutesLeft itself is also
+				// printed into the title line.
+				string windowHint = (minutesLeft == 1) ? "48 Hours" : "72 Hours";
 				// WPF accepts AllowsTransparency only together with WindowStyle.None and throws
 				// otherwise, so these two settings must change together. The transparent
 				// background lets the card's rounded corners show.
@@ -164,7 +164,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 				stack.Children.Add(new TextBlock
 				{
-					Text = NewsGuardCommon.BlockTitle + cb + " " + NewsGuardCommon.HoursMarker + windowHint + NewsGuardCommon.HrsBang,
+					Text = NewsGuardCommon.BlockTitle + minutesLeft + " " + NewsGuardCommon.HoursMarker + windowHint + NewsGuardCommon.HrsBang,
 					Foreground = Brushes.Red,
 					FontSize = 20,
 					FontWeight = FontWeights.Bold,
@@ -194,12 +194,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// The last row gets a 28 px bottom margin to set the list apart from the OK
 				// button. An empty list adds no rows and leaves the button directly under the day
 				// header.
-				for (int i = 0; i < ca.Count; i++)
+				for (int i = 0; i < events.Count; i++)
 				{
-					bool isLast = i == ca.Count - 1;
+					bool isLast = i == events.Count - 1;
 					stack.Children.Add(new TextBlock
 					{
-						Text = ca[i].Time.ToString(NewsGuardCommon.HHmm) + NewsGuardCommon.DashSep + ca[i].Headline,
+						Text = events[i].Time.ToString(NewsGuardCommon.HHmm) + NewsGuardCommon.DashSep + events[i].Headline,
 						Foreground = Brushes.White,
 						FontSize = 15,
 						TextWrapping = TextWrapping.Wrap,

@@ -316,7 +316,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private int RetryCount;
 		private int PixelWidth;
 		private int PixelHeight;
-		private int HoverIndex;
+		private int NewsRowCount;
 		private TimeZoneInfo ExchangeTimeZone;
 		private static TimeZoneInfo UtcZone;
 		private object DataContextObject;

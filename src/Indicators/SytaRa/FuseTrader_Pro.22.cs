@@ -748,9 +748,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         private sealed class ButtonHighlighter
         {
-            public FuseTrader_Pro Indicator;
+            public FuseTrader_Pro Owner;
             public int SelectedIndex;
-            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
             public int Level { get { return SelectedIndex; } set { SelectedIndex = value; } }
             internal void HighlightSelectedButton()
             {
@@ -759,13 +758,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // are skipped.
                 for (int i = 0; i < 4; i++)
                 {
-                    if (Indicator.quickButtons[i] != null)
+                    if (Owner.quickButtons[i] != null)
                     {
                         bool isSelected = (i == SelectedIndex);
-                        Indicator.quickButtons[i].Background = isSelected
+                        Owner.quickButtons[i].Background = isSelected
                             ? new SolidColorBrush(Color.FromArgb(220, 50, 80, 160))
                             : new SolidColorBrush(Color.FromArgb(60, 80, 90, 130));
-                        Indicator.quickButtons[i].Foreground = isSelected
+                        Owner.quickButtons[i].Foreground = isSelected
                             ? Brushes.White
                             : new SolidColorBrush(Color.FromRgb(200, 205, 220));
                     }
@@ -777,18 +776,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         #region Order filters and deferred actions
         private sealed class NamedOrderMatcher
         {
-            public FuseTrader_Pro Indicator;
-            public string OrderNameFilter;
-            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
-            public string OrderName { get { return OrderNameFilter; } set { OrderNameFilter = value; } }
+            public FuseTrader_Pro Owner;
+            public string OrderName;
             /// <summary>
             /// The name match is exact and case-sensitive. The live states are the same as in
             /// CancelAllContext.
             /// </summary>
             internal bool MatchesOpenOrder(NinjaTrader.Cbi.Order order)
             {
-                return order.Instrument.FullName == Indicator.Instrument.FullName
-                    && order.Name == OrderNameFilter
+                return order.Instrument.FullName == Owner.Instrument.FullName
+                    && order.Name == OrderName
                     && (order.OrderState == OrderState.Working
                         || order.OrderState == OrderState.Accepted
                         || order.OrderState == OrderState.PartFilled
@@ -800,19 +797,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         private sealed class DeferredApplier
         {
-            public FuseTrader_Pro Indicator;
-            public bool Enabled;
-            public double Value;
-            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
-            public bool IsLong { get { return Enabled; } set { Enabled = value; } }
-            public double TargetPrice { get { return Value; } set { Value = value; } }
+            public FuseTrader_Pro Owner;
+            public bool IsLong;
+            public double TargetPrice;
             /// <summary>
-            /// Holds Enabled and Value so PlaceLimitEntry can run later with the values captured
+            /// Holds IsLong and TargetPrice so PlaceLimitEntry can run later with the values captured
             /// now.
             /// </summary>
             internal void ApplyValue()
             {
-                Indicator.PlaceLimitEntry(Enabled, Value);
+                Owner.PlaceLimitEntry(IsLong, TargetPrice);
             }
         }
         #endregion
@@ -997,8 +991,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public SolidColorBrush LabelBrush;
             public SolidColorBrush HoverBrush;
             public SolidColorBrush ActiveBrush;
-            public System.Windows.Controls.Grid FormGrid;
-            public System.Windows.Controls.Grid RootGrid { get { return FormGrid; } set { FormGrid = value; } }
+            public System.Windows.Controls.Grid RootGrid;
             public SolidColorBrush BorderBrush;
             public int RowIndex;
             public FuseTrader_Pro Indicator;

@@ -44,7 +44,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 rowGrid.Children.Add(second);
                 Grid.SetRow(rowGrid, row);
                 Grid.SetColumnSpan(rowGrid, 3);
-                FormGrid.Children.Add(rowGrid);
+                RootGrid.Children.Add(rowGrid);
             }
 
             /// <summary>

@@ -20,15 +20,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private sealed class BarSnapshot
 		{
 			public readonly double Price;
-			public readonly double Amount;
+			public readonly double Volume;
 			public readonly DateTime Time;
 			public double High;
 			public double Low;
 
-			public BarSnapshot(double price, double amount, DateTime time)
+			public BarSnapshot(double price, double volume, DateTime time)
 			{
 				Price  = price;
-				Amount = amount;
+				Volume = volume;
 				Time   = time;
 			}
 		}

@@ -601,7 +601,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             public double[] Values;
 
-            internal double GetValue2(int index)
+            internal double GetValue(int index)
             {
                 // The index is not checked; an out-of-range index throws.
                 return Values[index];

@@ -94,39 +94,39 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
 
             /// <summary>
-            /// Text that does not parse becomes 0, then is clamped. Count, Interval and Start are
-            /// at least 1. Step, Limit, Offset and Period are at least 0. Example: "abc" or "-3" in
-            /// the count box stores 1.
+            /// Text that does not parse becomes 0, then is clamped. Stop ticks, T1 ticks and T1 qty
+            /// are at least 1. T2 and T3 ticks and qty are at least 0. Example: "abc" or "-3" in
+            /// the stop ticks box stores 1.
             /// </summary>
             internal void OnSaveClick(object sender, RoutedEventArgs e)
             {
                 try
                 {
-                    int count;
-                    int.TryParse(FirstValueBox.Text, out count);
-                    int interval;
-                    int.TryParse(SecondValueBox.Text, out interval);
-                    int start;
-                    int.TryParse(TargetInput.Text, out start);
-                    int step;
-                    int.TryParse(EntryInput.Text, out step);
-                    int limit;
-                    int.TryParse(EntryPriceInput.Text, out limit);
-                    int offset;
-                    int.TryParse(ExitInput.Text, out offset);
-                    int period;
-                    int.TryParse(ExitPriceInput.Text, out period);
+                    int stopTicks;
+                    int.TryParse(FirstValueBox.Text, out stopTicks);
+                    int t1Ticks;
+                    int.TryParse(SecondValueBox.Text, out t1Ticks);
+                    int t1Qty;
+                    int.TryParse(TargetInput.Text, out t1Qty);
+                    int t2Ticks;
+                    int.TryParse(EntryInput.Text, out t2Ticks);
+                    int t2Qty;
+                    int.TryParse(EntryPriceInput.Text, out t2Qty);
+                    int t3Ticks;
+                    int.TryParse(ExitInput.Text, out t3Ticks);
+                    int t3Qty;
+                    int.TryParse(ExitPriceInput.Text, out t3Qty);
                     // A blank name falls back to the slot prefix plus the slot number.
                     var data = new BracketData
                     {
                         Label = string.IsNullOrWhiteSpace(NameBox.Text) ? UiStrings.SS() + RowIndex.ToString() : NameBox.Text.Trim(),
-                        Count = Math.Max(1, count),
-                        Interval = Math.Max(1, interval),
-                        Start = Math.Max(1, start),
-                        Step = Math.Max(0, step),
-                        Limit = Math.Max(0, limit),
-                        Offset = Math.Max(0, offset),
-                        Period = Math.Max(0, period)
+                        Count = Math.Max(1, stopTicks),
+                        Interval = Math.Max(1, t1Ticks),
+                        Start = Math.Max(1, t1Qty),
+                        Step = Math.Max(0, t2Ticks),
+                        Limit = Math.Max(0, t2Qty),
+                        Offset = Math.Max(0, t3Ticks),
+                        Period = Math.Max(0, t3Qty)
                     };
                     // Stores the preset first, then default ticks, the preset view and position
                     // sizing, so each later step reads the saved values.

@@ -830,7 +830,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         {
                             return;
                         }
-                        // Fills of the two named orders on this instrument are only logged. This
+                        // Fills of the two named orders on this instrument only run AdjustQuantity. This
                         // check runs before the id check, so it applies to any order with those
                         // names, not just the tracked one.
                         if (order.Instrument?.FullName == this.Indicator.Instrument.FullName && order.OrderState == OrderState.Filled && (order.Name == UiStrings.qQ() || order.Name == UiStrings.qX()))
@@ -917,8 +917,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             internal void OnPositionEvent(object sender, PositionEventArgs e)
             {
-                // This takes the same lock as the order-state handler, so position logging never
-                // interleaves with order handling.
+                // This takes the same lock as the order-state handler, so the resize on a
+                // position change never interleaves with order handling.
                 lock (this.SyncRoot)
                 {
                     try

@@ -108,7 +108,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 }
             }
             /// <summary>
-            /// Only writes a log line; position changes do not affect pair tracking.
+            /// Resizes the pair to the position through AdjustQuantities, which also cancels the
+            /// pair and ends tracking once the position is flat.
             /// </summary>
             internal void OnPositionUpdate(object sender, NinjaTrader.Cbi.PositionEventArgs e)
             {

@@ -552,7 +552,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // occurrence counts from 1. Continuing the example, occurrence 3 gives the 6th +
                 // 14 days = the 20th. The result is not clamped, so a large occurrence lands in
                 // the next month.
-                return first.AddDays((double)(offset + 7 * (occurrence - 1)));
+                return first.AddDays(offset + 7 * (occurrence - 1));
             }
         }
 

@@ -330,8 +330,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (Indicator.chartScale == null)
                         return;
                     var p = e.GetPosition(ChartHost);
-                    double rawClickPrice = Indicator.chartScale.GetValueByY((float)p.Y);
-                    double clickPrice = Indicator.Instrument.MasterInstrument.RoundToTickSize(rawClickPrice);
+                    double clickPrice = Indicator.Instrument.MasterInstrument.RoundToTickSize(Indicator.chartScale.GetValueByY((float)p.Y));
                     if (clickPrice <= 0)
                         return;
 
@@ -373,8 +372,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (Indicator.chartScale == null)
                         return;
                     var p = e.GetPosition(ChartHost);
-                    double rawClickPrice = Indicator.chartScale.GetValueByY((float)p.Y);
-                    double clickPrice = Indicator.Instrument.MasterInstrument.RoundToTickSize(rawClickPrice);
+                    double clickPrice = Indicator.Instrument.MasterInstrument.RoundToTickSize(Indicator.chartScale.GetValueByY((float)p.Y));
                     if (clickPrice <= 0)
                         return;
 

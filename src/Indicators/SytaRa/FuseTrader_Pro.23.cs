@@ -162,8 +162,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Valid means a positive integer. "0", blank or non-numeric text dims the
                 // dependent box to half opacity and recolors the label.
                 bool valid = int.TryParse(InputBox.Text, out value) && value > 0;
-                SolidColorBrush brush = valid ? Dialog.LabelBrush : Dialog.BorderBrush;
-                LabelBlock.Foreground = brush;
+                LabelBlock.Foreground = valid ? Dialog.LabelBrush : Dialog.BorderBrush;
                 DependentBox.Opacity = valid ? 1 : 0.5;
             }
 

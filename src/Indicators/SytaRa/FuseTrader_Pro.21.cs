@@ -729,10 +729,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // The flatten runs on a pool thread so the caller is not blocked. The notification
                 // and alert above are raised first. The delegate is cached in FlattenAction on
                 // first use.
-                Task.Run(this.FlattenAction ?? (this.FlattenAction = this.OnFlattenCompleted));
+                Task.Run(this.FlattenAction ?? (this.FlattenAction = this.RunFlatten));
             }
 
-            internal void OnFlattenCompleted()
+            internal void RunFlatten()
             {
                 this.Indicator.FlattenAccount(this.Account);
             }

@@ -503,7 +503,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
             public NinjaTrader.Gui.Chart.ChartControl ChartControl2 { get { return ChartHost; } set { ChartHost = value; } }
             public Func<NinjaTrader.Cbi.Position, bool> FindOpenPosition;
-            public Func<NinjaTrader.Cbi.Position, bool> FindOpenPositionAlt;
+            public Func<NinjaTrader.Cbi.Position, bool> FindOpenPositionForCursor;
             internal void OnChartMouseDown(object sender, MouseButtonEventArgs e)
             {
                 try
@@ -692,7 +692,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (!overHandle)
                     {
                         var account = Indicator.account;
-                        var pos = account?.Positions.FirstOrDefault(FindOpenPositionAlt ?? (FindOpenPositionAlt = new Func<NinjaTrader.Cbi.Position, bool>(IsTradablePositionForCursor)));
+                        var pos = account?.Positions.FirstOrDefault(FindOpenPositionForCursor ?? (FindOpenPositionForCursor = new Func<NinjaTrader.Cbi.Position, bool>(IsTradablePositionForCursor)));
                         overHandle = Indicator.HitTestProtectiveOrder(p, account, pos, out _, out _);
                         if (!overHandle && account != null)
                             overHandle = Indicator.HitTestAnyOrder(p, account, out _, out _, out _);
@@ -702,7 +702,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 catch { /* cosmetic — never throw out of an event handler */ }
             }
             /// <summary>
-            /// Same rule as IsTradablePosition, cached in its own field, FindOpenPositionAlt.
+            /// Same rule as IsTradablePosition, cached in its own field, FindOpenPositionForCursor.
             /// </summary>
             internal bool IsTradablePositionForCursor(NinjaTrader.Cbi.Position position)
             {

@@ -572,8 +572,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     // below are read only when a position exists.
                     ChartHitTarget newState = ChartHitTarget.None;
                     Order targetOrder = null;
-                    bool snapHit = false;
-                    bool snapCoarse = false;
+                    bool isBuyOrder = false;
+                    bool isLimitOrder = false;
 
                     if (activePosition != null)
                     {
@@ -607,7 +607,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     // through its out parameter, so it must run only when nothing was hit yet.
                     // Otherwise it would overwrite the single exit order chosen above.
                     if (newState == ChartHitTarget.None &&
-                        Indicator.HitTestAnyOrder(p, account, out snapHit, out snapCoarse, out targetOrder))
+                        Indicator.HitTestAnyOrder(p, account, out isBuyOrder, out isLimitOrder, out targetOrder))
                     {
                         newState = ChartHitTarget.Expanded;
                     }
@@ -626,8 +626,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     // only the hit flags are stored for it.
                     if (newState == ChartHitTarget.Expanded)
                     {
-                        Indicator.IsLong = snapHit;
-                        Indicator.IsShort = snapCoarse;
+                        Indicator.IsLong = isBuyOrder;
+                        Indicator.IsShort = isLimitOrder;
                     }
                     else
                     {

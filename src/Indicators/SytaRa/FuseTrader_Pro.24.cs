@@ -429,7 +429,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					return;
 				try
 				{
-					AccountMatcher2 matcher = new AccountMatcher2();
+					AccountNameMatcher matcher = new AccountNameMatcher();
 					Owner.suppressSync = true;
 					matcher.AccountName = Owner.QuantityCombo.SelectedItem?.ToString() ?? Localization.UiStrings.C();
 					Window window = Window.GetWindow(Owner.ChartControl.Parent);

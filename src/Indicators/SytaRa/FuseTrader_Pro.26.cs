@@ -149,7 +149,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private sealed class AccountMatcher2
+        private sealed class AccountNameMatcher
         {
             public string AccountName;
 

@@ -15,7 +15,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 	{
 		private sealed partial class PanelHandlers
 		{
-			internal void OnStepWheel(object sender, MouseWheelEventArgs e)
+			internal void OnDcaAddsWheel(object sender, MouseWheelEventArgs e)
 			{
 				// Only the sign of Delta is used. Each wheel event moves exactly one step, however
 				// far the wheel turned.
@@ -120,7 +120,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.AnimateLockHighlight(Owner.RightBorder, Owner.RightGrid, enabled);
 			}
 
-			internal void OnDailyTargetToggled2(bool enabled)
+			internal void OnDailyTargetEnabledToggled(bool enabled)
 			{
 				Owner.DailyTargetEnabled = enabled;
 				Owner.SaveSettings(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
@@ -378,7 +378,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				e.Handled = true;
 			}
 
-			internal void OnNewsLockToggled2(bool enabled)
+			internal void OnNewsLockEnabledToggled(bool enabled)
 			{
 				Owner.NewsAlertLockEnabled = enabled;
 				Owner.SaveSecondaryFile(Owner.NewsAlertLockEnabled, Owner.NewsAlertLockWindowMinutes);
@@ -390,7 +390,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				OnNewsLockToggled(enabled);
 			}
 
-			internal void ApplyOverlayBrush(bool active)
+			internal void ApplyLockAccent(bool active)
 			{
 				BackgroundApplier applier = new BackgroundApplier { Context = this };
 				applier.TargetBrush = active ? wineBrush : Brushes.Transparent;
@@ -486,13 +486,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				}
 			}
 
-			internal void OnSettingsTextChanged(object sender, TextChangedEventArgs e)
+			internal void OnQuantityTextChanged(object sender, TextChangedEventArgs e)
 			{
 				Owner.ApplyQuantityToChart();
 				Owner.RefreshRiskPanel();
 			}
 
-			internal void OnRefreshClicked(object sender, RoutedEventArgs e)
+			internal void OnEditPresetsClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.OpenTraderWindow();
 			}
@@ -640,7 +640,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.MaxContracts = (int)value;
 			}
 
-			internal void OnResetClicked(object sender, RoutedEventArgs e)
+			internal void OnLockStatusClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.ToggleLock();
 			}
@@ -729,32 +729,32 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.SubmitOrder(account, OrderAction.Sell, OrderType.Limit, price, quantity, timeInForce, Localization.UiStrings.C(), Localization.UiStrings.vN());
 			}
 
-			internal void OnArmClicked(object sender, RoutedEventArgs e)
+			internal void OnBuyClickModeClicked(object sender, RoutedEventArgs e)
 			{
 				if (!Owner.TryRunAction(Localization.UiStrings.vo()))
 					Owner.BeginClickMode(true);
 			}
 
-			internal void OnDisarmClicked(object sender, RoutedEventArgs e)
+			internal void OnSellClickModeClicked(object sender, RoutedEventArgs e)
 			{
 				if (!Owner.TryRunAction(Localization.UiStrings.vP()))
 					Owner.BeginClickMode(false);
 			}
 
-			internal void ApplyPositionsPanelVisible(bool visible)
+			internal void ApplyOcoEnabled(bool enabled)
 			{
-				Owner.IsChartAttached = visible;
-				Owner.ChartBorderB.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+				Owner.IsChartAttached = enabled;
+				Owner.ChartBorderB.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
 			}
 
-			internal void OnTimestampStamped(object sender, EventArgs e)
+			internal void OnNewsPopupClosed(object sender, EventArgs e)
 			{
 				Owner.lastNewsFetch = DateTime.Now;
 			}
 
-			internal void OnDropdownHeaderClicked(object sender, MouseButtonEventArgs e)
+			internal void OnNewsBadgeClicked(object sender, MouseButtonEventArgs e)
 			{
-				// Clicks that arrive within 250 ms of the last stamp from OnTimestampStamped are
+				// Clicks that arrive within 250 ms of the last stamp from OnNewsPopupClosed are
 				// ignored. For example, a stamp at t followed by a click at t+200 ms does nothing,
 				// while a click at t+300 ms toggles the popup.
 				if ((DateTime.Now - Owner.lastNewsFetch).TotalMilliseconds < 250)
@@ -797,7 +797,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.MoveStopToBreakEven(Owner.BE3);
 			}
 
-			internal void OnBreakEvenApply()
+			internal void OnMaxLossClicked()
 			{
 				Owner.SetMaxLossStop();
 			}
@@ -812,37 +812,37 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.SelectLevel(Owner.Target2);
 			}
 
-			internal void OnResyncClicked()
+			internal void OnLookbackTrailClicked()
 			{
 				Owner.ArmSecondaryMode();
 			}
 
-			internal void OnPanelRefreshed()
+			internal void OnTrailingOffClicked()
 			{
 				Owner.ClearSelection();
 			}
 
-			internal void OnBarsBackClicked(object sender, RoutedEventArgs e)
+			internal void OnAutoBETriggerBackClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.AdjustBreakEvenTicks(-1);
 			}
 
-			internal void OnBarsForwardClicked(object sender, RoutedEventArgs e)
+			internal void OnAutoBETriggerForwardClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.AdjustBreakEvenTicks(1);
 			}
 
-			internal void OnTicksBackClicked(object sender, RoutedEventArgs e)
+			internal void OnAutoBEOffsetBackClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.AdjustBreakEvenOffset(-1);
 			}
 
-			internal void OnTicksForwardClicked(object sender, RoutedEventArgs e)
+			internal void OnAutoBEOffsetForwardClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.AdjustBreakEvenOffset(1);
 			}
 
-			internal void OnCounterChanged(bool value)
+			internal void OnAutoBreakEvenToggled(bool value)
 			{
 				Owner.ToggleStopManagement();
 			}
@@ -860,27 +860,27 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.ClosePartialPosition(100);
 			}
 
-			internal void OnCounterDecrement(object sender, RoutedEventArgs e)
+			internal void OnAddQuantityDecrement(object sender, RoutedEventArgs e)
 			{
 				Owner.AdjustOrderQuantity(-1);
 			}
 
-			internal void OnCounterIncrement(object sender, RoutedEventArgs e)
+			internal void OnAddQuantityIncrement(object sender, RoutedEventArgs e)
 			{
 				Owner.AdjustOrderQuantity(1);
 			}
 
-			internal void OnCounterOnClicked(object sender, RoutedEventArgs e)
+			internal void OnBuyAddClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.SubmitPositionOrder(true);
 			}
 
-			internal void OnCounterOffClicked(object sender, RoutedEventArgs e)
+			internal void OnSellAddClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.SubmitPositionOrder(false);
 			}
 
-			internal void OnCounterRefreshClicked(object sender, RoutedEventArgs e)
+			internal void OnCancelPendingClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.CancelAccountOrders();
 			}
@@ -894,13 +894,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				e.Handled = true;
 			}
 
-			internal void OnChartSizeChanged(object sender, SizeChangedEventArgs e)
+			internal void OnCounterTrackSizeChanged(object sender, SizeChangedEventArgs e)
 			{
 				if (Owner.box != null && e.NewSize.Width > 0)
 					Owner.box.Width = Math.Max(0, e.NewSize.Width * Owner.StrokeWidth);
 			}
 
-			internal void OnBackgroundLoadToggled(bool enabled)
+			internal void OnPriceLabelsToggled(bool enabled)
 			{
 				Owner.isAutoRefresh = enabled;
 				if (enabled)
@@ -908,10 +908,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// The delegate is created once and cached in OnRefreshAlt, so repeated toggles
 				// reuse the same instance. InvokeAsync only queues the refresh and returns without
 				// waiting for it.
-				Owner.ChartControl.Dispatcher.InvokeAsync(OnRefreshAlt ?? (OnRefreshAlt = OnRefreshSeries));
+				Owner.ChartControl.Dispatcher.InvokeAsync(OnRefreshAlt ?? (OnRefreshAlt = RefreshPriceLabelsOnChart));
 			}
 
-			internal void OnRefreshSeries()
+			internal void RefreshPriceLabelsOnChart()
 			{
 				if (!Owner.isAutoRefresh)
 				{
@@ -1006,7 +1006,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				}
 			}
 
-			internal void OnPriceLineBaseClicked(object sender, RoutedEventArgs e)
+			internal void OnPriceLineOnClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.PriceLineEnabled = true;
 				Owner.PriceLineExtendFull = false;

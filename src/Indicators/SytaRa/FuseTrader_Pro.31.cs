@@ -78,7 +78,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			h.OnFifthToggled = h.ApplyUsOpenLockEnabled;
 			h.OnIndexChangedD = h.OnNewsLockWindowChanged;
 			h.OnNewsLockToggled = h.ApplyNewsLockEnabled;
-			h.OnLockCollapsedChanged = h.ApplyOverlayBrush;
+			h.OnLockCollapsedChanged = h.ApplyLockAccent;
 			h.OnRefresh = h.ApplySizingArrowRotation;
 			h.OnRowsToggled = h.SetRowsVisible;
 			h.OnApply = h.ApplyPriceLineButtons;
@@ -142,8 +142,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			h.ApplyTradingWindowEnabled(TradingWindowEnabled);
 			h.ApplyUsOpenLockEnabled(UsOpenLockEnabled);
 			h.ApplyNewsLockEnabled(NewsAlertLockEnabled);
-			h.ApplyOverlayBrush(!LockCollapsed);
-			h.ApplyPositionsPanelVisible(IsChartAttached);
+			h.ApplyLockAccent(!LockCollapsed);
+			h.ApplyOcoEnabled(IsChartAttached);
 			h.RefreshAllValues();
 			h.ApplyTabLayout(SettingsTabActive ? 2 : ScalperTabActive ? 1 : 0);
 			UpdateHeaderState();
@@ -296,7 +296,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				BorderBrush = h.ComboBorderBrush,
 				Foreground = Brushes.White
 			};
-			quantityBox.TextChanged += h.OnSettingsTextChanged;
+			quantityBox.TextChanged += h.OnQuantityTextChanged;
 			Button minus = CreatePanelButton("−", ButtonStyle, h.ActiveBrush, h.OnMinusOneClicked);
 			Button plus = CreatePanelButton("+", ButtonStyle, h.ActiveBrush, h.OnPlusOneClicked);
 			minus.Width = 26;
@@ -335,7 +335,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			FilterCombo = h.CreateModeCombo();
 			FilterCombo.SelectionChanged += h.OnTabSelectionChanged;
 			PlaceInOverlay(FilterCombo, 3, 0, 3);
-			Button editPresets = CreatePanelButton(UiStrings.Sr(), ButtonStyle, h.ActiveBrush, h.OnRefreshClicked);
+			Button editPresets = CreatePanelButton(UiStrings.Sr(), ButtonStyle, h.ActiveBrush, h.OnEditPresetsClicked);
 			PlaceInOverlay(editPresets, 3, 3, 1);
 
 			MinText = CreatePanelText(UiStrings.Dash(), font, 10, mutedBrush);
@@ -476,17 +476,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				PlaceInOverlay(orderButtons[i], 11, i, 1);
 			}
 
-			TabButtonA = CreatePanelButton(UiStrings.Tq(), ButtonStyle, h.ButtonBackground, h.OnArmClicked);
-			TabButtonB = CreatePanelButton(UiStrings.TR(), ButtonStyle, h.ButtonBackground, h.OnDisarmClicked);
+			TabButtonA = CreatePanelButton(UiStrings.Tq(), ButtonStyle, h.ButtonBackground, h.OnBuyClickModeClicked);
+			TabButtonB = CreatePanelButton(UiStrings.TR(), ButtonStyle, h.ButtonBackground, h.OnSellClickModeClicked);
 			PlaceInOverlay(TabButtonA, 12, 0, 2);
 			PlaceInOverlay(TabButtonB, 12, 2, 2);
 
 			PnlLabelText = CreatePanelText(quantity.ToString(), font, 12, Brushes.White);
 			PnlLabelText.TextAlignment = TextAlignment.Center;
-			PlaceInOverlay(CreatePanelPill(h, PnlLabelText, h.OnCounterDecrement, h.OnCounterIncrement, null), 13, 0, 1);
-			Button buyAdd = CreatePanelButton("Buy+", ButtonStyle, AddBuyBrush ?? buyBack, h.OnCounterOnClicked);
-			Button sellAdd = CreatePanelButton("Sell+", ButtonStyle, AddSellBrush ?? sellBack, h.OnCounterOffClicked);
-			Button cancelPending = CreatePanelButton("Cancel Pending", ButtonStyle, CancelPendingBrush ?? h.ActiveBrush, h.OnCounterRefreshClicked);
+			PlaceInOverlay(CreatePanelPill(h, PnlLabelText, h.OnAddQuantityDecrement, h.OnAddQuantityIncrement, null), 13, 0, 1);
+			Button buyAdd = CreatePanelButton("Buy+", ButtonStyle, AddBuyBrush ?? buyBack, h.OnBuyAddClicked);
+			Button sellAdd = CreatePanelButton("Sell+", ButtonStyle, AddSellBrush ?? sellBack, h.OnSellAddClicked);
+			Button cancelPending = CreatePanelButton("Cancel Pending", ButtonStyle, CancelPendingBrush ?? h.ActiveBrush, h.OnCancelPendingClicked);
 			PlaceInOverlay(buyAdd, 13, 1, 1);
 			PlaceInOverlay(sellAdd, 13, 2, 1);
 			PlaceInOverlay(cancelPending, 13, 3, 1);
@@ -513,11 +513,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			h.SixthButton = AddPanelButton("BE1  +" + BE1.ToString(), idle, 17, 0, ButtonStyle, h.OnBreakEvenOneClicked);
 			h.SeventhButton = AddPanelButton("BE2  +" + BE2.ToString(), idle, 17, 1, ButtonStyle, h.OnBreakEvenTwoClicked);
 			h.EighthButton = AddPanelButton("BE3  +" + BE3.ToString(), idle, 17, 2, ButtonStyle, h.OnBreakEvenThreeClicked);
-			h.NinthButton = AddPanelButton("Max Loss  " + MaxLossTicks.ToString(), idle, 17, 3, ButtonStyle, h.OnBreakEvenApply);
+			h.NinthButton = AddPanelButton("Max Loss  " + MaxLossTicks.ToString(), idle, 17, 3, ButtonStyle, h.OnMaxLossClicked);
 			BuyButton = AddPanelButton("TR1  " + Target1.ToString(), idle, 18, 0, ButtonStyle, h.OnTrailingOneClicked);
 			SellButton = AddPanelButton("TR2  " + Target2.ToString(), idle, 18, 1, ButtonStyle, h.OnTrailingTwoClicked);
-			FlattenButton = AddPanelButton(string.Format("Lookback {0} candles", SmartCandlesBack), idle, 18, 2, ButtonStyle, h.OnResyncClicked);
-			ReverseButton = AddPanelButton("Off", idle, 18, 3, ButtonStyle, h.OnPanelRefreshed);
+			FlattenButton = AddPanelButton(string.Format("Lookback {0} candles", SmartCandlesBack), idle, 18, 2, ButtonStyle, h.OnLookbackTrailClicked);
+			ReverseButton = AddPanelButton("Off", idle, 18, 3, ButtonStyle, h.OnTrailingOffClicked);
 
 			// Rows 19 and 20: trigger and offset of the automatic break-even.
 			NoteText = CreatePanelText(UiStrings.Qx(), font, 10, mutedBrush);
@@ -526,10 +526,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			ProgressLabel = CreatePanelText(ProgressIndex.ToString() + UiStrings.ms(), font, 12, Brushes.White);
 			ProgressText.HorizontalAlignment = HorizontalAlignment.Center;
 			ProgressLabel.HorizontalAlignment = HorizontalAlignment.Center;
-			FirstActionButton = CreatePanelButton("−", ButtonStyle, idle, h.OnBarsBackClicked);
-			SecondActionButton = CreatePanelButton("+", ButtonStyle, idle, h.OnBarsForwardClicked);
-			ThirdActionButton = CreatePanelButton("−", ButtonStyle, idle, h.OnTicksBackClicked);
-			FourthActionButton = CreatePanelButton("+", ButtonStyle, idle, h.OnTicksForwardClicked);
+			FirstActionButton = CreatePanelButton("−", ButtonStyle, idle, h.OnAutoBETriggerBackClicked);
+			SecondActionButton = CreatePanelButton("+", ButtonStyle, idle, h.OnAutoBETriggerForwardClicked);
+			ThirdActionButton = CreatePanelButton("−", ButtonStyle, idle, h.OnAutoBEOffsetBackClicked);
+			FourthActionButton = CreatePanelButton("+", ButtonStyle, idle, h.OnAutoBEOffsetForwardClicked);
 			PlaceInOverlay(NoteText, 19, 0, 1);
 			PlaceInOverlay(FirstActionButton, 19, 1, 1);
 			PlaceInOverlay(ProgressText, 19, 2, 1);
@@ -548,7 +548,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			autoBe.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 			autoBe.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 			autoBe.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-			FrameworkElement autoBeToggle = CreateToggleRow("Auto-BE", font, IsDirty, h.OnCounterChanged);
+			FrameworkElement autoBeToggle = CreateToggleRow("Auto-BE", font, IsDirty, h.OnAutoBreakEvenToggled);
 			Grid.SetColumn(autoBeToggle, 0);
 			autoBe.Children.Add(autoBeToggle);
 			Grid.SetColumn(ValueBorder, 1);
@@ -632,7 +632,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			PlaceInOverlay(h.CollapsibleBody, 25, 0, 4);
 
 			// The status button toggles the lock; UpdateStatusButton writes its text and colour.
-			MoveStopButton = CreatePanelButton(UiStrings.C(), HeaderStyle, h.ActiveBrush, h.OnResetClicked);
+			MoveStopButton = CreatePanelButton(UiStrings.C(), HeaderStyle, h.ActiveBrush, h.OnLockStatusClicked);
 			MoveStopButton.MinHeight = 30;
 			PlaceInOverlay(MoveStopButton, 26, 0, 4);
 		}
@@ -674,7 +674,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private UIElement CreateDailyTargetGuard(PanelHandlers h, FontFamily font)
 		{
 			SessionText = CreatePanelText("$ " + DailyTargetUsd.ToString("0"), font, 11, mutedBrush);
-			TickBorder = CreateToggleSwitch(DailyTargetEnabled, h.OnDailyTargetToggled2);
+			TickBorder = CreateToggleSwitch(DailyTargetEnabled, h.OnDailyTargetEnabledToggled);
 			RightGrid = h.CreateSettingRow("Daily target protection enabled", null, SessionText, TickBorder, null);
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(RightGrid);
@@ -689,7 +689,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			CenterGrid = h.CreateSettingRow("DCA protection (block adding into a loss)", null, PnlText, PnlBorder, null);
 			BidText = CreatePanelText(MaxDcaAddsPerTrade.ToString(), font, 12, Brushes.White);
 			BidText.TextAlignment = TextAlignment.Center;
-			BidBorder = CreatePanelPill(h, BidText, h.OnDecrementClick, h.OnIncrementClick, h.OnStepWheel);
+			BidBorder = CreatePanelPill(h, BidText, h.OnDecrementClick, h.OnIncrementClick, h.OnDcaAddsWheel);
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(CenterGrid);
 			stack.Children.Add(h.CreateLabeledRow("Max adds into a loss per trade", BidBorder));
@@ -764,7 +764,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private UIElement CreateNewsLockGuard(PanelHandlers h, FontFamily font)
 		{
-			BodyLeftBorder = CreateToggleSwitch(NewsAlertLockEnabled, h.OnNewsLockToggled2);
+			BodyLeftBorder = CreateToggleSwitch(NewsAlertLockEnabled, h.OnNewsLockEnabledToggled);
 			BodyGrid = h.CreateSettingRow("News Alert Lock", null, null, BodyLeftBorder, null);
 			HintText = CreatePanelText(NewsAlertLockWindowMinutes.ToString(), font, 12, Brushes.White);
 			HintText.TextAlignment = TextAlignment.Center;
@@ -819,7 +819,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			CaptionGrid = new Grid { Margin = new Thickness(6, 0, 6, 4) };
 			CaptionGrid.Children.Add(TopRule);
 			CaptionGrid.Children.Add(box);
-			CaptionGrid.SizeChanged += h.OnChartSizeChanged;
+			CaptionGrid.SizeChanged += h.OnCounterTrackSizeChanged;
 			StackPanel counter = new StackPanel();
 			counter.Children.Add(CaptionText);
 			counter.Children.Add(CaptionGrid);
@@ -926,12 +926,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			stack.Children.Add(h.BuildSubheader("Price Line"));
 			h.PriceLineNoneButton = CreatePanelButton("Off", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineNoneClicked);
-			h.FirstButton = CreatePanelButton("On", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineBaseClicked);
+			h.FirstButton = CreatePanelButton("On", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineOnClicked);
 			h.PriceLineFullButton = CreatePanelButton("Full Chart Width", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineFullClicked);
 			stack.Children.Add(CreatePanelColumns(h.PriceLineNoneButton, h.FirstButton, h.PriceLineFullButton));
 
 			stack.Children.Add(h.BuildSubheader("Order Labels"));
-			stack.Children.Add(CreateToggleRow("Price Labels", font, isAutoRefresh, h.OnBackgroundLoadToggled));
+			stack.Children.Add(CreateToggleRow("Price Labels", font, isAutoRefresh, h.OnPriceLabelsToggled));
 			TitleLabel = CreatePanelText(rowHeight.ToString(UiStrings.MI()) + UiStrings.Qn(), font, 12, Brushes.White);
 			TitleLabel.TextAlignment = TextAlignment.Center;
 			Button labelLeft = CreatePanelButton("−", ButtonStyle, h.ButtonBackground, null);
@@ -951,7 +951,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			stack.Children.Add(CreateToggleRow("Watermark", font, WmEnabled, h.OnWmEnabledToggled));
 			stack.Children.Add(CreateToggleRow("Bar length by size", font, MarketBarBySize, h.OnMarketBarToggled));
 			stack.Children.Add(CreateToggleRow("Count Up", font, CounterCountUp, h.SetCounterCountUp));
-			stack.Children.Add(CreateToggleRow("OCO", font, IsChartAttached, h.ApplyPositionsPanelVisible));
+			stack.Children.Add(CreateToggleRow("OCO", font, IsChartAttached, h.ApplyOcoEnabled));
 			ChartBorderB = new Border { Child = h.BuildInfoRow("OCO", UiStrings.C(), Color.FromRgb(64, 158, 172)) };
 			stack.Children.Add(ChartBorderB);
 
@@ -1096,7 +1096,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			badge.Children.Add(HoverBorderC);
 			badge.Children.Add(HoverBorderD);
 			HoverBorderB = new Border { Child = badge, Cursor = Cursors.Hand, Background = Brushes.Transparent, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 6, 0), Visibility = Visibility.Collapsed };
-			HoverBorderB.MouseLeftButtonUp += h.OnDropdownHeaderClicked;
+			HoverBorderB.MouseLeftButtonUp += h.OnNewsBadgeClicked;
 
 			ContentGrid = new Grid();
 			ContentGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
@@ -1118,7 +1118,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Padding = new Thickness(4)
 			};
 			HoverPopup = new Popup { Child = HoverBorderA, PlacementTarget = ContentGrid, Placement = PlacementMode.Top, StaysOpen = false, AllowsTransparency = true };
-			HoverPopup.Closed += h.OnTimestampStamped;
+			HoverPopup.Closed += h.OnNewsPopupClosed;
 			ContentGrid.Children.Add(HoverPopup);
 
 			CollapseButton = CreatePanelButton(UiStrings.C(), HeaderStyle, h.ActiveBrush, OnButtonClicked);

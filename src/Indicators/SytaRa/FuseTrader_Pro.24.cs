@@ -645,7 +645,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.ToggleLock();
 			}
 
-			internal void OnBuyLimitClicked(object sender, RoutedEventArgs e)
+			internal void OnBuyMarketClicked(object sender, RoutedEventArgs e)
 			{
 				// When TryRunAction returns true, the click ends here and no order is sent. The
 				// same rule applies to the other order buttons.
@@ -666,7 +666,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.SubmitOrder(account, OrderAction.Buy, OrderType.Market, price, quantity, timeInForce, Localization.UiStrings.C(), Localization.UiStrings.vN());
 			}
 
-			internal void OnSellLimitClicked(object sender, RoutedEventArgs e)
+			internal void OnSellMarketClicked(object sender, RoutedEventArgs e)
 			{
 				if (Owner.TryRunAction(Localization.UiStrings.uq()))
 					return;
@@ -683,7 +683,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.SubmitOrder(account, OrderAction.Sell, OrderType.Market, price, quantity, timeInForce, Localization.UiStrings.C(), Localization.UiStrings.vN());
 			}
 
-			internal void OnBuyMarketClicked(object sender, RoutedEventArgs e)
+			internal void OnBuyLimitClicked(object sender, RoutedEventArgs e)
 			{
 				if (Owner.TryRunAction(Localization.UiStrings.uS()))
 					return;
@@ -707,7 +707,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.SubmitOrder(account, OrderAction.Buy, OrderType.Limit, price, quantity, timeInForce, Localization.UiStrings.C(), Localization.UiStrings.vN());
 			}
 
-			internal void OnSellMarketClicked(object sender, RoutedEventArgs e)
+			internal void OnSellLimitClicked(object sender, RoutedEventArgs e)
 			{
 				if (Owner.TryRunAction(Localization.UiStrings.ur()))
 					return;

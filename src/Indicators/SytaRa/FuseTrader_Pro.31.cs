@@ -465,10 +465,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			SolidColorBrush sellBack = new SolidColorBrush(Color.FromArgb(90, 155, 32, 42));
 			EquityText = CreatePanelText(UiStrings.PriceDash(), font, 10, Brushes.White);
 			DrawdownText = CreatePanelText(UiStrings.PriceDash(), font, 10, Brushes.White);
-			h.SeventhButtonAlt = CreatePanelButton(CreatePanelCaption(UiStrings.nn(), EquityText, font), buyStyle, buyBack, h.OnBuyLimitClicked);
-			Button buyLimit = CreatePanelButton(UiStrings.uS(), buyStyle, buyBack, h.OnBuyMarketClicked);
-			Button sellLimit = CreatePanelButton(UiStrings.ur(), sellStyle, sellBack, h.OnSellMarketClicked);
-			h.EighthButtonAlt = CreatePanelButton(CreatePanelCaption(UiStrings.uq(), DrawdownText, font), sellStyle, sellBack, h.OnSellLimitClicked);
+			h.SeventhButtonAlt = CreatePanelButton(CreatePanelCaption(UiStrings.nn(), EquityText, font), buyStyle, buyBack, h.OnBuyMarketClicked);
+			Button buyLimit = CreatePanelButton(UiStrings.uS(), buyStyle, buyBack, h.OnBuyLimitClicked);
+			Button sellLimit = CreatePanelButton(UiStrings.ur(), sellStyle, sellBack, h.OnSellLimitClicked);
+			h.EighthButtonAlt = CreatePanelButton(CreatePanelCaption(UiStrings.uq(), DrawdownText, font), sellStyle, sellBack, h.OnSellMarketClicked);
 			Button[] orderButtons = { h.SeventhButtonAlt, buyLimit, sellLimit, h.EighthButtonAlt };
 			for (int i = 0; i < 4; i++)
 			{

@@ -287,15 +287,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// The stepper shows fallbackOffset, but changes are applied as a delta. For example,
             /// with fallbackOffset 3 and value 5, AdjustBreakEvenTicks(2) is called.
             /// </summary>
-            internal int GetPrimaryBarOffset()
+            internal int GetAutoBETrigger()
             {
                 return Owner.fallbackOffset;
             }
-            internal void SetPrimaryBarOffset(int value)
+            internal void SetAutoBETrigger(int value)
             {
                 Owner.AdjustBreakEvenTicks(value - Owner.fallbackOffset);
             }
-            internal int GetSecondaryBarOffset()
+            internal int GetAutoBEOffset()
             {
                 return Owner.ProgressIndex;
             }
@@ -303,7 +303,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// Same delta pattern on ProgressIndex. With ProgressIndex 4 and value 2,
             /// AdjustBreakEvenOffset(-2) is called.
             /// </summary>
-            internal void SetSecondaryBarOffset(int value)
+            internal void SetAutoBEOffset(int value)
             {
                 Owner.AdjustBreakEvenOffset(value - Owner.ProgressIndex);
             }
@@ -481,14 +481,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 };
             }
             /// <summary>
-            /// Returns IsCollapsed as stored, without inversion. The list and header flag pairs
+            /// Returns IsCollapsed as stored, without inversion. The preset and license pairs
             /// below likewise pass IsLocked and IsExpanded straight through.
             /// </summary>
-            internal bool GetSectionVisibleFlag()
+            internal bool GetStopSettingsExpanded()
             {
                 return IsCollapsed;
             }
-            internal void SetSectionVisibleFlag(bool value)
+            internal void SetStopSettingsExpanded(bool value)
             {
                 IsCollapsed = value;
             }
@@ -533,15 +533,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 ModePanel.Children.Add(border);
                 return border;
             }
-            internal void OnRunActionClick(object sender, RoutedEventArgs e)
+            internal void OnPresetSectionEditClick(object sender, RoutedEventArgs e)
             {
                 Owner.OpenTraderWindow();
             }
-            internal bool GetListExpandedFlag()
+            internal bool GetPresetsExpanded()
             {
                 return IsLocked;
             }
-            internal void SetListExpandedFlag(bool value)
+            internal void SetPresetsExpanded(bool value)
             {
                 IsLocked = value;
             }
@@ -595,11 +595,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 Owner.DeactivateLicense();
             }
-            internal bool GetHeaderVisibleFlag()
+            internal bool GetLicenseExpanded()
             {
                 return IsExpanded;
             }
-            internal void SetHeaderVisibleFlag(bool value)
+            internal void SetLicenseExpanded(bool value)
             {
                 IsExpanded = value;
             }
@@ -639,7 +639,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     VerticalAlignment = VerticalAlignment.Center
                 };
             }
-            internal void OnTabSelectionChanged(object sender, SelectionChangedEventArgs e)
+            internal void OnPresetSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 // Ignored while IsSearching, or before FilterCombo exists.
                 if (Owner.IsSearching || Owner.FilterCombo == null)
@@ -700,30 +700,30 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 };
                 return divider;
             }
-            internal void OnSettingsTabClick(object sender, RoutedEventArgs e)
+            internal void OnScalperBuyClick(object sender, RoutedEventArgs e)
             {
-                // These tab handlers raise ClickEvent on another button, so that button's own
+                // These scalper handlers raise ClickEvent on another button, so that button's own
                 // Click handlers run as if it had been clicked.
                 SeventhButtonAlt.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
-            internal void OnScalperTabClick(object sender, RoutedEventArgs e)
+            internal void OnScalperSellClick(object sender, RoutedEventArgs e)
             {
                 EighthButtonAlt.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
-            internal void OnPrimaryActionClick(object sender, RoutedEventArgs e)
+            internal void OnScalperBuyClickModeClick(object sender, RoutedEventArgs e)
             {
                 // TabButtonA and TabButtonB may be null, and then nothing is raised.
                 Owner.TabButtonA?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
-            internal void OnSecondaryActionClick(object sender, RoutedEventArgs e)
+            internal void OnScalperSellClickModeClick(object sender, RoutedEventArgs e)
             {
                 Owner.TabButtonB?.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
-            internal void OnEnableClick(object sender, RoutedEventArgs e)
+            internal void OnBreakoutBuyClick(object sender, RoutedEventArgs e)
             {
                 Owner.PlaceBreakoutEntry(true);
             }
-            internal void OnDisableClick(object sender, RoutedEventArgs e)
+            internal void OnBreakoutSellClick(object sender, RoutedEventArgs e)
             {
                 Owner.PlaceBreakoutEntry(false);
             }
@@ -738,19 +738,19 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.PrevBarOffsetTicks = Math.Min(100, Owner.PrevBarOffsetTicks + 1);
                 Owner.TotalText.Text = Owner.PrevBarOffsetTicks.ToString();
             }
-            internal void OnRebuildClick(object sender, RoutedEventArgs e)
+            internal void OnScalperMaxLossClick(object sender, RoutedEventArgs e)
             {
                 Owner.SetMaxLossStop();
             }
-            internal void OnComputeClick(object sender, RoutedEventArgs e)
+            internal void OnScalperBreakEvenClick(object sender, RoutedEventArgs e)
             {
                 Owner.MoveStopToBreakEven(Owner.GetQuantity());
             }
-            internal void OnResetStateClick(object sender, RoutedEventArgs e)
+            internal void OnScalperCancelPendingClick(object sender, RoutedEventArgs e)
             {
                 Owner.CancelAccountOrders();
             }
-            internal void OnTabClick(object sender, RoutedEventArgs e)
+            internal void OnScalperCloseAllClick(object sender, RoutedEventArgs e)
             {
                 NinthButtonAlt.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }

@@ -333,7 +333,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 
 			FilterCombo = h.CreateModeCombo();
-			FilterCombo.SelectionChanged += h.OnTabSelectionChanged;
+			FilterCombo.SelectionChanged += h.OnPresetSelectionChanged;
 			PlaceInOverlay(FilterCombo, 3, 0, 3);
 			Button editPresets = CreatePanelButton(UiStrings.Sr(), ButtonStyle, h.ActiveBrush, h.OnEditPresetsClicked);
 			PlaceInOverlay(editPresets, 3, 3, 1);
@@ -363,27 +363,27 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			SortCombo = h.CreateModeCombo();
 			panel.Children.Add(CreatePanelColumns(CountText, SortCombo));
 
-			TabButtonC = CreatePanelButton(UiStrings.Tq(), ButtonStyle, h.ButtonBackground, h.OnPrimaryActionClick);
-			TabButtonD = CreatePanelButton(UiStrings.TR(), ButtonStyle, h.ButtonBackground, h.OnSecondaryActionClick);
+			TabButtonC = CreatePanelButton(UiStrings.Tq(), ButtonStyle, h.ButtonBackground, h.OnScalperBuyClickModeClick);
+			TabButtonD = CreatePanelButton(UiStrings.TR(), ButtonStyle, h.ButtonBackground, h.OnScalperSellClickModeClick);
 			panel.Children.Add(CreatePanelColumns(TabButtonC, TabButtonD));
 
-			Button buyProxy = CreatePanelButton(UiStrings.nn(), ButtonStyle, new SolidColorBrush(Color.FromRgb(18, 115, 72)), h.OnSettingsTabClick);
-			Button sellProxy = CreatePanelButton(UiStrings.uq(), ButtonStyle, new SolidColorBrush(Color.FromRgb(155, 32, 42)), h.OnScalperTabClick);
+			Button buyProxy = CreatePanelButton(UiStrings.nn(), ButtonStyle, new SolidColorBrush(Color.FromRgb(18, 115, 72)), h.OnScalperBuyClick);
+			Button sellProxy = CreatePanelButton(UiStrings.uq(), ButtonStyle, new SolidColorBrush(Color.FromRgb(155, 32, 42)), h.OnScalperSellClick);
 			panel.Children.Add(CreatePanelColumns(buyProxy, sellProxy));
 
-			TabButtonE = CreatePanelButton(UiStrings.rj(), HeaderStyle, new SolidColorBrush(Color.FromArgb(0x38, 0x1B, 0x7F, 0x4B)), h.OnEnableClick);
-			TabButtonF = CreatePanelButton(UiStrings.rL(), ButtonStyle, new SolidColorBrush(Color.FromArgb(0x38, 0xA8, 0x2A, 0x35)), h.OnDisableClick);
+			TabButtonE = CreatePanelButton(UiStrings.rj(), HeaderStyle, new SolidColorBrush(Color.FromArgb(0x38, 0x1B, 0x7F, 0x4B)), h.OnBreakoutBuyClick);
+			TabButtonF = CreatePanelButton(UiStrings.rL(), ButtonStyle, new SolidColorBrush(Color.FromArgb(0x38, 0xA8, 0x2A, 0x35)), h.OnBreakoutSellClick);
 			TotalText = CreatePanelText(PrevBarOffsetTicks.ToString(), font, 12, Brushes.White);
 			TotalText.TextAlignment = TextAlignment.Center;
 			Border breakoutOffset = CreatePanelPill(h, TotalText, h.OnPrevBarOffsetDecrease, h.OnPrevBarOffsetIncrease, null);
 			panel.Children.Add(CreatePanelColumns(TabButtonE, breakoutOffset, TabButtonF));
 
-			TabButtonG = CreatePanelButton("BE1", ButtonStyle, h.ActiveBrush, h.OnComputeClick);
-			TabButtonH = CreatePanelButton("Max Loss", ButtonStyle, h.ActiveBrush, h.OnRebuildClick);
-			Button cancel = CreatePanelButton("Cancel Pending", ButtonStyle, CancelPendingBrush ?? h.ActiveBrush, h.OnResetStateClick);
+			TabButtonG = CreatePanelButton("BE1", ButtonStyle, h.ActiveBrush, h.OnScalperBreakEvenClick);
+			TabButtonH = CreatePanelButton("Max Loss", ButtonStyle, h.ActiveBrush, h.OnScalperMaxLossClick);
+			Button cancel = CreatePanelButton("Cancel Pending", ButtonStyle, CancelPendingBrush ?? h.ActiveBrush, h.OnScalperCancelPendingClick);
 			panel.Children.Add(CreatePanelColumns(TabButtonG, TabButtonH, cancel));
 
-			Button flattenProxy = CreatePanelButton("100%", ButtonStyle, new SolidColorBrush(Color.FromRgb(148, 33, 52)), h.OnTabClick);
+			Button flattenProxy = CreatePanelButton("100%", ButtonStyle, new SolidColorBrush(Color.FromRgb(148, 33, 52)), h.OnScalperCloseAllClick);
 			panel.Children.Add(flattenProxy);
 
 			foreach (Button b in new[] { TabButtonC, TabButtonD, buyProxy, sellProxy, TabButtonE, TabButtonF })
@@ -834,11 +834,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private void PrepareSettingsPanel(PanelHandlers h, FontFamily font)
 		{
 			h.SecondStatusPanel = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(4, 0, 4, 4) };
-			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Breakeven · Trailing", CreateStopSettings(h, font), h.GetSectionVisibleFlag, h.SetSectionVisibleFlag, tealBrush));
-			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Bracket Presets", CreatePresetSettings(h, font), h.GetListExpandedFlag, h.SetListExpandedFlag, sageBrush));
+			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Breakeven · Trailing", CreateStopSettings(h, font), h.GetStopSettingsExpanded, h.SetStopSettingsExpanded, tealBrush));
+			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Bracket Presets", CreatePresetSettings(h, font), h.GetPresetsExpanded, h.SetPresetsExpanded, sageBrush));
 			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Display", CreateDisplaySettings(h, font), h.IsDisplayExpanded, h.SetDisplayExpanded, expandedHeaderBrush));
 			// SelectAndFocus opens this section through commandMap under NoteCommandKey.
-			h.SecondStatusPanel.Children.Add(h.BuildToggleSection(UiStrings.NoteCommandKey(), CreateLicenseSettings(h, font), h.GetHeaderVisibleFlag, h.SetHeaderVisibleFlag, roseBrush));
+			h.SecondStatusPanel.Children.Add(h.BuildToggleSection(UiStrings.NoteCommandKey(), CreateLicenseSettings(h, font), h.GetLicenseExpanded, h.SetLicenseExpanded, roseBrush));
 		}
 
 		private UIElement CreateStopSettings(PanelHandlers h, FontFamily font)
@@ -870,8 +870,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			h.TenthButton.Click += h.OnManualOffsetClick;
 			h.EleventhButton.Click += h.OnFeeCoverOffsetClick;
 			stack.Children.Add(CreatePanelColumns(h.TenthButton, h.EleventhButton));
-			h.FifthSectionGrid = h.BuildStepperRow("Auto-BE: Trigger (Profit in Ticks)", h.GetPrimaryBarOffset, h.SetPrimaryBarOffset, 1, 1, 999);
-			h.SixthSectionGrid = h.BuildStepperRow("Auto-BE: Stop Offset From Entry (Ticks)", h.GetSecondaryBarOffset, h.SetSecondaryBarOffset, 1, -100, 100);
+			h.FifthSectionGrid = h.BuildStepperRow("Auto-BE: Trigger (Profit in Ticks)", h.GetAutoBETrigger, h.SetAutoBETrigger, 1, 1, 999);
+			h.SixthSectionGrid = h.BuildStepperRow("Auto-BE: Stop Offset From Entry (Ticks)", h.GetAutoBEOffset, h.SetAutoBEOffset, 1, -100, 100);
 			h.LeftPanel = new StackPanel();
 			h.LeftPanel.Children.Add(h.FifthSectionGrid);
 			h.LeftPanel.Children.Add(h.SixthSectionGrid);
@@ -909,7 +909,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			stack.Children.Add(h.ModePanel);
 
 			Button edit = h.BuildActionButton(UiStrings.Sr());
-			edit.Click += h.OnRunActionClick;
+			edit.Click += h.OnPresetSectionEditClick;
 			edit.Margin = new Thickness(0, 4, 0, 0);
 			stack.Children.Add(edit);
 			return stack;

@@ -75,7 +75,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     // Queued at Input priority, which is lower than Render and Loaded, so the
                     // layout from the tab change is done before focus is taken. The delegate is
                     // cached in FocusAction so repeated calls reuse one instance.
-                    Owner.NoteInput.Dispatcher.BeginInvoke(FocusAction ?? (FocusAction = new Action(FocusPanel)), DispatcherPriority.Input);
+                    Owner.NoteInput.Dispatcher.BeginInvoke(FocusAction ?? (FocusAction = new Action(FocusNoteInput)), DispatcherPriority.Input);
                 }
             }
 
@@ -83,7 +83,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// Focus is best effort: any exception from scrolling or focusing is swallowed. Focus()
             /// and Keyboard.Focus are both called on the same box.
             /// </summary>
-            internal void FocusPanel()
+            internal void FocusNoteInput()
             {
                 try
                 {
@@ -161,35 +161,35 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private sealed class TextValueApplier
+        private sealed class QuickSizeApplier
         {
-            public int DisplayValue;
-            public int TargetIndex;
+            public int Quantity;
+            public int ButtonIndex;
             public PanelHandlers Context;
 
             /// <summary>
-            /// The quantity box is written only when it exists, but InvokeOnDispatcher(TargetIndex)
+            /// The quantity box is written only when it exists, but InvokeOnDispatcher(ButtonIndex)
             /// runs either way.
             /// </summary>
-            internal void ApplyValue(object sender, RoutedEventArgs e)
+            internal void ApplyQuickSize(object sender, RoutedEventArgs e)
             {
                 if (Context.Owner.quantityBox != null)
                 {
-                    Context.Owner.quantityBox.Text = DisplayValue.ToString();
+                    Context.Owner.quantityBox.Text = Quantity.ToString();
                     Context.Owner.ApplyQuantityToChart();
                 }
-                Context.Owner.InvokeOnDispatcher(TargetIndex);
+                Context.Owner.InvokeOnDispatcher(ButtonIndex);
             }
         }
 
-        private sealed class GoToHandler
+        private sealed class PresetButtonHandler
         {
-            public int Row;
+            public int PresetIndex;
             public PanelHandlers Context;
 
-            internal void GoToRow(object sender, RoutedEventArgs e)
+            internal void SelectPresetOnClick(object sender, RoutedEventArgs e)
             {
-                Context.Owner.SelectPreset(Row);
+                Context.Owner.SelectPreset(PresetIndex);
             }
         }
 

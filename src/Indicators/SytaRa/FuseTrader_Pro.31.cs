@@ -322,11 +322,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			for (int i = 0; i < 4; i++)
 			{
-				TextValueApplier applier = new TextValueApplier();
+				QuickSizeApplier applier = new QuickSizeApplier();
 				applier.Context = h;
-				applier.DisplayValue = quickSizes[i];
-				applier.TargetIndex = i;
-				Button chip = CreatePanelButton(applier.DisplayValue.ToString(), ButtonStyle, h.ButtonBackground, applier.ApplyValue);
+				applier.Quantity = quickSizes[i];
+				applier.ButtonIndex = i;
+				Button chip = CreatePanelButton(applier.Quantity.ToString(), ButtonStyle, h.ButtonBackground, applier.ApplyQuickSize);
 				chip.Height = 24;
 				quickButtons[i] = chip;
 				PlaceInOverlay(chip, 2, i, 1);
@@ -892,10 +892,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			for (int i = 0; i < ActionButtons.Length; i++)
 			{
 				presetButtons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-				GoToHandler go = new GoToHandler();
+				PresetButtonHandler go = new PresetButtonHandler();
 				go.Context = h;
-				go.Row = i;
-				ActionButtons[i] = CreatePanelButton(null, CreateSizedButtonStyle(10), h.ActiveBrush, go.GoToRow);
+				go.PresetIndex = i;
+				ActionButtons[i] = CreatePanelButton(null, CreateSizedButtonStyle(10), h.ActiveBrush, go.SelectPresetOnClick);
 				ActionButtons[i].Height = 24;
 				Grid.SetColumn(ActionButtons[i], i);
 				presetButtons.Children.Add(ActionButtons[i]);

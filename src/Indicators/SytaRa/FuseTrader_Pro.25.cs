@@ -691,14 +691,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     };
                     main.Children.Add(detailText);
                 }
-                Border divider = new Border
+                return new Border
                 {
                     Child = main,
                     BorderBrush = new SolidColorBrush(Color.FromArgb(60, 85, 100, 160)),
                     BorderThickness = new Thickness(0, 1, 0, 0),
                     Margin = new Thickness(0, 4, 0, 0)
                 };
-                return divider;
             }
             internal void OnScalperBuyClick(object sender, RoutedEventArgs e)
             {

@@ -134,32 +134,32 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 };
                 binding.OnStep = new Action<int>(binding.ApplyDelta);
 
-                Button waitMinus = new Button { Content = "−", Style = ButtonStyle, Background = ButtonBackground, Foreground = ButtonForeground, BorderThickness = new Thickness(0), Margin = new Thickness(0) };
-                waitMinus.Click += binding.StepDown;
-                Button waitPlus = new Button { Content = "+", Style = ButtonStyle, Background = ButtonBackground, Foreground = ButtonForeground, BorderThickness = new Thickness(0), Margin = new Thickness(0) };
-                waitPlus.Click += binding.StepUp;
+                Button bMinus = new Button { Content = "−", Style = ButtonStyle, Background = ButtonBackground, Foreground = ButtonForeground, BorderThickness = new Thickness(0), Margin = new Thickness(0) };
+                bMinus.Click += binding.StepDown;
+                Button bPlus = new Button { Content = "+", Style = ButtonStyle, Background = ButtonBackground, Foreground = ButtonForeground, BorderThickness = new Thickness(0), Margin = new Thickness(0) };
+                bPlus.Click += binding.StepUp;
 
-                Grid wheel = new Grid { Margin = new Thickness(0, 4, 0, 4) };
+                Grid inputWrap = new Grid { Margin = new Thickness(0, 4, 0, 4) };
                 // Fixed columns make the pill 20 + 36 + 20 = 76 px wide, whatever the value.
-                wheel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20.0) });
-                wheel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(36.0) });
-                wheel.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20.0) });
+                inputWrap.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20.0) });
+                inputWrap.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(36.0) });
+                inputWrap.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20.0) });
 
-                Grid.SetColumn(waitMinus, 0);
-                wheel.Children.Add(waitMinus);
+                Grid.SetColumn(bMinus, 0);
+                inputWrap.Children.Add(bMinus);
 
                 Grid.SetColumn(binding.ValueLabel, 1);
-                wheel.Children.Add(binding.ValueLabel);
+                inputWrap.Children.Add(binding.ValueLabel);
 
-                Grid.SetColumn(waitPlus, 2);
-                wheel.Children.Add(waitPlus);
+                Grid.SetColumn(bPlus, 2);
+                inputWrap.Children.Add(bPlus);
 
                 Border pill = new Border
                 {
                     Background    = new SolidColorBrush(Color.FromArgb(220, 18, 20, 32)),
                     CornerRadius  = new CornerRadius(4),
                     Height        = 28,
-                    Child         = wheel
+                    Child         = inputWrap
                 };
                 pill.MouseWheel += binding.StepOnWheel;
 

@@ -1247,8 +1247,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private static void SetStepperValue(Grid row, int value)
 		{
 			Border pill = row == null ? null : row.Children.OfType<Border>().FirstOrDefault();
-			Grid wheel = pill == null ? null : pill.Child as Grid;
-			TextBlock label = wheel == null ? null : wheel.Children.OfType<TextBlock>().FirstOrDefault();
+			Grid inputWrap = pill == null ? null : pill.Child as Grid;
+			TextBlock label = inputWrap == null ? null : inputWrap.Children.OfType<TextBlock>().FirstOrDefault();
 			if (label != null)
 				label.Text = value.ToString();
 		}

@@ -892,10 +892,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			for (int i = 0; i < ActionButtons.Length; i++)
 			{
 				presetButtons.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-				PresetButtonHandler go = new PresetButtonHandler();
-				go.Context = h;
-				go.PresetIndex = i;
-				ActionButtons[i] = CreatePanelButton(null, CreateSizedButtonStyle(10), h.ActiveBrush, go.SelectPresetOnClick);
+				PresetButtonHandler presetHandler = new PresetButtonHandler();
+				presetHandler.Context = h;
+				presetHandler.PresetIndex = i;
+				ActionButtons[i] = CreatePanelButton(null, CreateSizedButtonStyle(10), h.ActiveBrush, presetHandler.SelectPresetOnClick);
 				ActionButtons[i].Height = 24;
 				Grid.SetColumn(ActionButtons[i], i);
 				presetButtons.Children.Add(ActionButtons[i]);

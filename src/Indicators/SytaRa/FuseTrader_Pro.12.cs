@@ -320,9 +320,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                         // Diagnostics print at most once every 2 seconds, so a refresh on each
                         // tick does not flood the output.
-                        if (DiagnosticsEnabled && (DateTime.Now - lastAlertTime).TotalSeconds >= 2)
+                        if (DiagnosticsEnabled && (DateTime.Now - lastDiagnosticsPrint).TotalSeconds >= 2)
                         {
-                            lastAlertTime = DateTime.Now;
+                            lastDiagnosticsPrint = DateTime.Now;
                             Print(UiStrings.DiagPrefix() + diagnosticsLabel + UiStrings.DiagLastPriceLabel() + lastPrice.ToString() + UiStrings.DiagOffsetLabel() + PanOffset.ToString() + UiStrings.DiagSecondPriceLabel() + MinWidth.ToString() + UiStrings.DiagFirstPriceLabel() + MaxWidth.ToString() + UiStrings.DiagAveragePriceLabel() + markPrice.ToString() + UiStrings.DiagUnitLabel() + unit.ToString() + UiStrings.DiagResultLabel() + val.ToString(UiStrings.PriceFormat()));
                         }
                     }
@@ -337,9 +337,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 if (ac != null)
                 {
                     double todayPnl = GetAccountEquity(ac);
-                    if (IsCurrentAccountAllowed())
+                    if (IsCurrentAccountHalted())
                     {
-                        TargetText.Text = IsCurrentAccountBlocked() ? UiStrings.BlockedAccountText() : UiStrings.RestrictedAccountText();
+                        TargetText.Text = IsCurrentAccountTargetHalted() ? UiStrings.BlockedAccountText() : UiStrings.RestrictedAccountText();
                         TargetText.Foreground = red;
                         TargetText.FontWeight = FontWeights.Bold;
                     }

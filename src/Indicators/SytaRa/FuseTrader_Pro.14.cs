@@ -341,7 +341,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// The loss check runs only outside playback, with the limit enabled and above
 				// zero, for an account that is not allowed, and with no open positions. With
 				// MaxDailyLossUsd 500, equity of -500 or lower is reported.
-				if (!IsPlaybackConnected() && MaxDailyLossEnabled && MaxDailyLossUsd > 0 && !IsCurrentAccountAllowed() && !HasOpenPositions(account))
+				if (!IsPlaybackConnected() && MaxDailyLossEnabled && MaxDailyLossUsd > 0 && !IsCurrentAccountHalted() && !HasOpenPositions(account))
 				{
 					double equity = GetAccountEquity(account);
 					if (equity <= -MaxDailyLossUsd)

@@ -322,7 +322,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		static System.DateTime GetPlaceholderEventTime()
 		{
-			lock(expiryLock)
+			lock(placeholderTimeLock)
 			{
 				// The time is fixed on first use and then reused under the lock, so all fallback
 				// test events share one timestamp.

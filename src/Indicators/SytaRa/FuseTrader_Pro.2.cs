@@ -451,8 +451,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private bool CanLogVerboseThrottled()
         {
             if (!VerboseLog) return false;
-            if ((System.DateTime.UtcNow - lastFillTime).TotalSeconds < 2) return false;
-            lastFillTime = System.DateTime.UtcNow;
+            if ((System.DateTime.UtcNow - lastVerboseLogTime).TotalSeconds < 2) return false;
+            lastVerboseLogTime = System.DateTime.UtcNow;
             return true;
         }
 

@@ -514,7 +514,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // When Expected is true, names in the set pass. When it is false, names outside
                 // the set pass.
-                return knownSymbols.Contains(name) == Expected;
+                return targetHaltedAccounts.Contains(name) == Expected;
             }
         }
 

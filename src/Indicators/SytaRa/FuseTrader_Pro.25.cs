@@ -289,11 +289,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// </summary>
             internal int GetAutoBETrigger()
             {
-                return Owner.fallbackOffset;
+                return Owner.panelAutoBETicks;
             }
             internal void SetAutoBETrigger(int value)
             {
-                Owner.AdjustBreakEvenTicks(value - Owner.fallbackOffset);
+                Owner.AdjustBreakEvenTicks(value - Owner.panelAutoBETicks);
             }
             internal int GetAutoBEOffset()
             {
@@ -374,13 +374,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 OnRowAdded.Invoke(SecondSectionGrid, Owner.Target2);
                 OnRowAdded.Invoke(ThirdSectionGrid, Owner.SmartCandlesBack);
                 OnRowAdded.Invoke(FourthSectionGrid, Owner.SmartOffsetTicks);
-                OnRowAdded.Invoke(FifthSectionGrid, Owner.fallbackOffset);
+                OnRowAdded.Invoke(FifthSectionGrid, Owner.panelAutoBETicks);
                 OnRowAdded.Invoke(SixthSectionGrid, Owner.ProgressIndex);
                 // ProgressText and ProgressLabel may not exist yet, so each is checked for null.
                 // They show fallbackOffset and ProgressIndex with the UiStrings.ms() suffix.
                 if (Owner.ProgressText != null)
                 {
-                    Owner.ProgressText.Text = Owner.fallbackOffset.ToString() + global::Localization.UiStrings.ms();
+                    Owner.ProgressText.Text = Owner.panelAutoBETicks.ToString() + global::Localization.UiStrings.ms();
                 }
                 if (Owner.ProgressLabel != null)
                 {

@@ -308,8 +308,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private int SelectedIndex;
 		private int RowIndex;
 		private int ColumnIndex;
-		private int LastBarIndex;
-		private int LastTickIndex;
+		private int DcaAddCount;
+		private int DcaLastSignedQuantity;
 		private int ChartSlotIndex;
 		private int StartupIndex;
 		private int ClickCount;

@@ -481,7 +481,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			PlaceInOverlay(TabButtonA, 12, 0, 2);
 			PlaceInOverlay(TabButtonB, 12, 2, 2);
 
-			PnlLabelText = CreatePanelText(quantity.ToString(), font, 12, Brushes.White);
+			PnlLabelText = CreatePanelText(panelAddQty.ToString(), font, 12, Brushes.White);
 			PnlLabelText.TextAlignment = TextAlignment.Center;
 			PlaceInOverlay(CreatePanelPill(h, PnlLabelText, h.OnAddQuantityDecrement, h.OnAddQuantityIncrement, null), 13, 0, 1);
 			Button buyAdd = CreatePanelButton("Buy+", ButtonStyle, AddBuyBrush ?? buyBack, h.OnBuyAddClicked);
@@ -522,7 +522,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// Rows 19 and 20: trigger and offset of the automatic break-even.
 			NoteText = CreatePanelText(UiStrings.Qx(), font, 10, mutedBrush);
 			WarningText = CreatePanelText(UiStrings.Qy(), font, 10, mutedBrush);
-			ProgressText = CreatePanelText(fallbackOffset.ToString() + UiStrings.ms(), font, 12, Brushes.White);
+			ProgressText = CreatePanelText(panelAutoBETicks.ToString() + UiStrings.ms(), font, 12, Brushes.White);
 			ProgressLabel = CreatePanelText(ProgressIndex.ToString() + UiStrings.ms(), font, 12, Brushes.White);
 			ProgressText.HorizontalAlignment = HorizontalAlignment.Center;
 			ProgressLabel.HorizontalAlignment = HorizontalAlignment.Center;
@@ -932,14 +932,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			stack.Children.Add(h.BuildSubheader("Order Labels"));
 			stack.Children.Add(CreateToggleRow("Price Labels", font, isAutoRefresh, h.OnPriceLabelsToggled));
-			TitleLabel = CreatePanelText(rowHeight.ToString(UiStrings.MI()) + UiStrings.Qn(), font, 12, Brushes.White);
+			TitleLabel = CreatePanelText(panelLabelOffsetRightPct.ToString(UiStrings.MI()) + UiStrings.Qn(), font, 12, Brushes.White);
 			TitleLabel.TextAlignment = TextAlignment.Center;
 			Button labelLeft = CreatePanelButton("−", ButtonStyle, h.ButtonBackground, null);
 			Button labelRight = CreatePanelButton("+", ButtonStyle, h.ButtonBackground, null);
 			labelLeft.Click += (s, e) => AdjustLabelOffsetRight(-5);
 			labelRight.Click += (s, e) => AdjustLabelOffsetRight(5);
 			stack.Children.Add(h.CreateLabeledRow("Offset From Right (%)", CreatePanelPill(TitleLabel, labelLeft, labelRight, null)));
-			SubtitleLabel = CreatePanelText(padding.ToString(UiStrings.MI()) + UiStrings.Qn(), font, 12, Brushes.White);
+			SubtitleLabel = CreatePanelText(panelDragHandleOffsetPct.ToString(UiStrings.MI()) + UiStrings.Qn(), font, 12, Brushes.White);
 			SubtitleLabel.TextAlignment = TextAlignment.Center;
 			Button handleLeft = CreatePanelButton("−", ButtonStyle, h.ButtonBackground, null);
 			Button handleRight = CreatePanelButton("+", ButtonStyle, h.ButtonBackground, null);

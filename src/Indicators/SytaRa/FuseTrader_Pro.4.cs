@@ -315,7 +315,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             // A true result from IsCurrentAccountAllowed blocks trading before any other check
             // runs.
-            if (IsCurrentAccountAllowed())
+            if (IsCurrentAccountHalted())
                 return true;
 
             if (IsBreakEven)
@@ -330,7 +330,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private bool IsHardLockActive()
         {
             // The account check counts as a hard lock even when LockIsHard is false.
-            if (IsCurrentAccountAllowed())
+            if (IsCurrentAccountHalted())
                 return true;
 
             // Without LockIsHard, timed and window locks never count as hard.
@@ -419,7 +419,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             string content;
             System.Windows.Media.Brush brush;
 
-            if (IsCurrentAccountAllowed())
+            if (IsCurrentAccountHalted())
             {
                 string disabledAcc;
                 if (account == null) {
@@ -428,7 +428,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     disabledAcc = account.DisplayName ?? account.Name;
                 }
 
-                string adminOrDisabledLabel = IsCurrentAccountBlocked() ? "ADMIN LOCK-TO" : "TRADING DISABLED";
+                string adminOrDisabledLabel = IsCurrentAccountTargetHalted() ? "ADMIN LOCK-TO" : "TRADING DISABLED";
 
                 // An empty account name leaves the label with no suffix.
                 content = adminOrDisabledLabel + (disabledAcc.Length > 0 ? " - " + disabledAcc : string.Empty);

@@ -616,7 +616,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private int[] GetSettingsValues() {
 			return new int[] {
 				BE1, BE2, BE3, MaxLossTicks, Target1, Target2, SmartCandlesBack, SmartOffsetTicks,
-				fallbackOffset, ProgressIndex, AutoBEOffsetMode == FTPAutoBEOffsetMode.FeeCover ? 1 : 0
+				panelAutoBETicks, ProgressIndex, AutoBEOffsetMode == FTPAutoBEOffsetMode.FeeCover ? 1 : 0
 			};
 		}
 
@@ -696,9 +696,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			SmartOffsetTicks = Math.Max(0, values[7]);
 			// Clamped to 1..999 and then copied to AutoBETicks. For example, 0 becomes 1 and 1500
 			// becomes 999. ProgressIndex is clamped to -100..100 in the same way.
-			fallbackOffset = Math.Max(1, Math.Min(999, values[8]));
+			panelAutoBETicks = Math.Max(1, Math.Min(999, values[8]));
 			ProgressIndex = Math.Max(-100, Math.Min(100, values[9]));
-			AutoBETicks = fallbackOffset;
+			AutoBETicks = panelAutoBETicks;
 			AutoBEOffset = ProgressIndex;
 			AutoBEOffsetMode = values[10] == 1 ? FTPAutoBEOffsetMode.FeeCover : default(FTPAutoBEOffsetMode);
 			// An older four-field file is written back at once in the eleven-field layout, so the

@@ -24,7 +24,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void HaltAccount(Account acc, string reason, bool targetReached)
         {
-            if (IsExchangeOpen || IsCurrentAccountAllowed())
+            if (IsExchangeOpen || IsCurrentAccountHalted())
                 return;
             // The flag is set before the try, and the finally always clears it, so an exception
             // part-way through cannot leave later halts blocked.
@@ -65,12 +65,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     lock (fileLock)
                     {
-                    ignoredSymbols.Add(acc.Name);
+                    haltedAccounts.Add(acc.Name);
                     // A target halt (targetReached true) marks the name in knownSymbols. A loss halt
                     // removes that mark, so a later loss replaces an earlier target mark.
                     // SaveHaltedAccounts writes the QM suffix only for marked names.
-                    if (targetReached) knownSymbols.Add(acc.Name);
-                    else knownSymbols.Remove(acc.Name);
+                    if (targetReached) targetHaltedAccounts.Add(acc.Name);
+                    else targetHaltedAccounts.Remove(acc.Name);
                     }
                 }
             }
@@ -152,7 +152,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             if (IsPlaybackConnected()) return;
             if (!DailyTargetEnabled || DailyTargetUsd <= 0) return;
-            if (IsCurrentAccountAllowed()) return;
+            if (IsCurrentAccountHalted()) return;
 
             var acc = account;
             if (acc == null) return;
@@ -173,7 +173,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (!TradePerLossLimitEnabled || TradePerLossLimitUsd <= 0) return;
             
             // Debounce repeated flattens
-            if (DateTime.Now < lastOrderTime) return;
+            if (DateTime.Now < tradeLossFlattenUntil) return;
             
             if (acc == null) return;
             
@@ -197,7 +197,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // Set before any cancel or flatten, so calls during the next 3 seconds return
                 // early, even if the steps below fail.
-                lastOrderTime = DateTime.Now.AddSeconds(3);
+                tradeLossFlattenUntil = DateTime.Now.AddSeconds(3);
                 
                 // Cancel all working orders for this chart
                 try 
@@ -251,8 +251,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     string temp = target + UiStrings.MW();
                     var sb = new System.Text.StringBuilder();
                     sb.AppendLine(DateTime.Now.ToString(UiStrings.j()));
-                    foreach (var n in ignoredSymbols)
-                        sb.AppendLine(knownSymbols.Contains(n) ? n + UiStrings.QM() : n);
+                    foreach (var n in haltedAccounts)
+                        sb.AppendLine(targetHaltedAccounts.Contains(n) ? n + UiStrings.QM() : n);
                     // The full content goes to a temp file first, so a failure while writing
                     // leaves the previous file untouched.
                     File.WriteAllText(temp, sb.ToString());
@@ -271,8 +271,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             lock (fileLock)
             {
-                ignoredSymbols.Clear();
-                knownSymbols.Clear();
+                haltedAccounts.Clear();
+                targetHaltedAccounts.Clear();
             }
             if (IsPlaybackConnected()) return;
             lock (fileLock)
@@ -300,8 +300,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         name = name.Substring(0, name.Length - UiStrings.QM().Length).Trim();
                     if (name.Length > 0)
                     {
-                        ignoredSymbols.Add(name);
-                        if (isNormal) knownSymbols.Add(name);
+                        haltedAccounts.Add(name);
+                        if (isNormal) targetHaltedAccounts.Add(name);
                     }
                 }
             }
@@ -311,8 +311,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // survives.
                 Print(UiStrings.QN() + target + UiStrings.Oc() + ex);
                 try { File.Delete(target); } catch { }
-                ignoredSymbols.Clear();
-                knownSymbols.Clear();
+                haltedAccounts.Clear();
+                targetHaltedAccounts.Clear();
             }
             }
         }
@@ -325,26 +325,26 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void AdjustLabelOffsetRight(double deltaPct)
         {
-            rowHeight = Math.Max(0, Math.Min(95, rowHeight + deltaPct));
-            LabelOffsetRightPct = rowHeight;
+            panelLabelOffsetRightPct = Math.Max(0, Math.Min(95, panelLabelOffsetRightPct + deltaPct));
+            LabelOffsetRightPct = panelLabelOffsetRightPct;
             if (TitleLabel != null)
-                TitleLabel.Text = rowHeight.ToString(UiStrings.MI()) + UiStrings.Qn();
+                TitleLabel.Text = panelLabelOffsetRightPct.ToString(UiStrings.MI()) + UiStrings.Qn();
         }
 
         private void AdjustDragHandleOffset(double deltaPct)
         {
-            padding = Math.Max(0, Math.Min(95, padding + deltaPct));
-            DragHandleOffsetPct = padding;
+            panelDragHandleOffsetPct = Math.Max(0, Math.Min(95, panelDragHandleOffsetPct + deltaPct));
+            DragHandleOffsetPct = panelDragHandleOffsetPct;
             if (SubtitleLabel != null)
-                SubtitleLabel.Text = padding.ToString(UiStrings.MI()) + UiStrings.Qn();
+                SubtitleLabel.Text = panelDragHandleOffsetPct.ToString(UiStrings.MI()) + UiStrings.Qn();
         }
 
         private void AdjustOrderQuantity(int delta)
         {
             // Kept within 1..999, so decrementing from 1 leaves 1.
-            quantity = Math.Max(1, Math.Min(999, quantity + delta));
+            panelAddQty = Math.Max(1, Math.Min(999, panelAddQty + delta));
             if (PnlLabelText != null)
-                PnlLabelText.Text = quantity.ToString();
+                PnlLabelText.Text = panelAddQty.ToString();
         }
 
         #endregion
@@ -357,9 +357,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void PrintStatus(string action)
         {
-            if (IsCurrentAccountAllowed())
+            if (IsCurrentAccountHalted())
             {
-                Print(UiStrings.QO() + action + UiStrings.Qo() + (IsCurrentAccountBlocked() ? UiStrings.Qp() : UiStrings.QP()) + UiStrings.QQ());
+                Print(UiStrings.QO() + action + UiStrings.Qo() + (IsCurrentAccountTargetHalted() ? UiStrings.Qp() : UiStrings.QP()) + UiStrings.QQ());
                 return;
             }
             if (IsTimedLockActive())
@@ -408,7 +408,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 return;
             }
             string limitBlock;
-            if (TryGetPositionLimitBlock(side, quantity, out limitBlock))
+            if (TryGetPositionLimitBlock(side, panelAddQty, out limitBlock))
             {
                 Print(limitBlock);
                 PrintMessage(limitBlock);
@@ -423,7 +423,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             bool reducing = !isBuy && isLong || isBuy && isShort;
             // Adding 3 to a position of 2 gives 5. Reducing 2 by 3 is clamped to 0. With no
             // position the result is just quantity.
-            int newQty = adding ? posQty + quantity : reducing ? Math.Max(0, posQty - quantity) : quantity;
+            int newQty = adding ? posQty + panelAddQty : reducing ? Math.Max(0, posQty - panelAddQty) : panelAddQty;
             // Only reducing orders skip the IsSymbolLocked check. Adds and new positions stop here
             // when it is false.
             if (!reducing && !IsSymbolLocked)
@@ -438,13 +438,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // The default is Day. Gtc is used only when the combo text equals Qv.
                 if (TimeInForceCombo?.SelectedItem?.ToString() == UiStrings.Qv())
                     tif = TimeInForce.Gtc;
-                acc.Submit(new[] { acc.CreateOrder(Instrument, orderAction, OrderType.Market, tif, quantity, 0, 0, UiStrings.C(), UiStrings.QW(), null) });
+                acc.Submit(new[] { acc.CreateOrder(Instrument, orderAction, OrderType.Market, tif, panelAddQty, 0, 0, UiStrings.C(), UiStrings.QW(), null) });
                 // Existing orders are adjusted only when a position existed and some of it
                 // remains. A full close or a fresh entry leaves them as they are.
                 if (posQty > 0 && newQty > 0)
                 {
                     if (reducing)
-                        TrimPositionOrders(acc, pos, quantity);
+                        TrimPositionOrders(acc, pos, panelAddQty);
                     else
                         ResizeWorkingOrders(acc, newQty);
                 }
@@ -536,10 +536,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void AdjustBreakEvenTicks(int delta)
         {
-            fallbackOffset = Math.Max(1, Math.Min(999, fallbackOffset + delta));
+            panelAutoBETicks = Math.Max(1, Math.Min(999, panelAutoBETicks + delta));
             if (ProgressText != null)
-                ProgressText.Text = fallbackOffset.ToString() + UiStrings.ms();
-            AutoBETicks = fallbackOffset;
+                ProgressText.Text = panelAutoBETicks.ToString() + UiStrings.ms();
+            AutoBETicks = panelAutoBETicks;
             SaveSettingsValues();
             OnToolClosed?.Invoke();
             RefreshStopPanel();
@@ -649,7 +649,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 NoteText.Text = resolved ? UiStrings.QY() : UiStrings.Qx();
             if (ProgressText != null)
             {
-                ProgressText.Text = (resolved ? beTicks : fallbackOffset).ToString() + UiStrings.ms();
+                ProgressText.Text = (resolved ? beTicks : panelAutoBETicks).ToString() + UiStrings.ms();
                 ProgressText.Foreground = resolved ? green : white;
             }
             if (WarningText != null)
@@ -708,11 +708,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 }
                 if (feeCoverFallback)
                 {
-                    GhostText.Text = UiStrings.qb() + fallbackOffset.ToString() + UiStrings.qc() + ProgressIndex.ToString() + UiStrings.qD();
+                    GhostText.Text = UiStrings.qb() + panelAutoBETicks.ToString() + UiStrings.qc() + ProgressIndex.ToString() + UiStrings.qD();
                     GhostText.Foreground = new SolidColorBrush(WColor.FromRgb(200, 138, 74));
                     return;
                 }
-                GhostText.Text = UiStrings.qb() + fallbackOffset.ToString() + UiStrings.qc() + ProgressIndex.ToString() + UiStrings.nK();
+                GhostText.Text = UiStrings.qb() + panelAutoBETicks.ToString() + UiStrings.qc() + ProgressIndex.ToString() + UiStrings.nK();
                 GhostText.Foreground = grey;
             }
         }

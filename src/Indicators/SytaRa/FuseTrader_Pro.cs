@@ -29,23 +29,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 	public partial class FuseTrader_Pro : Indicator
 	{
 		[System.Runtime.CompilerServices.SpecialName]
-		private bool IsCurrentAccountAllowed() { return IsAccountHalted(account); }
+		private bool IsCurrentAccountHalted() { return IsAccountHalted(account); }
 
 		private static bool IsAccountHalted(Account acct)
 		{
 			// A null account or empty name is always false.
 			if (acct == null || string.IsNullOrEmpty(acct.Name)) return false;
 			// fileLock guards the shared sets read here.
-			lock (fileLock) { return ignoredSymbols.Contains(acct.Name); }
+			lock (fileLock) { return haltedAccounts.Contains(acct.Name); }
 		}
 
 		[System.Runtime.CompilerServices.SpecialName]
-		private bool IsCurrentAccountBlocked() { return IsAccountTargetHalted(account); }
+		private bool IsCurrentAccountTargetHalted() { return IsAccountTargetHalted(account); }
 
 		private static bool IsAccountTargetHalted(Account acct)
 		{
 			if (acct == null || string.IsNullOrEmpty(acct.Name)) return false;
-			lock (fileLock) { return knownSymbols.Contains(acct.Name); }
+			lock (fileLock) { return targetHaltedAccounts.Contains(acct.Name); }
 		}
 
 		private static string[] FilterAccountNames(bool targetHalted)
@@ -54,7 +54,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			filter.Expected = targetHalted;
 			// The result is a copy made under the lock, so callers can enumerate it without
 			// holding fileLock.
-			lock (fileLock) { return ignoredSymbols.Where(filter.MatchesSet).ToArray(); }
+			lock (fileLock) { return haltedAccounts.Where(filter.MatchesSet).ToArray(); }
 		}
 
 		private static SolidColorBrush CreateSolidBrush(byte red, byte green, byte blue)
@@ -502,11 +502,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				{
 					// These working fields take a one-time copy of the properties when data loads.
 					UpdateCounterMode();
-					quantity = AddQty;
-					fallbackOffset = AutoBETicks;
+					panelAddQty = AddQty;
+					panelAutoBETicks = AutoBETicks;
 					ProgressIndex = AutoBEOffset;
-					rowHeight = LabelOffsetRightPct;
-					padding = DragHandleOffsetPct;
+					panelLabelOffsetRightPct = LabelOffsetRightPct;
+					panelDragHandleOffsetPct = DragHandleOffsetPct;
 					quickSizes = new int[] { QtyChip1, QtyChip2, QtyChip3, QtyChip4 };
 					ActiveOrderCount = (int)ActiveBracketPreset;
 				}

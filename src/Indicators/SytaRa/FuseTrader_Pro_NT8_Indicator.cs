@@ -91,28 +91,28 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private readonly HashSet<string> processedPairs = new HashSet<string>();
         private DateTime lastActionTime = DateTime.MinValue;
         private int barLookback = 15;
-        private double rowHeight = 55d;
+        private double panelLabelOffsetRightPct = 55d;
         private bool isAutoRefresh = true;
-        private double padding = 5d;
+        private double panelDragHandleOffsetPct = 5d;
         private List<MediaButton> actionButtons = new List<MediaButton>();
         private DateTime dcaFlashUntil = DateTime.MinValue;
         private bool wasFlat = true;
         private int selectedIndex = -1;
-        private DateTime lastOrderTime = DateTime.MinValue;
+        private DateTime tradeLossFlattenUntil = DateTime.MinValue;
         private readonly Dictionary<string, Action> commandMap = new Dictionary<string, Action>();
         private DateTime positionFlashUntil = DateTime.MinValue;
-        private int quantity = 1;
+        private int panelAddQty = 1;
         private double barScale = 1d;
         private DateTime bidFlashUntil = DateTime.MinValue;
         private DateTime askFlashUntil = DateTime.MinValue;
         private DateTime lastLatencyCheck = DateTime.MinValue;
         private readonly List<UIElement> overlayElements = new List<UIElement>();
         private string diagnosticsLabel = UiStrings.C();
-        private DateTime lastAlertTime = DateTime.MinValue;
+        private DateTime lastDiagnosticsPrint = DateTime.MinValue;
         private DateTime lastAlertUtc = DateTime.MinValue;
         private string headerText = UiStrings.C();
         private DateTime lastRunUtc = DateTime.MinValue;
-        private int fallbackOffset = 10;
+        private int panelAutoBETicks = 10;
         private string counterLabel = UiStrings.tC();
         /// <summary>
         /// Starts at DateTime.MaxValue, unlike the other time fields, which start at MinValue. A
@@ -154,7 +154,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private DashStyleHelper dashHelper = (DashStyleHelper)(-1);
         private float smallTextFormatSize = -1f;
         private string accountKey = UiStrings.C();
-        private DateTime lastFillTime = DateTime.MinValue;
+        private DateTime lastVerboseLogTime = DateTime.MinValue;
         private string nameKey = UiStrings.OV();
         private DateTime trialEndTime = DateTime.MinValue;
         private DateTime lastCheckTime = DateTime.MinValue;
@@ -208,8 +208,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// same entry.
         /// </summary>
         private static readonly Dictionary<string, DateTime[]> lockTimes = new Dictionary<string, DateTime[]>(StringComparer.OrdinalIgnoreCase);
-        private static readonly HashSet<string> ignoredSymbols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        private static readonly HashSet<string> knownSymbols = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> haltedAccounts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        private static readonly HashSet<string> targetHaltedAccounts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private static readonly MediaSolidColorBrush bidBrush = CreateSolidBrush(36, 20, 23);
         private static readonly MediaSolidColorBrush darkRedBrush = CreateSolidBrush(69, 33, 39);
         private static readonly MediaSolidColorBrush askBrush = CreateSolidBrush(18, 36, 23);
@@ -274,7 +274,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private static readonly List<FuseTrader_Pro> activeInstances = new List<FuseTrader_Pro>();
         private static readonly object instanceLock = new object();
         private static DateTime? placeholderEventTime = null;
-        private static readonly object expiryLock = new object();
+        private static readonly object placeholderTimeLock = new object();
 
         /// <summary>
         /// Each teardown step has its own wrapper, so a step that throws does not stop the steps

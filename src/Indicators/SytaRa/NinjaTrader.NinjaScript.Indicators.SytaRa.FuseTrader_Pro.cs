@@ -699,7 +699,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return true;
 			// Without fee-cover mode, or when it finds no trigger, the values come from
 			// fallbackOffset and ProgressIndex, and the method returns false.
-			triggerTicks = fallbackOffset;
+			triggerTicks = panelAutoBETicks;
 			offsetTicks = ProgressIndex;
 			return false;
 		}

@@ -671,15 +671,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // Reached only with DcaProtectionEnabled off, where losing adds are capped instead of
             // refused. With MaxDcaAddsPerTrade 2, the first two adds pass (counter 0 to 1 to 2)
             // and the third is blocked; a cap of 0 blocks every losing add.
-            if (LastBarIndex >= MaxDcaAddsPerTrade)
+            if (DcaAddCount >= MaxDcaAddsPerTrade)
             {
-                blockReason = "Max DCA adds reached: " + LastBarIndex + " / " + MaxDcaAddsPerTrade + "\n" + sideText + " position is in loss ($" + unrealizedPnL.ToString("0.00") + ")";
+                blockReason = "Max DCA adds reached: " + DcaAddCount + " / " + MaxDcaAddsPerTrade + "\n" + sideText + " position is in loss ($" + unrealizedPnL.ToString("0.00") + ")";
                 return true;
             }
 
             // The counter moves only when an add is let through, so call this once per order
             // attempt; a second call for the same order counts it twice.
-            LastBarIndex++;
+            DcaAddCount++;
             return false;
         }
 
@@ -716,7 +716,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             // Track the signed position size to reset or reduce the add counter.
             if (flat && !wasFlat)
-                LastBarIndex = 0;
+                DcaAddCount = 0;
             // wasFlat carries this call's flatness into the next call. The reset above therefore
             // happens once, on the first refresh that finds the position flat.
             wasFlat = flat;
@@ -725,20 +725,20 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // A sign change against the previous signed size restarts the add count. This covers a
             // reversal, or a new position after LastTickIndex was 0. Going flat is left to the
             // flat check above.
-            if (signedQuantity == 0 || Math.Sign(signedQuantity) != Math.Sign(LastTickIndex))
+            if (signedQuantity == 0 || Math.Sign(signedQuantity) != Math.Sign(DcaLastSignedQuantity))
             {
                 if (signedQuantity != 0)
-                    LastBarIndex = 0;
+                    DcaAddCount = 0;
             }
-            else if (Math.Abs(signedQuantity) < Math.Abs(LastTickIndex))
+            else if (Math.Abs(signedQuantity) < Math.Abs(DcaLastSignedQuantity))
             {
                 // A partial reduction gives back one add per contract removed. Example: size +3 to
                 // +1 with a count of 2 gives 2 - (3 - 1) = 0. The count never goes below 0.
-                LastBarIndex = Math.Max(0, LastBarIndex - (Math.Abs(LastTickIndex) - Math.Abs(signedQuantity)));
+                DcaAddCount = Math.Max(0, DcaAddCount - (Math.Abs(DcaLastSignedQuantity) - Math.Abs(signedQuantity)));
             }
             // Keeps this call's signed size (long positive, short negative) for the next
             // comparison.
-            LastTickIndex = signedQuantity;
+            DcaLastSignedQuantity = signedQuantity;
 
             RefreshDcaAddsDisplay();
         }
@@ -845,7 +845,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             TickText.Text = "$ " + MaxDailyLossUsd.ToString("0");
             // Red while the current account is halted by a loss (halted, not by target), muted otherwise.
-            TickText.Foreground = IsCurrentAccountAllowed() && !IsCurrentAccountBlocked()
+            TickText.Foreground = IsCurrentAccountHalted() && !IsCurrentAccountTargetHalted()
                 ? new SolidColorBrush(Color.FromRgb(224, 90, 90))
                 : new SolidColorBrush(Color.FromRgb(150, 154, 172));
 
@@ -861,7 +861,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 return;
 
             SessionText.Text = "$ " + DailyTargetUsd.ToString("0");
-            SessionText.Foreground = IsCurrentAccountBlocked() ? coralBrush : mutedBrush;
+            SessionText.Foreground = IsCurrentAccountTargetHalted() ? coralBrush : mutedBrush;
 
             string[] parts = FilterAccountNames(true);
             SessionText.ToolTip = parts.Length != 0 ? "Trip path\n" + string.Join("\n", parts) : null;

@@ -434,7 +434,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// Pressing arm while this side's entry already exists cancels both the long and
 				// the short entry, so the button toggles.
 				if (FindOrderByName(acct, orderName) != null) { CancelEntryOrders(acct); return; }
-                if (TryRunAction(entry.IsLong ? Localization.UiStrings.Rx() : Localization.UiStrings.RX())) return;
+                if (IsActionBlocked(entry.IsLong ? Localization.UiStrings.Rx() : Localization.UiStrings.RX())) return;
                 if (!IsSymbolLocked) { ReportLicenseStatus(Localization.UiStrings.RY()); return; }
                 BarSnapshot lastBar = CurrentPhase;
                 if (lastBar == null) { QueueUiAction(Localization.UiStrings.Ry(), Localization.UiStrings.RZ(), null, null); return; }
@@ -462,7 +462,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             try
             {
-                if (TryRunAction(isLong ? Localization.UiStrings.rE() : Localization.UiStrings.rd())) return;
+                if (IsActionBlocked(isLong ? Localization.UiStrings.rE() : Localization.UiStrings.rd())) return;
                 if (!IsSymbolLocked) { ReportLicenseStatus(Localization.UiStrings.RY()); return; }
                 Account acct = FindAccount(); if (acct == null) { base.Print(Localization.UiStrings.Qu()); return; }
                 // Unlike the breakout path, an existing entry on this side makes this call do

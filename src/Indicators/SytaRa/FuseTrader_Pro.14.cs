@@ -327,7 +327,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 				RefreshState(false);
 				UpdateLockControlStates();
-				UpdateAccountLockControls();
+				UpdateUsOpenLockControls();
 				UpdateNewsLockControls();
 				UpdateHardLockBackground();
 				RefreshDcaStatus();

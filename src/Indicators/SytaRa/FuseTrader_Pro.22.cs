@@ -286,7 +286,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                     // When TryRunAction takes the click, no order is submitted, but click mode
                     // still ends.
-                    if (Indicator.TryRunAction(Localization.UiStrings.VW()))
+                    if (Indicator.IsActionBlocked(Localization.UiStrings.VW()))
                     {
                         Indicator.EndClickMode();
                         e.Handled = true;
@@ -324,7 +324,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     Indicator.HideOverlay();
                     Indicator.UpdateRefreshTimer();
 
-                    if (Indicator.TryRunAction(Localization.UiStrings.Vw()))
+                    if (Indicator.IsActionBlocked(Localization.UiStrings.Vw()))
                         return;
 
                     if (Indicator.chartScale == null)
@@ -366,7 +366,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     Indicator.HideOverlay();
                     Indicator.UpdateRefreshTimer();
 
-                    if (Indicator.TryRunAction(Localization.UiStrings.VY()))
+                    if (Indicator.IsActionBlocked(Localization.UiStrings.VY()))
                         return;
 
                     if (Indicator.chartScale == null)

@@ -709,10 +709,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void OnHardModeToggled(bool isHard)
             {
                 Owner.LockIsHard = isHard;
-                Owner.SaveFlagFile(Owner.LockIsHard);
+                Owner.SaveHardLockFlag(Owner.LockIsHard);
                 Owner.RefreshState(false);
                 Owner.UpdateLockControlStates();
-                Owner.UpdateAccountLockControls();
+                Owner.UpdateUsOpenLockControls();
                 Owner.UpdateNewsLockControls();
                 Owner.UpdateHardLockBackground();
                 Owner.UpdateStatusButton();
@@ -732,7 +732,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void OnDcaToggled(bool enabled)
             {
                 Owner.DcaProtectionEnabled = enabled;
-                Owner.SaveSettings(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
+                Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
                 Owner.RefreshDcaStatus();
                 Owner.RefreshDcaAddsDisplay();
                 Owner.RefreshLockSummary();
@@ -763,7 +763,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void AdjustDcaAdds(int delta)
             {
                 Owner.MaxDcaAddsPerTrade = Math.Max(1, Math.Min(1000, Owner.MaxDcaAddsPerTrade + delta));
-                Owner.SaveSettings(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
+                Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
                 Owner.RefreshDcaAddsDisplay();
             }
 

@@ -91,7 +91,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.MaxDailyLossUsd = value;
 				// Each save writes all six daily-limit values, so the persisted set always matches
 				// the current fields together.
-				Owner.SaveSettings(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
+				Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
 				Owner.RefreshDailyLossDisplay();
 			}
 
@@ -103,7 +103,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnMaxDailyLossToggled(bool enabled)
 			{
 				Owner.MaxDailyLossEnabled = enabled;
-				Owner.SaveSettings(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
+				Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
 				Owner.RefreshLockSummary();
 				OnFirstToggled(enabled);
 			}
@@ -111,7 +111,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnDailyTargetChanged(double value)
 			{
 				Owner.DailyTargetUsd = value;
-				Owner.SaveSettings(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
+				Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
 				Owner.RefreshDailyTargetDisplay();
 			}
 
@@ -123,7 +123,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnDailyTargetEnabledToggled(bool enabled)
 			{
 				Owner.DailyTargetEnabled = enabled;
-				Owner.SaveSettings(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
+				Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
 				Owner.RefreshLockSummary();
 				OnDailyTargetToggled(enabled);
 			}
@@ -134,7 +134,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// together with the per-trade loss settings because SaveLicenseState persists all
 				// three.
 				Owner.MaxPositionContracts = Math.Max(0, Math.Min(1000, Owner.MaxPositionContracts + delta));
-				Owner.SaveLicenseState(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
+				Owner.SaveRiskSettings(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
 				Owner.RefreshPositionLimitDisplay();
 				Owner.RefreshLockSummary();
 			}
@@ -163,7 +163,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnTradeLossEnabledToggled(bool enabled)
 			{
 				Owner.TradePerLossLimitEnabled = enabled;
-				Owner.SaveLicenseState(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
+				Owner.SaveRiskSettings(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
 				Owner.RefreshLockSummary();
 				OnThirdToggled(enabled);
 			}
@@ -173,7 +173,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// The per-trade loss limit stays within 1..100000 dollars. The buttons step by 10,
 				// so stepping down from 5 gives 1 and stepping up from 1 gives 11.
 				Owner.TradePerLossLimitUsd = Math.Max(1, Math.Min(100000, Owner.TradePerLossLimitUsd + delta));
-				Owner.SaveLicenseState(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
+				Owner.SaveRiskSettings(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
 				Owner.RefreshTradeLossDisplay();
 			}
 
@@ -207,25 +207,25 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			{
 				// Index 0, 1, 2 and 3 stand for 15 minutes, 1 hour, 2 hours and no span, in that
 				// order.
-				Owner.selectedIndex = 0;
+				Owner.lockDurationIndex = 0;
 				OnTimeChanged(TimeSpan.FromMinutes(15));
 			}
 
 			internal void OnSelectOneHour(object sender, RoutedEventArgs e)
 			{
-				Owner.selectedIndex = 1;
+				Owner.lockDurationIndex = 1;
 				OnTimeChanged(TimeSpan.FromHours(1));
 			}
 
 			internal void OnSelectTwoHours(object sender, RoutedEventArgs e)
 			{
-				Owner.selectedIndex = 2;
+				Owner.lockDurationIndex = 2;
 				OnTimeChanged(TimeSpan.FromHours(2));
 			}
 
 			internal void OnSelectNoTimeSpan(object sender, RoutedEventArgs e)
 			{
-				Owner.selectedIndex = 3;
+				Owner.lockDurationIndex = 3;
 				OnTimeChanged(null);
 			}
 
@@ -237,7 +237,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnTradingWindowEnabledToggled(bool enabled)
 			{
 				Owner.TradingWindowEnabled = enabled;
-				Owner.SaveState(Owner.TradingWindowEnabled, Owner.WindowFromMin, Owner.WindowToMin);
+				Owner.SaveTradingWindow(Owner.TradingWindowEnabled, Owner.WindowFromMin, Owner.WindowToMin);
 				Owner.UpdateWindowVisibility();
 				Owner.RefreshLockSummary();
 				OnFourthToggled(enabled);
@@ -251,7 +251,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				int minutes = ((Owner.WindowFromMin + delta) % 1440 + 1440) % 1440;
 				Owner.WindowFromMin = minutes;
 				Owner.SectionTextA.Text = FormatMinutes(minutes);
-				Owner.SaveState(Owner.TradingWindowEnabled, Owner.WindowFromMin, Owner.WindowToMin);
+				Owner.SaveTradingWindow(Owner.TradingWindowEnabled, Owner.WindowFromMin, Owner.WindowToMin);
 				Owner.RefreshWindowLabel();
 			}
 
@@ -282,7 +282,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				int minutes = ((Owner.WindowToMin + delta) % 1440 + 1440) % 1440;
 				Owner.WindowToMin = minutes;
 				Owner.SectionTextB.Text = FormatMinutes(minutes);
-				Owner.SaveState(Owner.TradingWindowEnabled, Owner.WindowFromMin, Owner.WindowToMin);
+				Owner.SaveTradingWindow(Owner.TradingWindowEnabled, Owner.WindowFromMin, Owner.WindowToMin);
 				Owner.RefreshWindowLabel();
 			}
 
@@ -315,7 +315,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				int minutes = Math.Max(0, Math.Min(120, Owner.UsOpenLockDurationMin + delta));
 				Owner.UsOpenLockDurationMin = minutes;
 				Owner.SummaryText.Text = minutes.ToString();
-				Owner.SaveModeFile(Owner.UsOpenLockEnabled, Owner.UsOpenLockDurationMin);
+				Owner.SaveUsOpenLock(Owner.UsOpenLockEnabled, Owner.UsOpenLockDurationMin);
 				if (Owner.UsOpenLockEnabled)
 					Owner.LogUsOpenLock();
 			}
@@ -340,7 +340,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnUsOpenLockToggled(bool enabled)
 			{
 				Owner.UsOpenLockEnabled = enabled;
-				Owner.SaveModeFile(Owner.UsOpenLockEnabled, Owner.UsOpenLockDurationMin);
+				Owner.SaveUsOpenLock(Owner.UsOpenLockEnabled, Owner.UsOpenLockDurationMin);
 				Owner.RefreshLockSummary();
 				OnFifthToggled(enabled);
 				if (enabled)
@@ -358,7 +358,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				int minutes = Math.Max(1, Math.Min(60, Owner.NewsAlertLockWindowMinutes + delta));
 				Owner.NewsAlertLockWindowMinutes = minutes;
 				Owner.HintText.Text = minutes.ToString();
-				Owner.SaveSecondaryFile(Owner.NewsAlertLockEnabled, Owner.NewsAlertLockWindowMinutes);
+				Owner.SaveNewsLock(Owner.NewsAlertLockEnabled, Owner.NewsAlertLockWindowMinutes);
 			}
 
 			internal void OnNewsLockDecrement(object sender, RoutedEventArgs e)
@@ -381,7 +381,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnNewsLockEnabledToggled(bool enabled)
 			{
 				Owner.NewsAlertLockEnabled = enabled;
-				Owner.SaveSecondaryFile(Owner.NewsAlertLockEnabled, Owner.NewsAlertLockWindowMinutes);
+				Owner.SaveNewsLock(Owner.NewsAlertLockEnabled, Owner.NewsAlertLockWindowMinutes);
 				// News state is refreshed only when the lock is turned on. Turning it off saves
 				// the flag without calling UpdateNewsState.
 				if (enabled)
@@ -649,7 +649,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			{
 				// When TryRunAction returns true, the click ends here and no order is sent. The
 				// same rule applies to the other order buttons.
-				if (Owner.TryRunAction(Localization.UiStrings.nn()))
+				if (Owner.IsActionBlocked(Localization.UiStrings.nn()))
 					return;
 				Account account = Owner.FindAccount();
 				if (account == null)
@@ -668,7 +668,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnSellMarketClicked(object sender, RoutedEventArgs e)
 			{
-				if (Owner.TryRunAction(Localization.UiStrings.uq()))
+				if (Owner.IsActionBlocked(Localization.UiStrings.uq()))
 					return;
 				Account account = Owner.FindAccount();
 				if (account == null)
@@ -685,7 +685,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnBuyLimitClicked(object sender, RoutedEventArgs e)
 			{
-				if (Owner.TryRunAction(Localization.UiStrings.uS()))
+				if (Owner.IsActionBlocked(Localization.UiStrings.uS()))
 					return;
 				Account account = Owner.FindAccount();
 				if (account == null)
@@ -709,7 +709,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnSellLimitClicked(object sender, RoutedEventArgs e)
 			{
-				if (Owner.TryRunAction(Localization.UiStrings.ur()))
+				if (Owner.IsActionBlocked(Localization.UiStrings.ur()))
 					return;
 				Account account = Owner.FindAccount();
 				if (account == null)
@@ -731,13 +731,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnBuyClickModeClicked(object sender, RoutedEventArgs e)
 			{
-				if (!Owner.TryRunAction(Localization.UiStrings.vo()))
+				if (!Owner.IsActionBlocked(Localization.UiStrings.vo()))
 					Owner.BeginClickMode(true);
 			}
 
 			internal void OnSellClickModeClicked(object sender, RoutedEventArgs e)
 			{
-				if (!Owner.TryRunAction(Localization.UiStrings.vP()))
+				if (!Owner.IsActionBlocked(Localization.UiStrings.vP()))
 					Owner.BeginClickMode(false);
 			}
 

@@ -394,7 +394,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             UpdateStatusButton();
         }
 
-        private bool TryRunAction(string action)
+        private bool IsActionBlocked(string action)
         {
             RefreshState(true);
             // True means trading is blocked and the status is printed for the action. False means
@@ -561,7 +561,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// <summary>
         /// Format is enabled|fromMinute|toMinute, for example "1|3|10".
         /// </summary>
-        private void SaveState(bool enabled, int fromMinute, int toMinute)
+        private void SaveTradingWindow(bool enabled, int fromMinute, int toMinute)
         {
             lock (fileLock)
             {
@@ -576,7 +576,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private bool LoadState(out bool enabled, out int fromMinute, out int toMinute)
+        private bool LoadTradingWindow(out bool enabled, out int fromMinute, out int toMinute)
         {
             enabled = false;
             fromMinute = 0;
@@ -619,7 +619,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_adminoff.txt");
         }
 
-        private void SaveModeFile(bool enabled, int durationMinutes)
+        private void SaveUsOpenLock(bool enabled, int durationMinutes)
         {
             lock (fileLock)
             {
@@ -634,7 +634,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private bool LoadModeFile(out bool enabled, out int durationMinutes)
+        private bool LoadUsOpenLock(out bool enabled, out int durationMinutes)
         {
             enabled = false;
             // 15 is the value returned when the file is missing, malformed or unreadable.
@@ -674,7 +674,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_secondary.txt");
         }
 
-        private void SaveSecondaryFile(bool enabled, int value)
+        private void SaveNewsLock(bool enabled, int value)
         {
             lock (fileLock)
             {
@@ -689,7 +689,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private bool LoadSecondaryFile(out bool enabled, out int value)
+        private bool LoadNewsLock(out bool enabled, out int value)
         {
             enabled = false;
             // 5 is the value returned when the file is missing, malformed or unreadable.
@@ -731,7 +731,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// <summary>
         /// Playback never writes the lockdown flag.
         /// </summary>
-        private void SaveFlagFile(bool on)
+        private void SaveHardLockFlag(bool on)
         {
             if (IsPlaybackConnected())
                 return;
@@ -753,7 +753,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Returns true whenever the state is known, including when neither file exists (then off).
         /// It returns false only on a read error.
         /// </summary>
-        private bool LoadFlagFile(out bool on)
+        private bool LoadHardLockFlag(out bool on)
         {
             on = false;
             bool migrate = false;
@@ -800,7 +800,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // load.
             if (migrate && !IsPlaybackConnected())
             {
-                SaveFlagFile(on);
+                SaveHardLockFlag(on);
                 Print("FuseTrader Pro: machine-wide admin lock migrated - active=" +
                     (on ? "YES" : "NO"));
             }
@@ -813,7 +813,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             return System.IO.Path.Combine(Globals.UserDataDir, "fuse_admincfg.txt");
         }
 
-        private void SaveSettings(bool maxDdEn, double maxDdUsd, bool dayWinEn, double dayWinUsd,
+        private void SaveAdminConfig(bool maxDdEn, double maxDdUsd, bool dayWinEn, double dayWinUsd,
                                   bool dcaProtect, int dcaAdds)
         {
             lock (fileLock)
@@ -886,15 +886,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private void EnsureSettingsFiles()
         {
             if (!File.Exists(GetAdminConfigFilePath()))
-                SaveSettings(MaxDailyLossEnabled, MaxDailyLossUsd, DailyTargetEnabled, DailyTargetUsd,
+                SaveAdminConfig(MaxDailyLossEnabled, MaxDailyLossUsd, DailyTargetEnabled, DailyTargetUsd,
                     DcaProtectionEnabled, MaxDcaAddsPerTrade);
-            if (!File.Exists(BuildStateFilePath()))
-                SaveLicenseState(MaxPositionContracts, TradePerLossLimitEnabled, TradePerLossLimitUsd);
+            if (!File.Exists(BuildRiskSettingsFilePath()))
+                SaveRiskSettings(MaxPositionContracts, TradePerLossLimitEnabled, TradePerLossLimitUsd);
             if (!File.Exists(BuildSettingsFilePath()))
                 SaveSettingsValues();
         }
 
-        private void ApplySavedSettings()
+        private void ApplyAdminConfig()
         {
             try {
                 bool maxDdEn, dayWinEn, dcaProtect;

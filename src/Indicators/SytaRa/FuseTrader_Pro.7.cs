@@ -522,14 +522,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return UiStrings.Pu();
 		}
 
-		private string BuildStateFilePath() {
+		private string BuildRiskSettingsFilePath() {
 			return Path.Combine(NinjaTrader.Core.Globals.UserDataDir, UiStrings.PV() + GetInstrumentFileKey() + UiStrings.Pv());
 		}
 
-		private void SaveLicenseState(int maxContracts, bool lossLimitEnabled, double lossLimitUsd) {
+		private void SaveRiskSettings(int maxContracts, bool lossLimitEnabled, double lossLimitUsd) {
 			lock (fileLock) {
 				try {
-					string path = BuildStateFilePath();
+					string path = BuildRiskSettingsFilePath();
 					string tempPath = path + UiStrings.MW();
 					// Written to a temporary file first. The old file is deleted before the move
 					// because File.Move on .NET Framework throws when the destination exists.
@@ -552,7 +552,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			lossLimitEnabled = false;
 			lossLimitUsd = 0;
 			lock (fileLock) {
-				string path = BuildStateFilePath();
+				string path = BuildRiskSettingsFilePath();
 				try {
 					if (!File.Exists(path)) {
 						return false;

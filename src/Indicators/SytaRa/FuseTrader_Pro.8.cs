@@ -267,7 +267,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Both sets are cleared before the playback check, so playback always starts with nothing
         /// blocked.
         /// </summary>
-        private void LoadState()
+        private void LoadHaltedAccounts()
         {
             lock (fileLock)
             {
@@ -391,7 +391,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void SubmitPositionOrder(bool isBuy)
         {
-            if (TryRunAction(UiStrings.QU())) return;
+            if (IsActionBlocked(UiStrings.QU())) return;
             Account acc = FindAccount();
             if (acc == null)
             {

@@ -517,11 +517,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// steps still run in this order.
 				try { LoadSettings(); }
 				catch (Exception ex) { Print(string.Concat(UiStrings.mI(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
-				try { LoadState(); }
+				try { LoadHaltedAccounts(); }
 				catch (Exception ex) { Print(string.Concat(UiStrings.mi(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
 				try { EnsureSettingsFiles(); }
 				catch (Exception ex) { Print(string.Concat(UiStrings.mJ(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
-				try { ApplySavedSettings(); }
+				try { ApplyAdminConfig(); }
 				catch (Exception ex) { Print(string.Concat(UiStrings.mj(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }
 				try { LoadRiskSettings(); }
 				catch (Exception ex) { Print(string.Concat(UiStrings.mK(), BuildLogPrefix(), UiStrings.Mo(), ex.ToString())); }

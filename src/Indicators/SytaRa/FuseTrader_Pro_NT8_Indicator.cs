@@ -97,7 +97,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private List<MediaButton> actionButtons = new List<MediaButton>();
         private DateTime dcaFlashUntil = DateTime.MinValue;
         private bool wasFlat = true;
-        private int selectedIndex = -1;
+        private int lockDurationIndex = -1;
         private DateTime tradeLossFlattenUntil = DateTime.MinValue;
         private readonly Dictionary<string, Action> commandMap = new Dictionary<string, Action>();
         private DateTime positionFlashUntil = DateTime.MinValue;

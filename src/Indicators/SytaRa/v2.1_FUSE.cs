@@ -211,7 +211,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             SetControlLocked(SectionElement, lockedAccountBlock);
         }
 
-        private void UpdateAccountLockControls()
+        private void UpdateUsOpenLockControls()
         {
             bool locked = LockIsHard && IsUsOpenLockActive();
             // The switch locks too, so a hard lock can't be left by turning the lock off.
@@ -258,7 +258,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 bool enabled;
                 int startMin;
                 int endMin;
-                if (LoadState(out enabled, out startMin, out endMin))
+                if (LoadTradingWindow(out enabled, out startMin, out endMin))
                 {
                     TradingWindowEnabled = enabled;
                     WindowFromMin = startMin;
@@ -267,7 +267,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                 bool usOpenEnabled;
                 int usOpenDur;
-                if (LoadModeFile(out usOpenEnabled, out usOpenDur))
+                if (LoadUsOpenLock(out usOpenEnabled, out usOpenDur))
                 {
                     UsOpenLockEnabled = usOpenEnabled;
                     UsOpenLockDurationMin = usOpenDur;
@@ -277,7 +277,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 int newsWindowMin;
                 // When no news settings are stored, the current values are written out so the next
                 // load finds them.
-                if (LoadSecondaryFile(out newsEnabled, out newsWindowMin))
+                if (LoadNewsLock(out newsEnabled, out newsWindowMin))
                 {
                     NewsAlertLockEnabled = newsEnabled;
                     NewsAlertLockWindowMinutes = newsWindowMin;
@@ -285,11 +285,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 else
                 {
                     // Sync back to defaults if no saved state found
-                    SaveSecondaryFile(NewsAlertLockEnabled, NewsAlertLockWindowMinutes);
+                    SaveNewsLock(NewsAlertLockEnabled, NewsAlertLockWindowMinutes);
                 }
 
                 bool hard;
-                if (LoadFlagFile(out hard))
+                if (LoadHardLockFlag(out hard))
                     LockIsHard = hard;
 
                 // In playback the timed lock is always cleared and the account record is never
@@ -406,7 +406,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             try
             {
-                ApplySavedSettings();
+                ApplyAdminConfig();
             }
             catch (Exception ex)
             {
@@ -488,7 +488,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             if (hardLockChanged)
             {
-                UpdateAccountLockControls();
+                UpdateUsOpenLockControls();
                 UpdateNewsLockControls();
             }
 
@@ -962,16 +962,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // highlighted after the lock ends.
             bool locked = LockUntil > DateTime.MinValue && GetCurrentTime() < LockUntil;
             if (!locked)
-                selectedIndex = -1;
+                lockDurationIndex = -1;
 
             SolidColorBrush selectedBrush = new SolidColorBrush(Color.FromRgb(70, 90, 140));
             SolidColorBrush normalBrush = new SolidColorBrush(Color.FromRgb(42, 46, 62));
             // Only ShortButton is null-checked; the other three buttons are assumed to be built
             // with it.
-            ShortButton.Background = selectedIndex == 0 ? selectedBrush : normalBrush;
-            LongButton.Background = selectedIndex == 1 ? selectedBrush : normalBrush;
-            ExitButton.Background = selectedIndex == 2 ? selectedBrush : normalBrush;
-            ReverseAllButton.Background = selectedIndex == 3 ? selectedBrush : normalBrush;
+            ShortButton.Background = lockDurationIndex == 0 ? selectedBrush : normalBrush;
+            LongButton.Background = lockDurationIndex == 1 ? selectedBrush : normalBrush;
+            ExitButton.Background = lockDurationIndex == 2 ? selectedBrush : normalBrush;
+            ReverseAllButton.Background = lockDurationIndex == 3 ? selectedBrush : normalBrush;
             AnimateLockHighlight(MarkerBorder, MarkerElement, locked);
         }
 

@@ -113,8 +113,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// IsMuted records the side, and the previews and labels read it to choose buy or sell.
 			IsFrozen = true;
 			IsMuted = isBuy;
-			dragStartX = -1;
-			dragStartY = -1;
+			lastPreviewX = -1;
+			lastPreviewY = -1;
 			Tolerance = 0;
 			RequestChartRefresh();
 			UpdateRefreshTimer();
@@ -150,8 +150,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private void EndClickMode()
 		{
 			IsFrozen = false;
-			dragStartX = -1;
-			dragStartY = -1;
+			lastPreviewX = -1;
+			lastPreviewY = -1;
 			Tolerance = 0;
 			HitRect = default(Rect);
 			RequestChartRefresh();
@@ -585,9 +585,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// The reference is the midpoint of both values when both are positive. Example:
 			// 4500.25 and 4500.75 give 4500.5. Otherwise it is the one positive value, then
 			// lastPrice.
-			if (MinWidth > 0 && MaxWidth > 0) refPrice = (MinWidth + MaxWidth) / 2;
-			else if (MinWidth > 0)            refPrice = MinWidth;
-			else if (MaxWidth > 0)            refPrice = MaxWidth;
+			if (BidPrice > 0 && AskPrice > 0) refPrice = (BidPrice + AskPrice) / 2;
+			else if (BidPrice > 0)            refPrice = BidPrice;
+			else if (AskPrice > 0)            refPrice = AskPrice;
 			else                              refPrice = lastPrice;
 
 			// A non-positive price means there is nothing to compare against, so the overlay is
@@ -700,9 +700,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			double clickedPrice = Instrument.MasterInstrument.RoundToTickSize(chartScale.GetValueByY((float)cursorY));
 			double refPrice = 0;
-			if (MinWidth > 0 && MaxWidth > 0) refPrice = (MinWidth + MaxWidth) / 2;
-			else if (MinWidth > 0)            refPrice = MinWidth;
-			else if (MaxWidth > 0)            refPrice = MaxWidth;
+			if (BidPrice > 0 && AskPrice > 0) refPrice = (BidPrice + AskPrice) / 2;
+			else if (BidPrice > 0)            refPrice = BidPrice;
+			else if (AskPrice > 0)            refPrice = AskPrice;
 			else                              refPrice = lastPrice;
 			if (clickedPrice <= 0 || refPrice <= 0)
 				return;

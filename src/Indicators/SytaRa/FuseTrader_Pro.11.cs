@@ -436,7 +436,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				if (FindOrderByName(acct, orderName) != null) { CancelEntryOrders(acct); return; }
                 if (IsActionBlocked(entry.IsLong ? Localization.UiStrings.Rx() : Localization.UiStrings.RX())) return;
                 if (!IsSymbolLocked) { ReportLicenseStatus(Localization.UiStrings.RY()); return; }
-                BarSnapshot lastBar = CurrentPhase;
+                BarSnapshot lastBar = PreviousBar;
                 if (lastBar == null) { QueueUiAction(Localization.UiStrings.Ry(), Localization.UiStrings.RZ(), null, null); return; }
                 // Negative offsets are clamped to zero. Example: high 4500.00, offset 2, tick 0.25
                 // gives a long trigger of 4500.50. A short uses the low minus 0.50.

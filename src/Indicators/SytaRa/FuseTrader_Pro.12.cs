@@ -142,10 +142,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // Only these two are checked. MainGrid, SideGrid and the four columns must already
             // have been assigned by BuildMetricBorder.
             if (FooterBorder == null || TitleText == null) return;
-            double bidPrice = MinWidth;
-            double askPrice = MaxWidth;
-            int bidSize = ClickCount;
-            int askSize = RetryCount;
+            double bidPrice = BidPrice;
+            double askPrice = AskPrice;
+            int bidSize = BidSize;
+            int askSize = AskSize;
             bool hasBid = bidPrice > 0;
             bool hasAsk = askPrice > 0;
 
@@ -163,17 +163,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             bool changed = false;
             // A change in either price or size on a side starts a 450 ms flash. The flash only
             // clears on a later refresh, because nothing else repaints it.
-            if (bidPrice != ScaleX || bidSize != PixelWidth)
+            if (bidPrice != ShownBidPrice || bidSize != ShownBidSize)
             {
-                ScaleX = bidPrice;
-                PixelWidth = bidSize;
+                ShownBidPrice = bidPrice;
+                ShownBidSize = bidSize;
                 bidFlashUntil = now.AddMilliseconds(450);
                 changed = true;
             }
-            if (askPrice != ScaleY || askSize != PixelHeight)
+            if (askPrice != ShownAskPrice || askSize != ShownAskSize)
             {
-                ScaleY = askPrice;
-                PixelHeight = askSize;
+                ShownAskPrice = askPrice;
+                ShownAskSize = askSize;
                 askFlashUntil = now.AddMilliseconds(450);
                 changed = true;
             }
@@ -281,8 +281,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             // PanOffset wins when positive, then the side's price, then lastPrice. A result of 0
             // means no price, and the caller then skips the profit display.
-            if (PanOffset > 0) return PanOffset;
-            double price = isLong ? MinWidth : MaxWidth;
+            if (LastTradePrice > 0) return LastTradePrice;
+            double price = isLong ? BidPrice : AskPrice;
             if (price > 0) return price;
             if (!(lastPrice > 0)) return 0;
             return lastPrice;
@@ -323,7 +323,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         if (DiagnosticsEnabled && (DateTime.Now - lastDiagnosticsPrint).TotalSeconds >= 2)
                         {
                             lastDiagnosticsPrint = DateTime.Now;
-                            Print(UiStrings.DiagPrefix() + diagnosticsLabel + UiStrings.DiagLastPriceLabel() + lastPrice.ToString() + UiStrings.DiagOffsetLabel() + PanOffset.ToString() + UiStrings.DiagSecondPriceLabel() + MinWidth.ToString() + UiStrings.DiagFirstPriceLabel() + MaxWidth.ToString() + UiStrings.DiagAveragePriceLabel() + markPrice.ToString() + UiStrings.DiagUnitLabel() + unit.ToString() + UiStrings.DiagResultLabel() + val.ToString(UiStrings.PriceFormat()));
+                            Print(UiStrings.DiagPrefix() + diagnosticsLabel + UiStrings.DiagLastPriceLabel() + lastPrice.ToString() + UiStrings.DiagOffsetLabel() + LastTradePrice.ToString() + UiStrings.DiagSecondPriceLabel() + BidPrice.ToString() + UiStrings.DiagFirstPriceLabel() + AskPrice.ToString() + UiStrings.DiagAveragePriceLabel() + markPrice.ToString() + UiStrings.DiagUnitLabel() + unit.ToString() + UiStrings.DiagResultLabel() + val.ToString(UiStrings.PriceFormat()));
                         }
                     }
                 }
@@ -380,10 +380,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                 // These prices are only written when positive, so the last valid price stays on
                 // screen when a side drops to zero.
-                if (DrawdownText != null && MaxWidth > 0)
-                    DrawdownText.Text = MaxWidth.ToString(UiStrings.PriceFormat());
-                if (EquityText != null && MinWidth > 0)
-                    EquityText.Text = MinWidth.ToString(UiStrings.PriceFormat());
+                if (DrawdownText != null && AskPrice > 0)
+                    DrawdownText.Text = AskPrice.ToString(UiStrings.PriceFormat());
+                if (EquityText != null && BidPrice > 0)
+                    EquityText.Text = BidPrice.ToString(UiStrings.PriceFormat());
 
                 RefreshMarketBars();
 
@@ -427,7 +427,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         }
                         else
                         {
-                            double worst = Opacity;
+                            double worst = MaxTickDelayMs;
                             // The thresholds are 250 ms or less for good, 750 ms or less for mid,
                             // and anything above for bad. The value is compared in milliseconds.
                             if (worst <= 250)

@@ -485,25 +485,25 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		{
 			// Written as !(x > 0), the test also sends NaN to the fallback. A zero, negative or
 			// NaN setting uses the last close, and 0 is returned when there are no bars.
-			if (!(MinWidth > 0))
+			if (!(BidPrice > 0))
 			{
 				if (Bars == null || Bars.Count <= 0)
 					return 0;
 				return Close[0];
 			}
-			return MinWidth;
+			return BidPrice;
 		}
 
 		private double GetOverrideStopPrice()
 		{
 			// This uses the same rule as GetOverridePrice, applied to MaxWidth.
-			if (!(MaxWidth > 0))
+			if (!(AskPrice > 0))
 			{
 				if (Bars == null || Bars.Count <= 0)
 					return 0;
 				return Close[0];
 			}
-			return MaxWidth;
+			return AskPrice;
 		}
 
 		protected void CreateWPFControls()

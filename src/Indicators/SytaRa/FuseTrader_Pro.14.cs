@@ -367,14 +367,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				try { ApplyAutoBreakEven(); } catch { }
 				RefreshStopPanel();
 
-				if (isAutoRefresh)
+				if (showPriceLabels)
 				{
 					Account current = account;
 					Position position = current == null ? null : current.Positions.FirstOrDefault(IsOpenPositionSafe);
 					// With no open position, headerText is reset unless it already holds the mP
 					// value.
-					if (position == null && headerText != Localization.UiStrings.mP())
-						headerText = Localization.UiStrings.C();
+					if (position == null && priceLabelsKey != Localization.UiStrings.mP())
+						priceLabelsKey = Localization.UiStrings.C();
 					// Keyed by headerText, so a tick with nothing changed costs nothing.
 					RefreshPriceLabels();
 				}

@@ -45,7 +45,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		[XmlIgnore, Display(Name = "Profit Target (PT)", Order = 1, GroupName = "18. Display · Colors",
 			Description = "Color of on-chart labels for orders recognised as profit targets.")]
-		public System.Windows.Media.Brush ColorPT { get { return buyBrush; } set { buyBrush = value; buyColor = ToColor4(value); } }
+		public System.Windows.Media.Brush ColorPT { get { return colorPTBrush; } set { colorPTBrush = value; colorPTColor = ToColor4(value); } }
 
 		/// <summary>
 		/// Routes through ColorPT rather than buyBrush, so restoring a saved workspace also
@@ -59,7 +59,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		[XmlIgnore, Display(Name = "Stop Loss (SL)", Order = 2, GroupName = "18. Display · Colors",
 			Description = "Color of on-chart labels for orders recognised as stop losses.")]
-		public System.Windows.Media.Brush ColorSL { get { return colorSLBrush; } set { colorSLBrush = value; sellColor = ToColor4(value); } }
+		public System.Windows.Media.Brush ColorSL { get { return colorSLBrush; } set { colorSLBrush = value; colorSLColor = ToColor4(value); } }
 
 		/// <summary>
 		/// Goes through ColorSL so sellColor is rebuilt on load.
@@ -72,7 +72,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		[XmlIgnore, Display(Name = "STOP order", Order = 3, GroupName = "18. Display · Colors",
 			Description = "Color for generic stop orders that are not part of a recognised SL/PT bracket pair.")]
-		public System.Windows.Media.Brush ColorStop { get { return colorStopBrush; } set { colorStopBrush = value; pendingOrderColor = ToColor4(value); } }
+		public System.Windows.Media.Brush ColorStop { get { return colorStopBrush; } set { colorStopBrush = value; colorStopColor = ToColor4(value); } }
 
 		[Browsable(false)] public string ColorStopSerializable { get { return Serialize.BrushToString(ColorStop); } set { ColorStop = Serialize.StringToBrush(value); } }
 
@@ -82,7 +82,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		[XmlIgnore, Display(Name = "LIMIT order", Order = 4, GroupName = "18. Display · Colors",
 			Description = "Color for generic limit orders that are not part of a recognised SL/PT bracket pair (e.g. a resting entry).")]
-		public System.Windows.Media.Brush ColorLimit { get { return colorLimitBrush; } set { colorLimitBrush = value; cyanColor = ToColor4(value); } }
+		public System.Windows.Media.Brush ColorLimit { get { return colorLimitBrush; } set { colorLimitBrush = value; colorLimitColor = ToColor4(value); } }
 
 		[Browsable(false)] public string ColorLimitSerializable { get { return Serialize.BrushToString(ColorLimit); } set { ColorLimit = Serialize.StringToBrush(value); } }
 
@@ -308,10 +308,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[XmlIgnore, Display( Name="6. Color",  Order = 6,  GroupName = "19. Display · Price Line", Description = "Color of the price line.")]
 		public System.Windows.Media.Brush PriceLineBrush
 		{
-			get { return accentBrush2; }
+			get { return priceLineBrush; }
 			// The price line keeps both the brush and a cached accentColor, and this setter
 			// updates them together.
-			set { accentBrush2 = value; accentColor = ToColor4(value); }
+			set { priceLineBrush = value; priceLineColor = ToColor4(value); }
 		}
 
 		[Browsable(false)]

@@ -175,10 +175,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Color of the chart lines and bubbles for high-impact events.")]
         public Brush NewsLinesHighImpactColor
         {
-            get { return alertBrush; }
+            get { return highImpactBrush; }
             // The brush and its converted colour are updated together here. Assigning alertBrush
             // directly would leave alertColor out of step with it.
-            set { alertBrush = value; alertColor = ToColor4(value); }
+            set { highImpactBrush = value; highImpactColor = ToColor4(value); }
         }
 
         [Browsable(false)]
@@ -206,10 +206,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Color of the chart lines and bubbles for medium-impact events.")]
         public Brush NewsLinesMediumImpactColor
         {
-            get { return cautionBrush; }
+            get { return mediumImpactBrush; }
             // Same pairing as the high-impact colour: cautionColor only stays in step when the
             // brush is set through this property.
-            set { cautionBrush = value; cautionColor = ToColor4(value); }
+            set { mediumImpactBrush = value; mediumImpactColor = ToColor4(value); }
         }
 
         [Browsable(false)]
@@ -236,10 +236,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Description = "Color of the chart lines and bubbles for low-impact events.")]
         public Brush NewsLinesLowImpactColor
         {
-            get { return neutralBrush; }
+            get { return lowImpactBrush; }
             // Same pairing: lowImpactColor is only refreshed when the brush is set through this
             // property.
-            set { neutralBrush = value; lowImpactColor = ToColor4(value); }
+            set { lowImpactBrush = value; lowImpactColor = ToColor4(value); }
         }
 
         [Browsable(false)]

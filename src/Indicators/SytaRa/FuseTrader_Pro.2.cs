@@ -358,14 +358,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             ChartScale   chartScale)
         {
             List<ColorLabel> labels = labelItems;
-            if (!isAutoRefresh || labels.Count == 0 || chartScale == null || base.RenderTarget == null
+            if (!showPriceLabels || labels.Count == 0 || chartScale == null || base.RenderTarget == null
                 || base.ChartBars == null || base.CurrentBar < 0)
                 return;
 
             SharpDX.DirectWrite.Factory factory = NinjaTrader.Core.Globals.DirectWriteFactory;
             if (factory == null) return;
 
-            SharpDX.DirectWrite.TextFormat textFormat = this.GetLabelTextFormat2(factory);
+            SharpDX.DirectWrite.TextFormat textFormat = this.GetPriceLabelTextFormat(factory);
             double fontSize = 16d;
 
             // Clamped to [0, CurrentBar] so barIndex is never negative. With CurrentBar 50 and
@@ -509,14 +509,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void RenderOverlay(ChartControl chartControl, ChartScale chartScale)
         {
-            IsResizing = false;
+            IsBadgeOverlayVisible = false;
             try
             {
                 this.DrawPositionHandles(chartControl, chartScale);
             }
             finally
             {
-                this.UpdateBadgeOverlay(IsResizing, DragStartX, DragStartY, DragDelta);
+                this.UpdateBadgeOverlay(IsBadgeOverlayVisible, BadgeOverlayX, BadgeOverlayY, EntryBadgeX);
             }
         }
 
@@ -527,28 +527,28 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void UpdateBadgeOverlay(bool isVisible, double x, double y, double size)
         {
-            DeferredUpdate update = new DeferredUpdate();
+            BadgeOverlayUpdate update = new BadgeOverlayUpdate();
             update.Owner = this;
-            update.IsEnabled = isVisible;
-            update.Price = x;
-            update.StopLevel = y;
-            update.TargetLevel = size;
+            update.IsVisible = isVisible;
+            update.X = x;
+            update.Y = y;
+            update.Size = size;
             // When hidden and already hidden, there is nothing to post.
-            if (update.IsEnabled == IsMoving)
+            if (update.IsVisible == IsBadgeOverlayPosted)
             {
-                if (!update.IsEnabled
-                    || (System.Math.Abs(update.StopLevel - lastAskPrice) < 0.5
-                        && System.Math.Abs(update.Price - lastBidPrice) < 0.5
-                        && System.Math.Abs(update.TargetLevel - lastHeight) < 0.5))
+                if (!update.IsVisible
+                    || (System.Math.Abs(update.Y - lastBadgeY) < 0.5
+                        && System.Math.Abs(update.X - lastBadgeX) < 0.5
+                        && System.Math.Abs(update.Size - lastBadgeSize) < 0.5))
                     return;
             }
 
             // The last-posted values are recorded before dispatching, so later calls compare
             // against what was queued, not what has been applied.
-            IsMoving = update.IsEnabled;
-            lastAskPrice = update.StopLevel;
-            lastBidPrice = update.Price;
-            lastHeight = update.TargetLevel;
+            IsBadgeOverlayPosted = update.IsVisible;
+            lastBadgeY = update.Y;
+            lastBadgeX = update.X;
+            lastBadgeSize = update.Size;
             var dispatcher = base.ChartControl?.Dispatcher;
             // A dispatcher that has begun shutting down would not run the update, so nothing is
             // queued.
@@ -768,7 +768,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         DragCanvas.Visibility = System.Windows.Visibility.Collapsed;
                         // Resetting IsMoving makes the next visible update differ from the
                         // recorded state, so UpdateBadgeOverlay posts it instead of skipping it.
-                        IsMoving = false;
+                        IsBadgeOverlayPosted = false;
                     }
                 }
             }

@@ -244,10 +244,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     // Moves under one pixel on both axes are skipped. The stored point changes
                     // only on a redraw, so slow drift builds up until it passes a pixel. Example:
                     // going from (100,200) to (100.4,200.7) is skipped.
-                    if (Math.Abs(Indicator.dragStartX - p.X) < 1 && Math.Abs(Indicator.dragStartY - p.Y) < 1)
+                    if (Math.Abs(Indicator.lastPreviewX - p.X) < 1 && Math.Abs(Indicator.lastPreviewY - p.Y) < 1)
                         return;
-                    Indicator.dragStartX = p.X;
-                    Indicator.dragStartY = p.Y;
+                    Indicator.lastPreviewX = p.X;
+                    Indicator.lastPreviewY = p.Y;
                     Indicator.ShowClickPreview(p.X, p.Y);
                 }
                 catch { /* cosmetic — never throw out of an event handler */ }
@@ -547,7 +547,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         return;
 
                     // Status-indicator click takes priority over SL/PT drag.
-                    if (Indicator.IsDraggingPanel && Indicator.ClipBounds.Contains(p))
+                    if (Indicator.IsEntryBadgeShown && Indicator.EntryBadgeBounds.Contains(p))
                     {
                         e.Handled = true;
                         try { Indicator.ApplyPositionMarker(); }
@@ -582,7 +582,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         var exitAction = activePosition.MarketPosition == MarketPosition.Long
                             ? OrderAction.Sell : OrderAction.BuyToCover;
 
-                        if (Indicator.IsSnapEnabled && Indicator.DragBounds.Contains(p))
+                        if (Indicator.IsStopBadgeShown && Indicator.StopBadgeBounds.Contains(p))
                         {
                             newState = ChartHitTarget.Compact;
                             var exitSLs = Indicator.GetWorkingOrders(account, exitAction, true, false);
@@ -591,7 +591,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                             // back to the position quantity below.
                             targetOrder = exitSLs.Count == 1 ? exitSLs[0] : null;
                         }
-                        else if (Indicator.IsGridVisible && Indicator.SnapBounds.Contains(p))
+                        else if (Indicator.IsTargetBadgeShown && Indicator.TargetBadgeBounds.Contains(p))
                         {
                             newState = ChartHitTarget.Normal;
                             var exitTPs = Indicator.GetWorkingOrders(account, exitAction, false, false);
@@ -637,8 +637,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     }
 
                     Indicator.IsFlat = true;
-                    Indicator.targetX = p.X;
-                    Indicator.targetY = p.Y;
+                    Indicator.dragX = p.X;
+                    Indicator.dragY = p.Y;
 
                     ChartHost.Cursor = Cursors.Arrow;
                     ChartHost.Focus();
@@ -666,8 +666,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (Indicator.PanelHitTarget != ChartHitTarget.None)
                     {
                         ChartHost.Cursor = Cursors.Arrow;
-                        Indicator.targetX = p.X;
-                        Indicator.targetY = p.Y;
+                        Indicator.dragX = p.X;
+                        Indicator.dragY = p.Y;
                         Indicator.RefreshPriceLine(p.X, p.Y);
                         return;
                     }
@@ -684,9 +684,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     }
 
                     // Only show the Arrow cursor when hovering over a draggable target.
-                    bool overHandle = (Indicator.IsSnapEnabled && Indicator.DragBounds.Contains(p))
-                        || (Indicator.IsGridVisible && Indicator.SnapBounds.Contains(p))
-                        || (Indicator.IsDraggingPanel && Indicator.ClipBounds.Contains(p));
+                    bool overHandle = (Indicator.IsStopBadgeShown && Indicator.StopBadgeBounds.Contains(p))
+                        || (Indicator.IsTargetBadgeShown && Indicator.TargetBadgeBounds.Contains(p))
+                        || (Indicator.IsEntryBadgeShown && Indicator.EntryBadgeBounds.Contains(p));
                     // Cheap rectangle tests run first. Protective and generic order hit-tests run
                     // only when no handle rectangle matched.
                     if (!overHandle)

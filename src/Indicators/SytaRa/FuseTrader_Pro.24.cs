@@ -902,9 +902,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnPriceLabelsToggled(bool enabled)
 			{
-				Owner.isAutoRefresh = enabled;
+				Owner.showPriceLabels = enabled;
 				if (enabled)
-					Owner.headerText = Localization.UiStrings.C();
+					Owner.priceLabelsKey = Localization.UiStrings.C();
 				// The delegate is created once and cached in OnRefreshAlt, so repeated toggles
 				// reuse the same instance. InvokeAsync only queues the refresh and returns without
 				// waiting for it.
@@ -913,7 +913,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void RefreshPriceLabelsOnChart()
 			{
-				if (!Owner.isAutoRefresh)
+				if (!Owner.showPriceLabels)
 				{
 					// When auto-refresh is off, the labels are replaced with an empty list rather
 					// than null. This keeps readers of labelItems from needing a null check.

@@ -37,7 +37,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 OnReset.Invoke();
                 Owner.RefreshRiskPanel();
                 Owner.RefreshPositionPanel();
-                Owner.headerText = global::Localization.UiStrings.C();
+                Owner.priceLabelsKey = global::Localization.UiStrings.C();
                 // Price-label failures never stop the remaining refresh steps. Only the first one
                 // is printed, while IsAutoBreakEven is false. The handler then sets it to true, so
                 // later failures pass silently.

@@ -217,31 +217,31 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private SharpDX.Direct2D1.StrokeStyle AccentStrokeStyle;
 		private SharpDX.Direct2D1.StrokeStyle SolidStrokeStyle;
 		private SharpDX.Direct2D1.StrokeStyle DashedStrokeStyle;
-		private SharpDX.DirectWrite.TextFormat LabelFormat;
-		private SharpDX.DirectWrite.TextFormat TitleFormat;
-		private SharpDX.DirectWrite.TextFormat SmallTextFormat;
-		private SharpDX.DirectWrite.TextFormat LargeTextFormat;
-		private int FrameCount;
-		private int SkippedFrames;
-		private bool IsFrameReady;
-		private bool IsLabelBold;
-		private bool IsLabelItalic;
+		private SharpDX.DirectWrite.TextFormat WatermarkTextFormat;
+		private SharpDX.DirectWrite.TextFormat TooltipTextFormat;
+		private SharpDX.DirectWrite.TextFormat PriceLabelTextFormat;
+		private SharpDX.DirectWrite.TextFormat HandleTextFormat;
+		private int WatermarkFormatTick;
+		private int TooltipFormatTick;
+		private bool IsFontFallbackReported;
+		private bool IsWatermarkFormatBold;
+		private bool IsWatermarkFormatItalic;
 		private bool IsLabelVisible;
-		private bool IsMoving;
+		private bool IsBadgeOverlayPosted;
 		private bool IsPriceLineShown;
-		private bool IsResizing;
-		private bool IsDraggingPanel;
-		private bool IsGridVisible;
-		private bool IsSnapEnabled;
+		private bool IsBadgeOverlayVisible;
+		private bool IsEntryBadgeShown;
+		private bool IsTargetBadgeShown;
+		private bool IsStopBadgeShown;
 		private bool IsHoverActive;
 		private bool IsValueCached;
-		private System.Windows.Rect ClipBounds;
-		private System.Windows.Rect SnapBounds;
-		private System.Windows.Rect DragBounds;
+		private System.Windows.Rect EntryBadgeBounds;
+		private System.Windows.Rect TargetBadgeBounds;
+		private System.Windows.Rect StopBadgeBounds;
 		private System.Windows.Rect HitRect;
-		private double DragStartX;
-		private double DragStartY;
-		private double DragDelta;
+		private double BadgeOverlayX;
+		private double BadgeOverlayY;
+		private double EntryBadgeX;
 		private double CrosshairX;
 		private double CrosshairY;
 		private double bus;
@@ -281,7 +281,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private Chart ParentChart;
 		private ChartHitTarget PanelHitTarget;
 		private MarketPosition CurrentPosition;
-		private BarSnapshot CurrentPhase;
+		private BarSnapshot PreviousBar;
 		private FTPLicMode LicenseMode;
 		private string LicenseKey2;
 		private string SymbolName;
@@ -291,13 +291,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private double EntryPrice;
 		private double Tolerance;
 		private double BasePrice;
-		private double PanOffset;
+		private double LastTradePrice;
 		private double Threshold;
-		private double MinWidth;
-		private double MaxWidth;
-		private double ScaleX;
-		private double ScaleY;
-		private double Opacity;
+		private double BidPrice;
+		private double AskPrice;
+		private double ShownBidPrice;
+		private double ShownAskPrice;
+		private double MaxTickDelayMs;
 		private int ActiveOrderCount;
 		private int ContractSize;
 		private int PositionQuantity;
@@ -312,10 +312,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private int DcaLastSignedQuantity;
 		private int ChartSlotIndex;
 		private int StartupIndex;
-		private int ClickCount;
-		private int RetryCount;
-		private int PixelWidth;
-		private int PixelHeight;
+		private int BidSize;
+		private int AskSize;
+		private int ShownBidSize;
+		private int ShownAskSize;
 		private int NewsRowCount;
 		private TimeZoneInfo ExchangeTimeZone;
 		private static TimeZoneInfo UtcZone;
@@ -653,14 +653,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		}
 
 		/// <summary>A badge overlay position posted to the chart's dispatcher.</summary>
-		private sealed class DeferredUpdate
+		private sealed class BadgeOverlayUpdate
 		{
 			public FuseTrader_Pro Owner;
-			public bool IsEnabled;
-			public double Price;
-			public double StopLevel;
-			public double TargetLevel;
-			internal void Apply() { Owner.PositionBadgeOverlay(IsEnabled, Price, StopLevel, TargetLevel); }
+			public bool IsVisible;
+			public double X;
+			public double Y;
+			public double Size;
+			internal void Apply() { Owner.PositionBadgeOverlay(IsVisible, X, Y, Size); }
 		}
 
 		private sealed class IntegerInputValidator

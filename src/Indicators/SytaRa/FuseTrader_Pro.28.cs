@@ -23,7 +23,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			lastPrice = Close[0];
 			// A breakout entry is placed beyond the high or low of the bar before the current one.
 			if (CurrentBar >= 1)
-				CurrentPhase = new BarSnapshot(Close[1], Volume[1], Times[0][1]) { High = High[1], Low = Low[1] };
+				PreviousBar = new BarSnapshot(Close[1], Volume[1], Times[0][1]) { High = High[1], Low = Low[1] };
 			// The counter text and fill are computed here; the refresh tick shows them.
 			UpdateCounterValues();
 			// The tick and bar trails move the stop as prices and bars arrive.
@@ -36,21 +36,21 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// The quote the panel and the click orders read: the last trade (PanOffset), the bid
 			// (MinWidth) and the ask (MaxWidth) with their sizes.
 			if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Last)
-				PanOffset = marketDataUpdate.Price;
+				LastTradePrice = marketDataUpdate.Price;
 			else if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Bid)
 			{
-				MinWidth = marketDataUpdate.Price;
-				ClickCount = (int)marketDataUpdate.Volume;
+				BidPrice = marketDataUpdate.Price;
+				BidSize = (int)marketDataUpdate.Volume;
 			}
 			else if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Ask)
 			{
-				MaxWidth = marketDataUpdate.Price;
-				RetryCount = (int)marketDataUpdate.Volume;
+				AskPrice = marketDataUpdate.Price;
+				AskSize = (int)marketDataUpdate.Volume;
 			}
 			// The latency row: the time of the last tick, and the session's largest delay between a
 			// tick's own time and the clock, in milliseconds (Opacity).
 			lastLatencyCheck = DateTime.Now;
-			Opacity = Math.Max(Opacity, (NinjaTrader.Core.Globals.Now - marketDataUpdate.Time).TotalMilliseconds);
+			MaxTickDelayMs = Math.Max(MaxTickDelayMs, (NinjaTrader.Core.Globals.Now - marketDataUpdate.Time).TotalMilliseconds);
 		}
 
 		protected override void OnRender(ChartControl chartControl, ChartScale chartScale)
@@ -112,17 +112,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// The price label format: 11 px, bold when LabelFontBold is set. LabelFontSize is for the
 		/// WPF previews only.
 		/// </summary>
-		private DxTextFormat GetLabelTextFormat2(DxFactory factory)
+		private DxTextFormat GetPriceLabelTextFormat(DxFactory factory)
 		{
-			return GetTextFormat(factory, ref SmallTextFormat, ref labelFormatTick, LabelFontBold ? SharpDX.DirectWrite.FontWeight.Bold : SharpDX.DirectWrite.FontWeight.Normal, 11f);
+			return GetTextFormat(factory, ref PriceLabelTextFormat, ref labelFormatTick, LabelFontBold ? SharpDX.DirectWrite.FontWeight.Bold : SharpDX.DirectWrite.FontWeight.Normal, 11f);
 		}
 
 		/// <summary>
 		/// The format of the entry, stop and target handles: bold 11 px, as the WPF badge text.
 		/// </summary>
-		private DxTextFormat GetDefaultTextFormat(DxFactory factory)
+		private DxTextFormat GetHandleTextFormat(DxFactory factory)
 		{
-			return GetTextFormat(factory, ref LargeTextFormat, ref handleFormatTick, SharpDX.DirectWrite.FontWeight.Bold, 11f);
+			return GetTextFormat(factory, ref HandleTextFormat, ref handleFormatTick, SharpDX.DirectWrite.FontWeight.Bold, 11f);
 		}
 
 		private double MeasureTextWidth(DxFactory factory, DxTextFormat textFormat, string text)

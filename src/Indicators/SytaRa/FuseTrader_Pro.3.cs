@@ -160,9 +160,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             // The flags are cleared on every call. They become true only once their badge has been
             // drawn in this frame, so an early return leaves no stale hit target.
-            IsSnapEnabled = false;
-            IsGridVisible = false;
-            IsDraggingPanel = false;
+            IsStopBadgeShown = false;
+            IsTargetBadgeShown = false;
+            IsEntryBadgeShown = false;
             if (!EnableDragSLPT || IsTrialActive || chartControl == null || chartScale == null || RenderTarget == null || Instrument == null)
                 return;
 
@@ -197,9 +197,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // The key changes when the side, quantity or average price changes. A key change, or a
             // panel width change of more than half a pixel, drops the remembered anchor x.
             string key = string.Concat(position.MarketPosition.ToString(), UiStrings.E(), position.Quantity.ToString(), UiStrings.E(), position.AveragePrice.ToString(UiStrings.nb()));
-            if (key != accountKey || Math.Abs(ChartPanel.W - ScrollOffset) > 0.5)
+            if (key != positionKey || Math.Abs(ChartPanel.W - ScrollOffset) > 0.5)
             {
-                accountKey = key;
+                positionKey = key;
                 ScrollOffset = ChartPanel.W;
                 bus = 0d;
                 ScrollSpeed = 0f;
@@ -262,30 +262,30 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             double margin = 8d;
             // The entry badge and the price line are drawn only when the price row is at least 8px
             // inside the top and bottom of the panel.
-            IsResizing = y >= ChartPanel.Y + margin && y <= ChartPanel.Y + ChartPanel.H - margin;
-            DragStartX = ChartPanel.X + ChartPanel.W - 8;
-            DragDelta = entryX;
-            DragStartY = y;
+            IsBadgeOverlayVisible = y >= ChartPanel.Y + margin && y <= ChartPanel.Y + ChartPanel.H - margin;
+            BadgeOverlayX = ChartPanel.X + ChartPanel.W - 8;
+            EntryBadgeX = entryX;
+            BadgeOverlayY = y;
 
-            DxTextFormat textFormat = GetDefaultTextFormat(factory);
-            if (IsResizing)
+            DxTextFormat textFormat = GetHandleTextFormat(factory);
+            if (IsBadgeOverlayVisible)
                 DrawHorizontalLine(showTarget ? targetX : showStop ? stopX : entryX, right + 5d, y);
-            if (IsResizing)
+            if (IsBadgeOverlayVisible)
             {
-                ClipBounds = DrawLabelBox(factory, textFormat, UiStrings.Nu(), entryX, y, badgeHeight, badgeWidth, entryHandleColor, 100, null, false, true);
-                IsDraggingPanel = true;
+                EntryBadgeBounds = DrawLabelBox(factory, textFormat, UiStrings.Nu(), entryX, y, badgeHeight, badgeWidth, entryHandleColor, 100, null, false, true);
+                IsEntryBadgeShown = true;
                 DrawRectangleSafely(entryX, y, badgeHeight, badgeWidth);
             }
             if (showTarget)
             {
-                SnapBounds = DrawLabelBox(factory, textFormat, UiStrings.ne(), targetX, y, badgeHeight, badgeWidth, colorPTHandleColor, 100, null, false, true);
-                IsGridVisible = true;
+                TargetBadgeBounds = DrawLabelBox(factory, textFormat, UiStrings.ne(), targetX, y, badgeHeight, badgeWidth, colorPTHandleColor, 100, null, false, true);
+                IsTargetBadgeShown = true;
                 DrawRectangleSafely(targetX, y, badgeHeight, badgeWidth);
             }
             if (showStop)
             {
-                DragBounds = DrawLabelBox(factory, textFormat, UiStrings.mQ(), stopX, y, badgeHeight, badgeWidth, colorSLHandleColor, 100, null, false, true);
-                IsSnapEnabled = true;
+                StopBadgeBounds = DrawLabelBox(factory, textFormat, UiStrings.mQ(), stopX, y, badgeHeight, badgeWidth, colorSLHandleColor, 100, null, false, true);
+                IsStopBadgeShown = true;
                 DrawRectangleSafely(stopX, y, badgeHeight, badgeWidth);
             }
         }
@@ -310,7 +310,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             DateTime now = NinjaTrader.Core.Globals.Now;
             // Cleared every frame, so the tooltip appears only while the cursor is over a line
             // drawn in this frame.
-            lastNewsKey = string.Empty;
+            hoverTooltipText = string.Empty;
             float mouseX = cursorPosition.X;
             float mouseY = cursorPosition.Y;
 
@@ -332,9 +332,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Impact strings other than the two matched here are all treated as low impact. A
                 // brush of null means that impact level is switched off.
                 if (item.Impact == UiStrings.nF())
-                    brush = NewsLinesShowHighImpact ? GetCachedBrush(alertColor, 100) : null;
+                    brush = NewsLinesShowHighImpact ? GetCachedBrush(highImpactColor, 100) : null;
                 else if (item.Impact == UiStrings.nf())
-                    brush = NewsLinesShowMediumImpact ? GetCachedBrush(cautionColor, 100) : null;
+                    brush = NewsLinesShowMediumImpact ? GetCachedBrush(mediumImpactColor, 100) : null;
                 else
                     brush = NewsLinesShowLowImpact ? GetCachedBrush(lowImpactColor, 100) : null;
                 if (brush == null)
@@ -350,10 +350,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // the tooltip.
                 float hoverX = mouseX + ChartPanel.X;
                 if (Math.Abs(x - hoverX) < 10f)
-                    lastNewsKey = item.TooltipText;
+                    hoverTooltipText = item.TooltipText;
             }
 
-            if (!string.IsNullOrEmpty(lastNewsKey))
+            if (!string.IsNullOrEmpty(hoverTooltipText))
                 DrawNewsTooltip(factory, mouseX, mouseY);
         }
 
@@ -364,7 +364,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             SharpDX.Direct2D1.SolidColorBrush textBrush = GetCachedBrush(highlightColor, 100);
             // The text wraps within 400 by 100 DIPs. The rectangle adds 7px horizontal and 5px
             // vertical padding around the measured text.
-            using (SharpDX.DirectWrite.TextLayout layout = new SharpDX.DirectWrite.TextLayout(factory, lastNewsKey, textFormat, 400f, 100f))
+            using (SharpDX.DirectWrite.TextLayout layout = new SharpDX.DirectWrite.TextLayout(factory, hoverTooltipText, textFormat, 400f, 100f))
             {
                 float left = mouseX + ChartPanel.X + 12f;
                 float top = mouseY - layout.Metrics.Height - 8f;
@@ -636,7 +636,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             CaptionText.Foreground = textBrush;
             CaptionBorder.BorderBrush = MaxIndex == 1 ? barBrush : MediaBrushes.Transparent;
 
-            bool levelChanged = MaxIndex != activeLevel;
+            bool levelChanged = MaxIndex != lastAlertLevel;
             if (box != null)
             {
                 double trackWidth = CaptionGrid != null ? CaptionGrid.ActualWidth : 0d;
@@ -644,16 +644,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 double fillWidth = trackWidth > 0d ? Math.Max(0d, trackWidth * fraction) : 0d;
                 // The bar width is reassigned only when it moves more than half a pixel or the
                 // alert level changes. This avoids a layout pass on every tick.
-                if (Math.Abs(fillWidth - activePrice) > 0.5 || levelChanged)
+                if (Math.Abs(fillWidth - lastFillWidth) > 0.5 || levelChanged)
                 {
                     box.Fill = barBrush;
                     box.Width = fillWidth;
                     if (TopRule != null)
                         TopRule.Fill = defaultFillBrush;
-                    activePrice = fillWidth;
+                    lastFillWidth = fillWidth;
                 }
             }
-            activeLevel = MaxIndex;
+            lastAlertLevel = MaxIndex;
         }
 
         private static string FormatMinutesSeconds(TimeSpan span)

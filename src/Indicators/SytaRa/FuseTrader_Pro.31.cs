@@ -931,7 +931,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			stack.Children.Add(CreatePanelColumns(h.PriceLineNoneButton, h.FirstButton, h.PriceLineFullButton));
 
 			stack.Children.Add(h.BuildSubheader("Order Labels"));
-			stack.Children.Add(CreateToggleRow("Price Labels", font, isAutoRefresh, h.OnPriceLabelsToggled));
+			stack.Children.Add(CreateToggleRow("Price Labels", font, showPriceLabels, h.OnPriceLabelsToggled));
 			TitleLabel = CreatePanelText(panelLabelOffsetRightPct.ToString(UiStrings.MI()) + UiStrings.Qn(), font, 12, Brushes.White);
 			TitleLabel.TextAlignment = TextAlignment.Center;
 			Button labelLeft = CreatePanelButton("−", ButtonStyle, h.ButtonBackground, null);
@@ -1338,9 +1338,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			Position position = acct == null || Instrument == null ? null : acct.Positions.FirstOrDefault(IsOpenPositionSafe);
 			if (position == null)
 			{
-				if (headerText != UiStrings.mP())
+				if (priceLabelsKey != UiStrings.mP())
 				{
-					headerText = UiStrings.mP();
+					priceLabelsKey = UiStrings.mP();
 					labelItems = new List<ColorLabel>();
 				}
 				return;
@@ -1356,9 +1356,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			string key = position.MarketPosition.ToString() + "|" + position.Quantity.ToString() + "|" + position.AveragePrice.ToString();
 			foreach (Order o in orders)
 				key += "|" + o.OrderId + ":" + o.Quantity.ToString() + ":" + o.LimitPrice.ToString() + ":" + o.StopPrice.ToString();
-			if (key == headerText)
+			if (key == priceLabelsKey)
 				return;
-			headerText = key;
+			priceLabelsKey = key;
 
 			bool isLong = position.MarketPosition == MarketPosition.Long;
 			double tickValue = GetTickValue();
@@ -1391,7 +1391,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				{
 					Offset = price,
 					Caption = prefix + string.Join(" ", parts),
-					Tint = isExit ? (isStop ? sellColor : buyColor) : (isStop ? pendingOrderColor : cyanColor)
+					Tint = isExit ? (isStop ? colorSLColor : colorPTColor) : (isStop ? colorStopColor : colorLimitColor)
 				});
 			}
 			labelItems = labels;

@@ -185,7 +185,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             // Longs are valued at MinWidth and shorts at MaxWidth. When that value is not
             // positive, lastPrice is used, and the check is skipped if no positive price exists.
-            double closeOnSide = pos.MarketPosition == MarketPosition.Long ? MinWidth : MaxWidth;
+            double closeOnSide = pos.MarketPosition == MarketPosition.Long ? BidPrice : AskPrice;
             double ltp = closeOnSide > 0 ? closeOnSide : lastPrice;
             if (ltp <= 0) return;
 

@@ -100,19 +100,19 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		{
 			// The cached label format is reused only while bold, italic and size still match the
 			// watermark settings and it has not expired.
-			if (LabelFormat != null
-				&& IsLabelBold == WmBold && IsLabelItalic == WmItalic && labelFormatSize == WmFontSize
-				&& !IsTextFormatExpired(LabelFormat, ref FrameCount))
-				return LabelFormat;
+			if (WatermarkTextFormat != null
+				&& IsWatermarkFormatBold == WmBold && IsWatermarkFormatItalic == WmItalic && labelFormatSize == WmFontSize
+				&& !IsTextFormatExpired(WatermarkTextFormat, ref WatermarkFormatTick))
+				return WatermarkTextFormat;
 
-			LabelFormat?.Dispose();
-			LabelFormat = FuseFonts.CreateTextFormat(factory, weight, style, WmFontSize);
-			IsLabelBold = WmBold;
-			IsLabelItalic = WmItalic;
+			WatermarkTextFormat?.Dispose();
+			WatermarkTextFormat = FuseFonts.CreateTextFormat(factory, weight, style, WmFontSize);
+			IsWatermarkFormatBold = WmBold;
+			IsWatermarkFormatItalic = WmItalic;
 			labelFormatSize = WmFontSize;
-			FrameCount = Environment.TickCount;
-			PrintFontFallbackWarning(LabelFormat);
-			return LabelFormat;
+			WatermarkFormatTick = Environment.TickCount;
+			PrintFontFallbackWarning(WatermarkTextFormat);
+			return WatermarkTextFormat;
 		}
 
 		private static bool IsTextFormatExpired(SharpDX.DirectWrite.TextFormat format, ref int createdTicks)
@@ -131,9 +131,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		{
 			// IsFrameReady is set on the first warning, so the fallback notice prints at most once
 			// per instance.
-			if (format == null || IsFrameReady || format.FontFamilyName == UiStrings.Mn())
+			if (format == null || IsFontFallbackReported || format.FontFamilyName == UiStrings.Mn())
 				return;
-			IsFrameReady = true;
+			IsFontFallbackReported = true;
 			try
 			{
 				Print(UiStrings.mB() + format.FontFamilyName
@@ -144,7 +144,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private SharpDX.DirectWrite.TextFormat GetLabelTextFormat(SharpDX.DirectWrite.Factory factory)
 		{
-			return GetTextFormat(factory, ref TitleFormat, ref SkippedFrames, SharpDX.DirectWrite.FontWeight.Normal, 12f);
+			return GetTextFormat(factory, ref TooltipTextFormat, ref TooltipFormatTick, SharpDX.DirectWrite.FontWeight.Normal, 12f);
 		}
 
 		private SharpDX.Direct2D1.StrokeStyle GetDashStrokeStyle(SharpDX.Direct2D1.DashStyle style)
@@ -203,7 +203,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// If the bar's X lies right of the panel edge, the line starts from the panel's left
 			// side instead.
 			if (left > right) left = ChartPanel.X;
-			SharpDX.Direct2D1.SolidColorBrush brush = GetCachedBrush(accentColor, 100);
+			SharpDX.Direct2D1.SolidColorBrush brush = GetCachedBrush(priceLineColor, 100);
 			SharpDX.Direct2D1.StrokeStyle strokeStyle = GetHelperStrokeStyle(PriceLineDashStyle);
 			RenderTarget.DrawLine(new SharpDX.Vector2(left, y), new SharpDX.Vector2(right, y), brush, PriceLineWidth, strokeStyle);
 		}
@@ -211,10 +211,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private void DisposeTextFormats()
 		{
 			// The -1 sentinels never equal a real font size, so the next request always rebuilds.
-			LabelFormat?.Dispose(); LabelFormat = null; labelFormatSize = -1f;
-			SmallTextFormat?.Dispose(); SmallTextFormat = null; smallTextFormatSize = -1f;
-			LargeTextFormat?.Dispose(); LargeTextFormat = null;
-			TitleFormat?.Dispose(); TitleFormat = null;
+			WatermarkTextFormat?.Dispose(); WatermarkTextFormat = null; labelFormatSize = -1f;
+			PriceLabelTextFormat?.Dispose(); PriceLabelTextFormat = null; smallTextFormatSize = -1f;
+			HandleTextFormat?.Dispose(); HandleTextFormat = null;
+			TooltipTextFormat?.Dispose(); TooltipTextFormat = null;
 		}
 
 		private void DisposeRenderResources()

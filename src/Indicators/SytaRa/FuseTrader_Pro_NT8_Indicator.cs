@@ -92,7 +92,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private DateTime lastActionTime = DateTime.MinValue;
         private int barLookback = 15;
         private double panelLabelOffsetRightPct = 55d;
-        private bool isAutoRefresh = true;
+        private bool showPriceLabels = true;
         private double panelDragHandleOffsetPct = 5d;
         private List<MediaButton> actionButtons = new List<MediaButton>();
         private DateTime dcaFlashUntil = DateTime.MinValue;
@@ -110,7 +110,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private string diagnosticsLabel = UiStrings.C();
         private DateTime lastDiagnosticsPrint = DateTime.MinValue;
         private DateTime lastAlertUtc = DateTime.MinValue;
-        private string headerText = UiStrings.C();
+        private string priceLabelsKey = UiStrings.C();
         private DateTime lastRunUtc = DateTime.MinValue;
         private int panelAutoBETicks = 10;
         private string counterLabel = UiStrings.tC();
@@ -120,21 +120,21 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private DateTime barTime = DateTime.MaxValue;
         private string titleText = UiStrings.C();
-        private int activeLevel = -1;
-        private double activePrice = -1d;
+        private int lastAlertLevel = -1;
+        private double lastFillWidth = -1d;
         /// <summary>
         /// quickButtons and quickSizes both have four slots, and a slot in one corresponds to the
         /// same slot in the other.
         /// </summary>
         private MediaButton[] quickButtons = new MediaButton[4];
         private int[] quickSizes = new int[4];
-        private double dragStartX = -1d;
-        private double dragStartY = -1d;
-        private double lastBidPrice = double.NaN;
-        private double lastAskPrice = double.NaN;
-        private double lastHeight = double.NaN;
-        private double targetX = -1d;
-        private double targetY = -1d;
+        private double lastPreviewX = -1d;
+        private double lastPreviewY = -1d;
+        private double lastBadgeX = double.NaN;
+        private double lastBadgeY = double.NaN;
+        private double lastBadgeSize = double.NaN;
+        private double dragX = -1d;
+        private double dragY = -1d;
         private readonly Dictionary<int, SDXSolidColorBrush> brushCache = new Dictionary<int, SDXSolidColorBrush>();
         private string watermarkText = UiStrings.C();
         /// <summary>
@@ -153,7 +153,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private DashStyleHelper dashHelper = (DashStyleHelper)(-1);
         private float smallTextFormatSize = -1f;
-        private string accountKey = UiStrings.C();
+        private string positionKey = UiStrings.C();
         private DateTime lastVerboseLogTime = DateTime.MinValue;
         private string nameKey = UiStrings.OV();
         private DateTime trialEndTime = DateTime.MinValue;
@@ -165,38 +165,38 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private readonly List<MediaWindow> openWindows = new List<MediaWindow>();
         private List<FTPNewsEventItem> groupedEvents = new List<FTPNewsEventItem>();
         private SDXVector2 cursorPosition = new SDXVector2(-1f, -1f);
-        private string lastNewsKey = string.Empty;
+        private string hoverTooltipText = string.Empty;
         private DateTime lastNewsFetch = DateTime.MinValue;
         private List<FTPNewsEventItem> pendingNews = new List<FTPNewsEventItem>();
         private DateTime lastRedNewsRefresh = DateTime.MinValue;
         private bool dcaProtectionEnabled = true;
-        private MediaBrush buyBrush = MediaBrushes.LimeGreen;
+        private MediaBrush colorPTBrush = MediaBrushes.LimeGreen;
         /// <summary>
         /// Field initializers cannot reach instance members, so ToColor4 must be static. Each Media
         /// brush here has a Color4 built from the same colour. If you change one of a pair, change
         /// the other to match.
         /// </summary>
-        private SDXColor4 buyColor = ToColor4(MediaBrushes.LimeGreen);
+        private SDXColor4 colorPTColor = ToColor4(MediaBrushes.LimeGreen);
         private MediaBrush colorSLBrush = MediaBrushes.Red;
-        private SDXColor4 sellColor = ToColor4(MediaBrushes.Red);
+        private SDXColor4 colorSLColor = ToColor4(MediaBrushes.Red);
         private MediaBrush colorStopBrush = MediaBrushes.Pink;
-        private SDXColor4 pendingOrderColor = ToColor4(MediaBrushes.Pink);
+        private SDXColor4 colorStopColor = ToColor4(MediaBrushes.Pink);
         private MediaBrush colorLimitBrush = MediaBrushes.Cyan;
-        private SDXColor4 cyanColor = ToColor4(MediaBrushes.Cyan);
+        private SDXColor4 colorLimitColor = ToColor4(MediaBrushes.Cyan);
         private double counterUrgentVolTickPct = 12d;
-        private MediaBrush accentBrush2 = new MediaSolidColorBrush(MediaColor.FromRgb(22, 112, 185));
-        private SDXColor4 accentColor = ToColor4(new MediaSolidColorBrush(MediaColor.FromRgb(22, 112, 185)));
+        private MediaBrush priceLineBrush = new MediaSolidColorBrush(MediaColor.FromRgb(22, 112, 185));
+        private SDXColor4 priceLineColor = ToColor4(new MediaSolidColorBrush(MediaColor.FromRgb(22, 112, 185)));
         private MediaBrush wmBrush = MediaBrushes.White;
         private SDXColor4 wmColor4 = ToColor4(MediaBrushes.White);
         private MediaBrush colorSLHandleBrush = new MediaSolidColorBrush(MediaColor.FromRgb(210, 40, 40));
         private SDXColor4 colorSLHandleColor = ToColor4(new MediaSolidColorBrush(MediaColor.FromRgb(210, 40, 40)));
         private MediaBrush colorPTHandleBrush = new MediaSolidColorBrush(MediaColor.FromRgb(35, 150, 75));
         private SDXColor4 colorPTHandleColor = ToColor4(new MediaSolidColorBrush(MediaColor.FromRgb(35, 150, 75)));
-        private MediaBrush alertBrush = MediaBrushes.Red;
-        private SDXColor4 alertColor = ToColor4(MediaBrushes.Red);
-        private MediaBrush cautionBrush = MediaBrushes.DarkOrange;
-        private SDXColor4 cautionColor = ToColor4(MediaBrushes.DarkOrange);
-        private MediaBrush neutralBrush = MediaBrushes.Gray;
+        private MediaBrush highImpactBrush = MediaBrushes.Red;
+        private SDXColor4 highImpactColor = ToColor4(MediaBrushes.Red);
+        private MediaBrush mediumImpactBrush = MediaBrushes.DarkOrange;
+        private SDXColor4 mediumImpactColor = ToColor4(MediaBrushes.DarkOrange);
+        private MediaBrush lowImpactBrush = MediaBrushes.Gray;
         private SDXColor4 lowImpactColor = ToColor4(MediaBrushes.Gray);
 
         private static readonly string[] hiddenButtonLabels = new string[] { UiStrings.nn(), UiStrings.uq(), UiStrings.uR(), UiStrings.ur(), UiStrings.uS(), UiStrings.us(), UiStrings.uT(), UiStrings.Ou(), UiStrings.ut(), UiStrings.RY() };
@@ -688,7 +688,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                 if (IsFrozen)
                 {
-                    ShowClickPreview(dragStartX, dragStartY);
+                    ShowClickPreview(lastPreviewX, lastPreviewY);
                 }
                 else if (PanelHitTarget != default(ChartHitTarget))
                 {
@@ -697,7 +697,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (!HasCancelableOrders())
                         ResetDragState();
                     else
-                        RefreshPriceLine(targetX, targetY);
+                        RefreshPriceLine(dragX, dragY);
                 }
                 else if (overlayCanvas != null && overlayCanvas.Visibility == MediaVisibility.Visible)
                 {

@@ -111,12 +111,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				double referencePrice = 0;
 				// The reference is the midpoint when both MinWidth and MaxWidth are positive,
 				// either one alone otherwise, and lastPrice as a last resort.
-				if (MinWidth > 0 && MaxWidth > 0)
-					referencePrice = (MinWidth + MaxWidth) / 2;
-				else if (MinWidth > 0)
-					referencePrice = MinWidth;
-				else if (MaxWidth > 0)
-					referencePrice = MaxWidth;
+				if (BidPrice > 0 && AskPrice > 0)
+					referencePrice = (BidPrice + AskPrice) / 2;
+				else if (BidPrice > 0)
+					referencePrice = BidPrice;
+				else if (AskPrice > 0)
+					referencePrice = AskPrice;
 				else
 					referencePrice = lastPrice;
 

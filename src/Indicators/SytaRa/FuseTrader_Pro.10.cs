@@ -101,21 +101,21 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (PanelHitTarget != ChartHitTarget.None)
 				return;
 
-			if (IsFrozen && IsMuted == isBuy)
+			if (IsClickModeActive && IsClickModeBuy == isBuy)
 			{
 				EndClickMode();
 				return;
 			}
 			// Switching sides first unhooks the other side's handlers, so none is left attached.
-			if (IsFrozen)
+			if (IsClickModeActive)
 				EndClickMode();
 
 			// IsMuted records the side, and the previews and labels read it to choose buy or sell.
-			IsFrozen = true;
-			IsMuted = isBuy;
+			IsClickModeActive = true;
+			IsClickModeBuy = isBuy;
 			lastPreviewX = -1;
 			lastPreviewY = -1;
-			Tolerance = 0;
+			ClickModePrice = 0;
 			RequestChartRefresh();
 			UpdateRefreshTimer();
 
@@ -149,10 +149,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		private void EndClickMode()
 		{
-			IsFrozen = false;
+			IsClickModeActive = false;
 			lastPreviewX = -1;
 			lastPreviewY = -1;
-			Tolerance = 0;
+			ClickModePrice = 0;
 			HitRect = default(Rect);
 			RequestChartRefresh();
 			UpdateRefreshTimer();
@@ -200,7 +200,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		private bool ShouldTrackClicks()
 		{
-			return IsFrozen
+			return IsClickModeActive
 				|| (EnableClickOrderHotkey && isHotkeyArmed && IsClickModifierDown())
 				|| PanelHitTarget != ChartHitTarget.None;
 		}
@@ -427,7 +427,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private bool IsOverlayInUse()
 		{
-			return IsFrozen
+			return IsClickModeActive
 				|| (overlayCanvas != null && overlayCanvas.Visibility == Visibility.Visible)
 				|| PanelHitTarget != ChartHitTarget.None;
 		}
@@ -708,27 +708,27 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return;
 
 			// Tolerance holds the last previewed price.
-			Tolerance = clickedPrice;
+			ClickModePrice = clickedPrice;
 
 			EnsureOverlay();
 			if (overlayCanvas == null)
 				return;
 
 			// The buy side is bright below the reference and the sell side is bright above it.
-			bool bright = IsMuted ? clickedPrice < refPrice : clickedPrice > refPrice;
+			bool bright = IsClickModeBuy ? clickedPrice < refPrice : clickedPrice > refPrice;
 
 			int lots = 1;
 			try { if (quantityBox != null) int.TryParse(quantityBox.Text, out lots); }
 			catch {}
 			if (lots <= 0) lots = 1;
 
-			Border label = IsMuted ? CrosshairBorderA : CrosshairBorderB;
-			TextBlock labelText = IsMuted ? CrosshairTextA : CrosshairTextB;
-			Border otherLabel = IsMuted ? CrosshairBorderB : CrosshairBorderA;
+			Border label = IsClickModeBuy ? CrosshairBorderA : CrosshairBorderB;
+			TextBlock labelText = IsClickModeBuy ? CrosshairTextA : CrosshairTextB;
+			Border otherLabel = IsClickModeBuy ? CrosshairBorderB : CrosshairBorderA;
 
-			labelText.Text = lots + Localization.UiStrings.mu() + (IsMuted ? Localization.UiStrings.RM() : Localization.UiStrings.Rl()) + Localization.UiStrings.mu() + (bright ? Localization.UiStrings.RK() : Localization.UiStrings.Rj()) + Localization.UiStrings.Rk() + clickedPrice.ToString(Localization.UiStrings.mN()) + BuildRiskSummary();
+			labelText.Text = lots + Localization.UiStrings.mu() + (IsClickModeBuy ? Localization.UiStrings.RM() : Localization.UiStrings.Rl()) + Localization.UiStrings.mu() + (bright ? Localization.UiStrings.RK() : Localization.UiStrings.Rj()) + Localization.UiStrings.Rk() + clickedPrice.ToString(Localization.UiStrings.mN()) + BuildRiskSummary();
 
-			Color pillColor = GetLabelColor(IsMuted, bright);
+			Color pillColor = GetLabelColor(IsClickModeBuy, bright);
 			SolidColorBrush pillBrush = new SolidColorBrush(pillColor);
 			labelText.Foreground = pillBrush;
 			Color darkColor = DarkenColor(pillColor);

@@ -263,7 +263,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				{
 					// Monitoring starts only while HoverTimer is null, so later ticks do not start
 					// it again.
-					if (HoverTimer == null)
+					if (NewsAlertTimer == null)
 						StartNewsMonitoring();
 				}
 
@@ -312,7 +312,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					}
 				}
 
-				if (RetryIndex == 3)
+				if (CounterMode == 3)
 					UpdateTimeCounter();
 				ApplyCounterVisuals();
 

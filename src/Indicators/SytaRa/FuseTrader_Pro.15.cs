@@ -343,7 +343,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					{
 						UpdateFilteredEvents();
 						GroupEventsByTime();
-						IsHovering=true;
+						IsNewsDataReady=true;
 						return;
 					}
 
@@ -359,7 +359,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 							cacheTimestamp=cachedTime;
 							UpdateFilteredEvents();
 							GroupEventsByTime();
-							IsHovering=true;
+							IsNewsDataReady=true;
 							if(DebugLogging) Print("[NEWS] Disk cache loaded, age="+cachedTime.ToString());
 							return;
 						}
@@ -395,7 +395,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 							}
 							UpdateFilteredEvents();
 							GroupEventsByTime();
-							IsHovering=cachedEvents.Count>0;
+							IsNewsDataReady=cachedEvents.Count>0;
 							if(DebugLogging) Print("[NEWS] Holding last news event after FF error. RetryInMin="+hold.ToString("F1"));
 							return;
 						}
@@ -413,7 +413,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 						WriteCache(xml,cacheTimestamp);
 						UpdateFilteredEvents();
 						GroupEventsByTime();
-						IsHovering=true;
+						IsNewsDataReady=true;
 						if(DebugLogging) Print("[NEWS] Network load ok");
 					}
 				} 
@@ -428,7 +428,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					{
 						UpdateFilteredEvents();
 						GroupEventsByTime();
-						IsHovering=true;
+						IsNewsDataReady=true;
 					}
 				}
 		}
@@ -481,18 +481,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// Test events are copied without grouping, so the four same-time entries stay
 			// separate.
 			groupedEvents=new System.Collections.Generic.List<FTPNewsEventItem>(newsEvents);
-			IsHovering=true;
+			IsNewsDataReady=true;
 			if(DebugLogging) Print("[NEWS] Test news list enabled on "+BuildLogPrefix()+". Events="+newsEvents.Count.ToString());
 		}
 
 		void EnsureAlertTimer()
 		{
-			if(HoverTimer!=null) return;
+			if(NewsAlertTimer!=null) return;
 			// The timer ticks every 10 seconds on the dispatcher of the thread that creates it,
 			// and it is created only once.
-			HoverTimer=new System.Windows.Threading.DispatcherTimer();
-			HoverTimer.Interval=System.TimeSpan.FromSeconds(10);
-			HoverTimer.Tick+=OnAlertTimerTick;
+			NewsAlertTimer=new System.Windows.Threading.DispatcherTimer();
+			NewsAlertTimer.Interval=System.TimeSpan.FromSeconds(10);
+			NewsAlertTimer.Tick+=OnAlertTimerTick;
 		}
 		bool AnyNewsFeatureEnabled()
 		{
@@ -516,21 +516,21 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			EnsureAlertTimer();
 			// A background load starts only while no data has been marked ready. Starting the
 			// timer is guarded, so repeated calls don't restart it.
-			if(!IsHovering) System.Threading.Tasks.Task.Run(new System.Action(RefreshChartSafely));
-			if(!HoverTimer.IsEnabled) HoverTimer.Start();
-			if(DebugLogging) Print("[NEWS][RUNTIME] ensure chart="+BuildLogPrefix()+" dataReady="+IsHovering+" timerEnabled="+HoverTimer.IsEnabled+" NewsAlertTestMode="+NewsAlertTestMode);
+			if(!IsNewsDataReady) System.Threading.Tasks.Task.Run(new System.Action(RefreshChartSafely));
+			if(!NewsAlertTimer.IsEnabled) NewsAlertTimer.Start();
+			if(DebugLogging) Print("[NEWS][RUNTIME] ensure chart="+BuildLogPrefix()+" dataReady="+IsNewsDataReady+" timerEnabled="+NewsAlertTimer.IsEnabled+" NewsAlertTestMode="+NewsAlertTestMode);
 		}
 		void StopNewsMonitoring()
 		{
 			if(DebugLogging) Print("[NEWS] StopRuntime "+BuildLogPrefix());
-			HoverTimer?.Stop();
+			NewsAlertTimer?.Stop();
 		}
 		void OnAlertTimerTick(object sender,System.EventArgs e)
 		{
 			var alertTime=NinjaTrader.Core.Globals.Now;
 
 			// Refresh the news list periodically if overlay mode is active
-			if(RedNewsListEnabled && IsHovering)
+			if(RedNewsListEnabled && IsNewsDataReady)
 			{
 				// With 10-second ticks, the 55-second threshold rebuilds the list about once a
 				// minute.
@@ -541,7 +541,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				}
 			}
 
-			if(!NewsAlertsEnabled || !IsHovering) return;
+			if(!NewsAlertsEnabled || !IsNewsDataReady) return;
 
 			// --- Collect all new high-impact events within the alert window ---
 			var newAlerts=new System.Collections.Generic.List<(FTPNewsEventItem evt,int minsLeft)>();
@@ -603,7 +603,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if(!RedNewsListEnabled || listSnapshot==null || listSnapshot.Count==0)
 			{
 				HoverBorderB.Visibility=System.Windows.Visibility.Collapsed;
-				try{if(HoverPopup!=null && HoverPopup.IsOpen) HoverPopup.IsOpen=false;}catch{}
+				try{if(NewsListPopup!=null && NewsListPopup.IsOpen) NewsListPopup.IsOpen=false;}catch{}
 				return;
 			}
 			var now=NinjaTrader.Core.Globals.Now;

@@ -25,8 +25,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		{
 			// If the panel does not exist yet, this returns without touching NewsRowCount or
 			// pendingNews, so both keep their previous values.
-			if (HoverPanel == null) return;
-			HoverPanel.Children.Clear();
+			if (NewsListPanel == null) return;
+			NewsListPanel.Children.Clear();
 
 			List<FTPNewsEventItem> filtered = null;
 			if (RedNewsListEnabled)
@@ -98,11 +98,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					if (isActive)
 					{
 						var border = new Border { Child = grid, Background = activeBg, CornerRadius = new CornerRadius(3) };
-						HoverPanel.Children.Add(border);
+						NewsListPanel.Children.Add(border);
 					}
 					else
 					{
-						HoverPanel.Children.Add(grid);
+						NewsListPanel.Children.Add(grid);
 					}
 				}
 			}

@@ -168,7 +168,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				if (eb == null) continue;
 				// Buttons A and C light up only when frozen and muted, B and D only when frozen
 				// and not muted, so at most one pair is highlighted and neither when not frozen.
-				bool has  = IsFrozen && IsMuted;
+				bool has  = IsClickModeActive && IsClickModeBuy;
 				eb.Background = has
 					? new SolidColorBrush(Color.FromRgb(22, 160, 80))
 					: new SolidColorBrush(Color.FromArgb(30, 255, 255, 255));
@@ -178,7 +178,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			foreach (Button sb in new[] { TabButtonB, TabButtonD })
 			{
 				if (sb == null) continue;
-				bool has = IsFrozen && !IsMuted;
+				bool has = IsClickModeActive && !IsClickModeBuy;
 				sb.Background = has
 					? new SolidColorBrush(global::System.Windows.Media.Color.FromRgb(200, 40, 55))
 					: new SolidColorBrush(Color.FromArgb(30, 255, 255, 255));
@@ -190,34 +190,34 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		{
 			try
 			{
-				if (BuyButton != null)
+				if (Trail1Button != null)
 				{
-					BuyButton.Background = IsConnected && SelectedIndex == Target1
+					Trail1Button.Background = IsTickTrailOn && TickTrailDistance == Target1
 						? new SolidColorBrush(Color.FromRgb(22, 112, 185))
 						: new SolidColorBrush(Color.FromRgb(42, 46, 62));
-					BuyButton.Foreground = Brushes.White;
+					Trail1Button.Foreground = Brushes.White;
 				}
-				if (SellButton != null)
+				if (Trail2Button != null)
 				{
-					SellButton.Background = IsConnected && SelectedIndex == Target2
+					Trail2Button.Background = IsTickTrailOn && TickTrailDistance == Target2
 						? new SolidColorBrush(Color.FromRgb(22, 112, 185))
 						: new SolidColorBrush(Color.FromRgb(42, 46, 62));
-					SellButton.Foreground = Brushes.White;
+					Trail2Button.Foreground = Brushes.White;
 				}
-				if (FlattenButton != null)
+				if (BarTrailButton != null)
 				{
-					FlattenButton.Background = IsArmed
+					BarTrailButton.Background = IsBarTrailOn
 						? new SolidColorBrush(Color.FromRgb(22, 112, 185))
 						: new SolidColorBrush(Color.FromRgb(42, 46, 62));
-					FlattenButton.Foreground = Brushes.White;
+					BarTrailButton.Foreground = Brushes.White;
 				}
-				if (ReverseButton != null)
+				if (TrailOffButton != null)
 				{
 					// Reverse is highlighted only when neither connected nor armed.
-					ReverseButton.Background = !IsConnected && !IsArmed
+					TrailOffButton.Background = !IsTickTrailOn && !IsBarTrailOn
 						? new SolidColorBrush(Color.FromRgb(148, 33, 52))
 						: new SolidColorBrush(Color.FromRgb(42, 46, 62));
-					ReverseButton.Foreground = Brushes.White;
+					TrailOffButton.Foreground = Brushes.White;
 				}
 			}
 			catch { }

@@ -204,7 +204,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void FlattenOrClick()
             {
                 var closeBtn = FindDescendants<Button>(Host.chartTrader)
-                                      .FirstOrDefault(DelegateCache.ButtonContentFilter ?? (DelegateCache.ButtonContentFilter = new Func<Button, bool>(DelegateCache.Instance.IsButtonLabelMatch)));
+                                      .FirstOrDefault(DelegateCache.CloseButtonFilter ?? (DelegateCache.CloseButtonFilter = new Func<Button, bool>(DelegateCache.Instance.IsCloseButton)));
                 if (closeBtn != null)
                 {
                     closeBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
@@ -238,7 +238,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 try
                 {
-                    if (!Indicator.IsFrozen)
+                    if (!Indicator.IsClickModeActive)
                         return;
                     var p = e.GetPosition(ChartHost);
                     // Moves under one pixel on both axes are skipped. The stored point changes
@@ -281,7 +281,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                     // With Tolerance at zero or below, the click passes through and click mode
                     // stays active. Otherwise the value goes straight to SubmitPriceOrder.
-                    if (Indicator.Tolerance <= 0)
+                    if (Indicator.ClickModePrice <= 0)
                         return;
 
                     // When TryRunAction takes the click, no order is submitted, but click mode
@@ -292,7 +292,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         e.Handled = true;
                         return;
                     }
-                    Indicator.SubmitPriceOrder(Indicator.Tolerance, Indicator.IsMuted);
+                    Indicator.SubmitPriceOrder(Indicator.ClickModePrice, Indicator.IsClickModeBuy);
                     Indicator.EndClickMode();
                     e.Handled = true;
                 }
@@ -310,7 +310,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     if (!Indicator.EnableClickOrderHotkey)
                         return;               // feature killed — no behavior at all
-                    if (Indicator.IsFrozen || Indicator.PanelHitTarget != ChartHitTarget.None)
+                    if (Indicator.IsClickModeActive || Indicator.PanelHitTarget != ChartHitTarget.None)
                         return;
                     if (e.ChangedButton != MouseButton.Left)
                         return;
@@ -347,7 +347,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (!Indicator.EnableClickOrderHotkey)
                         return;               // feature killed — no behavior at all
 
-                    if (Indicator.IsFrozen || Indicator.PanelHitTarget != ChartHitTarget.None)
+                    if (Indicator.IsClickModeActive || Indicator.PanelHitTarget != ChartHitTarget.None)
                         return;
 
                     if (e.ChangedButton != MouseButton.Right)
@@ -474,7 +474,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (Indicator.PanelHitTarget != ChartHitTarget.None)
                         return;   // a drag is in progress
 
-                    if (!Indicator.EnableClickOrderHotkey || Indicator.IsFrozen || !Indicator.IsClickModifierDown())
+                    if (!Indicator.EnableClickOrderHotkey || Indicator.IsClickModeActive || !Indicator.IsClickModifierDown())
                     {
                         Indicator.HideOverlay();  // Clear click preview when hotkey released
                         return;
@@ -543,7 +543,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (!Indicator.EnableDragSLPT || Indicator.IsTrialActive)
                         return;
 
-                    if (Indicator.IsFrozen)
+                    if (Indicator.IsClickModeActive)
                         return;
 
                     // Status-indicator click takes priority over SL/PT drag.

@@ -759,15 +759,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// while a click at t+300 ms toggles the popup.
 				if ((DateTime.Now - Owner.lastNewsFetch).TotalMilliseconds < 250)
 					return;
-				if (Owner.HoverPopup.IsOpen)
+				if (Owner.NewsListPopup.IsOpen)
 				{
-					Owner.HoverPopup.IsOpen = false;
+					Owner.NewsListPopup.IsOpen = false;
 					return;
 				}
 				// The popup is as wide as the content minus 6, but never narrower than 240. A
 				// 300-wide grid gives 294, and a 200-wide grid gives 240.
-				Owner.HoverBorderA.Width = Math.Max(240, Owner.ContentGrid.ActualWidth - 6);
-				Owner.HoverPopup.IsOpen = true;
+				Owner.NewsListBorder.Width = Math.Max(240, Owner.ContentGrid.ActualWidth - 6);
+				Owner.NewsListPopup.IsOpen = true;
 			}
 
 			internal bool GetStopMgmtCollapsed()
@@ -804,17 +804,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnTrailingOneClicked()
 			{
-				Owner.SelectLevel(Owner.Target1);
+				Owner.SelectTickTrail(Owner.Target1);
 			}
 
 			internal void OnTrailingTwoClicked()
 			{
-				Owner.SelectLevel(Owner.Target2);
+				Owner.SelectTickTrail(Owner.Target2);
 			}
 
 			internal void OnLookbackTrailClicked()
 			{
-				Owner.ArmSecondaryMode();
+				Owner.ArmBarTrail();
 			}
 
 			internal void OnTrailingOffClicked()
@@ -896,8 +896,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnCounterTrackSizeChanged(object sender, SizeChangedEventArgs e)
 			{
-				if (Owner.box != null && e.NewSize.Width > 0)
-					Owner.box.Width = Math.Max(0, e.NewSize.Width * Owner.StrokeWidth);
+				if (Owner.CounterFillBar != null && e.NewSize.Width > 0)
+					Owner.CounterFillBar.Width = Math.Max(0, e.NewSize.Width * Owner.CounterFill);
 			}
 
 			internal void OnPriceLabelsToggled(bool enabled)
@@ -930,9 +930,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 						// IsAutoBreakEven serves here as a print-once flag. Only the first refresh
 						// failure is printed, and later failures are swallowed silently until the
 						// flag is reset elsewhere.
-						if (!Owner.IsAutoBreakEven)
+						if (!Owner.IsRefreshErrorPrinted)
 						{
-							Owner.IsAutoBreakEven = true;
+							Owner.IsRefreshErrorPrinted = true;
 							try
 							{
 								Owner.Print(Localization.UiStrings.vp() + ex);

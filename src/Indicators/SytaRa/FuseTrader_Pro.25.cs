@@ -41,7 +41,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Price-label failures never stop the remaining refresh steps. Only the first one
                 // is printed, while IsAutoBreakEven is false. The handler then sets it to true, so
                 // later failures pass silently.
-                try { Owner.RefreshPriceLabels(); } catch (Exception ex) { if (!Owner.IsAutoBreakEven) { Owner.IsAutoBreakEven = true; try { Owner.Print("[FTP UI first-error] " + ex); } catch { } } }
+                try { Owner.RefreshPriceLabels(); } catch (Exception ex) { if (!Owner.IsRefreshErrorPrinted) { Owner.IsRefreshErrorPrinted = true; try { Owner.Print("[FTP UI first-error] " + ex); } catch { } } }
                 Owner.ApplyPnLDisplayUnit();
                 // ChartControl may be null, and any exception from the repaint is swallowed.
                 try { Owner.ChartControl?.InvalidateVisual(); } catch { }
@@ -81,7 +81,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.CounterCountUp = enabled;
                 // When RetryIndex is 3 the time counter is refreshed; otherwise only the counter
                 // values are.
-                if (Owner.RetryIndex == 3) Owner.UpdateTimeCounter(); else Owner.UpdateCounterValues();
+                if (Owner.CounterMode == 3) Owner.UpdateTimeCounter(); else Owner.UpdateCounterValues();
                 try { Owner.ApplyCounterVisuals(); } catch { }
             }
             internal void CollapseSpacerRow()
@@ -248,7 +248,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetTrailing1(int value)
             {
                 Owner.Target1 = value;
-                Owner.BuyButton.Content = "TR1  " + Owner.Target1.ToString();
+                Owner.Trail1Button.Content = "TR1  " + Owner.Target1.ToString();
                 Owner.SaveSettingsValues();
             }
             internal int GetTrailing2()
@@ -258,7 +258,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetTrailing2(int value)
             {
                 Owner.Target2 = value;
-                Owner.SellButton.Content = "TR2  " + Owner.Target2.ToString();
+                Owner.Trail2Button.Content = "TR2  " + Owner.Target2.ToString();
                 Owner.SaveSettingsValues();
             }
             internal int GetSmartCandlesBack()
@@ -268,7 +268,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetSmartCandlesBack(int value)
             {
                 Owner.SmartCandlesBack = value;
-                Owner.FlattenButton.Content = string.Format("Lookback {0} candles", Owner.SmartCandlesBack);
+                Owner.BarTrailButton.Content = string.Format("Lookback {0} candles", Owner.SmartCandlesBack);
                 Owner.SaveSettingsValues();
             }
             internal int GetSmartOffsetTicks()
@@ -363,9 +363,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 SeventhButton.Content = "BE2  +" + Owner.BE2.ToString();
                 EighthButton.Content = "BE3  +" + Owner.BE3.ToString();
                 NinthButton.Content = "Max Loss  " + Owner.MaxLossTicks.ToString();
-                Owner.BuyButton.Content = "TR1  " + Owner.Target1.ToString();
-                Owner.SellButton.Content = "TR2  " + Owner.Target2.ToString();
-                Owner.FlattenButton.Content = string.Format("Lookback {0} candles", Owner.SmartCandlesBack);
+                Owner.Trail1Button.Content = "TR1  " + Owner.Target1.ToString();
+                Owner.Trail2Button.Content = "TR2  " + Owner.Target2.ToString();
+                Owner.BarTrailButton.Content = string.Format("Lookback {0} candles", Owner.SmartCandlesBack);
                 OnRowAdded.Invoke(SettingsGrid, Owner.BE1);
                 OnRowAdded.Invoke(RiskGrid, Owner.BE2);
                 OnRowAdded.Invoke(TargetGrid, Owner.BE3);

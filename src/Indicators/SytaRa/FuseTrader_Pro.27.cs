@@ -250,7 +250,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private float LabelX;
 		private float LabelY;
 		private float LabelWidth;
-		private float StrokeWidth;
+		private float CounterFill;
 		private System.Reflection.PropertyInfo CachedPriceProperty;
 		private System.Reflection.PropertyInfo CachedSizeProperty;
 		private System.Reflection.PropertyInfo CachedOpacityProperty;
@@ -266,15 +266,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private Line CrosshairLine;
 		private CrosshairType CrosshairStyle;
 		private DispatcherTimer CrosshairTimer;
-		private DispatcherTimer HoverTimer;
+		private DispatcherTimer NewsAlertTimer;
 		private DispatcherTimer refreshTimer;
 		private System.Threading.Timer RefreshTimer;
-		private Popup HoverPopup;
-		private StackPanel HoverPanel;
+		private Popup NewsListPopup;
+		private StackPanel NewsListPanel;
 		private StackPanel ToolPanel;
 		private Account account;
 		private Account ActiveAccount;
-		private Account PrimaryAccount;
+		private Account TrailAccount;
 		private ChartScale chartScale;
 		private ChartTrader chartTrader;
 		private ChartTrader SecondChartTrader;
@@ -289,10 +289,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private string TimeZoneId;
 		private double lastPrice;
 		private double EntryPrice;
-		private double Tolerance;
-		private double BasePrice;
+		private double ClickModePrice;
+		private double TickTrailBestPrice;
 		private double LastTradePrice;
-		private double Threshold;
+		private double AutoBreakEvenStopPrice;
 		private double BidPrice;
 		private double AskPrice;
 		private double ShownBidPrice;
@@ -302,10 +302,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private int ContractSize;
 		private int PositionQuantity;
 		private int ProgressIndex;
-		private int RetryIndex;
-		private int AttemptIndex;
-		private int MaxIndex;
-		private int SelectedIndex;
+		private int CounterMode;
+		private int CounterBarSeconds;
+		private int CounterUrgency;
+		private int TickTrailDistance;
 		private int RowIndex;
 		private int ColumnIndex;
 		private int DcaAddCount;
@@ -327,23 +327,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private Action OnToolClosed;
 		private Action OnHoverClosed;
 		private bool IsAccountLinked;
-		private bool IsArmed;
-		private bool IsAutoBreakEven;
+		private bool IsBarTrailOn;
+		private bool IsRefreshErrorPrinted;
 		private bool IsBreakEven;
 		private bool IsChartAttached;
-		private bool IsConnected;
+		private bool IsTickTrailOn;
 		private bool IsCrosshairLocked;
-		private bool IsDirty;
+		private bool IsAutoBreakEvenOn;
 		private bool IsDragging;
 		private bool IsExchangeOpen;
 		private bool IsFlat;
-		private bool IsFrozen;
-		private bool IsHighlighted;
-		private bool IsHovering;
+		private bool IsClickModeActive;
+		private bool IsCounterOff;
+		private bool IsNewsDataReady;
 		private bool IsLicensed;
 		private bool IsLong;
 		private bool IsMenuOpen;
-		private bool IsMuted;
+		private bool IsClickModeBuy;
 		private bool IsOfflineMode;
 		private bool IsOverlayVisible;
 		private bool IsPaused;
@@ -354,7 +354,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private bool IsSettingsOpen;
 		private bool IsShort;
 		private bool IsSymbolLocked;
-		private bool IsSynced;
+		private bool IsAutoBreakEvenMoved;
 		private bool IsTrailing;
 		private bool IsTrialActive;
 		private bool IsTrialExpired;
@@ -425,7 +425,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private Border GhostBorder;
 		private Border HeaderBorder;
 		private Border HighBorder;
-		private Border HoverBorderA;
+		private Border NewsListBorder;
 		private Border HoverBorderB;
 		private Border HoverBorderC;
 		private Border HoverBorderD;
@@ -457,7 +457,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private FrameworkElement SectionElement;
 		private FrameworkElement MarkerElement;
 		private Rectangle TopRule;
-		private Rectangle box;
+		private Rectangle CounterFillBar;
 		private Ellipse StatusDot;
 		private TextBlock AskText;
 		private TextBlock AverageText;
@@ -516,13 +516,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private TextBlock VersionText;
 		private TextBlock VolumeText;
 		private TextBlock WarningText;
-		private Button BuyButton;
+		private Button Trail1Button;
 		private Button CloseButton;
 		private Button CollapseButton;
 		private Button DecreaseButton;
 		private Button ExitButton;
 		private Button FirstActionButton;
-		private Button FlattenButton;
+		private Button BarTrailButton;
 		private Button FourthActionButton;
 		private Button HelpLinkButton;
 		private Button IncreaseButton;
@@ -534,10 +534,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private Button MoveStopButton;
 		private Button ResetButton;
 		private Button ReverseAllButton;
-		private Button ReverseButton;
+		private Button TrailOffButton;
 		private Button SaveButton;
 		private Button SecondActionButton;
-		private Button SellButton;
+		private Button Trail2Button;
 		private Button ShortButton;
 		private Button TabButtonA;
 		private Button TabButtonB;
@@ -574,7 +574,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private sealed class DelegateCache
 		{
 			public static readonly DelegateCache Instance = new DelegateCache();
-			public static Func<Button, bool> ButtonContentFilter;
+			public static Func<Button, bool> CloseButtonFilter;
 
 			private static bool IsStop(Order o) { return o.OrderType == OrderType.StopMarket || o.OrderType == OrderType.StopLimit; }
 
@@ -597,16 +597,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal bool IsStopOrLimit(Order o) { return IsStop(o) || o.OrderType == OrderType.Limit; }
 			/// <summary>The stop SubmitExitOrders places over the whole position; its targets, restored without OCO, are the named market exits.</summary>
-			internal bool IsSpecialOrder(Order o) { return IsStop(o) && o.Name == UiStrings.S_InitialStopName(); }
-			internal bool IsNamedMarketOrder(Order o) { return o.OrderType == OrderType.Limit && o.Name == UiStrings.S_RestoredTargetName(); }
-			internal bool IsNamedStopOrder(Order o) { return IsStop(o); }
-			internal bool IsNamedMarketOrderCheck(Order o) { return o.OrderType == OrderType.Limit; }
+			internal bool IsWholePositionStop(Order o) { return IsStop(o) && o.Name == UiStrings.S_InitialStopName(); }
+			internal bool IsRestoredTargetOrder(Order o) { return o.OrderType == OrderType.Limit && o.Name == UiStrings.S_RestoredTargetName(); }
+			internal bool IsStopOrder(Order o) { return IsStop(o); }
+			internal bool IsLimitOrder(Order o) { return o.OrderType == OrderType.Limit; }
 			internal double GetPairPriceA(OrderPair pair) { return pair.Price; }
 			internal double GetPairPriceB(OrderPair pair) { return pair.Price; }
-			internal bool IsUnfilledPosition(Position p) { return p.MarketPosition != MarketPosition.Flat; }
+			internal bool IsNotFlat(Position p) { return p.MarketPosition != MarketPosition.Flat; }
 
 			/// <summary>A combo that lists the time-in-force values.</summary>
-			internal bool ComboHasMatchingItem(ComboBox combo)
+			internal bool IsTimeInForceCombo(ComboBox combo)
 			{
 				foreach (object item in combo.Items)
 					if (item != null && Enum.GetNames(typeof(TimeInForce)).Any(n => string.Equals(n, item.ToString(), StringComparison.OrdinalIgnoreCase)))
@@ -617,7 +617,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal bool IsVisibleChar(char c) { return !char.IsWhiteSpace(c) && !char.IsControl(c); }
 
 			/// <summary>Chart Trader's own close-position button.</summary>
-			internal bool IsButtonLabelMatch(Button button) { return string.Equals(button.Content as string, "Close", StringComparison.OrdinalIgnoreCase); }
+			internal bool IsCloseButton(Button button) { return string.Equals(button.Content as string, "Close", StringComparison.OrdinalIgnoreCase); }
 
 			/// <summary>Opens the address the clicked button shows.</summary>
 			internal void OpenLink(object sender, RoutedEventArgs e)
@@ -631,7 +631,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 		}
 
-		private sealed class DispatcherInvoker
+		private sealed class WindowCloser
 		{
 			public Window Window;
 			internal void CloseWindow() { try { Window.Close(); } catch { } }

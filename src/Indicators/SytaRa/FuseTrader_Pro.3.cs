@@ -465,7 +465,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             if (BarsPeriod == null)
             {
-                RetryIndex = 4;
+                CounterMode = 4;
             }
             else
             {
@@ -476,32 +476,32 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 if (type == BarsPeriodType.Tick
                     || ((type == BarsPeriodType.Volumetric || type == BarsPeriodType.LineBreak || type == BarsPeriodType.HeikenAshi) && baseType == BarsPeriodType.Tick))
                 {
-                    RetryIndex = 1;
+                    CounterMode = 1;
                 }
                 else if (type == BarsPeriodType.Volume
                     || ((type == BarsPeriodType.Volumetric || type == BarsPeriodType.LineBreak || type == BarsPeriodType.HeikenAshi) && baseType == BarsPeriodType.Volume))
                 {
-                    RetryIndex = 2;
+                    CounterMode = 2;
                 }
                 else if (type == BarsPeriodType.Minute || type == BarsPeriodType.Second
                     || ((type == BarsPeriodType.Volumetric || type == BarsPeriodType.LineBreak || type == BarsPeriodType.HeikenAshi) && isTimeBase))
                 {
-                    RetryIndex = 3;
+                    CounterMode = 3;
                     bool hasBase = type == BarsPeriodType.Volumetric || type == BarsPeriodType.LineBreak || type == BarsPeriodType.HeikenAshi;
                     int value = hasBase ? BarsPeriod.BaseBarsPeriodValue : BarsPeriod.Value;
                     bool isMinutes = type == BarsPeriodType.Minute || (hasBase && baseType == BarsPeriodType.Minute);
                     // AttemptIndex is the bar length in seconds. A 5-minute bar gives 300 and a
                     // 30-second bar gives 30. Zero or negative values fall back to 60.
-                    AttemptIndex = isMinutes ? value * 60 : value;
-                    if (AttemptIndex <= 0)
-                        AttemptIndex = 60;
+                    CounterBarSeconds = isMinutes ? value * 60 : value;
+                    if (CounterBarSeconds <= 0)
+                        CounterBarSeconds = 60;
                 }
                 else
                 {
-                    RetryIndex = 4;
+                    CounterMode = 4;
                 }
             }
-            IsHighlighted = RetryIndex == 4;
+            IsCounterOff = CounterMode == 4;
             titleText = GetBarsPeriodLabel();
         }
 
@@ -537,14 +537,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void UpdateCounterValues()
         {
-            if (RetryIndex == 4)
+            if (CounterMode == 4)
             {
                 counterLabel = UiStrings.nk();
-                MaxIndex = 0;
-                StrokeWidth = 0f;
+                CounterUrgency = 0;
+                CounterFill = 0f;
                 return;
             }
-            if (RetryIndex == 1)
+            if (CounterMode == 1)
             {
                 // A bar size of zero or less is treated as 1 so the divisions below cannot divide
                 // by zero. For example, a 500-tick bar at 120 ticks leaves 380 remaining, which is
@@ -556,10 +556,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 double remaining = Math.Max(0d, ticksPerBar - ticks);
                 counterLabel = (CounterCountUp ? ticks : remaining).ToString(UiStrings.e()) + UiStrings.nK();
                 UpdateAlertState(remaining / ticksPerBar * 100d);
-                StrokeWidth = (float)Clamp01(ticks / ticksPerBar);
+                CounterFill = (float)Clamp01(ticks / ticksPerBar);
                 return;
             }
-            if (RetryIndex == 2)
+            if (CounterMode == 2)
             {
                 double volumePerBar = BarsPeriod.BarsPeriodType == BarsPeriodType.Volume ? BarsPeriod.Value : BarsPeriod.BaseBarsPeriodValue;
                 if (volumePerBar <= 0d)
@@ -570,7 +570,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 double remaining = Math.Max(0d, volumePerBar - volume);
                 counterLabel = (CounterCountUp ? volume : remaining).ToString(UiStrings.e()) + UiStrings.nL();
                 UpdateAlertState(remaining / volumePerBar * 100d);
-                StrokeWidth = (float)Clamp01(volume / volumePerBar);
+                CounterFill = (float)Clamp01(volume / volumePerBar);
                 return;
             }
             if (Bars != null && Bars.Count > 0)
@@ -581,30 +581,30 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             if (!EnableCounterTimeAlert)
             {
-                MaxIndex = 0;
+                CounterUrgency = 0;
                 return;
             }
             double threshold = CounterUrgentVolTickPct;
             // The urgent level is 1 when the remaining percent is at or below the threshold. With
             // alerts disabled it is always 0.
-            MaxIndex = remainingPercent <= threshold ? 1 : 0;
+            CounterUrgency = remainingPercent <= threshold ? 1 : 0;
         }
 
         private void UpdateTimeCounter()
         {
-            if (RetryIndex != 3)
+            if (CounterMode != 3)
                 return;
             // Remaining time is clamped to the range 0 to the bar length. For example, a 300s bar
             // with 45s left gives 255s elapsed and a fill of 0.85.
             TimeSpan remaining = barTime - GetCurrentTime();
             if (remaining.Ticks < 0L)
                 remaining = TimeSpan.Zero;
-            if (AttemptIndex > 0 && remaining.TotalSeconds > AttemptIndex)
-                remaining = TimeSpan.FromSeconds(AttemptIndex);
-            double elapsed = AttemptIndex > 0 ? Math.Max(0d, AttemptIndex - remaining.TotalSeconds) : 0d;
+            if (CounterBarSeconds > 0 && remaining.TotalSeconds > CounterBarSeconds)
+                remaining = TimeSpan.FromSeconds(CounterBarSeconds);
+            double elapsed = CounterBarSeconds > 0 ? Math.Max(0d, CounterBarSeconds - remaining.TotalSeconds) : 0d;
             counterLabel = FormatMinutesSeconds(CounterCountUp ? TimeSpan.FromSeconds(elapsed) : remaining);
-            MaxIndex = EnableCounterTimeAlert && remaining.TotalSeconds <= CounterTimeAlertLevel.TotalSeconds ? 1 : 0;
-            StrokeWidth = AttemptIndex > 0 ? (float)Clamp01(1d - remaining.TotalSeconds / AttemptIndex) : 0f;
+            CounterUrgency = EnableCounterTimeAlert && remaining.TotalSeconds <= CounterTimeAlertLevel.TotalSeconds ? 1 : 0;
+            CounterFill = CounterBarSeconds > 0 ? (float)Clamp01(1d - remaining.TotalSeconds / CounterBarSeconds) : 0f;
         }
 
         private void ApplyCounterVisuals()
@@ -629,31 +629,31 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             // Level 1 switches to the urgent text and bar brushes. Unset properties fall back to
             // the default brushes.
-            MediaBrush textBrush = MaxIndex != 1 ? (CounterNormalColor ?? defaultTextBrush) : (CounterUrgentTextColor ?? defaultUrgentTextBrush);
-            MediaBrush barBrush = MaxIndex != 1 ? (CounterNormalBarColor ?? defaultBarBrush) : (CounterAlertTextColor ?? brickBrush);
+            MediaBrush textBrush = CounterUrgency != 1 ? (CounterNormalColor ?? defaultTextBrush) : (CounterUrgentTextColor ?? defaultUrgentTextBrush);
+            MediaBrush barBrush = CounterUrgency != 1 ? (CounterNormalBarColor ?? defaultBarBrush) : (CounterAlertTextColor ?? brickBrush);
 
             CaptionBorder.Background = CounterNormalBackColor ?? new SolidColorBrush(MediaColor.FromArgb(215, 15, 15, 15));
             CaptionText.Foreground = textBrush;
-            CaptionBorder.BorderBrush = MaxIndex == 1 ? barBrush : MediaBrushes.Transparent;
+            CaptionBorder.BorderBrush = CounterUrgency == 1 ? barBrush : MediaBrushes.Transparent;
 
-            bool levelChanged = MaxIndex != lastAlertLevel;
-            if (box != null)
+            bool levelChanged = CounterUrgency != lastAlertLevel;
+            if (CounterFillBar != null)
             {
                 double trackWidth = CaptionGrid != null ? CaptionGrid.ActualWidth : 0d;
-                double fraction = StrokeWidth;
+                double fraction = CounterFill;
                 double fillWidth = trackWidth > 0d ? Math.Max(0d, trackWidth * fraction) : 0d;
                 // The bar width is reassigned only when it moves more than half a pixel or the
                 // alert level changes. This avoids a layout pass on every tick.
                 if (Math.Abs(fillWidth - lastFillWidth) > 0.5 || levelChanged)
                 {
-                    box.Fill = barBrush;
-                    box.Width = fillWidth;
+                    CounterFillBar.Fill = barBrush;
+                    CounterFillBar.Width = fillWidth;
                     if (TopRule != null)
                         TopRule.Fill = defaultFillBrush;
                     lastFillWidth = fillWidth;
                 }
             }
-            lastAlertLevel = MaxIndex;
+            lastAlertLevel = CounterUrgency;
         }
 
         private static string FormatMinutesSeconds(TimeSpan span)
@@ -737,11 +737,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         private void ClearSelection()
         {
-            IsConnected = false;
-            IsArmed = false;
-            SelectedIndex = 0;
+            IsTickTrailOn = false;
+            IsBarTrailOn = false;
+            TickTrailDistance = 0;
             lastActionTime = DateTime.MinValue;
-            BasePrice = 0d;
+            TickTrailBestPrice = 0d;
             QueueUiRefresh();
         }
 
@@ -749,19 +749,19 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Selecting the already selected level again clears the selection, so the same button
         /// toggles it.
         /// </summary>
-        private void SelectLevel(int trailTicks)
+        private void SelectTickTrail(int trailTicks)
         {
-            if (IsConnected && SelectedIndex == trailTicks)
+            if (IsTickTrailOn && TickTrailDistance == trailTicks)
             {
                 ClearSelection();
                 return;
             }
-            PrimaryAccount = FindAccount();
-            IsArmed = false;
-            IsConnected = true;
-            SelectedIndex = trailTicks;
+            TrailAccount = FindAccount();
+            IsBarTrailOn = false;
+            IsTickTrailOn = true;
+            TickTrailDistance = trailTicks;
             lastActionTime = DateTime.MinValue;
-            BasePrice = 0d;
+            TickTrailBestPrice = 0d;
             QueueUiRefresh();
         }
 
@@ -769,17 +769,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// Arming is a toggle. Arming also drops any selected level, so the two modes are never
         /// active together.
         /// </summary>
-        private void ArmSecondaryMode()
+        private void ArmBarTrail()
         {
-            if (IsArmed)
+            if (IsBarTrailOn)
             {
                 ClearSelection();
                 return;
             }
-            PrimaryAccount = FindAccount();
-            IsConnected = false;
-            SelectedIndex = 0;
-            IsArmed = true;
+            TrailAccount = FindAccount();
+            IsTickTrailOn = false;
+            TickTrailDistance = 0;
+            IsBarTrailOn = true;
             QueueUiRefresh();
         }
 
@@ -792,22 +792,22 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void TrailStop()
         {
-            if (!IsConnected && !IsArmed)
+            if (!IsTickTrailOn && !IsBarTrailOn)
                 return;
-            Account acct = PrimaryAccount;
+            Account acct = TrailAccount;
             Position pos = acct == null ? null : acct.Positions.FirstOrDefault(IsActiveInstrumentPosition);
             if (pos == null)
             {
                 // The best price belongs to one position, so the next one starts again.
-                BasePrice = 0d;
+                TickTrailBestPrice = 0d;
                 return;
             }
             bool isLong = pos.MarketPosition == MarketPosition.Long;
             double stopPrice;
-            if (IsConnected)
+            if (IsTickTrailOn)
             {
-                BasePrice = BasePrice <= 0d ? Close[0] : isLong ? Math.Max(BasePrice, Close[0]) : Math.Min(BasePrice, Close[0]);
-                stopPrice = isLong ? BasePrice - SelectedIndex * TickSize : BasePrice + SelectedIndex * TickSize;
+                TickTrailBestPrice = TickTrailBestPrice <= 0d ? Close[0] : isLong ? Math.Max(TickTrailBestPrice, Close[0]) : Math.Min(TickTrailBestPrice, Close[0]);
+                stopPrice = isLong ? TickTrailBestPrice - TickTrailDistance * TickSize : TickTrailBestPrice + TickTrailDistance * TickSize;
             }
             else
             {

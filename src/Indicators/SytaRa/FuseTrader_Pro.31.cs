@@ -235,8 +235,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 						HeaderGrid.RowDefinitions.Remove(row);
 				RefreshLayout();
 			}
-			if (HoverPopup != null)
-				HoverPopup.IsOpen = false;
+			if (NewsListPopup != null)
+				NewsListPopup.IsOpen = false;
 			OnHoverClosed = null;
 			OnToolClosed = null;
 			overlayElements.Clear();
@@ -514,10 +514,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			h.SeventhButton = AddPanelButton("BE2  +" + BE2.ToString(), idle, 17, 1, ButtonStyle, h.OnBreakEvenTwoClicked);
 			h.EighthButton = AddPanelButton("BE3  +" + BE3.ToString(), idle, 17, 2, ButtonStyle, h.OnBreakEvenThreeClicked);
 			h.NinthButton = AddPanelButton("Max Loss  " + MaxLossTicks.ToString(), idle, 17, 3, ButtonStyle, h.OnMaxLossClicked);
-			BuyButton = AddPanelButton("TR1  " + Target1.ToString(), idle, 18, 0, ButtonStyle, h.OnTrailingOneClicked);
-			SellButton = AddPanelButton("TR2  " + Target2.ToString(), idle, 18, 1, ButtonStyle, h.OnTrailingTwoClicked);
-			FlattenButton = AddPanelButton(string.Format("Lookback {0} candles", SmartCandlesBack), idle, 18, 2, ButtonStyle, h.OnLookbackTrailClicked);
-			ReverseButton = AddPanelButton("Off", idle, 18, 3, ButtonStyle, h.OnTrailingOffClicked);
+			Trail1Button = AddPanelButton("TR1  " + Target1.ToString(), idle, 18, 0, ButtonStyle, h.OnTrailingOneClicked);
+			Trail2Button = AddPanelButton("TR2  " + Target2.ToString(), idle, 18, 1, ButtonStyle, h.OnTrailingTwoClicked);
+			BarTrailButton = AddPanelButton(string.Format("Lookback {0} candles", SmartCandlesBack), idle, 18, 2, ButtonStyle, h.OnLookbackTrailClicked);
+			TrailOffButton = AddPanelButton("Off", idle, 18, 3, ButtonStyle, h.OnTrailingOffClicked);
 
 			// Rows 19 and 20: trigger and offset of the automatic break-even.
 			NoteText = CreatePanelText(UiStrings.Qx(), font, 10, mutedBrush);
@@ -548,7 +548,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			autoBe.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 			autoBe.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 			autoBe.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-			FrameworkElement autoBeToggle = CreateToggleRow("Auto-BE", font, IsDirty, h.OnAutoBreakEvenToggled);
+			FrameworkElement autoBeToggle = CreateToggleRow("Auto-BE", font, IsAutoBreakEvenOn, h.OnAutoBreakEvenToggled);
 			Grid.SetColumn(autoBeToggle, 0);
 			autoBe.Children.Add(autoBeToggle);
 			Grid.SetColumn(ValueBorder, 1);
@@ -815,10 +815,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			};
 			double barHeight = CounterProgressHeight > 0 ? CounterProgressHeight : 4;
 			TopRule = new Rectangle { Height = barHeight, Fill = defaultFillBrush };
-			box = new Rectangle { Height = barHeight, Width = 0, HorizontalAlignment = HorizontalAlignment.Left, Fill = defaultBarBrush };
+			CounterFillBar = new Rectangle { Height = barHeight, Width = 0, HorizontalAlignment = HorizontalAlignment.Left, Fill = defaultBarBrush };
 			CaptionGrid = new Grid { Margin = new Thickness(6, 0, 6, 4) };
 			CaptionGrid.Children.Add(TopRule);
-			CaptionGrid.Children.Add(box);
+			CaptionGrid.Children.Add(CounterFillBar);
 			CaptionGrid.SizeChanged += h.OnCounterTrackSizeChanged;
 			StackPanel counter = new StackPanel();
 			counter.Children.Add(CaptionText);
@@ -1107,19 +1107,19 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			ContentGrid.Children.Add(HoverBorderB);
 
 			// Today's red news, filled by RebuildNewsList and opened from the badge.
-			HoverPanel = new StackPanel();
-			HoverBorderA = new Border
+			NewsListPanel = new StackPanel();
+			NewsListBorder = new Border
 			{
-				Child = new ScrollViewer { Content = HoverPanel, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
+				Child = new ScrollViewer { Content = NewsListPanel, MaxHeight = 260, VerticalScrollBarVisibility = ScrollBarVisibility.Auto },
 				Background = new SolidColorBrush(Color.FromRgb(12, 14, 22)),
 				BorderBrush = new SolidColorBrush(Color.FromRgb(122, 44, 44)),
 				BorderThickness = new Thickness(1),
 				CornerRadius = new CornerRadius(4),
 				Padding = new Thickness(4)
 			};
-			HoverPopup = new Popup { Child = HoverBorderA, PlacementTarget = ContentGrid, Placement = PlacementMode.Top, StaysOpen = false, AllowsTransparency = true };
-			HoverPopup.Closed += h.OnNewsPopupClosed;
-			ContentGrid.Children.Add(HoverPopup);
+			NewsListPopup = new Popup { Child = NewsListBorder, PlacementTarget = ContentGrid, Placement = PlacementMode.Top, StaysOpen = false, AllowsTransparency = true };
+			NewsListPopup.Closed += h.OnNewsPopupClosed;
+			ContentGrid.Children.Add(NewsListPopup);
 
 			CollapseButton = CreatePanelButton(UiStrings.C(), HeaderStyle, h.ActiveBrush, OnButtonClicked);
 			CollapseButton.MinHeight = 34;

@@ -43,7 +43,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                 if (TimeInForceCombo != null && !suppressSync) {
                     try {
-                        var nativeCombo = AllOfType<ComboBox>(chartTrader).FirstOrDefault(DelegateCache.Instance.ComboHasMatchingItem);
+                        var nativeCombo = AllOfType<ComboBox>(chartTrader).FirstOrDefault(DelegateCache.Instance.IsTimeInForceCombo);
                         // Copies the native selection by index only, and only when that index
                         // exists in our list.
                         if (nativeCombo != null && TimeInForceCombo.SelectedIndex != nativeCombo.SelectedIndex && nativeCombo.SelectedIndex < TimeInForceCombo.Items.Count) {

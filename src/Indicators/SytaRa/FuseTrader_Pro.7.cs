@@ -461,10 +461,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				}
 			} catch {
 			}
-			IsConnected = false;
-			IsArmed = false;
-			SelectedIndex = 0;
-			IsDirty = false;
+			IsTickTrailOn = false;
+			IsBarTrailOn = false;
+			TickTrailDistance = 0;
+			IsAutoBreakEvenOn = false;
 			try {
 				if (ActiveAccount != null) {
 					ActiveAccount.ExecutionUpdate -= OnExecutionUpdate;
@@ -497,13 +497,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 			refreshTimer = null;
 			try {
-				if (HoverTimer != null) {
-					HoverTimer.Stop();
-					HoverTimer.Tick -= OnAlertTimerTick;
+				if (NewsAlertTimer != null) {
+					NewsAlertTimer.Stop();
+					NewsAlertTimer.Tick -= OnAlertTimerTick;
 				}
 			} catch {
 			}
-			HoverTimer = null;
+			NewsAlertTimer = null;
 			Print(UiStrings.Pt());
 		}
 

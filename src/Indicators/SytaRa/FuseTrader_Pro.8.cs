@@ -562,11 +562,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// </summary>
         private void ToggleStopManagement()
         {
-            IsDirty = !IsDirty;
-            if (!IsDirty)
+            IsAutoBreakEvenOn = !IsAutoBreakEvenOn;
+            if (!IsAutoBreakEvenOn)
             {
-                IsSynced = false;
-                Threshold = 0;
+                IsAutoBreakEvenMoved = false;
+                AutoBreakEvenStopPrice = 0;
             }
             RefreshStopPanel();
         }
@@ -579,7 +579,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             UpdateBreakEvenPanel();
             if (ValueText == null) return;
-            if (IsSynced && IsDirty)
+            if (IsAutoBreakEvenMoved && IsAutoBreakEvenOn)
             {
                 ValueText.Text = UiStrings.QX();
                 ValueText.FontSize = 9;
@@ -594,7 +594,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     ValueBorder.Padding = new WThickness(6, 1, 6, 1);
                 }
             }
-            else if (IsDirty)
+            else if (IsAutoBreakEvenOn)
             {
                 ValueText.Text = UiStrings.pt();
                 ValueText.FontSize = 11;
@@ -629,13 +629,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             bool hasPosition = pos != null;
             // The stop rows are shown only when enabled, not collapsed, flat, and neither the
             // settings tab nor the scalper tab is active.
-            WGridLength stopRowHeight = IsDirty && !StopMgmtCollapsed && !hasPosition && !SettingsTabActive && !ScalperTabActive
+            WGridLength stopRowHeight = IsAutoBreakEvenOn && !StopMgmtCollapsed && !hasPosition && !SettingsTabActive && !ScalperTabActive
                 ? new WGridLength(28)
                 : new WGridLength(0);
             overlayGrid.RowDefinitions[19].Height = stopRowHeight;
             overlayGrid.RowDefinitions[20].Height = stopRowHeight;
             if (GhostBorder != null)
-                GhostBorder.Background = IsDirty ? wineBrush : WBrushes.Transparent;
+                GhostBorder.Background = IsAutoBreakEvenOn ? wineBrush : WBrushes.Transparent;
 
             int beTicks, beOffset;
             int qty = pos != null ? pos.Quantity : ReadQuantity();
@@ -688,15 +688,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 SolidColorBrush grey = new SolidColorBrush(WColor.FromRgb(150, 154, 172));
                 // Priority: disabled or flat first, then a synced Threshold, then resolved values,
                 // then the fee-cover fallback.
-                if (!IsDirty || !hasPosition)
+                if (!IsAutoBreakEvenOn || !hasPosition)
                 {
                     GhostText.Text = UiStrings.qa();
                     GhostText.Foreground = grey;
                     return;
                 }
-                if (IsSynced && Threshold > 0)
+                if (IsAutoBreakEvenMoved && AutoBreakEvenStopPrice > 0)
                 {
-                    GhostText.Text = UiStrings.qB() + Threshold.ToString(UiStrings.mN());
+                    GhostText.Text = UiStrings.qB() + AutoBreakEvenStopPrice.ToString(UiStrings.mN());
                     GhostText.Foreground = new SolidColorBrush(WColor.FromRgb(224, 170, 90));
                     return;
                 }
@@ -749,11 +749,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             Position pos = account == null ? null : account.Positions.FirstOrDefault(IsActiveInstrumentPosition);
             if (pos == null)
             {
-                IsSynced = false;
-                Threshold = 0;
+                IsAutoBreakEvenMoved = false;
+                AutoBreakEvenStopPrice = 0;
                 return;
             }
-            if (!IsDirty || IsSynced || TickSize <= 0)
+            if (!IsAutoBreakEvenOn || IsAutoBreakEvenMoved || TickSize <= 0)
                 return;
             bool isLong = pos.MarketPosition == MarketPosition.Long;
             double price = ResolveUnrealizedPnl(isLong);
@@ -761,8 +761,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             ResolveBreakEven(pos.Quantity, out triggerTicks, out offsetTicks);
             if (price <= 0 || (isLong ? price - pos.AveragePrice : pos.AveragePrice - price) < triggerTicks * TickSize)
                 return;
-            Threshold = MoveStopToBreakEven(offsetTicks);
-            IsSynced = Threshold > 0;
+            AutoBreakEvenStopPrice = MoveStopToBreakEven(offsetTicks);
+            IsAutoBreakEvenMoved = AutoBreakEvenStopPrice > 0;
         }
 
         #endregion

@@ -469,16 +469,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             // When a special order is present, only the named market exits are reduced and the
             // stop/target pairing below is skipped.
-            Order special = working.FirstOrDefault(DelegateCache.Instance.IsSpecialOrder);
+            Order special = working.FirstOrDefault(DelegateCache.Instance.IsWholePositionStop);
             if (special != null)
             {
-                List<Order> exits = working.Where(DelegateCache.Instance.IsNamedMarketOrder).ToList();
+                List<Order> exits = working.Where(DelegateCache.Instance.IsRestoredTargetOrder).ToList();
                 ReduceOrders(acct, special, exits, isLong, qty);
                 return;
             }
 
-            List<Order> stops = working.Where(DelegateCache.Instance.IsNamedStopOrder).ToList();
-            List<Order> targets = working.Where(DelegateCache.Instance.IsNamedMarketOrderCheck).ToList();
+            List<Order> stops = working.Where(DelegateCache.Instance.IsStopOrder).ToList();
+            List<Order> targets = working.Where(DelegateCache.Instance.IsLimitOrder).ToList();
             List<OrderPair> pairs = new List<OrderPair>();
             HashSet<Order> pairedTargets = new HashSet<Order>();
 

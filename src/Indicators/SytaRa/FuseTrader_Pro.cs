@@ -565,7 +565,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				catch { }
 				try
 				{
-					if (IsFrozen && ChartControl != null)
+					if (IsClickModeActive && ChartControl != null)
 						ChartControl.Dispatcher.InvokeAsync(new Action(EndClickMode));
 				}
 				catch { }
@@ -573,7 +573,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				try
 				{
 					// The window is captured first and then closed on its own dispatcher.
-					DispatcherInvoker invoker = new DispatcherInvoker();
+					WindowCloser invoker = new WindowCloser();
 					invoker.Window = ToolWindow;
 					if (invoker.Window != null)
 						invoker.Window.Dispatcher.InvokeAsync(new Action(invoker.CloseWindow));

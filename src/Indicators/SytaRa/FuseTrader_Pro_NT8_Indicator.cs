@@ -318,12 +318,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             try
             {
-                if (HoverTimer != null)
+                if (NewsAlertTimer != null)
                 {
-                    HoverTimer.Stop();
-                    HoverTimer.Tick -= OnAlertTimerTick;
+                    NewsAlertTimer.Stop();
+                    NewsAlertTimer.Tick -= OnAlertTimerTick;
                 }
-                HoverTimer = null;
+                NewsAlertTimer = null;
                 Chart chartWindow = ChartControl?.Parent == null ? null : Window.GetWindow(ChartControl.Parent) as Chart;
                 if (chartWindow?.MainTabControl != null)
                     chartWindow.MainTabControl.SelectionChanged -= OnChartTabSelectionChanged;
@@ -686,7 +686,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     return;
                 }
 
-                if (IsFrozen)
+                if (IsClickModeActive)
                 {
                     ShowClickPreview(lastPreviewX, lastPreviewY);
                 }
@@ -718,7 +718,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             try
             {
-                if (!EnableClickOrderHotkey || IsFrozen)
+                if (!EnableClickOrderHotkey || IsClickModeActive)
                     return;
                 if (!isHotkeyArmed)
                     return;

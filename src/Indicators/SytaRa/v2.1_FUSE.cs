@@ -24,7 +24,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 return false;
 
             // Also bail if no events loaded yet.
-            if (!IsHovering || newsEvents == null)
+            if (!IsNewsDataReady || newsEvents == null)
                 return false;
 
             // Event times are in NinjaTrader's zone (ParseNewsXml), so the clock is read there too.
@@ -46,7 +46,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         // Returns remaining time until the end of the latest active high-impact blackout window.
         private TimeSpan GetNewsLockRemaining()
         {
-            if (!IsHovering || newsEvents == null)
+            if (!IsNewsDataReady || newsEvents == null)
                 return TimeSpan.Zero;
 
             DateTime now       = NinjaTrader.Core.Globals.Now;
@@ -1000,7 +1000,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             try
             {
-                return acct.Positions.Any(DelegateCache.Instance.IsUnfilledPosition);
+                return acct.Positions.Any(DelegateCache.Instance.IsNotFlat);
             }
             catch
             {

@@ -116,7 +116,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			lastPreviewX = -1;
 			lastPreviewY = -1;
 			ClickModePrice = 0;
-			RequestChartRefresh();
+			QueueDirectionButtonsUpdate();
 			UpdateRefreshTimer();
 
 			try
@@ -154,7 +154,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			lastPreviewY = -1;
 			ClickModePrice = 0;
 			HitRect = default(Rect);
-			RequestChartRefresh();
+			QueueDirectionButtonsUpdate();
 			UpdateRefreshTimer();
 
 			try
@@ -780,8 +780,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private ClickAction ResolveClickAction(ChartHitTarget target, bool isLongPosition, double price)
 		{
 			double refPrice = 0;
-			double bid = GetOverridePrice();
-			double ask = GetOverrideStopPrice();
+			double bid = GetBidPrice();
+			double ask = GetAskPrice();
 			if (bid > 0 && ask > 0) refPrice = (bid + ask) / 2;
 			else if (bid > 0)       refPrice = bid;
 			else if (ask > 0)       refPrice = ask;

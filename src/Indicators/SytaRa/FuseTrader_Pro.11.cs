@@ -157,7 +157,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             return false;
         }
-        private bool HasCancelableOrders()
+        private bool IsDragTargetStillValid()
         {
             // No drag target counts as cancelable. For exit drags, a missing tracked name also
             // returns true, while a position that is flat or on the other side returns false.
@@ -231,12 +231,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // zero or negative.
                 if (order.OrderAction == OrderAction.Sell)
                 {
-                    double askPrice = GetOverrideStopPrice();
+                    double askPrice = GetAskPrice();
                     if (askPrice > 0 && newPrice <= askPrice) return;
                 }
                 else if (order.OrderAction == OrderAction.BuyToCover)
                 {
-                    double bidPrice = GetOverridePrice();
+                    double bidPrice = GetBidPrice();
                     if (bidPrice > 0 && newPrice >= bidPrice) return;
                 }
                 order.LimitPriceChanged = newPrice;
@@ -364,7 +364,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         /// The highlight runs later on the chart's dispatcher. Nothing happens without a chart, and
         /// failures are swallowed.
         /// </summary>
-        private void InvokeOnDispatcher(int buttonIndex)
+        private void HighlightQuickButton(int buttonIndex)
         {
 			ButtonHighlighter highlighter = new ButtonHighlighter();
 			highlighter.Owner = this;
@@ -437,12 +437,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 if (IsActionBlocked(entry.IsLong ? Localization.UiStrings.Rx() : Localization.UiStrings.RX())) return;
                 if (!IsSymbolLocked) { ReportLicenseStatus(Localization.UiStrings.RY()); return; }
                 BarSnapshot lastBar = PreviousBar;
-                if (lastBar == null) { QueueUiAction(Localization.UiStrings.Ry(), Localization.UiStrings.RZ(), null, null); return; }
+                if (lastBar == null) { ShowConfirmDialog(Localization.UiStrings.Ry(), Localization.UiStrings.RZ(), null, null); return; }
                 // Negative offsets are clamped to zero. Example: high 4500.00, offset 2, tick 0.25
                 // gives a long trigger of 4500.50. A short uses the low minus 0.50.
                 int offsetTicks = Math.Max(0, PrevBarOffsetTicks);
                 entry.TargetPrice = Instrument.MasterInstrument.RoundToTickSize(entry.IsLong ? lastBar.High + (offsetTicks * TickSize) : lastBar.Low - (offsetTicks * TickSize));
-                double marketPrice = entry.IsLong ? GetOverrideStopPrice() : GetOverridePrice();
+                double marketPrice = entry.IsLong ? GetAskPrice() : GetBidPrice();
                 if (marketPrice <= 0 || entry.TargetPrice <= 0) { base.Print(Localization.UiStrings.Rz() + orderName + Localization.UiStrings.rA()); return; }
                 // If the reference price has already reached the trigger, nothing is submitted. A
                 // prompt is queued with entry.ApplyValue as its action instead.
@@ -450,7 +450,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 if (alreadyCrossed)
                 {
                     string formattedPrice = Instrument.MasterInstrument.FormatPrice(entry.TargetPrice, true);
-                    QueueUiAction(Localization.UiStrings.Ry(), (entry.IsLong ? Localization.UiStrings.rb() : Localization.UiStrings.ra()) + formattedPrice + Localization.UiStrings.rB(),
+                    ShowConfirmDialog(Localization.UiStrings.Ry(), (entry.IsLong ? Localization.UiStrings.rb() : Localization.UiStrings.ra()) + formattedPrice + Localization.UiStrings.rB(),
                            (entry.IsLong ? Localization.UiStrings.rc() : Localization.UiStrings.rC()) + formattedPrice, new Action(entry.ApplyValue));
 					return;
 				}
@@ -468,14 +468,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Unlike the breakout path, an existing entry on this side makes this call do
                 // nothing rather than cancel.
                 if (FindOrderByName(acct, isLong ? Localization.UiStrings.RW() : Localization.UiStrings.Rw()) != null) return;
-                double marketPrice = isLong ? GetOverrideStopPrice() : GetOverridePrice();
+                double marketPrice = isLong ? GetAskPrice() : GetBidPrice();
                 if (marketPrice <= 0) { base.Print(Localization.UiStrings.re()); return; }
                 // A long limit must sit below the reference price and a short limit above it. An
                 // equal price also counts as the wrong side.
                 bool wrongSide = isLong ? (marketPrice <= price) : (marketPrice >= price);
                 if (wrongSide)
                 {
-                    QueueUiAction(Localization.UiStrings.Ry(), (isLong ? Localization.UiStrings.rG() : Localization.UiStrings.rF()) + Instrument.MasterInstrument.FormatPrice(price, true) + (isLong ? Localization.UiStrings.rg() : Localization.UiStrings.rf()), null, null);
+                    ShowConfirmDialog(Localization.UiStrings.Ry(), (isLong ? Localization.UiStrings.rG() : Localization.UiStrings.rF()) + Instrument.MasterInstrument.FormatPrice(price, true) + (isLong ? Localization.UiStrings.rg() : Localization.UiStrings.rf()), null, null);
 					return;
 				}
 				ReplaceEntryOrder(acct, isLong, OrderType.Limit, price);

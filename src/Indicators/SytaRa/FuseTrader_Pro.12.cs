@@ -54,7 +54,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     else
                     {
                         BracketData stopInfo = GetBracketData(ActiveOrderCount);
-                        stopTicks = stopInfo == null ? ManualStopTicks : stopInfo.Count;
+                        stopTicks = stopInfo == null ? ManualStopTicks : stopInfo.StopTicks;
                     }
                     // Manual sizing colours both lines red. A trimmed quantity colours only the
                     // quantity line amber.
@@ -82,7 +82,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Each level holds its distance in ticks at index 1 and its contract count at
                 // index 2. The total contracts are the sum of index 2 over all levels.
                 int targetCount = (int)list.Sum(x => x[2]);
-                MinText.Text = UiStrings.RiskLabelPrefix() + FormatWithUnit(bracket.Count * TickSize, targetCount);
+                MinText.Text = UiStrings.RiskLabelPrefix() + FormatWithUnit(bracket.StopTicks * TickSize, targetCount);
 
                 var parts = new List<string>();
                 foreach (var arr in list)
@@ -120,12 +120,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             else
             {
                 BracketData stopInfo = GetBracketData(ActiveOrderCount);
-                stopTicks = stopInfo == null ? ManualStopTicks : stopInfo.Count;
+                stopTicks = stopInfo == null ? ManualStopTicks : stopInfo.StopTicks;
             }
             MidText.Text = UiStrings.RiskLabelPrefix() + FormatDisplayValue(RiskUsd) + UiStrings.StopSeparator() + stopTicks.ToString() + UiStrings.SizingStopSeparator() + maxQty.ToString() + UiStrings.ContractsSuffix();
         }
 
-        private double ReadAccountValue(Account ac)
+        private double ReadRealizedPnl(Account ac)
         {
             // A null account and a failed read both give 0, so 0 here cannot be told apart from a
             // flat day.
@@ -277,7 +277,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         #region Logique panneau
 
-        private double ResolveUnrealizedPnl(bool isLong)
+        private double ResolveMarkPrice(bool isLong)
         {
             // PanOffset wins when positive, then the side's price, then lastPrice. A result of 0
             // means no price, and the caller then skips the profit display.
@@ -309,7 +309,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     PositionText.Text = (isLong ? UiStrings.LongLabel() : UiStrings.ShortLabel()) + UiStrings.QuantitySeparator() + pos.Quantity.ToString();
                     PositionText.Foreground = isLong ? green : red;
 
-                    double markPrice = ResolveUnrealizedPnl(isLong);
+                    double markPrice = ResolveMarkPrice(isLong);
                     if (markPrice > 0)
                     {
                         var unit = DisplayUnit == global::FTPDisplayUnit.Ticks ? PerformanceUnit.Ticks : DisplayUnit == global::FTPDisplayUnit.Points ? PerformanceUnit.Points : PerformanceUnit.Currency;

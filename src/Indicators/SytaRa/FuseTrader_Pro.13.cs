@@ -31,7 +31,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 {
     public partial class FuseTrader_Pro : Indicator
     {
-		private void OpenTraderWindow()
+		private void OpenBracketPresetEditor()
 		{
 			var form = new DialogContext();
 			form.Indicator = this;
@@ -46,24 +46,24 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			// A slot outside 1..5 falls back to slot 1. For example, a count of 0 or 7 opens
 			// preset 1.
-			form.RowIndex = ActiveOrderCount >= 1 && ActiveOrderCount <= 5 ? ActiveOrderCount : 1;
+			form.SelectedSlot = ActiveOrderCount >= 1 && ActiveOrderCount <= 5 ? ActiveOrderCount : 1;
 
 			// Without stored data for the slot, no window opens and OwnerWindow is left unchanged.
-			BracketData settings = GetBracketData(form.RowIndex);
+			BracketData settings = GetBracketData(form.SelectedSlot);
 			if (settings == null)
 				return;
 
 			// -- Theme --
 			var bgDark = new SolidColorBrush(Color.FromRgb(12, 14, 22));
 			var bgCard = new SolidColorBrush(Color.FromRgb(20, 26, 46));
-			form.HoverBrush = new SolidColorBrush(Color.FromRgb(22, 27, 46));
+			form.InputBackgroundBrush = new SolidColorBrush(Color.FromRgb(22, 27, 46));
 			form.ActiveBrush = new SolidColorBrush(Color.FromRgb(58, 66, 102));
 			form.LabelBrush = new SolidColorBrush(Color.FromRgb(142, 147, 168));
-			form.BorderBrush = new SolidColorBrush(Color.FromRgb(110, 115, 134));
+			form.InvalidLabelBrush = new SolidColorBrush(Color.FromRgb(110, 115, 134));
 			var accentGreen = new SolidColorBrush(Color.FromRgb(18, 112, 60));
 			var activeRowBg = new SolidColorBrush(Color.FromRgb(26, 30, 48));
 			form.AccentBrush = new SolidColorBrush(Color.FromRgb(36, 58, 92));
-			form.TextBrush = new SolidColorBrush(Color.FromRgb(26, 30, 48));
+			form.SlotButtonBrush = new SolidColorBrush(Color.FromRgb(26, 30, 48));
 
 			form.DialogWindow = new Window
 			{
@@ -118,7 +118,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			};
 			form.TitleBlock = new TextBlock
 			{
-				Text = UiStrings.SS() + form.RowIndex,
+				Text = UiStrings.SS() + form.SelectedSlot,
 				Foreground = Brushes.White,
 				FontSize = 12,
 				FontWeight = FontWeights.SemiBold,
@@ -130,14 +130,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			Grid.SetColumnSpan(headerBorder, 3);
 			form.RootGrid.Children.Add(headerBorder);
 
-			form.NameBox = fnbox(settings.Label);
-			form.FirstValueBox = fnbox(settings.Count.ToString());
-			form.SecondValueBox = fnbox(settings.Interval.ToString());
-			form.TargetInput = fnbox(settings.Start.ToString());
-			form.EntryInput = fnbox(settings.Step.ToString());
-			form.EntryPriceInput = fnbox(settings.Limit.ToString());
-			form.ExitInput = fnbox(settings.Offset.ToString());
-			form.ExitPriceInput = fnbox(settings.Period.ToString());
+			form.NameBox = fnbox(settings.Name);
+			form.StopTicksBox = fnbox(settings.StopTicks.ToString());
+			form.T1TicksBox = fnbox(settings.T1Ticks.ToString());
+			form.T1QtyBox = fnbox(settings.T1Qty.ToString());
+			form.T2TicksBox = fnbox(settings.T2Ticks.ToString());
+			form.T2QtyBox = fnbox(settings.T2Qty.ToString());
+			form.T3TicksBox = fnbox(settings.T3Ticks.ToString());
+			form.T3QtyBox = fnbox(settings.T3Qty.ToString());
 
 			// -- Name row --
 			var nameGrid = new Grid();
@@ -159,8 +159,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			var stopLabel = fnlabel(UiStrings.Ss());
 			Grid.SetColumn(stopLabel, 0);
 			stopGrid.Children.Add(stopLabel);
-			Grid.SetColumn(form.FirstValueBox, 1);
-			stopGrid.Children.Add(form.FirstValueBox);
+			Grid.SetColumn(form.StopTicksBox, 1);
+			stopGrid.Children.Add(form.StopTicksBox);
 			Grid.SetRow(stopGrid, 3);
 			Grid.SetColumnSpan(stopGrid, 3);
 			form.RootGrid.Children.Add(stopGrid);
@@ -198,27 +198,27 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			System.Action<TextBlock, TextBox, TextBox, int> addRow = form.AddRow;
 
 			var firstRowLabel = fnlabel(UiStrings.SU());
-			addRow(firstRowLabel, form.SecondValueBox, form.TargetInput, 5);
+			addRow(firstRowLabel, form.T1TicksBox, form.T1QtyBox, 5);
 
 			var secondRowLabel = fnlabel(UiStrings.Su());
-			addRow(secondRowLabel, form.EntryInput, form.EntryPriceInput, 6);
+			addRow(secondRowLabel, form.T2TicksBox, form.T2QtyBox, 6);
 
 			var thirdRowLabel = fnlabel(UiStrings.SV());
-			addRow(thirdRowLabel, form.ExitInput, form.ExitPriceInput, 7);
+			addRow(thirdRowLabel, form.T3TicksBox, form.T3QtyBox, 7);
 
 			System.Action<TextBox, TextBlock, TextBox> bindValidation = form.BindValidation;
 			// Each price box is validated together with its row label and the box beside it in the
 			// same row.
-			bindValidation(form.EntryPriceInput, secondRowLabel, form.EntryInput);
-			bindValidation(form.ExitPriceInput, thirdRowLabel, form.ExitInput);
+			bindValidation(form.T2QtyBox, secondRowLabel, form.T2TicksBox);
+			bindValidation(form.T3QtyBox, thirdRowLabel, form.T3TicksBox);
 
-			form.OnRowSelected = form.ShowSlot;
+			form.OnSlotSelected = form.ShowSlot;
 
 			// SlotIndex runs from 1 to 5, while Buttons is indexed from 0. Buttons[id] always
 			// holds the button for slot id + 1. The open slot starts with the accent colour.
 			for (int id = 0; id < 5; id++)
 			{
-				var slot = new QuantityButtonContext();
+				var slot = new SlotButtonContext();
 				slot.Form = form;
 				slot.SlotIndex = id + 1;
 				var btn = new Button
@@ -226,7 +226,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					Content = slot.SlotIndex.ToString(),
 					Style = CreateSizedButtonStyle(11),
 					Height = 22,
-					Background = (slot.SlotIndex == slot.Form.RowIndex) ? slot.Form.AccentBrush : slot.Form.TextBrush,
+					Background = (slot.SlotIndex == slot.Form.SelectedSlot) ? slot.Form.AccentBrush : slot.Form.SlotButtonBrush,
 					Foreground = Brushes.White,
 					BorderThickness = new Thickness(0),
 					Margin = new Thickness(slot.SlotIndex == 1 ? 0 : 2, 0, 0, 0),
@@ -405,13 +405,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			handler.FallbackPrice = requestedRefPrice;
 			handler.Strategy = this;
 			handler.Levels = levels;
-			handler.IsShort = isBuy;
+			handler.IsLong = isBuy;
 			handler.TradeAccount = account;
 			handler.LevelCount = handler.Levels.Count;
 			// Each target level gets one slot in EntryOrders and one in ExitOrders, so all three
 			// sizes match.
-			handler.EntryOrders = new Order[handler.LevelCount];
-			handler.ExitOrders = new Order[handler.LevelCount];
+			handler.StopOrders = new Order[handler.LevelCount];
+			handler.TargetOrders = new Order[handler.LevelCount];
 			handler.LastFilledQuantity = 0;
 			handler.SyncRoot = new object();
 
@@ -481,7 +481,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return null;
 		}
 
-		private double GetOverridePrice()
+		private double GetBidPrice()
 		{
 			// Written as !(x > 0), the test also sends NaN to the fallback. A zero, negative or
 			// NaN setting uses the last close, and 0 is returned when there are no bars.
@@ -494,7 +494,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return BidPrice;
 		}
 
-		private double GetOverrideStopPrice()
+		private double GetAskPrice()
 		{
 			// This uses the same rule as GetOverridePrice, applied to MaxWidth.
 			if (!(AskPrice > 0))

@@ -5,7 +5,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 	public partial class FuseTrader_Pro : Indicator
 	{
-		private void RemoveNewsUi()
+		private void RemovePanel()
 		{
 			if(!IsRunning || HeaderGrid==null) return;
 
@@ -204,7 +204,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 						}
 						if(ownsContent)
 						{
-							RemoveNewsUi();
+							RemovePanel();
 						} 
 						else
 							IsRunning=false;

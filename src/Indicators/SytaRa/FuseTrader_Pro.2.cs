@@ -378,7 +378,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 try
                 {
-                    double priceY = chartScale.GetYByValue(label.Offset);
+                    double priceY = chartScale.GetYByValue(label.Price);
 
                     // 12 px is added as padding around the measured caption.
                     double width = this.MeasureTextWidth(factory, textFormat, label.Caption) + 12;
@@ -395,7 +395,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     float badgeCenterY;
                     SharpDX.Color4 nativeColor;
                     bool hasNativeColor;
-                    if (this.TryGetLevelBadgeInfo(chartControl, label.Offset, out badgeLeft, out badgeRight, out badgeCenterY, out nativeColor, out hasNativeColor))
+                    if (this.TryGetLevelBadgeInfo(chartControl, label.Price, out badgeLeft, out badgeRight, out badgeCenterY, out nativeColor, out hasNativeColor))
                     {
                         // Leaves a 1 px gap between the label's right edge and the badge's left
                         // edge.
@@ -775,7 +775,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             catch { }
         }
 
-        private void ApplyPositionMarker()
+        private void MoveStopToBreakEvenOffset()
         {
             Account account = FindAccount();
             if (account == null) return;

@@ -44,7 +44,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private class ColorLabel
 		{
-			public double          Offset;
+			public double          Price;
 			public string          Caption;
 			public SharpDX.Color4  Tint;
 			public ColorLabel() { }
@@ -52,8 +52,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private class OrderPair
 		{
-			public Order  EntryOrder;
-			public Order  ExitOrder;
+			public Order  StopOrder;
+			public Order  TargetOrder;
 			public int    Quantity;
 			public double Price;
 			public OrderPair() { }
@@ -61,14 +61,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private class BracketData
 		{
-			public string Label;
-			public int    Count;
-			public int    Interval;
-			public int    Start;
-			public int    Step;
-			public int    Limit;
-			public int    Offset;
-			public int    Period;
+			public string Name;
+			public int    StopTicks;
+			public int    T1Ticks;
+			public int    T1Qty;
+			public int    T2Ticks;
+			public int    T2Qty;
+			public int    T3Ticks;
+			public int    T3Qty;
 			public BracketData() { }
 		}
 

@@ -343,20 +343,20 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             public FuseTrader_Pro Indicator;
 
-            public int Index;
+            public int AlertType;
 
-            public string Label;
+            public string Title;
 
-            public string Symbol;
+            public string Body;
 
-            public string Side;
+            public string Detail;
 
             internal void Run()
             {
                 try
                 {
                     // A failure in the alert is printed and does not escape Run.
-                    Indicator.ShowTrialAlertNow(Index, Label, Symbol, Side);
+                    Indicator.AddAlertCard(AlertType, Title, Body, Detail);
                 }
                 catch (System.Exception ex)
                 {
@@ -365,7 +365,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private sealed class HoverWindowHandler
+        private sealed class AlertWindowHandler
         {
             public System.Windows.Controls.TextBlock Label;
 
@@ -416,7 +416,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     // Errors while re-laying out on resize are ignored, so a resize can never
                     // throw.
-                    Indicator.PositionTrialExpiredWindow();
+                    Indicator.PositionAlertWindow();
                 }
                 catch
                 {
@@ -622,7 +622,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             public FuseTrader_Pro Indicator;
 
-            public double Amount;
+            public double StopPrice;
 
             public List<double[]> Levels;
 
@@ -661,7 +661,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Runs at most once. It unhooks the order handler and disposes the timer before
                 // submitting exits. The in-flight order list is passed only on timeout; on a
                 // normal finish null is passed.
-                this.Indicator.SubmitExitOrders(this.Account, this.Amount, this.Levels, timedOut ? this.Orders : null);
+                this.Indicator.SubmitExitOrders(this.Account, this.StopPrice, this.Levels, timedOut ? this.Orders : null);
             }
 
             internal void OnOrderUpdate(object sender, OrderEventArgs e)
@@ -725,7 +725,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void FlattenPositions()
             {
                 this.Indicator.NotifyLockChange(UiStrings.qR(), this.Account, UiStrings.qr());
-                this.Indicator.ShowTrialAlert(0, UiStrings.qF(), UiStrings.qS(), this.Account);
+                this.Indicator.ShowAlertPopup(0, UiStrings.qF(), UiStrings.qS(), this.Account);
                 // The flatten runs on a pool thread so the caller is not blocked. The notification
                 // and alert above are raised first. The delegate is cached in FlattenAction on
                 // first use.
@@ -734,7 +734,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             internal void RunFlatten()
             {
-                this.Indicator.FlattenAccount(this.Account);
+                this.Indicator.FlattenInstrumentPosition(this.Account);
             }
         }
 
@@ -744,15 +744,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             public FuseTrader_Pro Indicator;
 
-            public Order Order2;
+            public Order StopOrder;
 
             public Action OnDone;
 
             public object SyncRoot;
 
-            public Action<string> Log;
+            public Action<string> AdjustToPosition;
 
-            public Action OnFilled;
+            public Action OnRejected;
 
             public Action<Order> OnOrderFilled;
 
@@ -775,7 +775,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     int quantity = ((position != null && position.MarketPosition != MarketPosition.Flat) ? position.Quantity : 0);
                     // Only a live order (part-filled, working or accepted) is resized or
                     // cancelled. An order in any other state is left alone.
-                    if (this.Order2.OrderState == OrderState.PartFilled || this.Order2.OrderState == OrderState.Working || this.Order2.OrderState == OrderState.Accepted)
+                    if (this.StopOrder.OrderState == OrderState.PartFilled || this.StopOrder.OrderState == OrderState.Working || this.StopOrder.OrderState == OrderState.Accepted)
                     {
                         // With no open position the order has nothing left to protect, so it is
                         // cancelled and the watch ends.
@@ -783,7 +783,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         {
                             try
                             {
-                                this.Account.Cancel(new Order[1] { this.Order2 });
+                                this.Account.Cancel(new Order[1] { this.StopOrder });
                             }
                             catch (Exception ex)
                             {
@@ -791,16 +791,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                             }
                             this.OnDone();
                         }
-                        else if (this.Order2.Quantity != quantity)
+                        else if (this.StopOrder.Quantity != quantity)
                         {
                             if (this.Indicator.VerboseLog)
                             {
-                                this.Indicator.Print(UiStrings.VJ() + reason + UiStrings.Vj() + this.Order2.Quantity + UiStrings.VK() + quantity + UiStrings.Vk());
+                                this.Indicator.Print(UiStrings.VJ() + reason + UiStrings.Vj() + this.StopOrder.Quantity + UiStrings.VK() + quantity + UiStrings.Vk());
                             }
                             try
                             {
-                                this.Order2.QuantityChanged = quantity;
-                                this.Account.Change(new Order[1] { this.Order2 });
+                                this.StopOrder.QuantityChanged = quantity;
+                                this.Account.Change(new Order[1] { this.StopOrder });
                             }
                             catch (Exception ex2)
                             {
@@ -835,12 +835,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         // names, not just the tracked one.
                         if (order.Instrument?.FullName == this.Indicator.Instrument.FullName && order.OrderState == OrderState.Filled && (order.Name == UiStrings.qQ() || order.Name == UiStrings.qX()))
                         {
-                            this.Log(string.Concat(order.Name.ToUpperInvariant(), UiStrings.VM()));
+                            this.AdjustToPosition(string.Concat(order.Name.ToUpperInvariant(), UiStrings.VM()));
                             return;
                         }
                         // Past this point only updates for the tracked order matter. Every other
                         // order id is ignored.
-                        if (order.OrderId != this.Order2.OrderId)
+                        if (order.OrderId != this.StopOrder.OrderId)
                         {
                             return;
                         }
@@ -880,9 +880,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                             // A cancel or reject ends the watch just as a fill does. Only a reject
                             // also runs OnFilled, and only after OnDone.
                             this.OnDone();
-                            if (order.OrderState == OrderState.Rejected && this.OnFilled != null)
+                            if (order.OrderState == OrderState.Rejected && this.OnRejected != null)
                             {
-                                this.OnFilled();
+                                this.OnRejected();
                             }
                         }
                     }
@@ -923,7 +923,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     try
                     {
-                        this.Log(UiStrings.VO());
+                        this.AdjustToPosition(UiStrings.VO());
                     }
                     catch (Exception ex)
                     {
@@ -972,7 +972,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             public object SyncLock;
 
-            public Action<string> Log;
+            public Action<string> AdjustToPosition;
 
             public EventHandler<OrderEventArgs> OrderHandler;
 

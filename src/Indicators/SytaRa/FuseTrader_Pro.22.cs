@@ -117,7 +117,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     try
                     {
-                        Log(Localization.UiStrings.VO());
+                        AdjustToPosition(Localization.UiStrings.VO());
                         return;
                     }
                     catch (Exception exPositionUpdate)
@@ -550,7 +550,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (Indicator.IsEntryBadgeShown && Indicator.EntryBadgeBounds.Contains(p))
                     {
                         e.Handled = true;
-                        try { Indicator.ApplyPositionMarker(); }
+                        try { Indicator.MoveStopToBreakEvenOffset(); }
                         catch (Exception exClose)
                         {
                             Indicator.Print(Localization.UiStrings.uW() + exClose.Message);
@@ -988,25 +988,25 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private sealed partial class DialogContext
         {
             public SolidColorBrush LabelBrush;
-            public SolidColorBrush HoverBrush;
+            public SolidColorBrush InputBackgroundBrush;
             public SolidColorBrush ActiveBrush;
             public System.Windows.Controls.Grid RootGrid;
-            public SolidColorBrush BorderBrush;
-            public int RowIndex;
+            public SolidColorBrush InvalidLabelBrush;
+            public int SelectedSlot;
             public FuseTrader_Pro Indicator;
             public System.Windows.Controls.TextBlock TitleBlock;
             public System.Windows.Controls.TextBox NameBox;
-            public System.Windows.Controls.TextBox FirstValueBox;
-            public System.Windows.Controls.TextBox SecondValueBox;
-            public System.Windows.Controls.TextBox TargetInput;
-            public System.Windows.Controls.TextBox EntryInput;
-            public System.Windows.Controls.TextBox EntryPriceInput;
-            public System.Windows.Controls.TextBox ExitInput;
-            public System.Windows.Controls.TextBox ExitPriceInput;
+            public System.Windows.Controls.TextBox StopTicksBox;
+            public System.Windows.Controls.TextBox T1TicksBox;
+            public System.Windows.Controls.TextBox T1QtyBox;
+            public System.Windows.Controls.TextBox T2TicksBox;
+            public System.Windows.Controls.TextBox T2QtyBox;
+            public System.Windows.Controls.TextBox T3TicksBox;
+            public System.Windows.Controls.TextBox T3QtyBox;
             public System.Windows.Controls.Button[] Buttons;
             public SolidColorBrush AccentBrush;
-            public SolidColorBrush TextBrush;
-            public Action<int> OnRowSelected;
+            public SolidColorBrush SlotButtonBrush;
+            public Action<int> OnSlotSelected;
             public System.Windows.Window DialogWindow;
         }
         #endregion

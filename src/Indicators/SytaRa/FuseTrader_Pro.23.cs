@@ -23,7 +23,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             internal TextBox CreateTextBox(string text)
             {
-                return new TextBox { Text = text, Background = HoverBrush, Foreground = Brushes.White, BorderBrush = ActiveBrush, BorderThickness = new Thickness(1), Padding = new Thickness(4, 2, 4, 2), Height = 24, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(2) };
+                return new TextBox { Text = text, Background = InputBackgroundBrush, Foreground = Brushes.White, BorderBrush = ActiveBrush, BorderThickness = new Thickness(1), Padding = new Thickness(4, 2, 4, 2), Height = 24, VerticalContentAlignment = VerticalAlignment.Center, Margin = new Thickness(2) };
             }
 
             /// <summary>
@@ -69,23 +69,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// </summary>
             internal void ShowSlot(int slot)
             {
-                RowIndex = slot;
-                BracketData data = Indicator.GetBracketData(RowIndex);
+                SelectedSlot = slot;
+                BracketData data = Indicator.GetBracketData(SelectedSlot);
                 if (data == null)
                     return;
-                TitleBlock.Text = UiStrings.SS() + RowIndex.ToString();
-                NameBox.Text = data.Label;
-                FirstValueBox.Text = data.Count.ToString();
-                SecondValueBox.Text = data.Interval.ToString();
-                TargetInput.Text = data.Start.ToString();
-                EntryInput.Text = data.Step.ToString();
-                EntryPriceInput.Text = data.Limit.ToString();
-                ExitInput.Text = data.Offset.ToString();
-                ExitPriceInput.Text = data.Period.ToString();
+                TitleBlock.Text = UiStrings.SS() + SelectedSlot.ToString();
+                NameBox.Text = data.Name;
+                StopTicksBox.Text = data.StopTicks.ToString();
+                T1TicksBox.Text = data.T1Ticks.ToString();
+                T1QtyBox.Text = data.T1Qty.ToString();
+                T2TicksBox.Text = data.T2Ticks.ToString();
+                T2QtyBox.Text = data.T2Qty.ToString();
+                T3TicksBox.Text = data.T3Ticks.ToString();
+                T3QtyBox.Text = data.T3Qty.ToString();
                 // Slots are 1-based: button i is highlighted when i + 1 equals RowIndex, for five
                 // buttons.
                 for (int i = 0; i < 5; i++)
-                    Buttons[i].Background = i + 1 == RowIndex ? AccentBrush : TextBrush;
+                    Buttons[i].Background = i + 1 == SelectedSlot ? AccentBrush : SlotButtonBrush;
             }
 
             internal void OnCancelClick(object sender, RoutedEventArgs e)
@@ -103,34 +103,34 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 try
                 {
                     int stopTicks;
-                    int.TryParse(FirstValueBox.Text, out stopTicks);
+                    int.TryParse(StopTicksBox.Text, out stopTicks);
                     int t1Ticks;
-                    int.TryParse(SecondValueBox.Text, out t1Ticks);
+                    int.TryParse(T1TicksBox.Text, out t1Ticks);
                     int t1Qty;
-                    int.TryParse(TargetInput.Text, out t1Qty);
+                    int.TryParse(T1QtyBox.Text, out t1Qty);
                     int t2Ticks;
-                    int.TryParse(EntryInput.Text, out t2Ticks);
+                    int.TryParse(T2TicksBox.Text, out t2Ticks);
                     int t2Qty;
-                    int.TryParse(EntryPriceInput.Text, out t2Qty);
+                    int.TryParse(T2QtyBox.Text, out t2Qty);
                     int t3Ticks;
-                    int.TryParse(ExitInput.Text, out t3Ticks);
+                    int.TryParse(T3TicksBox.Text, out t3Ticks);
                     int t3Qty;
-                    int.TryParse(ExitPriceInput.Text, out t3Qty);
+                    int.TryParse(T3QtyBox.Text, out t3Qty);
                     // A blank name falls back to the slot prefix plus the slot number.
                     var data = new BracketData
                     {
-                        Label = string.IsNullOrWhiteSpace(NameBox.Text) ? UiStrings.SS() + RowIndex.ToString() : NameBox.Text.Trim(),
-                        Count = Math.Max(1, stopTicks),
-                        Interval = Math.Max(1, t1Ticks),
-                        Start = Math.Max(1, t1Qty),
-                        Step = Math.Max(0, t2Ticks),
-                        Limit = Math.Max(0, t2Qty),
-                        Offset = Math.Max(0, t3Ticks),
-                        Period = Math.Max(0, t3Qty)
+                        Name = string.IsNullOrWhiteSpace(NameBox.Text) ? UiStrings.SS() + SelectedSlot.ToString() : NameBox.Text.Trim(),
+                        StopTicks = Math.Max(1, stopTicks),
+                        T1Ticks = Math.Max(1, t1Ticks),
+                        T1Qty = Math.Max(1, t1Qty),
+                        T2Ticks = Math.Max(0, t2Ticks),
+                        T2Qty = Math.Max(0, t2Qty),
+                        T3Ticks = Math.Max(0, t3Ticks),
+                        T3Qty = Math.Max(0, t3Qty)
                     };
                     // Stores the preset first, then default ticks, the preset view and position
                     // sizing, so each later step reads the saved values.
-                    Indicator.SetBracketData(RowIndex, data);
+                    Indicator.SetBracketData(SelectedSlot, data);
                     Indicator.EnsureDefaultTicks();
                     Indicator.RefreshPresetView();
                     Indicator.ApplyPositionSizing();
@@ -162,7 +162,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Valid means a positive integer. "0", blank or non-numeric text dims the
                 // dependent box to half opacity and recolors the label.
                 bool valid = int.TryParse(InputBox.Text, out value) && value > 0;
-                LabelBlock.Foreground = valid ? Dialog.LabelBrush : Dialog.BorderBrush;
+                LabelBlock.Foreground = valid ? Dialog.LabelBrush : Dialog.InvalidLabelBrush;
                 DependentBox.Opacity = valid ? 1 : 0.5;
             }
 
@@ -172,14 +172,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private sealed class QuantityButtonContext
+        private sealed class SlotButtonContext
         {
             public int SlotIndex;
             public DialogContext Form;
 
             internal void OnClick(object sender, RoutedEventArgs e)
             {
-                Form.OnRowSelected(SlotIndex);
+                Form.OnSlotSelected(SlotIndex);
             }
         }
 
@@ -192,9 +192,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public FuseTrader_Pro Strategy;
             public List<double[]> Levels;
             public int LevelCount;
-            public Order[] EntryOrders;
-            public Order[] ExitOrders;
-            public bool IsShort;
+            public Order[] StopOrders;
+            public Order[] TargetOrders;
+            public bool IsLong;
             public Account Account;
             public Account TradeAccount { get { return Account; } set { Account = value; } }
             public Action OnDone;
@@ -251,14 +251,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                                 // Orders for a level are created only once. Later fills for that
                                 // level only raise the quantity of the existing orders.
-                                if (EntryOrders[i] == null && ExitOrders[i] == null)
+                                if (StopOrders[i] == null && TargetOrders[i] == null)
                                 {
                                     if (stopTicks > 0)
                                     {
-                                        double stopPrice = IsShort
+                                        double stopPrice = IsLong
                                             ? Strategy.Instrument.MasterInstrument.RoundToTickSize(fillPrice - stopTicks * Strategy.TickSize)
                                             : Strategy.Instrument.MasterInstrument.RoundToTickSize(fillPrice + stopTicks * Strategy.TickSize);
-                                        OrderAction stopAction = IsShort ? OrderAction.Sell : OrderAction.BuyToCover;
+                                        OrderAction stopAction = IsLong ? OrderAction.Sell : OrderAction.BuyToCover;
                                         // The stop and target of one level share this OCO id, so a
                                         // fill of one cancels the other. The level index and UTC
                                         // ticks keep ids from repeating across levels and calls.
@@ -266,18 +266,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                                         // The order is only created here. Nothing is sent until
                                         // the batch Submit below.
                                         Order stopOrder = Account.CreateOrder(Strategy.Instrument, stopAction, OrderType.StopMarket, TimeInForce.Gtc, qty, 0, stopPrice, oco, UiStrings.Rb(), null);
-                                        EntryOrders[i] = stopOrder;
+                                        StopOrders[i] = stopOrder;
                                         newOrders.Add(stopOrder);
                                         if (Strategy.VerboseLog)
                                             Strategy.Print(UiStrings.ve() + stopAction.ToString() + UiStrings.qT() + stopPrice.ToString(UiStrings.mN()) + UiStrings.qt() + qty.ToString() + UiStrings.RU() + oco);
                                         if (targetTicks > 0)
                                         {
-                                            double targetPrice = IsShort
+                                            double targetPrice = IsLong
                                                 ? Strategy.Instrument.MasterInstrument.RoundToTickSize(fillPrice + targetTicks * Strategy.TickSize)
                                                 : Strategy.Instrument.MasterInstrument.RoundToTickSize(fillPrice - targetTicks * Strategy.TickSize);
-                                            OrderAction targetAction = IsShort ? OrderAction.Sell : OrderAction.BuyToCover;
+                                            OrderAction targetAction = IsLong ? OrderAction.Sell : OrderAction.BuyToCover;
                                             Order targetOrder = Account.CreateOrder(Strategy.Instrument, targetAction, OrderType.Limit, TimeInForce.Gtc, qty, targetPrice, 0, oco, UiStrings.qQ(), null);
-                                            ExitOrders[i] = targetOrder;
+                                            TargetOrders[i] = targetOrder;
                                             newOrders.Add(targetOrder);
                                             if (Strategy.VerboseLog)
                                                 Strategy.Print(UiStrings.vF() + targetAction.ToString() + UiStrings.vf() + targetPrice.ToString(UiStrings.mN()) + UiStrings.qt() + qty.ToString() + UiStrings.RU() + oco);
@@ -285,14 +285,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                                     }
                                     else if (targetTicks > 0)
                                     {
-                                        double targetPrice = IsShort
+                                        double targetPrice = IsLong
                                             ? Strategy.Instrument.MasterInstrument.RoundToTickSize(fillPrice + targetTicks * Strategy.TickSize)
                                             : Strategy.Instrument.MasterInstrument.RoundToTickSize(fillPrice - targetTicks * Strategy.TickSize);
-                                        OrderAction targetAction = IsShort ? OrderAction.Sell : OrderAction.BuyToCover;
+                                        OrderAction targetAction = IsLong ? OrderAction.Sell : OrderAction.BuyToCover;
                                         // With no stop at this level, the lone target uses a fixed
                                         // OCO value rather than a per-level id.
                                         Order targetOrder = Account.CreateOrder(Strategy.Instrument, targetAction, OrderType.Limit, TimeInForce.Gtc, qty, targetPrice, 0, UiStrings.C(), UiStrings.qQ(), null);
-                                        ExitOrders[i] = targetOrder;
+                                        TargetOrders[i] = targetOrder;
                                         newOrders.Add(targetOrder);
                                         if (Strategy.VerboseLog)
                                             Strategy.Print(UiStrings.vF() + targetAction.ToString() + UiStrings.vf() + targetPrice.ToString(UiStrings.mN()) + UiStrings.qt() + qty.ToString());
@@ -303,30 +303,30 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                                     // Quantities only grow. A qty at or below the working quantity
                                     // leaves the order untouched. Example: level 0 at 2 stays at 2
                                     // when a later fill still assigns it 2.
-                                    if (EntryOrders[i] != null && qty > EntryOrders[i].Quantity)
+                                    if (StopOrders[i] != null && qty > StopOrders[i].Quantity)
                                     {
                                         // A failed change is logged and the loop goes on, so one
                                         // rejected resize does not stop the other levels.
                                         try
                                         {
-                                            EntryOrders[i].QuantityChanged = qty;
-                                            Account.Change(new[] { EntryOrders[i] });
+                                            StopOrders[i].QuantityChanged = qty;
+                                            Account.Change(new[] { StopOrders[i] });
                                             if (Strategy.VerboseLog)
-                                                Strategy.Print(UiStrings.vG() + EntryOrders[i].Quantity.ToString() + UiStrings.RF() + qty.ToString());
+                                                Strategy.Print(UiStrings.vG() + StopOrders[i].Quantity.ToString() + UiStrings.RF() + qty.ToString());
                                         }
                                         catch (Exception ex)
                                         {
                                             Strategy.Print(UiStrings.vg() + ex.Message);
                                         }
                                     }
-                                    if (ExitOrders[i] != null && qty > ExitOrders[i].Quantity)
+                                    if (TargetOrders[i] != null && qty > TargetOrders[i].Quantity)
                                     {
                                         try
                                         {
-                                            ExitOrders[i].QuantityChanged = qty;
-                                            Account.Change(new[] { ExitOrders[i] });
+                                            TargetOrders[i].QuantityChanged = qty;
+                                            Account.Change(new[] { TargetOrders[i] });
                                             if (Strategy.VerboseLog)
-                                                Strategy.Print(UiStrings.vH() + ExitOrders[i].Quantity.ToString() + UiStrings.RF() + qty.ToString());
+                                                Strategy.Print(UiStrings.vH() + TargetOrders[i].Quantity.ToString() + UiStrings.RF() + qty.ToString());
                                         }
                                         catch (Exception ex)
                                         {
@@ -352,8 +352,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                                     sent = false;
                                     for (int i = 0; i < LevelCount; i++)
                                     {
-                                        if (newOrders.Contains(EntryOrders[i])) EntryOrders[i] = null;
-                                        if (newOrders.Contains(ExitOrders[i])) ExitOrders[i] = null;
+                                        if (newOrders.Contains(StopOrders[i])) StopOrders[i] = null;
+                                        if (newOrders.Contains(TargetOrders[i])) TargetOrders[i] = null;
                                     }
                                 }
                             }

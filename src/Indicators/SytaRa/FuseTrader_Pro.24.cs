@@ -494,7 +494,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnEditPresetsClicked(object sender, RoutedEventArgs e)
 			{
-				Owner.OpenTraderWindow();
+				Owner.OpenBracketPresetEditor();
 			}
 
 			internal void ApplySizingArrowRotation()
@@ -662,7 +662,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.ReadOrderParameters(out quantity, out timeInForce);
 				// The override price is used only when it is positive. Zero or a negative value
 				// falls back to the last traded price.
-				double price = Owner.GetOverrideStopPrice() > 0 ? Owner.GetOverrideStopPrice() : Owner.lastPrice;
+				double price = Owner.GetAskPrice() > 0 ? Owner.GetAskPrice() : Owner.lastPrice;
 				Owner.SubmitOrder(account, OrderAction.Buy, OrderType.Market, price, quantity, timeInForce, Localization.UiStrings.C(), Localization.UiStrings.vN());
 			}
 
@@ -679,7 +679,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				int quantity;
 				TimeInForce timeInForce;
 				Owner.ReadOrderParameters(out quantity, out timeInForce);
-				double price = Owner.GetOverridePrice() > 0 ? Owner.GetOverridePrice() : Owner.lastPrice;
+				double price = Owner.GetBidPrice() > 0 ? Owner.GetBidPrice() : Owner.lastPrice;
 				Owner.SubmitOrder(account, OrderAction.Sell, OrderType.Market, price, quantity, timeInForce, Localization.UiStrings.C(), Localization.UiStrings.vN());
 			}
 
@@ -696,7 +696,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				int quantity;
 				TimeInForce timeInForce;
 				Owner.ReadOrderParameters(out quantity, out timeInForce);
-				double price = Owner.GetOverridePrice();
+				double price = Owner.GetBidPrice();
 				// This path has no last-price fallback. A non-positive override prints a message
 				// and submits nothing.
 				if (price <= 0)
@@ -720,7 +720,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				int quantity;
 				TimeInForce timeInForce;
 				Owner.ReadOrderParameters(out quantity, out timeInForce);
-				double price = Owner.GetOverrideStopPrice();
+				double price = Owner.GetAskPrice();
 				if (price <= 0)
 				{
 					Owner.Print(Localization.UiStrings.vO());

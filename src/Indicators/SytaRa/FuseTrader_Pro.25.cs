@@ -501,7 +501,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 BracketData data = Owner.GetBracketData(level);
                 TextBlock lblMain = new TextBlock
                 {
-                    Text       = data.Label,
+                    Text       = data.Name,
                     FontFamily = LabelFont,
                     FontSize   = 12,
                     FontWeight = FontWeights.SemiBold,
@@ -535,7 +535,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             internal void OnPresetSectionEditClick(object sender, RoutedEventArgs e)
             {
-                Owner.OpenTraderWindow();
+                Owner.OpenBracketPresetEditor();
             }
             internal bool GetPresetsExpanded()
             {

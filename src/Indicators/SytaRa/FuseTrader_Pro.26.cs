@@ -178,7 +178,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     Context.Owner.quantityBox.Text = Quantity.ToString();
                     Context.Owner.ApplyQuantityToChart();
                 }
-                Context.Owner.InvokeOnDispatcher(ButtonIndex);
+                Context.Owner.HighlightQuickButton(ButtonIndex);
             }
         }
 

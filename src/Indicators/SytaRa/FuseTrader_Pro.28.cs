@@ -79,7 +79,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			DxFactory factory = NinjaTrader.Core.Globals.DirectWriteFactory;
 			if (factory == null)
 				return;
-			DxTextFormat textFormat = GetCachedTextFormat(factory,
+			DxTextFormat textFormat = GetWatermarkTextFormat(factory,
 				WmBold ? SharpDX.DirectWrite.FontWeight.Bold : SharpDX.DirectWrite.FontWeight.Normal,
 				WmItalic ? SharpDX.DirectWrite.FontStyle.Italic : SharpDX.DirectWrite.FontStyle.Normal);
 			using (DxTextLayout layout = new DxTextLayout(factory, watermarkText, textFormat, ChartPanel.W, ChartPanel.H))

@@ -715,13 +715,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 if (order.OrderAction == OrderAction.Sell)
                 {
-                    double limit = GetOverridePrice();
+                    double limit = GetBidPrice();
                     if (limit > 0d && stopPrice >= limit)
                         return false;
                 }
                 else if (order.OrderAction == OrderAction.BuyToCover)
                 {
-                    double limit = GetOverrideStopPrice();
+                    double limit = GetAskPrice();
                     if (limit > 0d && stopPrice <= limit)
                         return false;
                 }

@@ -1389,7 +1389,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				string prefix = !isExit ? UiStrings.C() : isStop ? "SL: " : "PT: ";
 				labels.Add(new ColorLabel
 				{
-					Offset = price,
+					Price = price,
 					Caption = prefix + string.Join(" ", parts),
 					Tint = isExit ? (isStop ? colorSLColor : colorPTColor) : (isStop ? colorStopColor : colorLimitColor)
 				});

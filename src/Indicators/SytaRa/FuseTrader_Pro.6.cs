@@ -300,20 +300,20 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             catch { }
         }
 
-        private void ShowTrialAlert(int alertType, string title, string body, Account account)
+        private void ShowAlertPopup(int alertType, string title, string body, Account account)
         {
             AlertContext context = new AlertContext();
             context.Indicator = this;
-            context.Index = alertType;
-            context.Label = title;
-            context.Symbol = body;
+            context.AlertType = alertType;
+            context.Title = title;
+            context.Body = body;
             try
             {
                 if (ChartControl == null) return;
                 // The line reads instrument, account name (or the NA text when there is no
                 // account), then the time. The time is captured when this method is called, not
                 // when the card appears.
-                context.Side = Instrument.FullName + Fuse.Dash()
+                context.Detail = Instrument.FullName + Fuse.Dash()
                     + (account != null ? account.Name : Fuse.NA()) + Fuse.Dash()
                     + Globals.Now.ToString(Fuse.FmtHmmss());
                 // The catch only covers building the text and queuing the call. Run itself
@@ -327,7 +327,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         // Adds an alert card to the popup, building and showing the popup when needed.
-        private void ShowTrialAlertNow(int alertType, string title, string body, string timestamp)
+        private void AddAlertCard(int alertType, string title, string body, string timestamp)
         {
             Color accent;
             // Type 1 gets orange, type 0 gets red, and any other value gets blue.
@@ -426,14 +426,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 ToolWindow.ShowActivated = false;
                 ToolWindow.Show();
-                PositionTrialExpiredWindow();
+                PositionAlertWindow();
             }
         }
 
         // Build the alert popup once. Created on first alert and then reused.
         private void BuildAlertWindow(FontFamily font)
         {
-            HoverWindowHandler handler = new HoverWindowHandler();
+            AlertWindowHandler handler = new AlertWindowHandler();
             handler.Indicator = this;
             // WPF requires WindowStyle.None whenever AllowsTransparency is true. The transparent
             // background lets the rounded corners of the root border show.
@@ -587,7 +587,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             ToolWindow = handler.Window;
         }
 
-        private void PositionTrialExpiredWindow()
+        private void PositionAlertWindow()
         {
             if (ToolWindow == null || ChartControl == null)
                 return;

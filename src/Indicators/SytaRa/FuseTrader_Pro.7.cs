@@ -473,7 +473,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 			ActiveAccount = null;
 			try {
-				RemoveNewsUi();
+				RemovePanel();
 			} catch (Exception ex) {
 				Print(UiStrings.PT() + ex.Message);
 			}

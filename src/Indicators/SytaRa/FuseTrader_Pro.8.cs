@@ -157,7 +157,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             var acc = account;
             if (acc == null) return;
 
-            double freshPnL = ReadAccountValue(acc);
+            double freshPnL = ReadRealizedPnl(acc);
             if (freshPnL >= DailyTargetUsd)
             {
                 ReportDailyTarget(acc, freshPnL);
@@ -735,7 +735,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 : Instrument.MasterInstrument.RoundToTickSize(pos.AveragePrice - ticks * TickSize);
             // The side decides which getter is checked. A result of 0 leaves the position
             // unprotected.
-            if ((pos.MarketPosition == MarketPosition.Long ? GetOverridePrice() : GetOverrideStopPrice()) == 0) return 0;
+            if ((pos.MarketPosition == MarketPosition.Long ? GetBidPrice() : GetAskPrice()) == 0) return 0;
             ProtectPosition(acc, pos, stopPrice);
             return stopPrice;
         }
@@ -756,7 +756,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (!IsAutoBreakEvenOn || IsAutoBreakEvenMoved || TickSize <= 0)
                 return;
             bool isLong = pos.MarketPosition == MarketPosition.Long;
-            double price = ResolveUnrealizedPnl(isLong);
+            double price = ResolveMarkPrice(isLong);
             int triggerTicks, offsetTicks;
             ResolveBreakEven(pos.Quantity, out triggerTicks, out offsetTicks);
             if (price <= 0 || (isLong ? price - pos.AveragePrice : pos.AveragePrice - price) < triggerTicks * TickSize)

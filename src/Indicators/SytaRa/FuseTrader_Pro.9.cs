@@ -50,8 +50,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (!IsBeyondThreshold(pos.MarketPosition == MarketPosition.Long, stopPrice))
             {
                 NotifyLockChange(UiStrings.S_StopFetchFailedTitle(), acct, UiStrings.S_StopFetchFailedBody() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopLossClosed());
-                ShowTrialAlert(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopFetchFailedDetail() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopInvalidProceed(), acct);
-                FlattenAccount(acct);
+                ShowAlertPopup(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopFetchFailedDetail() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_StopInvalidProceed(), acct);
+                FlattenInstrumentPosition(acct);
                 return;
             }
 
@@ -98,7 +98,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 Account = acct,
                 Indicator = this,
-                Amount = stopPrice,
+                StopPrice = stopPrice,
                 Levels = existingTargets,
                 Orders = remaining,
                 SyncRoot = new object(),
@@ -193,7 +193,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (adoption.Any(DelegateCache.Instance.IsStopOrLimit))
                     {
                         NotifyLockChange(UiStrings.S_CannotSeedAdopt(), flattener.Account, UiStrings.S_DuplicateTargets() + adoption.Count.ToString() + UiStrings.S_UnsafeMarket());
-                        ShowTrialAlert(1, UiStrings.S_CannotSeedMarketCancelled(), UiStrings.S_CannotSeedMarketBody(), flattener.Account);
+                        ShowAlertPopup(1, UiStrings.S_CannotSeedMarketCancelled(), UiStrings.S_CannotSeedMarketBody(), flattener.Account);
                         return;
                     }
 
@@ -203,7 +203,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     {
                         alreadyProtected = true;
                         NotifyLockChange(UiStrings.S_CannotSeedBug(), flattener.Account, UiStrings.S_CannotSeedAdopted());
-                        ShowTrialAlert(1, UiStrings.S_CannotAutoSeedActive(), UiStrings.S_CannotSeedAlreadyProtected(), flattener.Account);
+                        ShowAlertPopup(1, UiStrings.S_CannotAutoSeedActive(), UiStrings.S_CannotSeedAlreadyProtected(), flattener.Account);
                     }
                 }
 
@@ -211,10 +211,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     // The stopPrice is replaced by a stop one tick beyond the override price.
                     // Example: long with a price of 4500.25 and tick 0.25 gives 4500.00.
-                    double ltp = isLong ? GetOverridePrice() : GetOverrideStopPrice();
+                    double ltp = isLong ? GetBidPrice() : GetAskPrice();
                     double stop = Instrument.MasterInstrument.RoundToTickSize(isLong ? ltp - TickSize : ltp + TickSize);
                     NotifyLockChange(UiStrings.S_StopRepositionedTitle(), flattener.Account, UiStrings.S_InvalidStopFallback() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketReplace() + stop.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowBid());
-                    ShowTrialAlert(2, UiStrings.S_StopRepositioned() + stop.ToString(UiStrings.S_StopFormat()), UiStrings.S_InvalidStopReplaced() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketNowSet(), flattener.Account);
+                    ShowAlertPopup(2, UiStrings.S_StopRepositioned() + stop.ToString(UiStrings.S_StopFormat()), UiStrings.S_InvalidStopReplaced() + stopPrice.ToString(UiStrings.S_StopFormat()) + UiStrings.S_BelowMarketNowSet(), flattener.Account);
                     stopPrice = stop;
                 }
 
@@ -275,8 +275,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     Print(UiStrings.S_SubmitFailed() + submitEx.Message);
                     NotifyLockChange(UiStrings.S_StopSubmitFailedTitle(), flattener.Account, UiStrings.S_StopSubmitFailedExposed());
-                    ShowTrialAlert(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopSubmitFailed(), flattener.Account);
-                    FlattenAccount(flattener.Account);
+                    ShowAlertPopup(0, UiStrings.S_StopFetchFailedActive(), UiStrings.S_StopSubmitFailed(), flattener.Account);
+                    FlattenInstrumentPosition(flattener.Account);
                     return;
                 }
 
@@ -309,17 +309,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 Account = acct,
                 Indicator = this,
-                Order2 = stopOrder,
-                OnFilled = postAdoptionCheck,
+                StopOrder = stopOrder,
+                OnRejected = postAdoptionCheck,
                 SyncRoot = new object(),
                 OnDone = null,
                 OrderUpdateHandler = null,
                 PositionUpdateHandler = null,
                 OnOrderFilled = null,
-                Log = null,
+                AdjustToPosition = null,
             };
 
-            st.Log = new Action<string>(st.AdjustQuantity);
+            st.AdjustToPosition = new Action<string>(st.AdjustQuantity);
             st.OnOrderFilled = new Action<Order>(st.OnOrderStateChanged);
             st.OrderUpdateHandler = new EventHandler<OrderEventArgs>(st.OnOrderEvent);
             st.PositionUpdateHandler = new EventHandler<PositionEventArgs>(st.OnPositionEvent);
@@ -366,10 +366,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 OnDone = null,
                 OrderHandler = null,
                 PositionHandler = null,
-                Log = null,
+                AdjustToPosition = null,
             };
 
-            st.Log = new Action<string>(st.AdjustQuantities);
+            st.AdjustToPosition = new Action<string>(st.AdjustQuantities);
             st.OrderHandler = new EventHandler<OrderEventArgs>(st.OnOrderUpdate);
             st.PositionHandler = new EventHandler<PositionEventArgs>(st.OnPositionUpdate);
             st.OnDone = new Action(st.Detach);
@@ -494,8 +494,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                 pairs.Add(new OrderPair
                 {
-                    EntryOrder = matcher.AnchorOrder,
-                    ExitOrder = target,
+                    StopOrder = matcher.AnchorOrder,
+                    TargetOrder = target,
                     Quantity = target != null ? target.Quantity : matcher.AnchorOrder.Quantity,
                     Price = target != null ? target.LimitPrice : matcher.AnchorOrder.StopPrice,
                 });
@@ -507,8 +507,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     pairs.Add(new OrderPair
                     {
-                        EntryOrder = null,
-                        ExitOrder = target,
+                        StopOrder = null,
+                        TargetOrder = target,
                         Quantity = target.Quantity,
                         Price = target.LimitPrice,
                     });
@@ -527,16 +527,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     return;
 
                 int needed = qty - reduced;
-                string label = (pair.EntryOrder != null ? pair.EntryOrder.Name : UiStrings.S_Empty())
-                    + (pair.EntryOrder != null && pair.ExitOrder != null ? UiStrings.S_PairJoin() : UiStrings.S_Empty())
-                    + (pair.ExitOrder != null ? pair.ExitOrder.Name : UiStrings.S_Empty());
+                string label = (pair.StopOrder != null ? pair.StopOrder.Name : UiStrings.S_Empty())
+                    + (pair.StopOrder != null && pair.TargetOrder != null ? UiStrings.S_PairJoin() : UiStrings.S_Empty())
+                    + (pair.TargetOrder != null ? pair.TargetOrder.Name : UiStrings.S_Empty());
 
                 // Whole pair fits inside what is still needed. Only one order is cancelled: the
                 // stop if the pair has one, otherwise the target. Its full quantity counts as
                 // reduced even if the cancel threw.
                 if (pair.Quantity <= needed)
                 {
-                    Order toCancel = pair.EntryOrder ?? pair.ExitOrder;
+                    Order toCancel = pair.StopOrder ?? pair.TargetOrder;
                     try
                     {
                         acct.Cancel(new Order[] { toCancel });
@@ -554,17 +554,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Example: pair of 5 with 2 still needed keeps 3. Adding 2 to reduced reaches qty
                 // and ends the loop.
                 int keepQty = pair.Quantity - needed;
-                if (pair.EntryOrder != null && pair.ExitOrder != null)
+                if (pair.StopOrder != null && pair.TargetOrder != null)
                 {
                     // The old legs' prices and actions are copied first, because both orders are
                     // rebuilt rather than changed in place.
-                    double stopPrice = pair.EntryOrder.StopPrice;
+                    double stopPrice = pair.StopOrder.StopPrice;
                     // A limit price is carried over only for StopLimit. Other stop types get 0.
-                    double limitPrice = pair.EntryOrder.OrderType == OrderType.StopLimit ? pair.EntryOrder.LimitPrice : 0;
-                    OrderType stopType = pair.EntryOrder.OrderType;
-                    OrderAction stopAction = pair.EntryOrder.OrderAction;
-                    double targetPrice = pair.ExitOrder.LimitPrice;
-                    OrderAction targetAction = pair.ExitOrder.OrderAction;
+                    double limitPrice = pair.StopOrder.OrderType == OrderType.StopLimit ? pair.StopOrder.LimitPrice : 0;
+                    OrderType stopType = pair.StopOrder.OrderType;
+                    OrderAction stopAction = pair.StopOrder.OrderAction;
+                    double targetPrice = pair.TargetOrder.LimitPrice;
+                    OrderAction targetAction = pair.TargetOrder.OrderAction;
 
                     try
                     {
@@ -588,7 +588,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                     try
                     {
-                        acct.Cancel(new Order[] { pair.EntryOrder });
+                        acct.Cancel(new Order[] { pair.StopOrder });
                     }
                     catch (Exception ex)
                     {
@@ -597,7 +597,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                     try
                     {
-                        acct.Cancel(new Order[] { pair.ExitOrder });
+                        acct.Cancel(new Order[] { pair.TargetOrder });
                     }
                     catch (Exception ex)
                     {
@@ -606,7 +606,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 }
                 else
                 {
-                    Order single = pair.EntryOrder ?? pair.ExitOrder;
+                    Order single = pair.StopOrder ?? pair.TargetOrder;
                     try
                     {
                         // A lone stop or target is resized in place through QuantityChanged and

@@ -96,7 +96,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return brush;
 		}
 
-		private SharpDX.DirectWrite.TextFormat GetCachedTextFormat(SharpDX.DirectWrite.Factory factory, SharpDX.DirectWrite.FontWeight weight, SharpDX.DirectWrite.FontStyle style)
+		private SharpDX.DirectWrite.TextFormat GetWatermarkTextFormat(SharpDX.DirectWrite.Factory factory, SharpDX.DirectWrite.FontWeight weight, SharpDX.DirectWrite.FontStyle style)
 		{
 			// The cached label format is reused only while bold, italic and size still match the
 			// watermark settings and it has not expired.

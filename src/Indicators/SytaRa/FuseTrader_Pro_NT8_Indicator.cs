@@ -557,7 +557,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             e.Handled = true;
             try
             {
-                ApplyPositionMarker();
+                MoveStopToBreakEvenOffset();
             }
             catch (Exception ex)
             {
@@ -694,7 +694,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     // With no cancelable orders left, the drag state is reset rather than the
                     // price line being moved.
-                    if (!HasCancelableOrders())
+                    if (!IsDragTargetStillValid())
                         ResetDragState();
                     else
                         RefreshPriceLine(dragX, dragY);

@@ -22,7 +22,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			IsSearching = true;
 			try
 			{
-				string[] items = { UiStrings.rQ(), GetBracketData(1).Label, GetBracketData(2).Label, GetBracketData(3).Label, GetBracketData(4).Label, GetBracketData(5).Label };
+				string[] items = { UiStrings.rQ(), GetBracketData(1).Name, GetBracketData(2).Name, GetBracketData(3).Name, GetBracketData(4).Name, GetBracketData(5).Name };
 				// Items are cleared and re-added only when the count changes. Otherwise only
 				// changed entries are replaced, so the current selection is not reset by Clear.
 				if (FilterCombo.Items.Count != items.Length)
@@ -56,7 +56,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		}
 
 		/// <summary>Shows a confirmation dialog on the chart dispatcher without ever throwing.</summary>
-		private void QueueUiAction(string title, string message, string buttonText = null, System.Action onConfirm = null)
+		private void ShowConfirmDialog(string title, string message, string buttonText = null, System.Action onConfirm = null)
 		{
 			ConfirmDialogBuilder dialog = new ConfirmDialogBuilder();
 			dialog.Indicator = this;
@@ -77,7 +77,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		#endregion
 		#region Dispatcher / UI Refresh
 
-		private void RequestChartRefresh()
+		private void QueueDirectionButtonsUpdate()
 		{
 			try
 			{
@@ -289,13 +289,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private static string FormatBracketDetail(BracketData data)
 		{
-			StringBuilder text = new StringBuilder(UiStrings.rs() + data.Count.ToString() + UiStrings.nK());
-			if (data.Start > 0)
-				text.Append(UiStrings.rT() + data.Interval.ToString() + UiStrings.rt() + data.Start.ToString());
-			if (data.Limit > 0)
-				text.Append(UiStrings.rU() + data.Step.ToString() + UiStrings.rt() + data.Limit.ToString());
-			if (data.Period > 0)
-				text.Append(UiStrings.ru() + data.Offset.ToString() + UiStrings.rt() + data.Period.ToString());
+			StringBuilder text = new StringBuilder(UiStrings.rs() + data.StopTicks.ToString() + UiStrings.nK());
+			if (data.T1Qty > 0)
+				text.Append(UiStrings.rT() + data.T1Ticks.ToString() + UiStrings.rt() + data.T1Qty.ToString());
+			if (data.T2Qty > 0)
+				text.Append(UiStrings.rU() + data.T2Ticks.ToString() + UiStrings.rt() + data.T2Qty.ToString());
+			if (data.T3Qty > 0)
+				text.Append(UiStrings.ru() + data.T3Ticks.ToString() + UiStrings.rt() + data.T3Qty.ToString());
 			return text.ToString();
 		}
 
@@ -308,15 +308,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			switch (presetNum)
 			{
 				case 1:
-					return new BracketData { Label = BP1_Name, Count = BP1_StopTicks, Interval = BP1_T1Ticks, Start = BP1_T1Qty, Step = BP1_T2Ticks, Limit = BP1_T2Qty, Offset = BP1_T3Ticks, Period = BP1_T3Qty };
+					return new BracketData { Name = BP1_Name, StopTicks = BP1_StopTicks, T1Ticks = BP1_T1Ticks, T1Qty = BP1_T1Qty, T2Ticks = BP1_T2Ticks, T2Qty = BP1_T2Qty, T3Ticks = BP1_T3Ticks, T3Qty = BP1_T3Qty };
 				case 2:
-					return new BracketData { Label = BP2_Name, Count = BP2_StopTicks, Interval = BP2_T1Ticks, Start = BP2_T1Qty, Step = BP2_T2Ticks, Limit = BP2_T2Qty, Offset = BP2_T3Ticks, Period = BP2_T3Qty };
+					return new BracketData { Name = BP2_Name, StopTicks = BP2_StopTicks, T1Ticks = BP2_T1Ticks, T1Qty = BP2_T1Qty, T2Ticks = BP2_T2Ticks, T2Qty = BP2_T2Qty, T3Ticks = BP2_T3Ticks, T3Qty = BP2_T3Qty };
 				case 3:
-					return new BracketData { Label = BP3_Name, Count = BP3_StopTicks, Interval = BP3_T1Ticks, Start = BP3_T1Qty, Step = BP3_T2Ticks, Limit = BP3_T2Qty, Offset = BP3_T3Ticks, Period = BP3_T3Qty };
+					return new BracketData { Name = BP3_Name, StopTicks = BP3_StopTicks, T1Ticks = BP3_T1Ticks, T1Qty = BP3_T1Qty, T2Ticks = BP3_T2Ticks, T2Qty = BP3_T2Qty, T3Ticks = BP3_T3Ticks, T3Qty = BP3_T3Qty };
 				case 4:
-					return new BracketData { Label = BP4_Name, Count = BP4_StopTicks, Interval = BP4_T1Ticks, Start = BP4_T1Qty, Step = BP4_T2Ticks, Limit = BP4_T2Qty, Offset = BP4_T3Ticks, Period = BP4_T3Qty };
+					return new BracketData { Name = BP4_Name, StopTicks = BP4_StopTicks, T1Ticks = BP4_T1Ticks, T1Qty = BP4_T1Qty, T2Ticks = BP4_T2Ticks, T2Qty = BP4_T2Qty, T3Ticks = BP4_T3Ticks, T3Qty = BP4_T3Qty };
 				case 5:
-					return new BracketData { Label = BP5_Name, Count = BP5_StopTicks, Interval = BP5_T1Ticks, Start = BP5_T1Qty, Step = BP5_T2Ticks, Limit = BP5_T2Qty, Offset = BP5_T3Ticks, Period = BP5_T3Qty };
+					return new BracketData { Name = BP5_Name, StopTicks = BP5_StopTicks, T1Ticks = BP5_T1Ticks, T1Qty = BP5_T1Qty, T2Ticks = BP5_T2Ticks, T2Qty = BP5_T2Qty, T3Ticks = BP5_T3Ticks, T3Qty = BP5_T3Qty };
 				default:
 					return null;
 			}
@@ -327,54 +327,54 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			switch (presetNum)
 			{
 				case 1:
-					BP1_Name = data.Label;
-					BP1_StopTicks = data.Count;
-					BP1_T1Ticks = data.Interval;
-					BP1_T1Qty = data.Start;
-					BP1_T2Ticks = data.Step;
-					BP1_T2Qty = data.Limit;
-					BP1_T3Ticks = data.Offset;
-					BP1_T3Qty = data.Period;
+					BP1_Name = data.Name;
+					BP1_StopTicks = data.StopTicks;
+					BP1_T1Ticks = data.T1Ticks;
+					BP1_T1Qty = data.T1Qty;
+					BP1_T2Ticks = data.T2Ticks;
+					BP1_T2Qty = data.T2Qty;
+					BP1_T3Ticks = data.T3Ticks;
+					BP1_T3Qty = data.T3Qty;
 					return;
 				case 2:
-					BP2_Name = data.Label;
-					BP2_StopTicks = data.Count;
-					BP2_T1Ticks = data.Interval;
-					BP2_T1Qty = data.Start;
-					BP2_T2Ticks = data.Step;
-					BP2_T2Qty = data.Limit;
-					BP2_T3Ticks = data.Offset;
-					BP2_T3Qty = data.Period;
+					BP2_Name = data.Name;
+					BP2_StopTicks = data.StopTicks;
+					BP2_T1Ticks = data.T1Ticks;
+					BP2_T1Qty = data.T1Qty;
+					BP2_T2Ticks = data.T2Ticks;
+					BP2_T2Qty = data.T2Qty;
+					BP2_T3Ticks = data.T3Ticks;
+					BP2_T3Qty = data.T3Qty;
 					return;
 				case 3:
-					BP3_Name = data.Label;
-					BP3_StopTicks = data.Count;
-					BP3_T1Ticks = data.Interval;
-					BP3_T1Qty = data.Start;
-					BP3_T2Ticks = data.Step;
-					BP3_T2Qty = data.Limit;
-					BP3_T3Ticks = data.Offset;
-					BP3_T3Qty = data.Period;
+					BP3_Name = data.Name;
+					BP3_StopTicks = data.StopTicks;
+					BP3_T1Ticks = data.T1Ticks;
+					BP3_T1Qty = data.T1Qty;
+					BP3_T2Ticks = data.T2Ticks;
+					BP3_T2Qty = data.T2Qty;
+					BP3_T3Ticks = data.T3Ticks;
+					BP3_T3Qty = data.T3Qty;
 					return;
 				case 4:
-					BP4_Name = data.Label;
-					BP4_StopTicks = data.Count;
-					BP4_T1Ticks = data.Interval;
-					BP4_T1Qty = data.Start;
-					BP4_T2Ticks = data.Step;
-					BP4_T2Qty = data.Limit;
-					BP4_T3Ticks = data.Offset;
-					BP4_T3Qty = data.Period;
+					BP4_Name = data.Name;
+					BP4_StopTicks = data.StopTicks;
+					BP4_T1Ticks = data.T1Ticks;
+					BP4_T1Qty = data.T1Qty;
+					BP4_T2Ticks = data.T2Ticks;
+					BP4_T2Qty = data.T2Qty;
+					BP4_T3Ticks = data.T3Ticks;
+					BP4_T3Qty = data.T3Qty;
 					return;
 				case 5:
-					BP5_Name = data.Label;
-					BP5_StopTicks = data.Count;
-					BP5_T1Ticks = data.Interval;
-					BP5_T1Qty = data.Start;
-					BP5_T2Ticks = data.Step;
-					BP5_T2Qty = data.Limit;
-					BP5_T3Ticks = data.Offset;
-					BP5_T3Qty = data.Period;
+					BP5_Name = data.Name;
+					BP5_StopTicks = data.StopTicks;
+					BP5_T1Ticks = data.T1Ticks;
+					BP5_T1Qty = data.T1Qty;
+					BP5_T2Ticks = data.T2Ticks;
+					BP5_T2Qty = data.T2Qty;
+					BP5_T3Ticks = data.T3Ticks;
+					BP5_T3Qty = data.T3Qty;
 					return;
 				default:
 					return;
@@ -438,7 +438,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					// LevelTexts[i] shows preset i+1. GetBracketData returns null past 5, so
 					// LevelTexts can have at most five entries.
 					BracketData level = GetBracketData(i + 1);
-					LevelTexts[i].Text = level.Label;
+					LevelTexts[i].Text = level.Name;
 					if (TickLabels != null && TickLabels[i] != null)
 						TickLabels[i].Text = FormatBracketDetail(level);
 
@@ -655,11 +655,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (ActiveOrderCount > 0)
 			{
 				BracketData preset = GetBracketData(ActiveOrderCount);
-				if (preset != null && preset.Start > 0 && preset.Interval > 0 && quantity > 0)
+				if (preset != null && preset.T1Qty > 0 && preset.T1Ticks > 0 && quantity > 0)
 				{
 					// SplitContracts returns quantities in T1..T3 slot order, not distance order,
 					// so split[0] is always T1's share even when T1 is not the nearest target.
-					int[] split = SplitContracts(quantity, preset.Interval, preset.Start, preset.Step, preset.Limit, preset.Offset, preset.Period);
+					int[] split = SplitContracts(quantity, preset.T1Ticks, preset.T1Qty, preset.T2Ticks, preset.T2Qty, preset.T3Ticks, preset.T3Qty);
 					int firstQty = split[0];
 					int remainingQty = split[1] + split[2];
 					if (remainingQty > 0 && firstQty > 0)
@@ -668,14 +668,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 						// Example: 3 contracts, T1 at 8 ticks with qty 1 and the rest on T2: 1*8/2
 						// = 4 locked ticks, so with a fee buffer of 2 the offset is 2-4 = -2. The
 						// offset can be negative, and halves round away from zero (2.5 gives 3).
-						double lockedTicks = (double)(firstQty * preset.Interval) / remainingQty;
+						double lockedTicks = (double)(firstQty * preset.T1Ticks) / remainingQty;
 						offsetTicks = feeBuffer - (int)Math.Round(lockedTicks, MidpointRounding.AwayFromZero);
-						triggerTicks = preset.Interval;
+						triggerTicks = preset.T1Ticks;
 						return true;
 					}
 					// Reached when T1 takes every contract or gets none. The stop then moves by
 					// the bare fee buffer once T1's distance is reached.
-					triggerTicks = preset.Interval;
+					triggerTicks = preset.T1Ticks;
 					offsetTicks = feeBuffer;
 					return true;
 				}
@@ -719,7 +719,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			else
 			{
 				BracketData preset = GetBracketData(ActiveOrderCount);
-				stopTicks = preset == null ? 0 : preset.Count;
+				stopTicks = preset == null ? 0 : preset.StopTicks;
 			}
 			if (stopTicks <= 0)
 				return false;

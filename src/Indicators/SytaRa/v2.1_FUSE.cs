@@ -606,14 +606,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         // Compares a value with the override threshold; a threshold of zero or less always counts as beyond.
         private bool IsBeyondThreshold(bool isProfit, double equity)
         {
-            double threshold = isProfit ? GetOverridePrice() : GetOverrideStopPrice();
+            double threshold = isProfit ? GetBidPrice() : GetAskPrice();
             if (threshold <= 0.0) return true;
             // For profit the value is beyond while below the threshold; for loss, while above it.
             return isProfit ? equity < threshold : equity > threshold;
         }
 
         // Flattens the account's position on this instrument, if there is one.
-        private void FlattenAccount(Account account)
+        private void FlattenInstrumentPosition(Account account)
         {
             try
             {
@@ -651,7 +651,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             // The returned value is passed as the price for the P&L below; zero or less means no
             // usable price, and the add is allowed.
-            double currentPrice = ResolveUnrealizedPnl(position.MarketPosition == MarketPosition.Long);
+            double currentPrice = ResolveMarkPrice(position.MarketPosition == MarketPosition.Long);
             if (currentPrice <= 0)
                 return false;
 
@@ -984,7 +984,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // Returns 0 for a null account or on error, so callers cannot tell a failure from
                 // zero equity.
-                return ReadAccountValue(acct);
+                return ReadRealizedPnl(acct);
             }
             catch (Exception ex)
             {

@@ -29,7 +29,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			return b;
 		}
 
-		void ProcessRanges(int[] v)
+		void AddDividerRowRuns(int[] v)
 		{
 			if (overlayGrid == null || v == null || v.Length == 0) return;
 
@@ -47,17 +47,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			close(start, prev);
 		}
 
-		List<Border> BuildRangeBorders(int[] v)
+		List<Border> BuildAccentStrips(int[] v)
 		{
 			RangeBorderContext context = new RangeBorderContext();
 			context.Owner = this;
-			context.Splitters = new List<Border>();
+			context.AccentStrips = new List<Border>();
 			// For an empty or null input, or no overlayGrid, this returns an empty list, never
 			// null.
-			if (overlayGrid == null || v == null || v.Length == 0) return context.Splitters;
+			if (overlayGrid == null || v == null || v.Length == 0) return context.AccentStrips;
 
 			Func<int, bool> isAutoRow = context.IsAutoRow;
-			Action<int, int> addSplitter = context.AddSplitter;
+			Action<int, int> addAccentStrip = context.AddAccentStrip;
 
 			int start = v[0], end = v[0];
 			for (int i = 1; i < v.Length; i++)
@@ -65,14 +65,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// A run also ends where IsAutoRow changes. For {1,2,3} with IsAutoRow true for 1
 				// and 2 and false for 3, this gives (1,2) and (3,3).
 				bool sameBlock = v[i] == end + 1 && isAutoRow(v[i]) == isAutoRow(end);
-				if (!sameBlock) { addSplitter(start, end); start = v[i]; }
+				if (!sameBlock) { addAccentStrip(start, end); start = v[i]; }
 				end = v[i];
 			}
-			addSplitter(start, end);
-			return context.Splitters;
+			addAccentStrip(start, end);
+			return context.AccentStrips;
 		}
 
-		List<Border> BuildRangeBorderSet(int[] v)
+		List<Border> BuildDividerBands(int[] v)
 		{
 			RangeBorderSetContext context = new RangeBorderSetContext();
 			context.Owner = this;
@@ -116,7 +116,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			};
 			// The initial state comes from the caller. The track shows it through the knob side
 			// and the onBrush or offBrush background.
-			AlignmentToggle toggle = new AlignmentToggle();
+			ToggleSwitchState toggle = new ToggleSwitchState();
 			toggle.OnToggled = toggled;
 			toggle.Knob = knob;
 			toggle.Track = track;
@@ -414,7 +414,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			try
 			{
 				// This queues the update on the chart's dispatcher and returns without waiting.
-				ChartControl.Dispatcher.InvokeAsync(new Action(UpdateTargetButtons));
+				ChartControl.Dispatcher.InvokeAsync(new Action(UpdateTrailButtons));
 			}
 			catch { }
 		}

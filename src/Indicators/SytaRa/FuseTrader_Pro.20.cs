@@ -186,7 +186,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 		}
 
-		private void UpdateTargetButtons()
+		private void UpdateTrailButtons()
 		{
 			try
 			{
@@ -354,7 +354,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		#endregion
 		#region WPF Button Handlers
 
-		private void OnButtonClicked(object sender, RoutedEventArgs e)
+		private void OnLockButtonClick(object sender, RoutedEventArgs e)
 		{
 			ToggleLock();
 		}

@@ -508,95 +508,95 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public Action<bool> OnHardModeChanged;
             public Action<bool> OnDcaProtectionChanged;
             public SolidColorBrush AccentBrush;
-            public Action<int> OnStepChanged;
+            public Action<int> OnDcaAddsStep;
             public Style ButtonStyle;
             public SolidColorBrush ButtonBackground;
             public SolidColorBrush ButtonForeground;
-            public Action<bool> OnFirstToggled;
-            public Action<bool> OnDailyTargetToggled;
-            public Action<int> OnCountA;
-            public Action<bool> OnThirdToggled;
-            public Action<int> OnCountB;
+            public Action<bool> OnMaxLossEnabledChanged;
+            public Action<bool> OnDailyTargetEnabledChanged;
+            public Action<int> OnMaxPositionStep;
+            public Action<bool> OnTradeLossEnabledChanged;
+            public Action<int> OnTradeLossStep;
             public Action<TimeSpan?> OnTimeChanged;
-            public Action<bool> OnFourthToggled;
+            public Action<bool> OnTradingWindowEnabledChanged;
             public Func<int, string> FormatMinutes;
-            public Action<int> OnIndexChangedA;
-            public Action<int> OnIndexChangedB;
-            public Action<int> OnIndexChangedC;
-            public Action<bool> OnFifthToggled;
-            public Action<int> OnIndexChangedD;
-            public Action<bool> OnNewsLockToggled;
-            public Border ChartOverlayBorder;
+            public Action<int> OnWindowFromStep;
+            public Action<int> OnWindowToStep;
+            public Action<int> OnUsOpenLockStep;
+            public Action<bool> OnUsOpenLockEnabledChanged;
+            public Action<int> OnNewsLockStep;
+            public Action<bool> OnNewsLockEnabledChanged;
+            public Border LockAccentStrip;
             public TextBlock CollapseArrow;
             public Grid CollapsibleBody;
-            public Action<bool> OnLockCollapsedChanged;
+            public Action<bool> OnLockExpandedChanged;
             public TextBlock SizingArrow;
-            public Action OnRefresh;
+            public Action OnSizingCollapsedChanged;
             public SolidColorBrush LabelBrush;
             public Style SmallButtonStyle;
             public SolidColorBrush ActiveBrush;
             public SolidColorBrush InactiveBrush;
             public Grid ContentGrid;
             public Action<bool, int[]> OnRowsToggled;
-            public int[] HiddenRows;
+            public int[] StopMgmtRows;
             public TextBlock CounterArrow;
             public int[] CounterRows;
             public Button PriceLineNoneButton;
             public SolidColorBrush PriceLineActiveBrush;
             public SolidColorBrush PriceLineInactiveBrush;
-            public Button FirstButton;
+            public Button PriceLineOnButton;
             public Button PriceLineFullButton;
-            public Action OnApply;
-            public Button ThirdButton;
-            public SolidColorBrush HoverBrush;
-            public SolidColorBrush PressedBrush;
-            public Button FourthButton;
-            public Button FifthButton;
-            public Action OnReset;
+            public Action OnPriceLineChanged;
+            public Button CurrencyUnitButton;
+            public SolidColorBrush UnitActiveBrush;
+            public SolidColorBrush UnitInactiveBrush;
+            public Button TicksUnitButton;
+            public Button PointsUnitButton;
+            public Action OnDisplayUnitApplied;
             public Action<FTPDisplayUnit> OnUnitChanged;
             public Func<string, TextBlock> CreateTextBlock;
             public Func<Border> CreateBorder;
-            public Button SixthButton;
-            public Button SeventhButton;
-            public Button EighthButton;
-            public Button NinthButton;
-            public Button TenthButton;
-            public SolidColorBrush HighlightBrush;
-            public SolidColorBrush GlowBrush;
-            public Button EleventhButton;
-            public StackPanel LeftPanel;
-            public StackPanel RightPanel;
-            public Action OnLayoutChanged;
-            public Action<Grid, int> OnRowAdded;
-            public Grid SettingsGrid;
-            public Grid RiskGrid;
-            public Grid TargetGrid;
-            public Grid DcaGrid;
-            public Grid FirstSectionGrid;
-            public Grid SecondSectionGrid;
-            public Grid ThirdSectionGrid;
-            public Grid FourthSectionGrid;
-            public Grid FifthSectionGrid;
-            public Grid SixthSectionGrid;
-            public bool IsCollapsed;
-            public StackPanel ModePanel;
-            public bool IsLocked;
-            public bool IsExpanded;
+            public Button BreakEven1Button;
+            public Button BreakEven2Button;
+            public Button BreakEven3Button;
+            public Button MaxLossButton;
+            public Button ManualOffsetButton;
+            public SolidColorBrush OffsetModeInactiveBrush;
+            public SolidColorBrush OffsetModeActiveBrush;
+            public Button FeeCoverOffsetButton;
+            public StackPanel ManualOffsetPanel;
+            public StackPanel FeeCoverPanel;
+            public Action OnOffsetModeChanged;
+            public Action<Grid, int> ShowStepperValue;
+            public Grid BreakEven1Row;
+            public Grid BreakEven2Row;
+            public Grid BreakEven3Row;
+            public Grid MaxLossRow;
+            public Grid Trail1Row;
+            public Grid Trail2Row;
+            public Grid CandlesBackRow;
+            public Grid SmartOffsetRow;
+            public Grid AutoBETriggerRow;
+            public Grid AutoBEOffsetRow;
+            public bool IsStopSettingsExpanded;
+            public StackPanel LevelCardPanel;
+            public bool IsPresetsExpanded;
+            public bool IsLicenseExpanded;
             public Style HeaderStyle;
-            public Button SeventhButtonAlt;
-            public Button EighthButtonAlt;
-            public Button NinthButtonAlt;
-            public StackPanel FirstStatusPanel;
-            public StackPanel SecondStatusPanel;
-            public Border FirstStatusBorder;
-            public TextBlock FirstStatusText;
-            public Border SecondStatusBorder;
-            public TextBlock SecondStatusText;
-            public Border ThirdStatusBorder;
-            public TextBlock ThirdStatusText;
-            public Action<int> OnIndexChangedE;
-            public Action OnRefreshAlt;
-            public Action<int, int> OnPairChanged;
+            public Button BuyMarketButton;
+            public Button SellMarketButton;
+            public Button QuickHundredButton;
+            public StackPanel ScalperPanel;
+            public StackPanel SettingsPanel;
+            public Border TradeTabBorder;
+            public TextBlock TradeTabText;
+            public Border ScalperTabBorder;
+            public TextBlock ScalperTabText;
+            public Border SettingsTabBorder;
+            public TextBlock SettingsTabText;
+            public Action<int> OnTabSelected;
+            public Action OnPriceLabelsRefresh;
+            public Action<int, int> OnHideRows;
             public Action FocusAction;
 
             /// <summary>
@@ -618,7 +618,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.overlayGrid.Children.Add(label);
             }
 
-            internal ComboBox CreateModeCombo()
+            internal ComboBox CreatePanelCombo()
             {
                 return Owner.CreateStyledComboBox(LabelFont, ComboBackgroundBrush, ComboBorderBrush, SeparatorBrush);
             }
@@ -767,14 +767,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.RefreshDcaAddsDisplay();
             }
 
-            internal void OnDecrementClick(object sender, RoutedEventArgs e)
+            internal void OnDcaAddsDecrement(object sender, RoutedEventArgs e)
             {
-                OnStepChanged(-1);
+                OnDcaAddsStep(-1);
             }
 
-            internal void OnIncrementClick(object sender, RoutedEventArgs e)
+            internal void OnDcaAddsIncrement(object sender, RoutedEventArgs e)
             {
-                OnStepChanged(1);
+                OnDcaAddsStep(1);
             }
         }
     }

@@ -19,7 +19,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			{
 				// Only the sign of Delta is used. Each wheel event moves exactly one step, however
 				// far the wheel turned.
-				OnStepChanged(e.Delta > 0 ? 1 : -1);
+				OnDcaAddsStep(e.Delta > 0 ? 1 : -1);
 				e.Handled = true;
 			}
 
@@ -105,7 +105,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.MaxDailyLossEnabled = enabled;
 				Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
 				Owner.RefreshLockSummary();
-				OnFirstToggled(enabled);
+				OnMaxLossEnabledChanged(enabled);
 			}
 
 			internal void OnDailyTargetChanged(double value)
@@ -125,7 +125,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.DailyTargetEnabled = enabled;
 				Owner.SaveAdminConfig(Owner.MaxDailyLossEnabled, Owner.MaxDailyLossUsd, Owner.DailyTargetEnabled, Owner.DailyTargetUsd, Owner.DcaProtectionEnabled, Owner.MaxDcaAddsPerTrade);
 				Owner.RefreshLockSummary();
-				OnDailyTargetToggled(enabled);
+				OnDailyTargetEnabledChanged(enabled);
 			}
 
 			internal void OnMaxPositionChanged(int delta)
@@ -141,17 +141,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnPositionDecrement(object sender, RoutedEventArgs e)
 			{
-				OnCountA(-1);
+				OnMaxPositionStep(-1);
 			}
 
 			internal void OnPositionIncrement(object sender, RoutedEventArgs e)
 			{
-				OnCountA(1);
+				OnMaxPositionStep(1);
 			}
 
 			internal void OnPositionWheel(object sender, MouseWheelEventArgs e)
 			{
-				OnCountA(e.Delta > 0 ? 1 : -1);
+				OnMaxPositionStep(e.Delta > 0 ? 1 : -1);
 				e.Handled = true;
 			}
 
@@ -165,7 +165,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.TradePerLossLimitEnabled = enabled;
 				Owner.SaveRiskSettings(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
 				Owner.RefreshLockSummary();
-				OnThirdToggled(enabled);
+				OnTradeLossEnabledChanged(enabled);
 			}
 
 			internal void OnTradeLossStepChanged(int delta)
@@ -179,17 +179,17 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnTradeLossDecrement(object sender, RoutedEventArgs e)
 			{
-				OnCountB(-10);
+				OnTradeLossStep(-10);
 			}
 
 			internal void OnTradeLossIncrement(object sender, RoutedEventArgs e)
 			{
-				OnCountB(10);
+				OnTradeLossStep(10);
 			}
 
 			internal void OnTradeLossWheel(object sender, MouseWheelEventArgs e)
 			{
-				OnCountB(e.Delta > 0 ? 10 : -10);
+				OnTradeLossStep(e.Delta > 0 ? 10 : -10);
 				e.Handled = true;
 			}
 
@@ -240,7 +240,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.SaveTradingWindow(Owner.TradingWindowEnabled, Owner.WindowFromMin, Owner.WindowToMin);
 				Owner.UpdateWindowVisibility();
 				Owner.RefreshLockSummary();
-				OnFourthToggled(enabled);
+				OnTradingWindowEnabledChanged(enabled);
 			}
 
 			internal void OnWindowFromChanged(int delta)
@@ -257,12 +257,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnWindowFromBack15(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedA(-15);
+				OnWindowFromStep(-15);
 			}
 
 			internal void OnWindowFromForward15(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedA(15);
+				OnWindowFromStep(15);
 			}
 
 			internal void OnWindowFromWheel(object sender, MouseWheelEventArgs e)
@@ -270,7 +270,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// The wheel is ignored while the section is disabled. The event is still marked
 				// handled so the wheel never reaches ancestor elements.
 				if (Owner.SectionBorderA.IsEnabled)
-					OnIndexChangedA(e.Delta > 0 ? 15 : -15);
+					OnWindowFromStep(e.Delta > 0 ? 15 : -15);
 				e.Handled = true;
 			}
 
@@ -288,18 +288,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnWindowToBack15(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedB(-15);
+				OnWindowToStep(-15);
 			}
 
 			internal void OnWindowToForward15(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedB(15);
+				OnWindowToStep(15);
 			}
 
 			internal void OnWindowToWheel(object sender, MouseWheelEventArgs e)
 			{
 				if (Owner.SectionBorderB.IsEnabled)
-					OnIndexChangedB(e.Delta > 0 ? 15 : -15);
+					OnWindowToStep(e.Delta > 0 ? 15 : -15);
 				e.Handled = true;
 			}
 
@@ -322,18 +322,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnUsOpenLockDecrement(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedC(-1);
+				OnUsOpenLockStep(-1);
 			}
 
 			internal void OnUsOpenLockIncrement(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedC(1);
+				OnUsOpenLockStep(1);
 			}
 
 			internal void OnUsOpenLockWheel(object sender, MouseWheelEventArgs e)
 			{
 				if (Owner.SummaryBorder.IsEnabled)
-					OnIndexChangedC(e.Delta > 0 ? 1 : -1);
+					OnUsOpenLockStep(e.Delta > 0 ? 1 : -1);
 				e.Handled = true;
 			}
 
@@ -342,7 +342,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.UsOpenLockEnabled = enabled;
 				Owner.SaveUsOpenLock(Owner.UsOpenLockEnabled, Owner.UsOpenLockDurationMin);
 				Owner.RefreshLockSummary();
-				OnFifthToggled(enabled);
+				OnUsOpenLockEnabledChanged(enabled);
 				if (enabled)
 					Owner.LogUsOpenLock();
 			}
@@ -363,18 +363,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnNewsLockDecrement(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedD(-1);
+				OnNewsLockStep(-1);
 			}
 
 			internal void OnNewsLockIncrement(object sender, RoutedEventArgs e)
 			{
-				OnIndexChangedD(1);
+				OnNewsLockStep(1);
 			}
 
 			internal void OnNewsLockWheel(object sender, MouseWheelEventArgs e)
 			{
 				if (Owner.BodyRightBorder.IsEnabled)
-					OnIndexChangedD(e.Delta > 0 ? 1 : -1);
+					OnNewsLockStep(e.Delta > 0 ? 1 : -1);
 				e.Handled = true;
 			}
 
@@ -387,7 +387,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				if (enabled)
 					Owner.UpdateNewsState();
 				Owner.RefreshLockSummary();
-				OnNewsLockToggled(enabled);
+				OnNewsLockEnabledChanged(enabled);
 			}
 
 			internal void ApplyLockAccent(bool active)
@@ -398,12 +398,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// This runs inline if the caller is already on the border's UI thread. Otherwise
 				// it marshals the call with Invoke, which blocks the caller until the brush has
 				// been applied.
-				if (ChartOverlayBorder.Dispatcher.CheckAccess())
+				if (LockAccentStrip.Dispatcher.CheckAccess())
 				{
 					apply();
 					return;
 				}
-				ChartOverlayBorder.Dispatcher.Invoke(apply);
+				LockAccentStrip.Dispatcher.Invoke(apply);
 			}
 
 			internal void OnLockHeaderClicked(object sender, MouseButtonEventArgs e)
@@ -416,7 +416,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				CollapsibleBody.Visibility = collapsed ? Visibility.Collapsed : Visibility.Visible;
 				// The callback receives the expanded state, which is the inverse of the collapsed
 				// flag.
-				OnLockCollapsedChanged(!collapsed);
+				OnLockExpandedChanged(!collapsed);
 				e.Handled = true;
 			}
 
@@ -505,7 +505,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnSizingHeaderClicked(object sender, MouseButtonEventArgs e)
 			{
 				Owner.PositionSizingCollapsed = !Owner.PositionSizingCollapsed;
-				OnRefresh();
+				OnSizingCollapsedChanged();
 				Owner.UpdateHeaderState();
 				e.Handled = true;
 			}
@@ -517,7 +517,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// refresh and visibility calls below, so those calls run on the final state.
 				if (enabled && Owner.PositionSizingCollapsed)
 					Owner.PositionSizingCollapsed = false;
-				OnRefresh();
+				OnSizingCollapsedChanged();
 				Owner.SetSizingButtonsState();
 				Owner.UpdatePositionSizingVisibility();
 				Owner.UpdatePositionGridVisibility();
@@ -778,7 +778,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnStopMgmtToggled(bool collapsed)
 			{
 				Owner.StopMgmtCollapsed = collapsed;
-				OnRowsToggled(collapsed, HiddenRows);
+				OnRowsToggled(collapsed, StopMgmtRows);
 				Owner.UpdateBreakEvenPanel();
 			}
 
@@ -908,7 +908,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// The delegate is created once and cached in OnRefreshAlt, so repeated toggles
 				// reuse the same instance. InvokeAsync only queues the refresh and returns without
 				// waiting for it.
-				Owner.ChartControl.Dispatcher.InvokeAsync(OnRefreshAlt ?? (OnRefreshAlt = RefreshPriceLabelsOnChart));
+				Owner.ChartControl.Dispatcher.InvokeAsync(OnPriceLabelsRefresh ?? (OnPriceLabelsRefresh = RefreshPriceLabelsOnChart));
 			}
 
 			internal void RefreshPriceLabelsOnChart()
@@ -987,14 +987,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				// off, the first when the line is on but not extended, and Full when it is on and
 				// extended.
 				PriceLineNoneButton.Background = !Owner.PriceLineEnabled ? PriceLineActiveBrush : PriceLineInactiveBrush;
-				FirstButton.Background = Owner.PriceLineEnabled && !Owner.PriceLineExtendFull ? PriceLineActiveBrush : PriceLineInactiveBrush;
+				PriceLineOnButton.Background = Owner.PriceLineEnabled && !Owner.PriceLineExtendFull ? PriceLineActiveBrush : PriceLineInactiveBrush;
 				PriceLineFullButton.Background = Owner.PriceLineEnabled && Owner.PriceLineExtendFull ? PriceLineActiveBrush : PriceLineInactiveBrush;
 			}
 
 			internal void OnPriceLineNoneClicked(object sender, RoutedEventArgs e)
 			{
 				Owner.PriceLineEnabled = false;
-				OnApply();
+				OnPriceLineChanged();
 				// The repaint is skipped when ChartControl is null, and any exception from it is
 				// ignored.
 				try
@@ -1010,7 +1010,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			{
 				Owner.PriceLineEnabled = true;
 				Owner.PriceLineExtendFull = false;
-				OnApply();
+				OnPriceLineChanged();
 				try
 				{
 					Owner.ChartControl?.InvalidateVisual();
@@ -1024,7 +1024,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			{
 				Owner.PriceLineEnabled = true;
 				Owner.PriceLineExtendFull = true;
-				OnApply();
+				OnPriceLineChanged();
 				try
 				{
 					Owner.ChartControl?.InvalidateVisual();

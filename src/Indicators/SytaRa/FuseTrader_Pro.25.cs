@@ -23,9 +23,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // The active unit gets HoverBrush and the other two get PressedBrush, so exactly
                 // one button stands out.
-                ThirdButton.Background  = (Owner.DisplayUnit == FTPDisplayUnit.Currency) ? HoverBrush : PressedBrush;
-                FourthButton.Background = (Owner.DisplayUnit == FTPDisplayUnit.Ticks)    ? HoverBrush : PressedBrush;
-                FifthButton.Background  = (Owner.DisplayUnit == FTPDisplayUnit.Points)   ? HoverBrush : PressedBrush;
+                CurrencyUnitButton.Background  = (Owner.DisplayUnit == FTPDisplayUnit.Currency) ? UnitActiveBrush : UnitInactiveBrush;
+                TicksUnitButton.Background = (Owner.DisplayUnit == FTPDisplayUnit.Ticks)    ? UnitActiveBrush : UnitInactiveBrush;
+                PointsUnitButton.Background  = (Owner.DisplayUnit == FTPDisplayUnit.Points)   ? UnitActiveBrush : UnitInactiveBrush;
             }
             internal void ApplyDisplayUnit(FTPDisplayUnit unit)
             {
@@ -34,7 +34,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // The unit is stored before any refresh runs, so every panel below reads the new
                 // unit.
                 Owner.DisplayUnit = unit;
-                OnReset.Invoke();
+                OnDisplayUnitApplied.Invoke();
                 Owner.RefreshRiskPanel();
                 Owner.RefreshPositionPanel();
                 Owner.priceLabelsKey = global::Localization.UiStrings.C();
@@ -208,7 +208,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetBreakEven1(int value)
             {
                 Owner.BE1 = value;
-                SixthButton.Content = "BE1  +" + Owner.BE1.ToString();
+                BreakEven1Button.Content = "BE1  +" + Owner.BE1.ToString();
                 Owner.SaveSettingsValues();
             }
             internal int GetBreakEven2()
@@ -218,7 +218,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetBreakEven2(int value)
             {
                 Owner.BE2 = value;
-                SeventhButton.Content = "BE2  +" + Owner.BE2.ToString();
+                BreakEven2Button.Content = "BE2  +" + Owner.BE2.ToString();
                 Owner.SaveSettingsValues();
             }
             internal int GetBreakEven3()
@@ -228,7 +228,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetBreakEven3(int value)
             {
                 Owner.BE3 = value;
-                EighthButton.Content = "BE3  +" + Owner.BE3.ToString();
+                BreakEven3Button.Content = "BE3  +" + Owner.BE3.ToString();
                 Owner.SaveSettingsValues();
             }
             internal int GetMaxLossTicks()
@@ -238,7 +238,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetMaxLossTicks(int value)
             {
                 Owner.MaxLossTicks = value;
-                NinthButton.Content = "Max Loss  " + Owner.MaxLossTicks.ToString();
+                MaxLossButton.Content = "Max Loss  " + Owner.MaxLossTicks.ToString();
                 Owner.SaveSettingsValues();
             }
             internal int GetTrailing1()
@@ -332,10 +332,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // FeeCover highlights EleventhButton, hides LeftPanel and shows RightPanel.
                 // Manual does the reverse, so only one of the two panels is ever visible.
                 bool feeCover = Owner.AutoBEOffsetMode == FTPAutoBEOffsetMode.FeeCover;
-                TenthButton.Background    = feeCover ? HighlightBrush : GlowBrush;
-                EleventhButton.Background = feeCover ? GlowBrush  : HighlightBrush;
-                LeftPanel.Visibility   = feeCover ? Visibility.Collapsed : Visibility.Visible;
-                RightPanel.Visibility     = feeCover ? Visibility.Visible   : Visibility.Collapsed;
+                ManualOffsetButton.Background    = feeCover ? OffsetModeInactiveBrush : OffsetModeActiveBrush;
+                FeeCoverOffsetButton.Background = feeCover ? OffsetModeActiveBrush  : OffsetModeInactiveBrush;
+                ManualOffsetPanel.Visibility   = feeCover ? Visibility.Collapsed : Visibility.Visible;
+                FeeCoverPanel.Visibility     = feeCover ? Visibility.Visible   : Visibility.Collapsed;
             }
             internal void OnManualOffsetClick(object sender, RoutedEventArgs e)
             {
@@ -343,14 +343,14 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // the new mode.
                 Owner.AutoBEOffsetMode = FTPAutoBEOffsetMode.Manual;
                 Owner.SaveSettingsValues();
-                OnLayoutChanged.Invoke();
+                OnOffsetModeChanged.Invoke();
                 Owner.RefreshStopPanel();
             }
             internal void OnFeeCoverOffsetClick(object sender, RoutedEventArgs e)
             {
                 Owner.AutoBEOffsetMode = FTPAutoBEOffsetMode.FeeCover;
                 Owner.SaveSettingsValues();
-                OnLayoutChanged.Invoke();
+                OnOffsetModeChanged.Invoke();
                 Owner.RefreshStopPanel();
             }
             /// <summary>
@@ -359,23 +359,23 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// </summary>
             internal void RefreshAllValues()
             {
-                SixthButton.Content = "BE1  +" + Owner.BE1.ToString();
-                SeventhButton.Content = "BE2  +" + Owner.BE2.ToString();
-                EighthButton.Content = "BE3  +" + Owner.BE3.ToString();
-                NinthButton.Content = "Max Loss  " + Owner.MaxLossTicks.ToString();
+                BreakEven1Button.Content = "BE1  +" + Owner.BE1.ToString();
+                BreakEven2Button.Content = "BE2  +" + Owner.BE2.ToString();
+                BreakEven3Button.Content = "BE3  +" + Owner.BE3.ToString();
+                MaxLossButton.Content = "Max Loss  " + Owner.MaxLossTicks.ToString();
                 Owner.Trail1Button.Content = "TR1  " + Owner.Target1.ToString();
                 Owner.Trail2Button.Content = "TR2  " + Owner.Target2.ToString();
                 Owner.BarTrailButton.Content = string.Format("Lookback {0} candles", Owner.SmartCandlesBack);
-                OnRowAdded.Invoke(SettingsGrid, Owner.BE1);
-                OnRowAdded.Invoke(RiskGrid, Owner.BE2);
-                OnRowAdded.Invoke(TargetGrid, Owner.BE3);
-                OnRowAdded.Invoke(DcaGrid, Owner.MaxLossTicks);
-                OnRowAdded.Invoke(FirstSectionGrid, Owner.Target1);
-                OnRowAdded.Invoke(SecondSectionGrid, Owner.Target2);
-                OnRowAdded.Invoke(ThirdSectionGrid, Owner.SmartCandlesBack);
-                OnRowAdded.Invoke(FourthSectionGrid, Owner.SmartOffsetTicks);
-                OnRowAdded.Invoke(FifthSectionGrid, Owner.panelAutoBETicks);
-                OnRowAdded.Invoke(SixthSectionGrid, Owner.ProgressIndex);
+                ShowStepperValue.Invoke(BreakEven1Row, Owner.BE1);
+                ShowStepperValue.Invoke(BreakEven2Row, Owner.BE2);
+                ShowStepperValue.Invoke(BreakEven3Row, Owner.BE3);
+                ShowStepperValue.Invoke(MaxLossRow, Owner.MaxLossTicks);
+                ShowStepperValue.Invoke(Trail1Row, Owner.Target1);
+                ShowStepperValue.Invoke(Trail2Row, Owner.Target2);
+                ShowStepperValue.Invoke(CandlesBackRow, Owner.SmartCandlesBack);
+                ShowStepperValue.Invoke(SmartOffsetRow, Owner.SmartOffsetTicks);
+                ShowStepperValue.Invoke(AutoBETriggerRow, Owner.panelAutoBETicks);
+                ShowStepperValue.Invoke(AutoBEOffsetRow, Owner.ProgressIndex);
                 // ProgressText and ProgressLabel may not exist yet, so each is checked for null.
                 // They show fallbackOffset and ProgressIndex with the UiStrings.ms() suffix.
                 if (Owner.ProgressText != null)
@@ -386,7 +386,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 {
                     Owner.ProgressLabel.Text = Owner.ProgressIndex.ToString() + global::Localization.UiStrings.ms();
                 }
-                OnLayoutChanged.Invoke();
+                OnOffsetModeChanged.Invoke();
             }
             /// <summary>
             /// Builds a collapsible section. The expanded state is read through the isExpanded
@@ -486,11 +486,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// </summary>
             internal bool GetStopSettingsExpanded()
             {
-                return IsCollapsed;
+                return IsStopSettingsExpanded;
             }
             internal void SetStopSettingsExpanded(bool value)
             {
-                IsCollapsed = value;
+                IsStopSettingsExpanded = value;
             }
             /// <summary>
             /// level is 1-based. LevelTexts and TickLabels are indexed with level - 1, so level 0
@@ -530,7 +530,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 };
                 // The card is already added to ModePanel here. A WPF element can have only one
                 // parent, so callers must not add the returned border elsewhere.
-                ModePanel.Children.Add(border);
+                LevelCardPanel.Children.Add(border);
                 return border;
             }
             internal void OnPresetSectionEditClick(object sender, RoutedEventArgs e)
@@ -539,11 +539,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             internal bool GetPresetsExpanded()
             {
-                return IsLocked;
+                return IsPresetsExpanded;
             }
             internal void SetPresetsExpanded(bool value)
             {
-                IsLocked = value;
+                IsPresetsExpanded = value;
             }
             internal void OnCopySettingsClick(object sender, RoutedEventArgs e)
             {
@@ -597,11 +597,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             internal bool GetLicenseExpanded()
             {
-                return IsExpanded;
+                return IsLicenseExpanded;
             }
             internal void SetLicenseExpanded(bool value)
             {
-                IsExpanded = value;
+                IsLicenseExpanded = value;
             }
             /// <summary>
             /// Inverts DisplayCollapsed: expanded means not collapsed.
@@ -703,11 +703,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // These scalper handlers raise ClickEvent on another button, so that button's own
                 // Click handlers run as if it had been clicked.
-                SeventhButtonAlt.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                BuyMarketButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
             internal void OnScalperSellClick(object sender, RoutedEventArgs e)
             {
-                EighthButtonAlt.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                SellMarketButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
             internal void OnScalperBuyClickModeClick(object sender, RoutedEventArgs e)
             {
@@ -751,7 +751,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             internal void OnScalperCloseAllClick(object sender, RoutedEventArgs e)
             {
-                NinthButtonAlt.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
+                QuickHundredButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             }
             /// <summary>
             /// tab 0 is the main layout, 1 scalper and 2 settings. Any other value leaves every row
@@ -795,7 +795,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 }
                 // The delegate is cached in OnPairChanged on first use. If OnPairChanged is
                 // already set, that delegate is used instead of HideRowsInRange.
-                Action<int, int> hideRows = OnPairChanged ?? (OnPairChanged = new Action<int, int>(HideRowsInRange));
+                Action<int, int> hideRows = OnHideRows ?? (OnHideRows = new Action<int, int>(HideRowsInRange));
                 // Every element in overlayElements is shown again and the list emptied, so this
                 // tab's hiding starts from nothing.
                 foreach (UIElement child in Owner.overlayElements)
@@ -821,13 +821,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.overlayGrid.RowDefinitions[45].Height = new GridLength(0.0);
                 // The settings tab shows SecondStatusPanel and the scalper tab shows
                 // FirstStatusPanel.
-                SecondStatusPanel.Visibility = (settingsTab ? Visibility.Visible : Visibility.Collapsed);
-                FirstStatusPanel.Visibility = (scalperTab ? Visibility.Visible : Visibility.Collapsed);
+                SettingsPanel.Visibility = (settingsTab ? Visibility.Visible : Visibility.Collapsed);
+                ScalperPanel.Visibility = (scalperTab ? Visibility.Visible : Visibility.Collapsed);
                 // Collapse states are reapplied after the heights above are restored from
                 // RowHeights. The settings tab reapplies none.
                 if (tab == 0)
                 {
-                    OnRowsToggled.Invoke(Owner.StopMgmtCollapsed, HiddenRows);
+                    OnRowsToggled.Invoke(Owner.StopMgmtCollapsed, StopMgmtRows);
                     OnRowsToggled.Invoke(Owner.BarCounterCollapsed, CounterRows);
                 }
                 else if (scalperTab)
@@ -841,12 +841,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // The highlighted tab gets the dark fill and white text, and the others get a
                 // transparent fill and muted text. First is tab 0, Second is scalper, and
                 // ThirdStatusBorder with ThirdStatusText is settings.
-                FirstStatusBorder.Background = ((tab == 0) ? new SolidColorBrush(color) : Brushes.Transparent);
-                FirstStatusText.Foreground = ((tab == 0) ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
-                SecondStatusBorder.Background = (scalperTab ? new SolidColorBrush(color) : Brushes.Transparent);
-                SecondStatusText.Foreground = (scalperTab ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
-                ThirdStatusBorder.Background = (settingsTab ? new SolidColorBrush(color) : Brushes.Transparent);
-                ThirdStatusText.Foreground = (settingsTab ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
+                TradeTabBorder.Background = ((tab == 0) ? new SolidColorBrush(color) : Brushes.Transparent);
+                TradeTabText.Foreground = ((tab == 0) ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
+                ScalperTabBorder.Background = (scalperTab ? new SolidColorBrush(color) : Brushes.Transparent);
+                ScalperTabText.Foreground = (scalperTab ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
+                SettingsTabBorder.Background = (settingsTab ? new SolidColorBrush(color) : Brushes.Transparent);
+                SettingsTabText.Foreground = (settingsTab ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
             }
         }
     }

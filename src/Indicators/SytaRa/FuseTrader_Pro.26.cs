@@ -28,7 +28,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 foreach (UIElement element in Owner.overlayGrid.Children)
                 {
                     int row = Grid.GetRow(element);
-                    if (row >= firstRow && row <= lastRow && row != 42 && element != FirstStatusPanel && element.Visibility == Visibility.Visible)
+                    if (row >= firstRow && row <= lastRow && row != 42 && element != ScalperPanel && element.Visibility == Visibility.Visible)
                     {
                         element.Visibility = Visibility.Collapsed;
                         Owner.overlayElements.Add(element);
@@ -42,19 +42,19 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// </summary>
             internal void SelectFirstTab(object sender, MouseButtonEventArgs e)
             {
-                OnIndexChangedE(0);
+                OnTabSelected(0);
                 e.Handled = true;
             }
 
             internal void SelectSecondTab(object sender, MouseButtonEventArgs e)
             {
-                OnIndexChangedE(1);
+                OnTabSelected(1);
                 e.Handled = true;
             }
 
             internal void SelectThirdTab(object sender, MouseButtonEventArgs e)
             {
-                OnIndexChangedE(2);
+                OnTabSelected(2);
                 e.Handled = true;
             }
 
@@ -64,7 +64,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// </summary>
             internal void SelectAndFocus()
             {
-                OnIndexChangedE(2);
+                OnTabSelected(2);
                 Action command;
                 if (Owner.commandMap.TryGetValue(UiStrings.NoteCommandKey(), out command))
                 {
@@ -145,7 +145,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             internal void ApplyBackground()
             {
-                Context.ChartOverlayBorder.Background = TargetBrush;
+                Context.LockAccentStrip.Background = TargetBrush;
             }
         }
 
@@ -327,7 +327,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private sealed class RangeBorderContext
         {
             public FuseTrader_Pro Owner;
-            public List<Border> Splitters;
+            public List<Border> AccentStrips;
 
             /// <summary>
             /// A row outside the grid's row definitions counts as not Auto instead of throwing.
@@ -346,7 +346,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// 3..6 give a span of 4. It ignores hit testing, so clicks reach the controls beneath.
             /// The strip is recorded in Splitters as well as added to the grid.
             /// </summary>
-            internal void AddSplitter(int firstRow, int lastRow)
+            internal void AddAccentStrip(int firstRow, int lastRow)
             {
                 Border splitter = new Border
                 {
@@ -360,7 +360,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Grid.SetRowSpan(splitter, lastRow - firstRow + 1);
                 Grid.SetColumn(splitter, 0);
                 Owner.overlayGrid.Children.Add(splitter);
-                Splitters.Add(splitter);
+                AccentStrips.Add(splitter);
             }
         }
 
@@ -400,7 +400,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private sealed class AlignmentToggle
+        private sealed class ToggleSwitchState
         {
             public bool IsToggled;
             public Border Track;

@@ -46,10 +46,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			h.InactiveBrush = Brushes.White;
 			h.PriceLineActiveBrush = new SolidColorBrush(Color.FromRgb(70, 90, 140));
 			h.PriceLineInactiveBrush = new SolidColorBrush(Color.FromRgb(42, 46, 62));
-			h.HoverBrush = h.PriceLineActiveBrush;
-			h.PressedBrush = h.PriceLineInactiveBrush;
-			h.GlowBrush = h.PriceLineActiveBrush;
-			h.HighlightBrush = h.PriceLineInactiveBrush;
+			h.UnitActiveBrush = h.PriceLineActiveBrush;
+			h.UnitInactiveBrush = h.PriceLineInactiveBrush;
+			h.OffsetModeActiveBrush = h.PriceLineActiveBrush;
+			h.OffsetModeInactiveBrush = h.PriceLineInactiveBrush;
 			h.IsHardMode = LockIsHard;
 
 			ButtonStyle = GetButtonStyle();
@@ -63,32 +63,32 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// The handlers call back into one another through these delegates.
 			h.OnHardModeChanged = h.SetRiskLockVisible;
 			h.OnDcaProtectionChanged = h.SetDcaLockVisible;
-			h.OnStepChanged = h.AdjustDcaAdds;
-			h.OnFirstToggled = h.ApplyMaxLossEnabled;
-			h.OnDailyTargetToggled = h.ApplyDailyTargetEnabled;
-			h.OnCountA = h.OnMaxPositionChanged;
-			h.OnThirdToggled = h.ApplyTradeLossEnabled;
-			h.OnCountB = h.OnTradeLossStepChanged;
+			h.OnDcaAddsStep = h.AdjustDcaAdds;
+			h.OnMaxLossEnabledChanged = h.ApplyMaxLossEnabled;
+			h.OnDailyTargetEnabledChanged = h.ApplyDailyTargetEnabled;
+			h.OnMaxPositionStep = h.OnMaxPositionChanged;
+			h.OnTradeLossEnabledChanged = h.ApplyTradeLossEnabled;
+			h.OnTradeLossStep = h.OnTradeLossStepChanged;
 			h.OnTimeChanged = h.OnTimeSpanChanged;
-			h.OnFourthToggled = h.ApplyTradingWindowEnabled;
+			h.OnTradingWindowEnabledChanged = h.ApplyTradingWindowEnabled;
 			h.FormatMinutes = FormatMinutesOfDay;
-			h.OnIndexChangedA = h.OnWindowFromChanged;
-			h.OnIndexChangedB = h.OnWindowToChanged;
-			h.OnIndexChangedC = h.OnUsOpenLockDurationChanged;
-			h.OnFifthToggled = h.ApplyUsOpenLockEnabled;
-			h.OnIndexChangedD = h.OnNewsLockWindowChanged;
-			h.OnNewsLockToggled = h.ApplyNewsLockEnabled;
-			h.OnLockCollapsedChanged = h.ApplyLockAccent;
-			h.OnRefresh = h.ApplySizingArrowRotation;
+			h.OnWindowFromStep = h.OnWindowFromChanged;
+			h.OnWindowToStep = h.OnWindowToChanged;
+			h.OnUsOpenLockStep = h.OnUsOpenLockDurationChanged;
+			h.OnUsOpenLockEnabledChanged = h.ApplyUsOpenLockEnabled;
+			h.OnNewsLockStep = h.OnNewsLockWindowChanged;
+			h.OnNewsLockEnabledChanged = h.ApplyNewsLockEnabled;
+			h.OnLockExpandedChanged = h.ApplyLockAccent;
+			h.OnSizingCollapsedChanged = h.ApplySizingArrowRotation;
 			h.OnRowsToggled = h.SetRowsVisible;
-			h.OnApply = h.ApplyPriceLineButtons;
-			h.OnReset = h.RefreshDisplayUnitButtons;
+			h.OnPriceLineChanged = h.ApplyPriceLineButtons;
+			h.OnDisplayUnitApplied = h.RefreshDisplayUnitButtons;
 			h.OnUnitChanged = h.ApplyDisplayUnit;
 			h.CreateTextBlock = h.BuildSectionLabel;
 			h.CreateBorder = h.CreateStatusBadge;
-			h.OnLayoutChanged = h.UpdateOffsetModeButtons;
-			h.OnRowAdded = SetStepperValue;
-			h.OnIndexChangedE = h.ApplyTabLayout;
+			h.OnOffsetModeChanged = h.UpdateOffsetModeButtons;
+			h.ShowStepperValue = SetStepperValue;
+			h.OnTabSelected = h.ApplyTabLayout;
 
 			// Four equal columns; rows 0..45 as ApplyTabLayout addresses them. Rows 8, 9, 15,
 			// 19, 20 and 29..45 start at zero height (19 and 20 are sized by UpdateBreakEvenPanel).
@@ -102,7 +102,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				h.RowHeights[row] = GridLength.Auto;
 			for (int i = 0; i < 46; i++)
 				overlayGrid.RowDefinitions.Add(new RowDefinition { Height = h.RowHeights[i] });
-			h.HiddenRows = new[] { 17, 18, 21, 22 };
+			h.StopMgmtRows = new[] { 17, 18, 21, 22 };
 			h.CounterRows = new[] { 28 };
 
 			PrepareTabStrip(h, font);
@@ -118,7 +118,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			StackPanel scrollContent = new StackPanel();
 			scrollContent.Children.Add(overlayGrid);
-			scrollContent.Children.Add(h.SecondStatusPanel);
+			scrollContent.Children.Add(h.SettingsPanel);
 			ContentScroller = new ScrollViewer
 			{
 				Content = scrollContent,
@@ -151,7 +151,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			SetSizingButtonsState();
 			UpdateWindowVisibility();
 			RefreshWindowLabel();
-			UpdateTargetButtons();
+			UpdateTrailButtons();
 			UpdateDirectionButtons();
 		}
 
@@ -265,15 +265,15 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			Grid tabs = new Grid { Margin = new Thickness(0, 2, 0, 4) };
 			for (int i = 0; i < 3; i++)
 				tabs.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-			h.FirstStatusBorder = CreatePanelTab("Trade", font, 0, out h.FirstStatusText);
-			h.SecondStatusBorder = CreatePanelTab("Scalper", font, 1, out h.SecondStatusText);
-			h.ThirdStatusBorder = CreatePanelTab("Settings", font, 2, out h.ThirdStatusText);
-			h.FirstStatusBorder.MouseLeftButtonDown += h.SelectFirstTab;
-			h.SecondStatusBorder.MouseLeftButtonDown += h.SelectSecondTab;
-			h.ThirdStatusBorder.MouseLeftButtonDown += h.SelectThirdTab;
-			tabs.Children.Add(h.FirstStatusBorder);
-			tabs.Children.Add(h.SecondStatusBorder);
-			tabs.Children.Add(h.ThirdStatusBorder);
+			h.TradeTabBorder = CreatePanelTab("Trade", font, 0, out h.TradeTabText);
+			h.ScalperTabBorder = CreatePanelTab("Scalper", font, 1, out h.ScalperTabText);
+			h.SettingsTabBorder = CreatePanelTab("Settings", font, 2, out h.SettingsTabText);
+			h.TradeTabBorder.MouseLeftButtonDown += h.SelectFirstTab;
+			h.ScalperTabBorder.MouseLeftButtonDown += h.SelectSecondTab;
+			h.SettingsTabBorder.MouseLeftButtonDown += h.SelectThirdTab;
+			tabs.Children.Add(h.TradeTabBorder);
+			tabs.Children.Add(h.ScalperTabBorder);
+			tabs.Children.Add(h.SettingsTabBorder);
 			PlaceInOverlay(tabs, 0, 0, 4);
 		}
 
@@ -314,7 +314,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			PlaceInOverlay(qtyGrid, 1, 0, 3);
 
 			// ReadOrderParameters reads Gtc only from an item equal to UiStrings.Qv().
-			TimeInForceCombo = h.CreateModeCombo();
+			TimeInForceCombo = h.CreatePanelCombo();
 			TimeInForceCombo.Items.Add(TimeInForce.Day.ToString());
 			TimeInForceCombo.Items.Add(UiStrings.Qv());
 			TimeInForceCombo.SelectedIndex = 0;
@@ -332,7 +332,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				PlaceInOverlay(chip, 2, i, 1);
 			}
 
-			FilterCombo = h.CreateModeCombo();
+			FilterCombo = h.CreatePanelCombo();
 			FilterCombo.SelectionChanged += h.OnPresetSelectionChanged;
 			PlaceInOverlay(FilterCombo, 3, 0, 3);
 			Button editPresets = CreatePanelButton(UiStrings.Sr(), ButtonStyle, h.ActiveBrush, h.OnEditPresetsClicked);
@@ -345,7 +345,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			riskLines.Children.Add(MaxText);
 			PlaceInOverlay(riskLines, 4, 0, 4);
 
-			QuantityCombo = h.CreateModeCombo();
+			QuantityCombo = h.CreatePanelCombo();
 			QuantityCombo.SelectionChanged += h.OnAccountSelectionChanged;
 			PlaceInOverlay(QuantityCombo, 5, 0, 4);
 		}
@@ -357,10 +357,10 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private void PrepareScalperPanel(PanelHandlers h, FontFamily font)
 		{
 			StackPanel panel = new StackPanel { Margin = new Thickness(0, 2, 0, 2), Visibility = Visibility.Collapsed };
-			h.FirstStatusPanel = panel;
+			h.ScalperPanel = panel;
 
 			CountText = CreatePanelText(UiStrings.Dash(), font, 11, Brushes.White);
-			SortCombo = h.CreateModeCombo();
+			SortCombo = h.CreatePanelCombo();
 			panel.Children.Add(CreatePanelColumns(CountText, SortCombo));
 
 			TabButtonC = CreatePanelButton(UiStrings.Tq(), ButtonStyle, h.ButtonBackground, h.OnScalperBuyClickModeClick);
@@ -397,7 +397,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		private void PrepareSizingRows(PanelHandlers h, FontFamily font)
 		{
-			foreach (Border strip in BuildRangeBorders(new[] { 6, 7 }))
+			foreach (Border strip in BuildAccentStrips(new[] { 6, 7 }))
 				strip.Background = expandedHeaderBrush;
 			h.SizingArrow = new TextBlock
 			{
@@ -457,7 +457,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private void PrepareOrderRows(PanelHandlers h, FontFamily font)
 		{
 			overlayGrid.Children.Add(CreateSectionLabel("Orders", 10));
-			ProcessRanges(new[] { 11, 12, 13, 14 });
+			AddDividerRowRuns(new[] { 11, 12, 13, 14 });
 
 			Style buyStyle = CreateAccentButtonStyle(new SolidColorBrush(Color.FromRgb(18, 115, 72)), new SolidColorBrush(Color.FromRgb(22, 160, 80)));
 			Style sellStyle = CreateAccentButtonStyle(new SolidColorBrush(Color.FromRgb(155, 32, 42)), new SolidColorBrush(Color.FromRgb(200, 40, 55)));
@@ -465,11 +465,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			SolidColorBrush sellBack = new SolidColorBrush(Color.FromArgb(90, 155, 32, 42));
 			EquityText = CreatePanelText(UiStrings.PriceDash(), font, 10, Brushes.White);
 			DrawdownText = CreatePanelText(UiStrings.PriceDash(), font, 10, Brushes.White);
-			h.SeventhButtonAlt = CreatePanelButton(CreatePanelCaption(UiStrings.nn(), EquityText, font), buyStyle, buyBack, h.OnBuyMarketClicked);
+			h.BuyMarketButton = CreatePanelButton(CreatePanelCaption(UiStrings.nn(), EquityText, font), buyStyle, buyBack, h.OnBuyMarketClicked);
 			Button buyLimit = CreatePanelButton(UiStrings.uS(), buyStyle, buyBack, h.OnBuyLimitClicked);
 			Button sellLimit = CreatePanelButton(UiStrings.ur(), sellStyle, sellBack, h.OnSellLimitClicked);
-			h.EighthButtonAlt = CreatePanelButton(CreatePanelCaption(UiStrings.uq(), DrawdownText, font), sellStyle, sellBack, h.OnSellMarketClicked);
-			Button[] orderButtons = { h.SeventhButtonAlt, buyLimit, sellLimit, h.EighthButtonAlt };
+			h.SellMarketButton = CreatePanelButton(CreatePanelCaption(UiStrings.uq(), DrawdownText, font), sellStyle, sellBack, h.OnSellMarketClicked);
+			Button[] orderButtons = { h.BuyMarketButton, buyLimit, sellLimit, h.SellMarketButton };
 			for (int i = 0; i < 4; i++)
 			{
 				orderButtons[i].MinHeight = 36;
@@ -492,11 +492,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			PlaceInOverlay(cancelPending, 13, 3, 1);
 
 			Button closeHalf = CreatePanelButton("50%", ButtonStyle, h.ActiveBrush, h.OnQuickHalfClicked);
-			h.NinthButtonAlt = CreatePanelButton("100%", ButtonStyle, new SolidColorBrush(Color.FromRgb(148, 33, 52)), h.OnQuickHundredClicked);
+			h.QuickHundredButton = CreatePanelButton("100%", ButtonStyle, new SolidColorBrush(Color.FromRgb(148, 33, 52)), h.OnQuickHundredClicked);
 			PlaceInOverlay(closeHalf, 14, 0, 2);
-			PlaceInOverlay(h.NinthButtonAlt, 14, 2, 2);
+			PlaceInOverlay(h.QuickHundredButton, 14, 2, 2);
 
-			foreach (Button b in new[] { h.SeventhButtonAlt, buyLimit, sellLimit, h.EighthButtonAlt, TabButtonA, TabButtonB, buyAdd, sellAdd })
+			foreach (Button b in new[] { h.BuyMarketButton, buyLimit, sellLimit, h.SellMarketButton, TabButtonA, TabButtonB, buyAdd, sellAdd })
 				actionButtons.Add(b);
 		}
 
@@ -507,13 +507,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		private void PrepareStopRows(PanelHandlers h, FontFamily font)
 		{
 			overlayGrid.Children.Add(CreateCollapsibleHeader("Breakeven · Trailing", 16, h.GetStopMgmtCollapsed, h.OnStopMgmtToggled));
-			BuildRangeBorderSet(new[] { 17, 18, 21, 22 });
+			BuildDividerBands(new[] { 17, 18, 21, 22 });
 
 			SolidColorBrush idle = new SolidColorBrush(Color.FromRgb(42, 46, 62));
-			h.SixthButton = AddPanelButton("BE1  +" + BE1.ToString(), idle, 17, 0, ButtonStyle, h.OnBreakEvenOneClicked);
-			h.SeventhButton = AddPanelButton("BE2  +" + BE2.ToString(), idle, 17, 1, ButtonStyle, h.OnBreakEvenTwoClicked);
-			h.EighthButton = AddPanelButton("BE3  +" + BE3.ToString(), idle, 17, 2, ButtonStyle, h.OnBreakEvenThreeClicked);
-			h.NinthButton = AddPanelButton("Max Loss  " + MaxLossTicks.ToString(), idle, 17, 3, ButtonStyle, h.OnMaxLossClicked);
+			h.BreakEven1Button = AddPanelButton("BE1  +" + BE1.ToString(), idle, 17, 0, ButtonStyle, h.OnBreakEvenOneClicked);
+			h.BreakEven2Button = AddPanelButton("BE2  +" + BE2.ToString(), idle, 17, 1, ButtonStyle, h.OnBreakEvenTwoClicked);
+			h.BreakEven3Button = AddPanelButton("BE3  +" + BE3.ToString(), idle, 17, 2, ButtonStyle, h.OnBreakEvenThreeClicked);
+			h.MaxLossButton = AddPanelButton("Max Loss  " + MaxLossTicks.ToString(), idle, 17, 3, ButtonStyle, h.OnMaxLossClicked);
 			Trail1Button = AddPanelButton("TR1  " + Target1.ToString(), idle, 18, 0, ButtonStyle, h.OnTrailingOneClicked);
 			Trail2Button = AddPanelButton("TR2  " + Target2.ToString(), idle, 18, 1, ButtonStyle, h.OnTrailingTwoClicked);
 			BarTrailButton = AddPanelButton(string.Format("Lookback {0} candles", SmartCandlesBack), idle, 18, 2, ButtonStyle, h.OnLookbackTrailClicked);
@@ -604,7 +604,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			headerLine.MouseLeftButtonUp += h.OnLockHeaderClicked;
 			Border accent;
 			Grid lockHeader = WrapWithAccentBar(headerLine, out accent);
-			h.ChartOverlayBorder = accent;
+			h.LockAccentStrip = accent;
 			PlaceInOverlay(lockHeader, 24, 0, 4);
 
 			StackPanel guards = new StackPanel();
@@ -689,7 +689,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			CenterGrid = h.CreateSettingRow("DCA protection (block adding into a loss)", null, PnlText, PnlBorder, null);
 			BidText = CreatePanelText(MaxDcaAddsPerTrade.ToString(), font, 12, Brushes.White);
 			BidText.TextAlignment = TextAlignment.Center;
-			BidBorder = CreatePanelPill(h, BidText, h.OnDecrementClick, h.OnIncrementClick, h.OnDcaAddsWheel);
+			BidBorder = CreatePanelPill(h, BidText, h.OnDcaAddsDecrement, h.OnDcaAddsIncrement, h.OnDcaAddsWheel);
 			StackPanel stack = new StackPanel();
 			stack.Children.Add(CenterGrid);
 			stack.Children.Add(h.CreateLabeledRow("Max adds into a loss per trade", BidBorder));
@@ -833,53 +833,53 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		/// </summary>
 		private void PrepareSettingsPanel(PanelHandlers h, FontFamily font)
 		{
-			h.SecondStatusPanel = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(4, 0, 4, 4) };
-			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Breakeven · Trailing", CreateStopSettings(h, font), h.GetStopSettingsExpanded, h.SetStopSettingsExpanded, tealBrush));
-			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Bracket Presets", CreatePresetSettings(h, font), h.GetPresetsExpanded, h.SetPresetsExpanded, sageBrush));
-			h.SecondStatusPanel.Children.Add(h.BuildToggleSection("Display", CreateDisplaySettings(h, font), h.IsDisplayExpanded, h.SetDisplayExpanded, expandedHeaderBrush));
+			h.SettingsPanel = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(4, 0, 4, 4) };
+			h.SettingsPanel.Children.Add(h.BuildToggleSection("Breakeven · Trailing", CreateStopSettings(h, font), h.GetStopSettingsExpanded, h.SetStopSettingsExpanded, tealBrush));
+			h.SettingsPanel.Children.Add(h.BuildToggleSection("Bracket Presets", CreatePresetSettings(h, font), h.GetPresetsExpanded, h.SetPresetsExpanded, sageBrush));
+			h.SettingsPanel.Children.Add(h.BuildToggleSection("Display", CreateDisplaySettings(h, font), h.IsDisplayExpanded, h.SetDisplayExpanded, expandedHeaderBrush));
 			// SelectAndFocus opens this section through commandMap under NoteCommandKey.
-			h.SecondStatusPanel.Children.Add(h.BuildToggleSection(UiStrings.NoteCommandKey(), CreateLicenseSettings(h, font), h.GetLicenseExpanded, h.SetLicenseExpanded, roseBrush));
+			h.SettingsPanel.Children.Add(h.BuildToggleSection(UiStrings.NoteCommandKey(), CreateLicenseSettings(h, font), h.GetLicenseExpanded, h.SetLicenseExpanded, roseBrush));
 		}
 
 		private UIElement CreateStopSettings(PanelHandlers h, FontFamily font)
 		{
 			StackPanel stack = new StackPanel { Margin = new Thickness(14, 0, 10, 6) };
 			stack.Children.Add(h.BuildSubheader("Breakeven"));
-			h.SettingsGrid = h.BuildStepperRow("BE 1", h.GetBreakEven1, h.SetBreakEven1, 1, 0, 999);
-			h.RiskGrid = h.BuildStepperRow("BE 2", h.GetBreakEven2, h.SetBreakEven2, 1, 0, 999);
-			h.TargetGrid = h.BuildStepperRow("BE 3", h.GetBreakEven3, h.SetBreakEven3, 1, 0, 999);
-			h.DcaGrid = h.BuildStepperRow("SL button: distance from entry (ticks)", h.GetMaxLossTicks, h.SetMaxLossTicks, 1, 1, 999);
-			stack.Children.Add(h.SettingsGrid);
-			stack.Children.Add(h.RiskGrid);
-			stack.Children.Add(h.TargetGrid);
-			stack.Children.Add(h.DcaGrid);
+			h.BreakEven1Row = h.BuildStepperRow("BE 1", h.GetBreakEven1, h.SetBreakEven1, 1, 0, 999);
+			h.BreakEven2Row = h.BuildStepperRow("BE 2", h.GetBreakEven2, h.SetBreakEven2, 1, 0, 999);
+			h.BreakEven3Row = h.BuildStepperRow("BE 3", h.GetBreakEven3, h.SetBreakEven3, 1, 0, 999);
+			h.MaxLossRow = h.BuildStepperRow("SL button: distance from entry (ticks)", h.GetMaxLossTicks, h.SetMaxLossTicks, 1, 1, 999);
+			stack.Children.Add(h.BreakEven1Row);
+			stack.Children.Add(h.BreakEven2Row);
+			stack.Children.Add(h.BreakEven3Row);
+			stack.Children.Add(h.MaxLossRow);
 
 			stack.Children.Add(h.BuildSubheader("Trailing"));
-			h.FirstSectionGrid = h.BuildStepperRow("Tick: Trail 1", h.GetTrailing1, h.SetTrailing1, 1, 1, 999);
-			h.SecondSectionGrid = h.BuildStepperRow("Tick: Trail 2", h.GetTrailing2, h.SetTrailing2, 1, 1, 999);
-			h.ThirdSectionGrid = h.BuildStepperRow("Bar: Candles Back", h.GetSmartCandlesBack, h.SetSmartCandlesBack, 1, 1, 50);
-			h.FourthSectionGrid = h.BuildStepperRow("Bar: Offset (Ticks)", h.GetSmartOffsetTicks, h.SetSmartOffsetTicks, 1, 0, 100);
-			stack.Children.Add(h.FirstSectionGrid);
-			stack.Children.Add(h.SecondSectionGrid);
-			stack.Children.Add(h.ThirdSectionGrid);
-			stack.Children.Add(h.FourthSectionGrid);
+			h.Trail1Row = h.BuildStepperRow("Tick: Trail 1", h.GetTrailing1, h.SetTrailing1, 1, 1, 999);
+			h.Trail2Row = h.BuildStepperRow("Tick: Trail 2", h.GetTrailing2, h.SetTrailing2, 1, 1, 999);
+			h.CandlesBackRow = h.BuildStepperRow("Bar: Candles Back", h.GetSmartCandlesBack, h.SetSmartCandlesBack, 1, 1, 50);
+			h.SmartOffsetRow = h.BuildStepperRow("Bar: Offset (Ticks)", h.GetSmartOffsetTicks, h.SetSmartOffsetTicks, 1, 0, 100);
+			stack.Children.Add(h.Trail1Row);
+			stack.Children.Add(h.Trail2Row);
+			stack.Children.Add(h.CandlesBackRow);
+			stack.Children.Add(h.SmartOffsetRow);
 
 			stack.Children.Add(h.BuildSubheader("Auto-BE: Offset Mode"));
-			h.TenthButton = h.BuildActionButton(FTPAutoBEOffsetMode.Manual.ToString());
-			h.EleventhButton = h.BuildActionButton(FTPAutoBEOffsetMode.FeeCover.ToString());
-			h.TenthButton.Click += h.OnManualOffsetClick;
-			h.EleventhButton.Click += h.OnFeeCoverOffsetClick;
-			stack.Children.Add(CreatePanelColumns(h.TenthButton, h.EleventhButton));
-			h.FifthSectionGrid = h.BuildStepperRow("Auto-BE: Trigger (Profit in Ticks)", h.GetAutoBETrigger, h.SetAutoBETrigger, 1, 1, 999);
-			h.SixthSectionGrid = h.BuildStepperRow("Auto-BE: Stop Offset From Entry (Ticks)", h.GetAutoBEOffset, h.SetAutoBEOffset, 1, -100, 100);
-			h.LeftPanel = new StackPanel();
-			h.LeftPanel.Children.Add(h.FifthSectionGrid);
-			h.LeftPanel.Children.Add(h.SixthSectionGrid);
-			h.RightPanel = new StackPanel();
-			h.RightPanel.Children.Add(h.BuildStepperRow("Auto-BE: Fee Buffer — Mini (ticks)", h.GetFeeBufferMini, h.SetFeeBufferMini, 1, 0, 100));
-			h.RightPanel.Children.Add(h.BuildStepperRow("Auto-BE: Fee Buffer — Micro (ticks)", h.GetFeeBufferMicro, h.SetFeeBufferMicro, 1, 0, 100));
-			stack.Children.Add(h.LeftPanel);
-			stack.Children.Add(h.RightPanel);
+			h.ManualOffsetButton = h.BuildActionButton(FTPAutoBEOffsetMode.Manual.ToString());
+			h.FeeCoverOffsetButton = h.BuildActionButton(FTPAutoBEOffsetMode.FeeCover.ToString());
+			h.ManualOffsetButton.Click += h.OnManualOffsetClick;
+			h.FeeCoverOffsetButton.Click += h.OnFeeCoverOffsetClick;
+			stack.Children.Add(CreatePanelColumns(h.ManualOffsetButton, h.FeeCoverOffsetButton));
+			h.AutoBETriggerRow = h.BuildStepperRow("Auto-BE: Trigger (Profit in Ticks)", h.GetAutoBETrigger, h.SetAutoBETrigger, 1, 1, 999);
+			h.AutoBEOffsetRow = h.BuildStepperRow("Auto-BE: Stop Offset From Entry (Ticks)", h.GetAutoBEOffset, h.SetAutoBEOffset, 1, -100, 100);
+			h.ManualOffsetPanel = new StackPanel();
+			h.ManualOffsetPanel.Children.Add(h.AutoBETriggerRow);
+			h.ManualOffsetPanel.Children.Add(h.AutoBEOffsetRow);
+			h.FeeCoverPanel = new StackPanel();
+			h.FeeCoverPanel.Children.Add(h.BuildStepperRow("Auto-BE: Fee Buffer — Mini (ticks)", h.GetFeeBufferMini, h.SetFeeBufferMini, 1, 0, 100));
+			h.FeeCoverPanel.Children.Add(h.BuildStepperRow("Auto-BE: Fee Buffer — Micro (ticks)", h.GetFeeBufferMicro, h.SetFeeBufferMicro, 1, 0, 100));
+			stack.Children.Add(h.ManualOffsetPanel);
+			stack.Children.Add(h.FeeCoverPanel);
 			return stack;
 		}
 
@@ -902,11 +902,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			}
 			stack.Children.Add(presetButtons);
 
-			h.ModePanel = new StackPanel();
+			h.LevelCardPanel = new StackPanel();
 			LevelBorders = new Border[5];
 			for (int level = 1; level <= LevelBorders.Length; level++)
 				LevelBorders[level - 1] = h.BuildLevelCard(level);
-			stack.Children.Add(h.ModePanel);
+			stack.Children.Add(h.LevelCardPanel);
 
 			Button edit = h.BuildActionButton(UiStrings.Sr());
 			edit.Click += h.OnPresetSectionEditClick;
@@ -919,16 +919,16 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		{
 			StackPanel stack = new StackPanel { Margin = new Thickness(4, 0, 4, 6) };
 			stack.Children.Add(h.BuildSubheader("Unit ($ / Ticks / Points)"));
-			h.ThirdButton = CreatePanelButton(DisplayUnitSuffix(FTPDisplayUnit.Currency), ButtonStyle, h.PressedBrush, h.OnCurrencyUnitClick);
-			h.FourthButton = CreatePanelButton(DisplayUnitSuffix(FTPDisplayUnit.Ticks), ButtonStyle, h.PressedBrush, h.OnTicksUnitClick);
-			h.FifthButton = CreatePanelButton(DisplayUnitSuffix(FTPDisplayUnit.Points), ButtonStyle, h.PressedBrush, h.OnPointsUnitClick);
-			stack.Children.Add(CreatePanelColumns(h.ThirdButton, h.FourthButton, h.FifthButton));
+			h.CurrencyUnitButton = CreatePanelButton(DisplayUnitSuffix(FTPDisplayUnit.Currency), ButtonStyle, h.UnitInactiveBrush, h.OnCurrencyUnitClick);
+			h.TicksUnitButton = CreatePanelButton(DisplayUnitSuffix(FTPDisplayUnit.Ticks), ButtonStyle, h.UnitInactiveBrush, h.OnTicksUnitClick);
+			h.PointsUnitButton = CreatePanelButton(DisplayUnitSuffix(FTPDisplayUnit.Points), ButtonStyle, h.UnitInactiveBrush, h.OnPointsUnitClick);
+			stack.Children.Add(CreatePanelColumns(h.CurrencyUnitButton, h.TicksUnitButton, h.PointsUnitButton));
 
 			stack.Children.Add(h.BuildSubheader("Price Line"));
 			h.PriceLineNoneButton = CreatePanelButton("Off", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineNoneClicked);
-			h.FirstButton = CreatePanelButton("On", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineOnClicked);
+			h.PriceLineOnButton = CreatePanelButton("On", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineOnClicked);
 			h.PriceLineFullButton = CreatePanelButton("Full Chart Width", ButtonStyle, h.PriceLineInactiveBrush, h.OnPriceLineFullClicked);
-			stack.Children.Add(CreatePanelColumns(h.PriceLineNoneButton, h.FirstButton, h.PriceLineFullButton));
+			stack.Children.Add(CreatePanelColumns(h.PriceLineNoneButton, h.PriceLineOnButton, h.PriceLineFullButton));
 
 			stack.Children.Add(h.BuildSubheader("Order Labels"));
 			stack.Children.Add(CreateToggleRow("Price Labels", font, showPriceLabels, h.OnPriceLabelsToggled));
@@ -1121,7 +1121,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			NewsListPopup.Closed += h.OnNewsPopupClosed;
 			ContentGrid.Children.Add(NewsListPopup);
 
-			CollapseButton = CreatePanelButton(UiStrings.C(), HeaderStyle, h.ActiveBrush, OnButtonClicked);
+			CollapseButton = CreatePanelButton(UiStrings.C(), HeaderStyle, h.ActiveBrush, OnLockButtonClick);
 			CollapseButton.MinHeight = 34;
 
 			TopBorder = BuildMetricBorder(UiStrings.BidLabel(), Color.FromRgb(224, 90, 90), bidBrush, out TitleText, out SubtitleText);

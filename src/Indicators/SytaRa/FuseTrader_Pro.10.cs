@@ -777,7 +777,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			overlayCanvas.Visibility = Visibility.Visible;
 		}
 
-		private ClickAction ResolveClickAction(ChartHitTarget target, bool isLongPosition, double price)
+		private DragPriceValidity ResolveClickAction(ChartHitTarget target, bool isLongPosition, double price)
 		{
 			double refPrice = 0;
 			double bid = GetBidPrice();
@@ -788,21 +788,21 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			// With no positive override price, the action is Off.
 			if (refPrice <= 0)
-				return ClickAction.Off;
+				return DragPriceValidity.Valid;
 
 			bool crossed;
 			// When IsLong equals IsShort, the Expanded target uses the below-reference test.
-			if (target == ChartHitTarget.Expanded)
+			if (target == ChartHitTarget.Entry)
 				crossed = IsLong == IsShort ? price < refPrice : price > refPrice;
-			else if (target == ChartHitTarget.Compact)
+			else if (target == ChartHitTarget.StopLoss)
 				crossed = isLongPosition ? price < refPrice : price > refPrice;
 			else
 				crossed = isLongPosition ? price > refPrice : price < refPrice;
 
 			// A price that does not cross the reference gives On, and a crossed price gives Off.
 			if (!crossed)
-				return ClickAction.On;
-			return ClickAction.Off;
+				return DragPriceValidity.Invalid;
+			return DragPriceValidity.Valid;
 		}
 
 		#endregion

@@ -26,7 +26,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private void RefreshPriceLine(double mouseX, double mouseY)
         {
             ChartControl chart = ChartControl;
-            if (chart == null || chartScale == null || PanelHitTarget == ChartHitTarget.None2) return;
+            if (chart == null || chartScale == null || PanelHitTarget == ChartHitTarget.None) return;
             double price = Instrument.MasterInstrument.RoundToTickSize(chartScale.GetValueByY((float)mouseY));
             // A price at or below zero hides the overlay and stops here.
             if (price <= 0) {
@@ -34,9 +34,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return;
 			}
 			bool isLongPosition = CurrentPosition == MarketPosition.Long;
-			ClickAction validity = ResolveClickAction(PanelHitTarget, isLongPosition, price);
+			DragPriceValidity validity = ResolveClickAction(PanelHitTarget, isLongPosition, price);
 			// IsFlat becomes true exactly when ResolveClickAction accepts the current drag price.
-			IsFlat = (validity == ClickAction.Unchanged);
+			IsFlat = (validity == DragPriceValidity.Valid);
             EnsureOverlay();
             if (overlayCanvas == null) return;
             bool useFirstLabel;
@@ -44,7 +44,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			// Entry drags take the label and the limit side from IsLong and IsShort. Exit drags
 			// use the first label for non-long positions and count only the target as the limit
 			// side.
-			if (PanelHitTarget == ChartHitTarget.Position2) { useFirstLabel = IsLong; isLimitSide = IsShort; }
+			if (PanelHitTarget == ChartHitTarget.Entry) { useFirstLabel = IsLong; isLimitSide = IsShort; }
 			else { useFirstLabel = !isLongPosition; isLimitSide = (PanelHitTarget == ChartHitTarget.Target); }
             Border activeBorder = useFirstLabel ? CrosshairBorderA : CrosshairBorderB;
 			TextBlock activeText = useFirstLabel ? CrosshairTextA : CrosshairTextB;
@@ -52,8 +52,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             string prefix = ContractSize.ToString() + Localization.UiStrings.mu() + (useFirstLabel ? Localization.UiStrings.RM() : Localization.UiStrings.Rl()) + Localization.UiStrings.mu() + (isLimitSide ? Localization.UiStrings.RK() : Localization.UiStrings.Rj()) + Localization.UiStrings.Rk();
 			string labelText;
             Color labelColor;
-            if (validity == ClickAction.Unchanged) {
-                if (PanelHitTarget == ChartHitTarget.Position2) {
+            if (validity == DragPriceValidity.Valid) {
+                if (PanelHitTarget == ChartHitTarget.Entry) {
                     labelText = prefix + price.ToString(Localization.UiStrings.mN());
                     labelColor = GetLabelColor(useFirstLabel, isLimitSide);
                 } else {
@@ -109,7 +109,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
         private bool HitTestProtectiveOrder(Point point, Account acct, Position position, out ChartHitTarget target, out Order order)
         {
-			target = ChartHitTarget.None2; order = null;
+			target = ChartHitTarget.None; order = null;
 			if (chartScale == null || position == null || acct == null) return false;
 			// Both hit tests ignore the rightmost 110 pixels of the panel. A line counts as hit
 			// within 5 pixels vertically. Stops are tested before limits, so a stop wins where the
@@ -161,9 +161,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             // No drag target counts as cancelable. For exit drags, a missing tracked name also
             // returns true, while a position that is flat or on the other side returns false.
-            if (PanelHitTarget == ChartHitTarget.None2) return true;
+            if (PanelHitTarget == ChartHitTarget.None) return true;
             Account acct = account; if (acct == null) return false;
-            if (PanelHitTarget == ChartHitTarget.Position2)
+            if (PanelHitTarget == ChartHitTarget.Entry)
             {
                 OrderAction entryAction = IsLong ? OrderAction.Buy : OrderAction.Sell;
                 List<Order> entryOrders = GetWorkingOrders(acct, entryAction, !IsShort, true);
@@ -177,7 +177,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
         private void ResetDragState()
         {
-            PanelHitTarget = ChartHitTarget.None2; SymbolName = null;
+            PanelHitTarget = ChartHitTarget.None; SymbolName = null;
             HideDragOverlay();
             ChartControl chart = base.ChartControl;
             if (chart != null) chart.Cursor = null;
@@ -219,7 +219,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             // The handler fields and the flag are cleared even if removal threw, so the next
             // attach starts from an empty state.
             OnSettingsMouseDown = null; OnSettingsMouseMove = null; OnSettingsMouseUp = null; OnSettingsKeyDown = null; IsSettingsOpen = false;
-            PanelHitTarget = ChartHitTarget.None2; SymbolName = null;
+            PanelHitTarget = ChartHitTarget.None; SymbolName = null;
         }
         private void ModifyOrderPrice(Account acct, Order order, double newPrice)
         {
@@ -278,13 +278,13 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             try
             {
-                if (target == ChartHitTarget.None2) return;
+                if (target == ChartHitTarget.None) return;
                 Account acct = account;
                 if (acct == null) { base.Print(Localization.UiStrings.RN() + target.ToString() + Localization.UiStrings.Rn()); return; }
                 bool isLongPosition = (CurrentPosition == MarketPosition.Long);
                 OrderAction exitAction = isLongPosition ? OrderAction.Sell : OrderAction.BuyToCover;
                 // An invalid price is only logged, and no order is touched.
-                if (ResolveClickAction(target, isLongPosition, price) != ClickAction.Unchanged)
+                if (ResolveClickAction(target, isLongPosition, price) != DragPriceValidity.Valid)
                 {
                     base.Print(Localization.UiStrings.RN() + target.ToString() + Localization.UiStrings.RO() + price.ToString(Localization.UiStrings.mN()) + Localization.UiStrings.Ro());
                     return;
@@ -292,7 +292,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // For entry drags, IsShort picks the order type. When it is set, the entry is
                 // looked up among limit orders and repriced with ModifyOrderPrice; otherwise it is
                 // looked up among stop orders and repriced with TryChangeStopPrice.
-                if (target == ChartHitTarget.Position2)
+                if (target == ChartHitTarget.Entry)
 				{
 					if (SymbolName == null) return;
 					OrderAction entryAction = IsLong ? OrderAction.Buy : OrderAction.Sell;

@@ -584,7 +584,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                         if (Indicator.IsStopBadgeShown && Indicator.StopBadgeBounds.Contains(p))
                         {
-                            newState = ChartHitTarget.Compact;
+                            newState = ChartHitTarget.StopLoss;
                             var exitSLs = Indicator.GetWorkingOrders(account, exitAction, true, false);
                             // A target order is picked only when exactly one working exit order
                             // matches. With zero or several, it stays null, and the drag falls
@@ -593,7 +593,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         }
                         else if (Indicator.IsTargetBadgeShown && Indicator.TargetBadgeBounds.Contains(p))
                         {
-                            newState = ChartHitTarget.Normal;
+                            newState = ChartHitTarget.Target;
                             var exitTPs = Indicator.GetWorkingOrders(account, exitAction, false, false);
                             targetOrder = exitTPs.Count == 1 ? exitTPs[0] : null;
                         }
@@ -609,7 +609,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (newState == ChartHitTarget.None &&
                         Indicator.HitTestAnyOrder(p, account, out isBuyOrder, out isLimitOrder, out targetOrder))
                     {
-                        newState = ChartHitTarget.Expanded;
+                        newState = ChartHitTarget.Entry;
                     }
 
                     if (newState == ChartHitTarget.None)
@@ -624,7 +624,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
                     // Expanded comes from an arbitrary order hit, which may have no position, so
                     // only the hit flags are stored for it.
-                    if (newState == ChartHitTarget.Expanded)
+                    if (newState == ChartHitTarget.Entry)
                     {
                         Indicator.IsLong = isBuyOrder;
                         Indicator.IsShort = isLimitOrder;

@@ -650,23 +650,18 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
         }
 
-        private enum ClickAction
+        private enum DragPriceValidity
         {
-            Off = 0,
-            On = 1,
-            Unchanged = Off
+            Valid = 0,
+            Invalid = 1
         }
 
         private enum ChartHitTarget
         {
             None = 0,
-            Compact = 1,
-            Normal = 2,
-            Expanded = 3,
-            None2 = None,
-            StopLoss = Compact,
-            Target = Normal,
-            Position2 = Expanded
+            StopLoss = 1,
+            Target = 2,
+            Entry = 3
         }
     }
 }

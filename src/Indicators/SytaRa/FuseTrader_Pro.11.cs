@@ -186,20 +186,20 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private void AttachChartHandlers()
         {
 			ChartEventRelay relay = new ChartEventRelay();
-			relay.Owner = this;
+			relay.Indicator = this;
             // When handlers are already attached, the method returns here, so a second call never
             // attaches the same events twice.
             if (IsSettingsOpen) return;
-			relay.ChartControl2 = base.ChartControl;
-			if (relay.ChartControl2 == null) return;
+			relay.ChartHost = base.ChartControl;
+			if (relay.ChartHost == null) return;
 			OnSettingsMouseDown = new MouseButtonEventHandler(relay.OnChartMouseDown);
 			OnSettingsMouseMove = new MouseEventHandler(relay.OnChartMouseMove);
 			OnSettingsMouseUp = new MouseButtonEventHandler(relay.OnChartMouseUp);
 			OnSettingsKeyDown = new KeyEventHandler(relay.OnChartKeyDown);
-			relay.ChartControl2.PreviewMouseLeftButtonDown += OnSettingsMouseDown;
-			relay.ChartControl2.MouseMove += OnSettingsMouseMove;
-			relay.ChartControl2.PreviewMouseRightButtonDown += OnSettingsMouseUp;
-			relay.ChartControl2.KeyDown += OnSettingsKeyDown;
+			relay.ChartHost.PreviewMouseLeftButtonDown += OnSettingsMouseDown;
+			relay.ChartHost.MouseMove += OnSettingsMouseMove;
+			relay.ChartHost.PreviewMouseRightButtonDown += OnSettingsMouseUp;
+			relay.ChartHost.KeyDown += OnSettingsKeyDown;
 			IsSettingsOpen = true;
         }
         private void DetachChartHandlers()
@@ -368,7 +368,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
 			ButtonHighlighter highlighter = new ButtonHighlighter();
 			highlighter.Owner = this;
-			highlighter.Level = buttonIndex;
+			highlighter.SelectedIndex = buttonIndex;
             try
             {
 				base.ChartControl?.Dispatcher.InvokeAsync(new Action(highlighter.HighlightSelectedButton));
@@ -560,9 +560,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         private string BuildMaxLossTooltip()
         {
             return Localization.UiStrings.rm() + MaxLossTicks.ToString() + Localization.UiStrings.rN();
-        }
-        private int GetQuantity() {
-            return BE1;
         }
         private string BuildBreakEvenTooltip()
         {

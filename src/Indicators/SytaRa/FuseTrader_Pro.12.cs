@@ -300,7 +300,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Account ac = account;
                 // Only the first position on the same instrument is read. A flat position is
                 // treated the same as no position.
-                var pos = ac != null ? ac.Positions.FirstOrDefault(IsSameInstrument2) : null;
+                var pos = ac != null ? ac.Positions.FirstOrDefault(IsSameInstrumentPosition) : null;
                 bool isConnected;
 
                 if (pos != null && pos.MarketPosition != MarketPosition.Flat)

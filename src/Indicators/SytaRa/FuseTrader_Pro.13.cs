@@ -406,7 +406,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			handler.Strategy = this;
 			handler.Levels = levels;
 			handler.IsLong = isBuy;
-			handler.TradeAccount = account;
+			handler.Account = account;
 			handler.LevelCount = handler.Levels.Count;
 			// Each target level gets one slot in EntryOrders and one in ExitOrders, so all three
 			// sizes match.
@@ -425,7 +425,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			{
 				pendingActions.Add(handler.OnDone);
 			}
-			handler.TradeAccount.OrderUpdate += handler.OrderUpdatedHandler;
+			handler.Account.OrderUpdate += handler.OrderUpdatedHandler;
 
 			return handler.OnOrderFilled;
 		}

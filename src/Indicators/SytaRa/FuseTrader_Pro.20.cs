@@ -265,11 +265,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				&& pos.MarketPosition != MarketPosition.Flat;
 		}
 
-		private bool IsSameInstrument2(Position pos)
-		{
-			return pos.Instrument.FullName == Instrument.FullName;
-		}
-
 		private bool IsSameInstrumentPosition(Position pos)
 		{
 			return pos.Instrument.FullName == Instrument.FullName;

@@ -500,8 +500,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             public NinjaTrader.Gui.Chart.ChartControl ChartHost;
             public FuseTrader_Pro Indicator;
-            public FuseTrader_Pro Owner { get { return Indicator; } set { Indicator = value; } }
-            public NinjaTrader.Gui.Chart.ChartControl ChartControl2 { get { return ChartHost; } set { ChartHost = value; } }
             public Func<NinjaTrader.Cbi.Position, bool> FindOpenPosition;
             public Func<NinjaTrader.Cbi.Position, bool> FindOpenPositionForCursor;
             internal void OnChartMouseDown(object sender, MouseButtonEventArgs e)
@@ -749,7 +747,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             public FuseTrader_Pro Owner;
             public int SelectedIndex;
-            public int Level { get { return SelectedIndex; } set { SelectedIndex = value; } }
             internal void HighlightSelectedButton()
             {
                 // Exactly four quick buttons are assumed, so quickButtons needs at least four

@@ -196,7 +196,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public Order[] TargetOrders;
             public bool IsLong;
             public Account Account;
-            public Account TradeAccount { get { return Account; } set { Account = value; } }
             public Action OnDone;
             public Action<Order> OnOrderFilled;
             public EventHandler<OrderEventArgs> OrderUpdatedHandler;

@@ -743,7 +743,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             internal void OnScalperBreakEvenClick(object sender, RoutedEventArgs e)
             {
-                Owner.MoveStopToBreakEven(Owner.GetQuantity());
+                Owner.MoveStopToBreakEven(Owner.BE1);
             }
             internal void OnScalperCancelPendingClick(object sender, RoutedEventArgs e)
             {

@@ -601,8 +601,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal bool IsRestoredTargetOrder(Order o) { return o.OrderType == OrderType.Limit && o.Name == UiStrings.S_RestoredTargetName(); }
 			internal bool IsStopOrder(Order o) { return IsStop(o); }
 			internal bool IsLimitOrder(Order o) { return o.OrderType == OrderType.Limit; }
-			internal double GetPairPriceA(OrderPair pair) { return pair.Price; }
-			internal double GetPairPriceB(OrderPair pair) { return pair.Price; }
+			internal double GetPairPrice(OrderPair pair) { return pair.Price; }
 			internal bool IsNotFlat(Position p) { return p.MarketPosition != MarketPosition.Flat; }
 
 			/// <summary>A combo that lists the time-in-force values.</summary>

@@ -517,8 +517,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             // Pairs are processed in ascending order for a long and descending order for a short.
             pairs = isLong
-                ? pairs.OrderBy(DelegateCache.Instance.GetPairPriceA).ToList()
-                : pairs.OrderByDescending(DelegateCache.Instance.GetPairPriceB).ToList();
+                ? pairs.OrderBy(DelegateCache.Instance.GetPairPrice).ToList()
+                : pairs.OrderByDescending(DelegateCache.Instance.GetPairPrice).ToList();
 
             int reduced = 0;
             foreach (OrderPair pair in pairs)

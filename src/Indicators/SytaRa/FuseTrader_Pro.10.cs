@@ -110,7 +110,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (IsClickModeActive)
 				EndClickMode();
 
-			// IsMuted records the side, and the previews and labels read it to choose buy or sell.
+			// IsClickModeBuy records the side, and the previews and labels read it to choose buy or sell.
 			IsClickModeActive = true;
 			IsClickModeBuy = isBuy;
 			lastPreviewX = -1;
@@ -707,7 +707,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (clickedPrice <= 0 || refPrice <= 0)
 				return;
 
-			// Tolerance holds the last previewed price.
+			// ClickModePrice holds the last previewed price.
 			ClickModePrice = clickedPrice;
 
 			EnsureOverlay();
@@ -791,7 +791,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return DragPriceValidity.Valid;
 
 			bool crossed;
-			// When IsLong equals IsShort, the Expanded target uses the below-reference test.
+			// When IsLong equals IsLong, the Entry target uses the below-reference test.
 			if (target == ChartHitTarget.Entry)
 				crossed = IsLong == IsShort ? price < refPrice : price > refPrice;
 			else if (target == ChartHitTarget.StopLoss)

@@ -226,8 +226,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             try
             {
                 // Sell orders are dropped without a message when the new price is at or below
-                // GetOverrideStopPrice. Buy-to-cover orders are dropped when the new price is at
-                // or above GetOverridePrice. Either check is skipped when its reference price is
+                // GetAskPrice. Buy-to-cover orders are dropped when the new price is at
+                // or above GetBidPrice. Either check is skipped when its reference price is
                 // zero or negative.
                 if (order.OrderAction == OrderAction.Sell)
                 {

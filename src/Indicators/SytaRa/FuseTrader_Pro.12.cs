@@ -279,7 +279,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         private double ResolveMarkPrice(bool isLong)
         {
-            // PanOffset wins when positive, then the side's price, then lastPrice. A result of 0
+            // LastTradePrice wins when positive, then the side's price, then lastPrice. A result of 0
             // means no price, and the caller then skips the profit display.
             if (LastTradePrice > 0) return LastTradePrice;
             double price = isLong ? BidPrice : AskPrice;

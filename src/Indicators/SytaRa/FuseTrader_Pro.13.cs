@@ -408,7 +408,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			handler.IsLong = isBuy;
 			handler.Account = account;
 			handler.LevelCount = handler.Levels.Count;
-			// Each target level gets one slot in EntryOrders and one in ExitOrders, so all three
+			// Each target level gets one slot in StopOrders and one in TargetOrders, so all three
 			// sizes match.
 			handler.StopOrders = new Order[handler.LevelCount];
 			handler.TargetOrders = new Order[handler.LevelCount];
@@ -496,7 +496,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private double GetAskPrice()
 		{
-			// This uses the same rule as GetOverridePrice, applied to MaxWidth.
+			// This uses the same rule as GetBidPrice, applied to AskPrice.
 			if (!(AskPrice > 0))
 			{
 				if (Bars == null || Bars.Count <= 0)

@@ -261,7 +261,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 				if (NewsAlertsEnabled || NewsAlertLockEnabled)
 				{
-					// Monitoring starts only while HoverTimer is null, so later ticks do not start
+					// Monitoring starts only while NewsAlertTimer is null, so later ticks do not start
 					// it again.
 					if (NewsAlertTimer == null)
 						StartNewsMonitoring();
@@ -371,11 +371,11 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				{
 					Account current = account;
 					Position position = current == null ? null : current.Positions.FirstOrDefault(IsOpenPositionSafe);
-					// With no open position, headerText is reset unless it already holds the mP
+					// With no open position, priceLabelsKey is reset unless it already holds the mP
 					// value.
 					if (position == null && priceLabelsKey != Localization.UiStrings.mP())
 						priceLabelsKey = Localization.UiStrings.C();
-					// Keyed by headerText, so a tick with nothing changed costs nothing.
+					// Keyed by priceLabelsKey, so a tick with nothing changed costs nothing.
 					RefreshPriceLabels();
 				}
 

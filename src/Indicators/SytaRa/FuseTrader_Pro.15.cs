@@ -183,7 +183,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				if(chartWindow==null) return;
 
 				// This flag guards against re-entry while the panel is rebuilt or torn down. The
-				// finally block always clears it, even when BuildPanel or RemoveNewsUi throws.
+				// finally block always clears it, even when BuildPanel or RemovePanel throws.
 				IsDragging=true;
 				try
 				{

@@ -39,8 +39,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		/// <summary>
 		/// The brush is XmlIgnore and persisted through ColorPTSerializable as a string. The setter
-		/// also refreshes buyColor through ToColor4, so the cached render color always matches the
-		/// brush. Assigning buyBrush directly would skip that and leave label drawing on the old
+		/// also refreshes colorPTColor through ToColor4, so the cached render color always matches the
+		/// brush. Assigning colorPTBrush directly would skip that and leave label drawing on the old
 		/// color.
 		/// </summary>
 		[XmlIgnore, Display(Name = "Profit Target (PT)", Order = 1, GroupName = "18. Display · Colors",
@@ -48,26 +48,26 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		public System.Windows.Media.Brush ColorPT { get { return colorPTBrush; } set { colorPTBrush = value; colorPTColor = ToColor4(value); } }
 
 		/// <summary>
-		/// Routes through ColorPT rather than buyBrush, so restoring a saved workspace also
-		/// rebuilds buyColor.
+		/// Routes through ColorPT rather than colorPTBrush, so restoring a saved workspace also
+		/// rebuilds colorPTColor.
 		/// </summary>
 		[Browsable(false)] public string ColorPTSerializable { get { return Serialize.BrushToString(ColorPT); } set { ColorPT = Serialize.StringToBrush(value); } }
 
 		/// <summary>
 		/// Same pairing as ColorPT: the brush lives in colorSLBrush and its render color in
-		/// sellColor, and both are written together here.
+		/// colorSLColor, and both are written together here.
 		/// </summary>
 		[XmlIgnore, Display(Name = "Stop Loss (SL)", Order = 2, GroupName = "18. Display · Colors",
 			Description = "Color of on-chart labels for orders recognised as stop losses.")]
 		public System.Windows.Media.Brush ColorSL { get { return colorSLBrush; } set { colorSLBrush = value; colorSLColor = ToColor4(value); } }
 
 		/// <summary>
-		/// Goes through ColorSL so sellColor is rebuilt on load.
+		/// Goes through ColorSL so colorSLColor is rebuilt on load.
 		/// </summary>
 		[Browsable(false)] public string ColorSLSerializable { get { return Serialize.BrushToString(ColorSL); } set { ColorSL = Serialize.StringToBrush(value); } }
 
 		/// <summary>
-		/// Generic stop orders: colorStopBrush plus the cached pendingOrderColor, kept in step by
+		/// Generic stop orders: colorStopBrush plus the cached colorStopColor, kept in step by
 		/// this setter.
 		/// </summary>
 		[XmlIgnore, Display(Name = "STOP order", Order = 3, GroupName = "18. Display · Colors",
@@ -77,7 +77,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		[Browsable(false)] public string ColorStopSerializable { get { return Serialize.BrushToString(ColorStop); } set { ColorStop = Serialize.StringToBrush(value); } }
 
 		/// <summary>
-		/// Generic limit orders: colorLimitBrush plus the cached cyanColor, kept in step by this
+		/// Generic limit orders: colorLimitBrush plus the cached colorLimitColor, kept in step by this
 		/// setter.
 		/// </summary>
 		[XmlIgnore, Display(Name = "LIMIT order", Order = 4, GroupName = "18. Display · Colors",
@@ -309,7 +309,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		public System.Windows.Media.Brush PriceLineBrush
 		{
 			get { return priceLineBrush; }
-			// The price line keeps both the brush and a cached accentColor, and this setter
+			// The price line keeps both the brush and a cached priceLineColor, and this setter
 			// updates them together.
 			set { priceLineBrush = value; priceLineColor = ToColor4(value); }
 		}
@@ -318,7 +318,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		public string PriceLineBrushSerializable
 		{
 			get { return Serialize.BrushToString(PriceLineBrush); }
-			// Routes through PriceLineBrush so a restored color also rebuilds accentColor.
+			// Routes through PriceLineBrush so a restored color also rebuilds priceLineColor.
 			set { PriceLineBrush = Serialize.StringToBrush(value); }
 		}
 

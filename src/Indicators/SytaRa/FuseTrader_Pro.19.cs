@@ -176,8 +176,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         public Brush NewsLinesHighImpactColor
         {
             get { return highImpactBrush; }
-            // The brush and its converted colour are updated together here. Assigning alertBrush
-            // directly would leave alertColor out of step with it.
+            // The brush and its converted colour are updated together here. Assigning highImpactBrush
+            // directly would leave highImpactColor out of step with it.
             set { highImpactBrush = value; highImpactColor = ToColor4(value); }
         }
 
@@ -207,7 +207,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         public Brush NewsLinesMediumImpactColor
         {
             get { return mediumImpactBrush; }
-            // Same pairing as the high-impact colour: cautionColor only stays in step when the
+            // Same pairing as the high-impact colour: mediumImpactColor only stays in step when the
             // brush is set through this property.
             set { mediumImpactBrush = value; mediumImpactColor = ToColor4(value); }
         }
@@ -215,7 +215,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         [Browsable(false)]
         public string NewsLinesMediumImpactColorSerializable
         {
-            // The setter routes through NewsLinesMediumImpactColor so cautionColor is refreshed on
+            // The setter routes through NewsLinesMediumImpactColor so mediumImpactColor is refreshed on
             // load.
             get { return Serialize.BrushToString(NewsLinesMediumImpactColor); }
             set { NewsLinesMediumImpactColor = Serialize.StringToBrush(value); }

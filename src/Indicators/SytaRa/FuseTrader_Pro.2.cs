@@ -504,7 +504,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
-        /// IsResizing is reset before drawing. The finally block pushes the overlay state even if
+        /// IsBadgeOverlayVisible is reset before drawing. The finally block pushes the overlay state even if
         /// drawing throws, so the badge is hidden or moved rather than left stale.
         /// </summary>
         private void RenderOverlay(ChartControl chartControl, ChartScale chartScale)
@@ -766,7 +766,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (base.ChartControl == null || !base.ChartControl.IsVisible)
                     {
                         DragCanvas.Visibility = System.Windows.Visibility.Collapsed;
-                        // Resetting IsMoving makes the next visible update differ from the
+                        // Resetting IsBadgeOverlayPosted makes the next visible update differ from the
                         // recorded state, so UpdateBadgeOverlay posts it instead of skipping it.
                         IsBadgeOverlayPosted = false;
                     }

@@ -878,7 +878,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         else if (order.OrderState == OrderState.Cancelled || order.OrderState == OrderState.Rejected)
                         {
                             // A cancel or reject ends the watch just as a fill does. Only a reject
-                            // also runs OnFilled, and only after OnDone.
+                            // also runs OnRejected, and only after OnDone.
                             this.OnDone();
                             if (order.OrderState == OrderState.Rejected && this.OnRejected != null)
                             {

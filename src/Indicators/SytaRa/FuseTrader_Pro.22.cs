@@ -279,12 +279,12 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         return;
                     }
 
-                    // With Tolerance at zero or below, the click passes through and click mode
+                    // With ClickModePrice at zero or below, the click passes through and click mode
                     // stays active. Otherwise the value goes straight to SubmitPriceOrder.
                     if (Indicator.ClickModePrice <= 0)
                         return;
 
-                    // When TryRunAction takes the click, no order is submitted, but click mode
+                    // When IsActionBlocked takes the click, no order is submitted, but click mode
                     // still ends.
                     if (Indicator.IsActionBlocked(Localization.UiStrings.VW()))
                     {
@@ -318,7 +318,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     if (!Indicator.IsClickModifierDown())
                         return;
 
-                    // The click is marked handled before TryRunAction and the price checks, so the
+                    // The click is marked handled before IsActionBlocked and the price checks, so the
                     // chart never sees a modifier+left click even when no order results.
                     e.Handled = true;
                     Indicator.HideOverlay();
@@ -563,9 +563,9 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     var activePosition = account.Positions.FirstOrDefault(
                         FindOpenPosition ?? (FindOpenPosition = new Func<NinjaTrader.Cbi.Position, bool>(this.IsTradablePosition)));
 
-                    // Hit-test priority is: Compact (DragBounds with snap on), then Normal
-                    // (SnapBounds with the grid visible), then a protective order of the open
-                    // position, and only then any order (Expanded). Non-Expanded states can only
+                    // Hit-test priority is: StopLoss (StopBadgeBounds while shown), then Target
+                    // (TargetBadgeBounds while shown), then a protective order of the open
+                    // position, and only then any order (Entry). Non-Entry states can only
                     // come from inside the activePosition != null branch, so the position fields
                     // below are read only when a position exists.
                     ChartHitTarget newState = ChartHitTarget.None;
@@ -620,7 +620,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     // 0. Example: no single target order and a 3-lot position gives 3.
                     Indicator.ContractSize = targetOrder?.Quantity ?? activePosition?.Quantity ?? 0;
 
-                    // Expanded comes from an arbitrary order hit, which may have no position, so
+                    // Entry comes from an arbitrary order hit, which may have no position, so
                     // only the hit flags are stored for it.
                     if (newState == ChartHitTarget.Entry)
                     {

@@ -64,7 +64,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
 
             /// <summary>
-            /// RowIndex is set before the lookup, so with no data the slot still counts as selected
+            /// SelectedSlot is set before the lookup, so with no data the slot still counts as selected
             /// while the fields keep their old contents.
             /// </summary>
             internal void ShowSlot(int slot)
@@ -82,7 +82,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 T2QtyBox.Text = data.T2Qty.ToString();
                 T3TicksBox.Text = data.T3Ticks.ToString();
                 T3QtyBox.Text = data.T3Qty.ToString();
-                // Slots are 1-based: button i is highlighted when i + 1 equals RowIndex, for five
+                // Slots are 1-based: button i is highlighted when i + 1 equals SelectedSlot, for five
                 // buttons.
                 for (int i = 0; i < 5; i++)
                     Buttons[i].Background = i + 1 == SelectedSlot ? AccentBrush : SlotButtonBrush;
@@ -725,7 +725,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
 
             /// <summary>
-            /// SaveSettings writes all six lock settings together, so every call passes the current
+            /// SaveAdminConfig writes all six lock settings together, so every call passes the current
             /// values of the ones not being changed.
             /// </summary>
             internal void OnDcaToggled(bool enabled)

@@ -131,7 +131,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			internal void OnMaxPositionChanged(int delta)
 			{
 				// The position cap is clamped to 0..1000, and 0 is allowed. The cap is saved
-				// together with the per-trade loss settings because SaveLicenseState persists all
+				// together with the per-trade loss settings because SaveRiskSettings persists all
 				// three.
 				Owner.MaxPositionContracts = Math.Max(0, Math.Min(1000, Owner.MaxPositionContracts + delta));
 				Owner.SaveRiskSettings(Owner.MaxPositionContracts, Owner.TradePerLossLimitEnabled, Owner.TradePerLossLimitUsd);
@@ -647,7 +647,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 			internal void OnBuyMarketClicked(object sender, RoutedEventArgs e)
 			{
-				// When TryRunAction returns true, the click ends here and no order is sent. The
+				// When IsActionBlocked returns true, the click ends here and no order is sent. The
 				// same rule applies to the other order buttons.
 				if (Owner.IsActionBlocked(Localization.UiStrings.nn()))
 					return;
@@ -905,7 +905,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				Owner.showPriceLabels = enabled;
 				if (enabled)
 					Owner.priceLabelsKey = Localization.UiStrings.C();
-				// The delegate is created once and cached in OnRefreshAlt, so repeated toggles
+				// The delegate is created once and cached in OnPriceLabelsRefresh, so repeated toggles
 				// reuse the same instance. InvokeAsync only queues the refresh and returns without
 				// waiting for it.
 				Owner.ChartControl.Dispatcher.InvokeAsync(OnPriceLabelsRefresh ?? (OnPriceLabelsRefresh = RefreshPriceLabelsOnChart));
@@ -927,7 +927,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 					}
 					catch (Exception ex)
 					{
-						// IsAutoBreakEven serves here as a print-once flag. Only the first refresh
+						// IsRefreshErrorPrinted serves here as a print-once flag. Only the first refresh
 						// failure is printed, and later failures are swallowed silently until the
 						// flag is reset elsewhere.
 						if (!Owner.IsRefreshErrorPrinted)

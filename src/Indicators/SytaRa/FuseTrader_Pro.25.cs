@@ -21,7 +21,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             internal void RefreshDisplayUnitButtons()
             {
-                // The active unit gets HoverBrush and the other two get PressedBrush, so exactly
+                // The active unit gets UnitActiveBrush and the other two get UnitInactiveBrush, so exactly
                 // one button stands out.
                 CurrencyUnitButton.Background  = (Owner.DisplayUnit == FTPDisplayUnit.Currency) ? UnitActiveBrush : UnitInactiveBrush;
                 TicksUnitButton.Background = (Owner.DisplayUnit == FTPDisplayUnit.Ticks)    ? UnitActiveBrush : UnitInactiveBrush;
@@ -39,7 +39,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.RefreshPositionPanel();
                 Owner.priceLabelsKey = global::Localization.UiStrings.C();
                 // Price-label failures never stop the remaining refresh steps. Only the first one
-                // is printed, while IsAutoBreakEven is false. The handler then sets it to true, so
+                // is printed, while IsRefreshErrorPrinted is false. The handler then sets it to true, so
                 // later failures pass silently.
                 try { Owner.RefreshPriceLabels(); } catch (Exception ex) { if (!Owner.IsRefreshErrorPrinted) { Owner.IsRefreshErrorPrinted = true; try { Owner.Print("[FTP UI first-error] " + ex); } catch { } } }
                 Owner.ApplyPnLDisplayUnit();
@@ -79,7 +79,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             internal void SetCounterCountUp(bool enabled)
             {
                 Owner.CounterCountUp = enabled;
-                // When RetryIndex is 3 the time counter is refreshed; otherwise only the counter
+                // When CounterMode is 3 the time counter is refreshed; otherwise only the counter
                 // values are.
                 if (Owner.CounterMode == 3) Owner.UpdateTimeCounter(); else Owner.UpdateCounterValues();
                 try { Owner.ApplyCounterVisuals(); } catch { }
@@ -284,8 +284,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.SaveSettingsValues();
             }
             /// <summary>
-            /// The stepper shows fallbackOffset, but changes are applied as a delta. For example,
-            /// with fallbackOffset 3 and value 5, AdjustBreakEvenTicks(2) is called.
+            /// The stepper shows panelAutoBETicks, but changes are applied as a delta. For example,
+            /// with panelAutoBETicks 3 and value 5, AdjustBreakEvenTicks(2) is called.
             /// </summary>
             internal int GetAutoBETrigger()
             {
@@ -329,7 +329,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
             internal void UpdateOffsetModeButtons()
             {
-                // FeeCover highlights EleventhButton, hides LeftPanel and shows RightPanel.
+                // FeeCover highlights FeeCoverOffsetButton, hides ManualOffsetPanel and shows FeeCoverPanel.
                 // Manual does the reverse, so only one of the two panels is ever visible.
                 bool feeCover = Owner.AutoBEOffsetMode == FTPAutoBEOffsetMode.FeeCover;
                 ManualOffsetButton.Background    = feeCover ? OffsetModeInactiveBrush : OffsetModeActiveBrush;
@@ -354,7 +354,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Owner.RefreshStopPanel();
             }
             /// <summary>
-            /// Re-syncs every caption and stepper from the owner fields. Each OnRowAdded call pairs
+            /// Re-syncs every caption and stepper from the owner fields. Each ShowStepperValue call pairs
             /// a grid with its field, so the pairs must match the steppers built for those grids.
             /// </summary>
             internal void RefreshAllValues()
@@ -377,7 +377,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 ShowStepperValue.Invoke(AutoBETriggerRow, Owner.panelAutoBETicks);
                 ShowStepperValue.Invoke(AutoBEOffsetRow, Owner.ProgressIndex);
                 // ProgressText and ProgressLabel may not exist yet, so each is checked for null.
-                // They show fallbackOffset and ProgressIndex with the UiStrings.ms() suffix.
+                // They show panelAutoBETicks and ProgressIndex with the UiStrings.ms() suffix.
                 if (Owner.ProgressText != null)
                 {
                     Owner.ProgressText.Text = Owner.panelAutoBETicks.ToString() + global::Localization.UiStrings.ms();
@@ -481,8 +481,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 };
             }
             /// <summary>
-            /// Returns IsCollapsed as stored, without inversion. The preset and license pairs
-            /// below likewise pass IsLocked and IsExpanded straight through.
+            /// Returns IsStopSettingsExpanded as stored, without inversion. The preset and license pairs
+            /// below likewise pass IsPresetsExpanded and IsLicenseExpanded straight through.
             /// </summary>
             internal bool GetStopSettingsExpanded()
             {
@@ -528,7 +528,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     Margin          = new Thickness(0, 2, 0, 2),
                     BorderThickness = new Thickness(2, 0, 0, 0)
                 };
-                // The card is already added to ModePanel here. A WPF element can have only one
+                // The card is already added to LevelCardPanel here. A WPF element can have only one
                 // parent, so callers must not add the returned border elsewhere.
                 LevelCardPanel.Children.Add(border);
                 return border;
@@ -793,7 +793,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                         height = new GridLength(0.0);
                     Owner.overlayGrid.RowDefinitions[row].Height = height;
                 }
-                // The delegate is cached in OnPairChanged on first use. If OnPairChanged is
+                // The delegate is cached in OnHideRows on first use. If OnHideRows is
                 // already set, that delegate is used instead of HideRowsInRange.
                 Action<int, int> hideRows = OnHideRows ?? (OnHideRows = new Action<int, int>(HideRowsInRange));
                 // Every element in overlayElements is shown again and the list emptied, so this
@@ -819,8 +819,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 // Rows 44 and 45 are zero height on every tab.
                 Owner.overlayGrid.RowDefinitions[44].Height = new GridLength(0.0);
                 Owner.overlayGrid.RowDefinitions[45].Height = new GridLength(0.0);
-                // The settings tab shows SecondStatusPanel and the scalper tab shows
-                // FirstStatusPanel.
+                // The settings tab shows SettingsPanel and the scalper tab shows
+                // ScalperPanel.
                 SettingsPanel.Visibility = (settingsTab ? Visibility.Visible : Visibility.Collapsed);
                 ScalperPanel.Visibility = (scalperTab ? Visibility.Visible : Visibility.Collapsed);
                 // Collapse states are reapplied after the heights above are restored from
@@ -840,7 +840,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 Color mutedColor = Color.FromRgb(107, 115, 134);
                 // The highlighted tab gets the dark fill and white text, and the others get a
                 // transparent fill and muted text. First is tab 0, Second is scalper, and
-                // ThirdStatusBorder with ThirdStatusText is settings.
+                // SettingsTabBorder with SettingsTabText is settings.
                 TradeTabBorder.Background = ((tab == 0) ? new SolidColorBrush(color) : Brushes.Transparent);
                 TradeTabText.Foreground = ((tab == 0) ? new SolidColorBrush(white) : new SolidColorBrush(mutedColor));
                 ScalperTabBorder.Background = (scalperTab ? new SolidColorBrush(color) : Brushes.Transparent);

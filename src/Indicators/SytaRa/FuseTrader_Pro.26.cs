@@ -19,7 +19,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         {
             /// <summary>
             /// Collapses each visible child whose row lies in firstRow..lastRow inclusive and adds
-            /// it to overlayElements. Row 42 and FirstStatusPanel are always left alone. Children
+            /// it to overlayElements. Row 42 and ScalperPanel are always left alone. Children
             /// that are already collapsed are skipped, so they never enter overlayElements here. If
             /// firstRow is greater than lastRow, nothing matches.
             /// </summary>
@@ -168,7 +168,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             public PanelHandlers Context;
 
             /// <summary>
-            /// The quantity box is written only when it exists, but InvokeOnDispatcher(ButtonIndex)
+            /// The quantity box is written only when it exists, but HighlightQuickButton(ButtonIndex)
             /// runs either way.
             /// </summary>
             internal void ApplyQuickSize(object sender, RoutedEventArgs e)
@@ -344,7 +344,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             /// <summary>
             /// Adds a 5 px transparent strip in column 0 spanning both rows inclusive, e.g. rows
             /// 3..6 give a span of 4. It ignores hit testing, so clicks reach the controls beneath.
-            /// The strip is recorded in Splitters as well as added to the grid.
+            /// The strip is recorded in AccentStrips as well as added to the grid.
             /// </summary>
             internal void AddAccentStrip(int firstRow, int lastRow)
             {

@@ -33,8 +33,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		protected override void OnMarketData(NinjaTrader.Data.MarketDataEventArgs marketDataUpdate)
 		{
-			// The quote the panel and the click orders read: the last trade (PanOffset), the bid
-			// (MinWidth) and the ask (MaxWidth) with their sizes.
+			// The quote the panel and the click orders read: the last trade (LastTradePrice), the bid
+			// (BidPrice) and the ask (AskPrice) with their sizes.
 			if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Last)
 				LastTradePrice = marketDataUpdate.Price;
 			else if (marketDataUpdate.MarketDataType == NinjaTrader.Data.MarketDataType.Bid)
@@ -48,7 +48,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				AskSize = (int)marketDataUpdate.Volume;
 			}
 			// The latency row: the time of the last tick, and the session's largest delay between a
-			// tick's own time and the clock, in milliseconds (Opacity).
+			// tick's own time and the clock, in milliseconds (MaxTickDelayMs).
 			lastLatencyCheck = DateTime.Now;
 			MaxTickDelayMs = Math.Max(MaxTickDelayMs, (NinjaTrader.Core.Globals.Now - marketDataUpdate.Time).TotalMilliseconds);
 		}

@@ -457,7 +457,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
-        /// RetryIndex selects the counter mode: 1 counts ticks, 2 counts volume, 3 counts time, and
+        /// CounterMode selects the counter mode: 1 counts ticks, 2 counts volume, 3 counts time, and
         /// 4 shows no count. Volumetric, HeikenAshi and LineBreak bars follow their base period
         /// type.
         /// </summary>
@@ -490,7 +490,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     bool hasBase = type == BarsPeriodType.Volumetric || type == BarsPeriodType.LineBreak || type == BarsPeriodType.HeikenAshi;
                     int value = hasBase ? BarsPeriod.BaseBarsPeriodValue : BarsPeriod.Value;
                     bool isMinutes = type == BarsPeriodType.Minute || (hasBase && baseType == BarsPeriodType.Minute);
-                    // AttemptIndex is the bar length in seconds. A 5-minute bar gives 300 and a
+                    // CounterBarSeconds is the bar length in seconds. A 5-minute bar gives 300 and a
                     // 30-second bar gives 30. Zero or negative values fall back to 60.
                     CounterBarSeconds = isMinutes ? value * 60 : value;
                     if (CounterBarSeconds <= 0)
@@ -705,8 +705,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         #region Orders and selection
 
         /// <summary>
-        /// A sell stop must stay below the limit from GetOverridePrice, and a buy-to-cover stop
-        /// must stay above the limit from GetOverrideStopPrice. A limit of zero or less means no
+        /// A sell stop must stay below the limit from GetBidPrice, and a buy-to-cover stop
+        /// must stay above the limit from GetAskPrice. A limit of zero or less means no
         /// bound. Any exception during the change returns false.
         /// </summary>
         private bool TryChangeStopPrice(Account acct, Order order, double stopPrice)
@@ -784,8 +784,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
-        /// Runs as prices arrive. TR1/TR2 (IsConnected): the stop follows the best price reached
-        /// since arming at SelectedIndex ticks. Bar (IsArmed): on each newly closed bar, the stop
+        /// Runs as prices arrive. TR1/TR2 (IsTickTrailOn): the stop follows the best price reached
+        /// since arming at TickTrailDistance ticks. Bar (IsBarTrailOn): on each newly closed bar, the stop
         /// goes SmartOffsetTicks beyond the low (long) or high (short) of the last
         /// SmartCandlesBack closed bars. Both use the account taken when the mode was armed and
         /// only ever tighten the stop.

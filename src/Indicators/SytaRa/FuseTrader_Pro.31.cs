@@ -828,7 +828,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 		}
 
 		/// <summary>
-		/// The settings tab (SecondStatusPanel, below the overlay grid in the scroller): stop
+		/// The settings tab (SettingsPanel, below the overlay grid in the scroller): stop
 		/// management steppers, bracket presets, display options and the license.
 		/// </summary>
 		private void PrepareSettingsPanel(PanelHandlers h, FontFamily font)
@@ -1328,7 +1328,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		/// <summary>
 		/// Rebuilds labelItems, the on-chart labels of this instrument's working stop and limit
-		/// orders, measured from the open position's average price. headerText keys the last
+		/// orders, measured from the open position's average price. priceLabelsKey keys the last
 		/// build: nothing is rebuilt while the position and its orders are unchanged, and with no
 		/// open position the labels are emptied once and the key holds UiStrings.mP().
 		/// </summary>

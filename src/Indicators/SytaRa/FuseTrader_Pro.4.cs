@@ -313,7 +313,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         private bool ShouldBlockTrading()
         {
-            // A true result from IsCurrentAccountAllowed blocks trading before any other check
+            // A true result from IsCurrentAccountHalted blocks trading before any other check
             // runs.
             if (IsCurrentAccountHalted())
                 return true;

@@ -420,7 +420,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             }
 
             // Show comes before positioning so that ActualWidth and ActualHeight are measured when
-            // PositionTrialExpiredWindow reads them. ShowActivated false keeps keyboard focus on
+            // PositionAlertWindow reads them. ShowActivated false keeps keyboard focus on
             // the chart.
             if (!ToolWindow.IsVisible)
             {
@@ -461,7 +461,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (chartWinForOwner == null) return;
             handler.Window.Owner = chartWinForOwner;
             // Manual startup location is needed so that the Left and Top values set in
-            // PositionTrialExpiredWindow are honoured.
+            // PositionAlertWindow are honoured.
             handler.Window.WindowStartupLocation = WindowStartupLocation.Manual;
 
             var root = new Border

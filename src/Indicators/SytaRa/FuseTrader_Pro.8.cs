@@ -66,7 +66,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                     lock (fileLock)
                     {
                     haltedAccounts.Add(acc.Name);
-                    // A target halt (targetReached true) marks the name in knownSymbols. A loss halt
+                    // A target halt (targetReached true) marks the name in targetHaltedAccounts. A loss halt
                     // removes that mark, so a later loss replaces an earlier target mark.
                     // SaveHaltedAccounts writes the QM suffix only for marked names.
                     if (targetReached) targetHaltedAccounts.Add(acc.Name);
@@ -183,7 +183,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             double avgPrice = pos.AveragePrice;
             if (avgPrice <= 0) return;
 
-            // Longs are valued at MinWidth and shorts at MaxWidth. When that value is not
+            // Longs are valued at BidPrice and shorts at AskPrice. When that value is not
             // positive, lastPrice is used, and the check is skipped if no positive price exists.
             double closeOnSide = pos.MarketPosition == MarketPosition.Long ? BidPrice : AskPrice;
             double ltp = closeOnSide > 0 ? closeOnSide : lastPrice;
@@ -237,7 +237,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
         /// <summary>
         /// File layout: the first line is today's date in format j, then one blocked name per line,
-        /// with the QM suffix on names also in knownSymbols. Nothing is written while playback is
+        /// with the QM suffix on names also in targetHaltedAccounts. Nothing is written while playback is
         /// connected.
         /// </summary>
         private void SaveHaltedAccounts()
@@ -386,7 +386,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
-        /// Returns when TryRunAction returns true. The DCA and position-limit checks run before
+        /// Returns when IsActionBlocked returns true. The DCA and position-limit checks run before
         /// anything is submitted.
         /// </summary>
         private void SubmitPositionOrder(bool isBuy)
@@ -557,7 +557,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
-        /// Turning off also resets IsSynced and Threshold, so re-enabling starts from a clean
+        /// Turning off also resets IsAutoBreakEvenMoved and AutoBreakEvenStopPrice, so re-enabling starts from a clean
         /// state.
         /// </summary>
         private void ToggleStopManagement()
@@ -572,7 +572,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
         }
 
         /// <summary>
-        /// Three looks: IsSynced with IsDirty is highlighted, IsDirty alone is green, and off is
+        /// Three looks: IsAutoBreakEvenMoved with IsAutoBreakEvenOn is highlighted, IsAutoBreakEvenOn alone is green, and off is
         /// grey.
         /// </summary>
         private void RefreshStopPanel()
@@ -686,7 +686,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             if (GhostText != null)
             {
                 SolidColorBrush grey = new SolidColorBrush(WColor.FromRgb(150, 154, 172));
-                // Priority: disabled or flat first, then a synced Threshold, then resolved values,
+                // Priority: disabled or flat first, then a synced AutoBreakEvenStopPrice, then resolved values,
                 // then the fee-cover fallback.
                 if (!IsAutoBreakEvenOn || !hasPosition)
                 {

@@ -129,7 +129,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
 		private void PrintFontFallbackWarning(SharpDX.DirectWrite.TextFormat format)
 		{
-			// IsFrameReady is set on the first warning, so the fallback notice prints at most once
+			// IsFontFallbackReported is set on the first warning, so the fallback notice prints at most once
 			// per instance.
 			if (format == null || IsFontFallbackReported || format.FontFamilyName == UiStrings.Mn())
 				return;

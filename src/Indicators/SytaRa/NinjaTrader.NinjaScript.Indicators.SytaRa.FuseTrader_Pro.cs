@@ -109,7 +109,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				ReadOrderParameters(out qty, out tif);
 
 				double referencePrice = 0;
-				// The reference is the midpoint when both MinWidth and MaxWidth are positive,
+				// The reference is the midpoint when both BidPrice and AskPrice are positive,
 				// either one alone otherwise, and lastPrice as a last resort.
 				if (BidPrice > 0 && AskPrice > 0)
 					referencePrice = (BidPrice + AskPrice) / 2;
@@ -698,7 +698,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			if (AutoBEOffsetMode == FTPAutoBEOffsetMode.FeeCover && TryGetBreakEven(quantity, out offsetTicks, out triggerTicks))
 				return true;
 			// Without fee-cover mode, or when it finds no trigger, the values come from
-			// fallbackOffset and ProgressIndex, and the method returns false.
+			// panelAutoBETicks and ProgressIndex, and the method returns false.
 			triggerTicks = panelAutoBETicks;
 			offsetTicks = ProgressIndex;
 			return false;

@@ -723,7 +723,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 
             int signedQuantity = flat ? 0 : (position.MarketPosition == MarketPosition.Long ? position.Quantity : -position.Quantity);
             // A sign change against the previous signed size restarts the add count. This covers a
-            // reversal, or a new position after LastTickIndex was 0. Going flat is left to the
+            // reversal, or a new position after DcaLastSignedQuantity was 0. Going flat is left to the
             // flat check above.
             if (signedQuantity == 0 || Math.Sign(signedQuantity) != Math.Sign(DcaLastSignedQuantity))
             {

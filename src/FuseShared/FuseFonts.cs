@@ -36,18 +36,18 @@ namespace NinjaTrader.NinjaScript.FuseShared
         private static readonly object syncRoot = new object();
 
         // Loader state; syncRoot guards all of it.
-        private static string currentFamily;
+        private static string lastError;
         private static System.Windows.Media.FontFamily mediaFontFamily;
         private static bool initialized;
         private static FontCollection cachedCollection;
         private static SharpDX.DirectWrite.Factory cachedFactory;
         private static SharpDX.DirectWrite.Factory fileLoaderFactory;
         private static SharpDX.DirectWrite.Factory collectionLoaderFactory;
-        private static bool fontsLoaded;
+        private static bool loadFailed;
         private static int failedAtTick;
-        private static EmbeddedFontLoader cachedFontInfo;
+        private static EmbeddedFontLoader fontLoader;
         private static DataStream collectionKeyStream;
-        private static List<string> familyNames;
+        private static List<string> fontFilePaths;
 
         private const int DWriteAlreadyRegistered = unchecked((int)0x88985006);
 
@@ -57,8 +57,8 @@ namespace NinjaTrader.NinjaScript.FuseShared
         /// </summary>
         public static string LastError
         {
-            get { return currentFamily; }
-            private set { currentFamily = value; }
+            get { return lastError; }
+            private set { lastError = value; }
         }
 
         public static TextFormat CreateTextFormat(SharpDX.DirectWrite.Factory factory,
@@ -143,15 +143,15 @@ namespace NinjaTrader.NinjaScript.FuseShared
                     try { cachedCollection.Dispose(); } catch { }
                 cachedCollection = null;
                 cachedFactory = null;
-                // Clearing fontsLoaded also ends any retry wait, so the next use tries at once.
+                // Clearing loadFailed also ends any retry wait, so the next use tries at once.
                 // Loader registrations stay in place.
-                fontsLoaded = false;
+                loadFailed = false;
             }
         }
 
         private static bool FontFilesExist()
         {
-            var paths = familyNames;
+            var paths = fontFilePaths;
             // Null or empty means WriteFontFiles has not yet succeeded.
             if (paths == null || paths.Count == 0) return false;
             try
@@ -171,32 +171,32 @@ namespace NinjaTrader.NinjaScript.FuseShared
                 // builds a new one.
                 if (cachedCollection != null && cachedFactory == c)
                     return cachedCollection;
-                // fontsLoaded is set only by the failure paths below. While it is set, every
+                // loadFailed is set only by the failure paths below. While it is set, every
                 // caller gets null until 60000 ms have passed, and then one new attempt is made.
-                if (fontsLoaded)
+                if (loadFailed)
                 {
                     // Retry after a while.
                     if (Environment.TickCount - failedAtTick < 60000)
                         return null;
-                    fontsLoaded = false;
+                    loadFailed = false;
                 }
                 try
                 {
-                    if (cachedFontInfo == null)
-                        cachedFontInfo = new EmbeddedFontLoader();
+                    if (fontLoader == null)
+                        fontLoader = new EmbeddedFontLoader();
                     if (!object.ReferenceEquals(fileLoaderFactory, c))
                     {
                         // Registering a loader twice on one factory fails with the
                         // already-registered code. That code is ignored, so a factory that was
                         // seen before and then replaced can be used again. Only the last factory
                         // is remembered for each registration.
-                        try { c.RegisterFontFileLoader(cachedFontInfo); }
+                        try { c.RegisterFontFileLoader(fontLoader); }
                         catch (SharpDX.SharpDXException e) when (e.ResultCode.Code == DWriteAlreadyRegistered) { }
                         fileLoaderFactory = c;
                     }
                     if (!object.ReferenceEquals(collectionLoaderFactory, c))
                     {
-                        try { c.RegisterFontCollectionLoader(cachedFontInfo); }
+                        try { c.RegisterFontCollectionLoader(fontLoader); }
                         catch (SharpDX.SharpDXException e) when (e.ResultCode.Code == DWriteAlreadyRegistered) { }
                         collectionLoaderFactory = c;
                     }
@@ -208,7 +208,7 @@ namespace NinjaTrader.NinjaScript.FuseShared
                         collectionKeyStream.Write(1);
                         collectionKeyStream.Position = 0;
                     }
-                    FontCollection fc = new FontCollection(c, cachedFontInfo,
+                    FontCollection fc = new FontCollection(c, fontLoader,
                         new DataPointer(collectionKeyStream.DataPointer, 4));
                     int familyIndex;
                     // A collection without the primary family counts as a failure and starts the
@@ -216,7 +216,7 @@ namespace NinjaTrader.NinjaScript.FuseShared
                     if (!fc.FindFamilyName(UiStrings.PrimaryFamily(), out familyIndex))
                     {
                         fc.Dispose();
-                        fontsLoaded = true;
+                        loadFailed = true;
                         failedAtTick = Environment.TickCount;
                         LastError = UiStrings.FamilyLookupFailure();
                         return null;
@@ -227,7 +227,7 @@ namespace NinjaTrader.NinjaScript.FuseShared
                 }
                 catch (Exception ex)
                 {
-                    fontsLoaded = true;
+                    loadFailed = true;
                     failedAtTick = Environment.TickCount;
                     LastError = UiStrings.FailureReasonLabel() + ex.GetType().Name
                         + UiStrings.DetailSeparator() + ex.Message;
@@ -290,9 +290,9 @@ namespace NinjaTrader.NinjaScript.FuseShared
                 }
                 paths.Add(path);
             }
-            // familyNames is set only after all three files are in place, and FontFilesExist reads
+            // fontFilePaths is set only after all three files are in place, and FontFilesExist reads
             // it.
-            familyNames = paths;
+            fontFilePaths = paths;
             return paths;
         }
 

@@ -500,18 +500,6 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 && (order.OrderState == OrderState.Working || order.OrderState == OrderState.Accepted || order.OrderState == OrderState.ChangePending);
         }
 
-        private bool IsPendingOrder(Order order)
-        {
-            return order.Instrument.FullName == Instrument.FullName
-                && (order.OrderState == OrderState.Working || order.OrderState == OrderState.Accepted || order.OrderState == OrderState.ChangePending);
-        }
-
-        private bool IsOpenOrder2(Order order)
-        {
-            return order.Instrument.FullName == Instrument.FullName
-                && (order.OrderState == OrderState.Working || order.OrderState == OrderState.Accepted || order.OrderState == OrderState.ChangePending);
-        }
-
         private bool IsTrackedOrder(Order order)
         {
             return order.OrderId == SymbolName;

@@ -65,7 +65,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 foreach (Order t in acct.Orders.Where(IsNamedEntryOrder).ToList())
                     existingTargets.Add(new double[] { t.LimitPrice, t.Quantity });
 
-                List<Order> activeStops = acct.Orders.Where(IsPendingOrder).ToList();
+                List<Order> activeStops = acct.Orders.Where(IsActiveOrder).ToList();
                 Order existing = activeStops.FirstOrDefault(DelegateCache.Instance.IsUnmanagedStopOrder);
                 // An unmanaged stop already working means this method places nothing and leaves
                 // that order in charge.
@@ -464,7 +464,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
             {
                 // Working exit orders (sells for a long, buys for a short) are copied under the
                 // lock, so resting entries are never trimmed. All later decisions use this copy.
-                working = acct.Orders.Where(IsOpenOrder2).Where(o => (o.OrderAction == OrderAction.Sell || o.OrderAction == OrderAction.SellShort) == isLong).ToList();
+                working = acct.Orders.Where(IsActiveOrder).Where(o => (o.OrderAction == OrderAction.Sell || o.OrderAction == OrderAction.SellShort) == isLong).ToList();
             }
 
             // When a special order is present, only the named market exits are reduced and the

@@ -34,8 +34,8 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 				return;
 			}
 			bool isLongPosition = CurrentPosition == MarketPosition.Long;
-			DragPriceValidity validity = ResolveClickAction(PanelHitTarget, isLongPosition, price);
-			// IsFlat becomes true exactly when ResolveClickAction accepts the current drag price.
+			DragPriceValidity validity = ResolveDragPriceValidity(PanelHitTarget, isLongPosition, price);
+			// IsFlat becomes true exactly when ResolveDragPriceValidity accepts the current drag price.
 			IsFlat = (validity == DragPriceValidity.Valid);
             EnsureOverlay();
             if (overlayCanvas == null) return;
@@ -284,7 +284,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
                 bool isLongPosition = (CurrentPosition == MarketPosition.Long);
                 OrderAction exitAction = isLongPosition ? OrderAction.Sell : OrderAction.BuyToCover;
                 // An invalid price is only logged, and no order is touched.
-                if (ResolveClickAction(target, isLongPosition, price) != DragPriceValidity.Valid)
+                if (ResolveDragPriceValidity(target, isLongPosition, price) != DragPriceValidity.Valid)
                 {
                     base.Print(Localization.UiStrings.RN() + target.ToString() + Localization.UiStrings.RO() + price.ToString(Localization.UiStrings.mN()) + Localization.UiStrings.Ro());
                     return;

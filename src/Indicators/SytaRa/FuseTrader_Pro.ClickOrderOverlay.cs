@@ -777,7 +777,7 @@ namespace NinjaTrader.NinjaScript.Indicators.SytaRa
 			overlayCanvas.Visibility = Visibility.Visible;
 		}
 
-		private DragPriceValidity ResolveClickAction(ChartHitTarget target, bool isLongPosition, double price)
+		private DragPriceValidity ResolveDragPriceValidity(ChartHitTarget target, bool isLongPosition, double price)
 		{
 			double refPrice = 0;
 			double bid = GetBidPrice();
